@@ -1,0 +1,77 @@
+using JalteRio.Utils.Extensions;
+using JalteRio.Utils.Spring;
+using UnityEngine;
+
+namespace JalteRio.ChefKnight.Visuals
+{
+    
+    [RequireComponent(typeof(ItemTower))]
+    public class ItemTowerSpring : MonoBehaviour
+    {
+        [SerializeField] private ItemTower _tower;
+        [SerializeField] private AnimationCurve _displacementByHeight;
+        [SerializeField] private Parameters _spring;
+        private float _previousXPos;
+
+        private void Start()
+        {
+            _previousXPos = _tower.Parent.position.x;
+        }
+
+        private void LateUpdate()
+        {
+            if (_tower.Count > 0)
+            {
+                UpdateSprings();
+            }
+        }
+
+        private void UpdateSprings()
+        {
+            if (_spring == default)
+            {
+                return;
+            }
+            
+            var previousPos = (Vector2)_tower.Parent.position;
+            float deltaTime = Time.deltaTime;
+            float targetRotation = 0f;
+
+            uint index = 0;
+            float deltaPos = previousPos.x - _previousXPos;
+            _previousXPos = previousPos.x;
+
+            foreach (ref ItemTower.Entry item in _tower)
+            {
+                if (!item.item.enabled)
+                {
+                    continue;
+                }
+
+                float rotDelta = _displacementByHeight.Evaluate(index) * deltaPos;
+                item.UpdateRotation(rotDelta, ref targetRotation, in _spring, deltaTime);
+                index++;
+            }
+        }
+    }
+
+    public static class ItemTowerEntryExtensions
+    {
+        public static void UpdateRotation(
+            ref this ItemTower.Entry item,
+            float rotDelta,
+            ref float targetRotation,
+            in Parameters parameters,
+            float deltaTime
+        )
+        {
+            float rotation = item.item.transform.localRotation.eulerAngles.z;
+            rotation += rotDelta;
+
+            SpringDeterministic.ApplyCircular(ref rotation, ref item.springVelocity, targetRotation, in parameters, deltaTime);
+
+            item.item.transform.localRotation = Quaternion.Euler(0f, 0f, rotation);
+            targetRotation = rotation;
+        }
+    }
+}

@@ -1,0 +1,55 @@
+using System.Threading;
+using Cysharp.Threading.Tasks;
+using UnityEngine;
+
+namespace JalteRio.ChefKnight.Environment {
+    public partial class FireProjectileHazard : MonoBehaviour {
+        [SerializeField] private float _velocity = 5f;
+        [SerializeField] private bool _useTelegraph = true;
+        [SerializeField] private Hazard _projectile = default;
+        [SerializeField] private bool _isSecondaryHazard = false;
+        [SerializeField] private bool _fireOnEnable = false;
+
+        private void OnEnable() {
+            if (_fireOnEnable) {
+                FireProjectile(GetDungeonCancellationToken()).Forget();
+            }
+        }
+
+        public async UniTask FireProjectile(CancellationToken cancellationToken = default) {
+            if (_useTelegraph) {
+                var isValidEmitDirection = await SpawnMarkerTelegraph(cancellationToken);
+                if (!isValidEmitDirection) {
+                    return;
+                }
+            }
+
+            var targetDir = DirectionHelper.GetMouseDirection(transform.position);
+            var canFire = CanFire();
+            if (canFire) {
+                var spawnedProjectile = _isSecondaryHazard
+                    ? HazardSpawner.Instance.SpawnSecondaryHazard(_projectile, transform, transform.position)
+                    : HazardSpawner.Instance.SpawnHazard(_projectile, transform, transform.position);
+
+                if (spawnedProjectile == null) {
+                    return;
+                }
+
+                var spawnedHazard = spawnedProjectile.GetComponent<Hazard>();
+                spawnedHazard?.Fire(targetDir, _velocity, GetDungeonCancellationToken(), -1);
+            }
+        }
+
+        private static CancellationToken GetDungeonCancellationToken() {
+            return RunManager.HasInstance ? RunManager.Instance.LevelOverCancellationToken : default;
+        }
+
+        private static bool CanFire() {
+            return RunManager.HasInstance
+                   && RunManager.Instance.RoundInProgress
+                   && !RunManager.Instance.IsExitingDungeon
+                   && HazardSpawner.Instance
+                   && LevelBorder.Instance;
+        }
+    }
+}

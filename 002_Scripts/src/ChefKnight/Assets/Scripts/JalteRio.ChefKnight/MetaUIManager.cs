@@ -1,0 +1,11 @@
+using MoreMountains.Tools;
+using UnityEngine;
+using UnityEngine.Events;
+
+namespace JalteRio.ChefKnight
+{
+    public class MetaUIManager : MonoBehaviour
+    {
+
+    }
+}

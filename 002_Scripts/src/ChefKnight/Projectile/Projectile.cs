@@ -1,0 +1,147 @@
+using JalteRio.ChefKnight.Pool;
+using Cysharp.Threading.Tasks;
+using UnityEngine;
+using UnityEngine.Events;
+using Random = UnityEngine.Random;
+
+namespace JalteRio.ChefKnight
+{
+    public partial class Projectile : MonoBehaviour, IPoolable<Projectile>
+    {
+        public event UnityAction OnLaunchProjectile;
+
+        public event UnityAction<IDamageable> OnProjectileHit;
+
+        public event UnityAction OnProjectileHitTerrain;
+        public event UnityAction OnFinalCollisionEvent;
+
+        public event UnityAction OnEnemyKilledByThisProjectile;
+
+        [field: SerializeField] public ProjectileType ProjectileType { get; private set; }
+        public Vector2 Direction
+        {
+            get => transform.right;
+            protected set => transform.right = value;
+        }
+
+        [SerializeField] protected Rigidbody2D _rb;
+        [SerializeField] protected bool damagePlayer;
+        [SerializeField] protected bool damageEnemies = true;
+        private MultiPool<Projectile>.Handle _poolHandle;
+
+
+        private Vector3 _originalSize;
+        protected float _launchTime;
+
+        public ref MultiPool<Projectile>.Handle Pool => ref _poolHandle;
+        public bool IsActive
+        {
+            get => gameObject.activeSelf;
+            set => gameObject.SetActive(value);
+        }
+
+        public bool ForceCriticalHit { get; set; }
+
+        protected virtual void Awake()
+        {
+            _originalSize = transform.localScale;
+        }
+
+        protected virtual void OnDisable()
+        {
+            ResetProperties();
+
+            Pool.Release(this);
+        }
+
+        protected virtual void OnDestroy()
+        {
+            OnProjectileHit = null;
+        }
+
+        public virtual void Launch(Vector2 direction)
+        {
+            _launchTime = Time.time;
+
+            InitProjectileStats();
+            LaunchInDirection(direction);
+
+            InvokeOnLaunchProjectile();
+        }
+
+        public virtual void LaunchAtTarget(IDamageable target)
+        {
+            _launchTime = Time.time;
+
+            InitProjectileStats();
+
+            InvokeOnLaunchProjectile();
+        }
+
+        public virtual void InitProjectileStats()
+        {
+            // Overriden by child classes
+        }
+
+        public virtual void LaunchInDirection(Vector2 direction)
+        {
+            direction = direction.normalized;
+            Direction = direction;
+            _rb.linearVelocity = direction * this.GetSpeed();
+        }
+
+        public virtual void LaunchToPosition(Vector2 position)
+        {
+            var relativePosition = transform.InverseTransformPoint(position);
+            LaunchInDirection(relativePosition);
+        }
+
+        protected virtual void ResetProperties()
+        {
+            transform.localScale = _originalSize;
+            _rb.linearVelocity = Vector2.zero;
+            ForceCriticalHit = false;
+        }
+
+        protected virtual void OnTriggerEnter2D(Collider2D hitCollider)
+        {
+            if (!(IsActive &&
+                  damageEnemies &&
+                  ColliderDamageableLookup.Instance.TryGetValue(hitCollider, out var target))) return;
+
+            HitTarget(target);
+
+            if (ProjectileType != ProjectileType.Hammer)
+            {
+                OnFinalCollision();
+            }
+        }
+
+        public virtual void OnFinalCollision()
+        {
+            OnFinalCollisionEvent?.Invoke();
+
+            Pool.Release(this);
+        }
+
+        protected virtual void InvokeOnLaunchProjectile()
+        {
+            OnLaunchProjectile?.Invoke();
+        }
+
+        protected virtual void InvokeOnProjectileHitTerrain()
+        {
+            OnProjectileHitTerrain?.Invoke();
+        }
+
+        protected virtual void InvokeOnProjectileHit(IDamageable target)
+        {
+            OnProjectileHit?.Invoke(target);
+        }
+
+        protected virtual void OnEnemyKilled()
+        {
+            OnEnemyKilledByThisProjectile?.Invoke();
+        }
+    }
+}

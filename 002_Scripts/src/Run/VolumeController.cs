@@ -1,0 +1,7 @@
+namespace JalteRio.ChefKnight
+{
+	public class VolumeController : UnityEngine.MonoBehaviour
+	{
+
+	}
+}

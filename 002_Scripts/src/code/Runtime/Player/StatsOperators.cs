@@ -1,0 +1,30 @@
+using System.Runtime.CompilerServices;
+using Unity.Collections.LowLevel.Unsafe;
+
+namespace JalteRio.ChefKnight.Progression
+{
+    public static partial class StatsExtensions
+    {
+        public static void Add(this ref Stats lhs, Skill.StatDelta rhs)
+        {
+            if (rhs.statType.IsFloat)
+			{
+				ref float rf = ref lhs.GetRef<float>(rhs);
+				rf += rhs.statFloat;
+			}
+			else
+			{
+				ref int ri = ref lhs.GetRef<int>(rhs);
+				ri += rhs.statInt;
+			}
+		}
+
+		public static void Multiply(this ref Skill.StatDelta lhs, byte rhs)
+		{
+			if (lhs.statType.IsFloat)
+				lhs.statFloat *= rhs;
+			else
+				lhs.statInt *= rhs;
+		}
+	}
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace JalteRio.ChefKnight.Progression
+{
+    [CreateAssetMenu]
+    public class SkillTree : Tree<Skill>
+    {
+    }
+}
