@@ -1,0 +1,41 @@
+using System;
+using LitMotion;
+using LitMotion.Adapters;
+using UnityEngine;
+
+namespace JalteRio.Utils.Extensions
+{
+    /// <summary>Motions and bindings that LitMotion does not ship.</summary>
+    public static class LitMotionExtensions
+    {
+        public static MotionBuilder<MinMax, NoOptions, MinMaxMotionAdapter> Create(MinMax from, MinMax to, float duration) =>
+            LMotion.Create<MinMax, NoOptions, MinMaxMotionAdapter>(from, to, duration);
+
+        /// <summary>Like LitMotion's Bind with a state, for a struct state (LitMotion takes only classes).</summary>
+        public static MotionHandle Bind<TState>(this MotionBuilder<float, NoOptions, FloatMotionAdapter> builder, TState state, Action<float, TState> action)
+            where TState : struct =>
+            builder.Bind(value => action(value, state));
+
+        public static MotionHandle BindToAlpha(this MotionBuilder<float, NoOptions, FloatMotionAdapter> builder, SpriteRenderer renderer) =>
+            builder.Bind(renderer, static (alpha, target) =>
+            {
+                Color color = target.color;
+                color.a = alpha;
+                target.color = color;
+            });
+
+        /// <summary>Scales the transform uniformly on all three axes.</summary>
+        public static MotionHandle BindToLocalScale(this MotionBuilder<float, NoOptions, FloatMotionAdapter> builder, Transform transform) =>
+            builder.Bind(transform, static (scale, target) => target.localScale = new Vector3(scale, scale, scale));
+
+        public static MotionHandle BindToMaterialVector(this MotionBuilder<Vector2, NoOptions, Vector2MotionAdapter> builder, Material material, string name)
+        {
+            int nameID = Shader.PropertyToID(name);
+            return builder.Bind(material, (vector, target) => target.SetVector(nameID, vector));
+        }
+
+        /// <summary>Shows sprites[frame] on the renderer, looping over the sprites as the frame counts up.</summary>
+        public static MotionHandle BindFlipbook(this MotionBuilder<int, IntegerOptions, IntMotionAdapter> builder, SpriteRenderer renderer, Sprite[] sprites) =>
+            builder.Bind(renderer, (frame, target) => target.sprite = sprites[(frame % sprites.Length + sprites.Length) % sprites.Length]);
+    }
+}

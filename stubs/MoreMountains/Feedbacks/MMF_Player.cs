@@ -1,0 +1,122 @@
+// Stand-in for MoreMountains.Feedbacks MMF_Player and MMF_Feedback (Feel): a player initializes and plays its list of feedbacks, and is playing until its total duration has passed on the engine frames.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace MoreMountains.Feedbacks
+{
+    public class MMF_Player : MonoBehaviour
+    {
+        // The feedbacks as the inspector lists them (set by the host).
+        public List<MMF_Feedback> FeedbacksList = new();
+
+        bool _initialized;
+        float _playTime;
+
+        public bool IsPlaying { get; protected set; }
+
+        public float TotalDuration
+        {
+            get
+            {
+                float total = 0f;
+                foreach (var feedback in FeedbacksList)
+                    if (feedback != null && feedback.Active) total = Mathf.Max(total, feedback.FeedbackDuration);
+                return total;
+            }
+        }
+
+        protected virtual void Start()
+        {
+            if (!_initialized) Initialization();
+        }
+
+        public virtual void Initialization(bool forceInitIfPlaying = false)
+        {
+            if (IsPlaying && !forceInitIfPlaying) return;
+            _initialized = true;
+            foreach (var feedback in FeedbacksList) feedback?.Initialization(this);
+        }
+
+        public virtual void RefreshCache() => Initialization(true);
+
+        public virtual void PlayFeedbacks()
+        {
+            if (!_initialized) Initialization();
+            IsPlaying = true;
+            _playTime = 0f;
+            var position = transform.position;
+            foreach (var feedback in FeedbacksList.ToArray())
+                if (feedback != null && feedback.Active) feedback.Play(position, 1f);
+            if (TotalDuration <= 0f) IsPlaying = false;
+        }
+
+        public virtual void StopFeedbacks()
+        {
+            IsPlaying = false;
+        }
+
+        // No feedback here holds the sequence (Feel's pauses and holding pauses), so there is nothing to resume.
+        public virtual void ResumeFeedbacks() { }
+
+        // The stand-in feedbacks change no values that would need restoring.
+        public virtual void RestoreInitialValues() { }
+
+        public virtual List<T> GetFeedbacksOfType<T>() where T : MMF_Feedback
+        {
+            var found = new List<T>();
+            foreach (var feedback in FeedbacksList) if (feedback is T t) found.Add(t);
+            return found;
+        }
+
+        protected virtual void Update()
+        {
+            if (!IsPlaying) return;
+            _playTime += Time.deltaTime;
+            if (_playTime >= TotalDuration) IsPlaying = false;
+        }
+    }
+
+    [Serializable]
+    public abstract class MMF_Feedback
+    {
+        public bool Active = true;
+
+        // Seconds this feedback lasts once played (from the inspector; set by the host).
+        public virtual float FeedbackDuration { get; set; }
+
+        internal void Initialization(MMF_Player owner) => CustomInitialization(owner);
+        internal void Play(Vector3 position, float feedbacksIntensity) => CustomPlayFeedback(position, feedbacksIntensity);
+
+        protected virtual void CustomInitialization(MMF_Player owner) { }
+        protected abstract void CustomPlayFeedback(Vector3 position, float feedbacksIntensity = 1.0f);
+    }
+
+    [Serializable]
+    public class MMF_SpriteRenderer : MMF_Feedback
+    {
+        public SpriteRenderer BoundSpriteRenderer;
+
+        // Rendering: the sprite's colour and flicker are not played.
+        protected override void CustomPlayFeedback(Vector3 position, float feedbacksIntensity = 1.0f) { }
+    }
+
+    // Inspector attributes: Feel's editor reads them; nothing here does.
+    [AttributeUsage(AttributeTargets.Class)]
+    public class FeedbackPathAttribute : Attribute
+    {
+        public FeedbackPathAttribute(string path) { }
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public class FeedbackHelpAttribute : Attribute
+    {
+        public FeedbackHelpAttribute(string helpText) { }
+    }
+
+    [AttributeUsage(AttributeTargets.Field)]
+    public class MMFInspectorGroupAttribute : Attribute
+    {
+        public MMFInspectorGroupAttribute(string groupName, bool closedByDefault, int groupColorIndex) { }
+    }
+}

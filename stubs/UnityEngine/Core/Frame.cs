@@ -1,0 +1,74 @@
+// Stand-in for the Unity engine's frame: advances Time, then walks the current player loop (FixedUpdate's systems as often as the fixed step says).
+using System;
+using UnityEngine.LowLevel;
+
+namespace UnityEngine
+{
+    internal static class Frame
+    {
+        static float s_FixedAccumulator;
+
+        internal static void Run(float unscaledDelta)
+        {
+            Time.frameCount++;
+            Time.unscaledDeltaTime = unscaledDelta;
+            Time.unscaledTime += unscaledDelta;
+            Time.realtimeSinceStartup += unscaledDelta;
+            float delta = Math.Min(unscaledDelta, 1f / 3f) * Time.timeScale;
+            Time.deltaTime = delta;
+            s_FixedAccumulator += delta;
+            foreach (var phase in LowLevel.PlayerLoop.GetCurrentPlayerLoop().subSystemList ?? Array.Empty<PlayerLoopSystem>())
+            {
+                if (phase.type != typeof(global::UnityEngine.PlayerLoop.FixedUpdate)) { Walk(phase); continue; }
+                float frameTime = Time.time;
+                while (Time.fixedDeltaTime > 0f && s_FixedAccumulator >= Time.fixedDeltaTime)
+                {
+                    s_FixedAccumulator -= Time.fixedDeltaTime;
+                    Time.deltaTime = Time.fixedDeltaTime;
+                    Time.time = frameTime - s_FixedAccumulator;
+                    Walk(phase);
+                }
+                Time.deltaTime = delta;
+                Time.time = frameTime + delta;
+            }
+        }
+
+        internal static void ResetTime()
+        {
+            s_FixedAccumulator = 0f;
+            Time.time = Time.unscaledTime = Time.realtimeSinceStartup = Time.deltaTime = Time.unscaledDeltaTime = 0f;
+            Time.frameCount = 0;
+            Time.timeScale = 1f;
+        }
+
+        static void Walk(PlayerLoopSystem system)
+        {
+            system.updateDelegate?.Invoke();
+            if (system.subSystemList != null) foreach (var sub in system.subSystemList) Walk(sub);
+        }
+
+        static void ForEachBehaviour(Func<MonoBehaviour, Action> pick)
+        {
+            foreach (var go in Engine.s_GameObjects.ToArray())
+            {
+                if (!go.activeInHierarchy) continue;
+                foreach (var c in go.m_Components.ToArray())
+                {
+                    if (c is not MonoBehaviour mb || !mb.m_Started || !mb.m_EnableCalled || !mb.m_Enabled || mb.m_Destroyed) continue;
+                    var action = pick(mb);
+                    if (action == null) continue;
+                    try { action(); }
+                    catch (Exception e) { Debug.LogException(e, mb); }
+                }
+            }
+        }
+
+        internal static void FixedUpdateBehaviours() { Engine.RunStarts(); ForEachBehaviour(mb => mb.m_FixedUpdate); }
+        internal static void UpdateBehaviours() { Engine.RunStarts(); ForEachBehaviour(mb => mb.m_Update); }
+        internal static void LateUpdateBehaviours() { Engine.RunStarts(); ForEachBehaviour(mb => mb.m_LateUpdate); }
+        internal static void DelayedDynamicFrameRate() { Engine.RunInvokes(); Coroutines.Run(Coroutines.Phase.Update); }
+        internal static void Physics2DStep() => Physics2D.Simulate(Time.fixedDeltaTime);
+        internal static void UpdatePreloading() => SceneManagement.SceneManager.UpdateLoading();
+        internal static void EndOfFrame() { Coroutines.Run(Coroutines.Phase.EndOfFrame); Engine.FlushDestroyed(); }
+    }
+}

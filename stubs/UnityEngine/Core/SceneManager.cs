@@ -1,0 +1,110 @@
+// Stand-in for UnityEngine.SceneManagement and UnityEngine.AsyncOperation (Unity engine): scenes are built by index through builders that the host registers.
+using System;
+using System.Collections.Generic;
+using UnityEngine.Events;
+
+namespace UnityEngine
+{
+    public class AsyncOperation : YieldInstruction
+    {
+        internal Action m_Activate;
+        public bool isDone { get; internal set; }
+        public float progress { get; internal set; }
+        public bool allowSceneActivation { get; set; } = true;
+        public int priority { get; set; }
+        public event Action<AsyncOperation> completed;
+        internal void Complete() { isDone = true; progress = 1f; completed?.Invoke(this); }
+    }
+}
+
+namespace UnityEngine.SceneManagement
+{
+    public enum LoadSceneMode { Single, Additive }
+
+    public struct Scene : IEquatable<Scene>
+    {
+        internal int m_Handle;
+        internal Scene(int handle) => m_Handle = handle;
+        public int handle => m_Handle;
+        public int buildIndex => SceneManager.s_Info.TryGetValue(m_Handle, out var i) ? i.index : -1;
+        public string name => SceneManager.s_Info.TryGetValue(m_Handle, out var i) ? i.name : null;
+        public bool isLoaded => SceneManager.s_Info.ContainsKey(m_Handle);
+        public bool IsValid() => m_Handle != 0;
+        public GameObject[] GetRootGameObjects()
+        {
+            var h = m_Handle;
+            return Engine.s_GameObjects.FindAll(go => go.m_Transform.m_Parent == null && !go.m_IsAsset && go.m_Scene.m_Handle == h).ToArray();
+        }
+        public bool Equals(Scene other) => m_Handle == other.m_Handle;
+        public override bool Equals(object obj) => obj is Scene s && Equals(s);
+        public override int GetHashCode() => m_Handle;
+        public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
+        public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;
+    }
+
+    public static class SceneManager
+    {
+        internal static readonly Dictionary<int, (string name, Action build)> s_Builders = new();
+        internal static readonly Dictionary<int, (string name, int index)> s_Info = new() { [-1] = ("DontDestroyOnLoad", -1) };
+        internal static readonly List<(AsyncOperation op, int index, LoadSceneMode mode)> s_Pending = new();
+        internal static readonly Scene s_DontDestroyScene = new(-1);
+        internal static Scene s_ActiveScene;
+        static int s_NextHandle;
+
+        public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
+
+        public static Scene GetActiveScene() => s_ActiveScene;
+
+        public static void LoadScene(int sceneBuildIndex) => LoadScene(sceneBuildIndex, LoadSceneMode.Single);
+        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => Load(sceneBuildIndex, mode);
+
+        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => LoadSceneAsync(sceneBuildIndex, LoadSceneMode.Single);
+        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode)
+        {
+            if (!s_Builders.ContainsKey(sceneBuildIndex)) { Debug.LogError($"Scene with build index {sceneBuildIndex} couldn't be loaded"); return null; }
+            var op = new AsyncOperation();
+            s_Pending.Add((op, sceneBuildIndex, mode));
+            return op;
+        }
+
+        internal static void UpdateLoading()
+        {
+            foreach (var pending in s_Pending.ToArray())
+            {
+                if (pending.op.progress < 0.9f) { pending.op.progress = 0.9f; continue; }
+                if (!pending.op.allowSceneActivation) continue;
+                s_Pending.Remove(pending);
+                Load(pending.index, pending.mode);
+                pending.op.Complete();
+            }
+        }
+
+        static void Load(int index, LoadSceneMode mode)
+        {
+            var (sceneName, build) = s_Builders[index];
+            if (mode == LoadSceneMode.Single)
+            {
+                foreach (var go in Engine.s_GameObjects.ToArray())
+                    if (go.m_Transform.m_Parent == null && !go.m_IsAsset && go.m_Scene.m_Handle != -1) Engine.DestroyNow(go);
+                foreach (var h in new List<int>(s_Info.Keys)) if (h != -1) s_Info.Remove(h);
+            }
+            var scene = new Scene(++s_NextHandle);
+            s_Info[scene.m_Handle] = (sceneName, index);
+            s_ActiveScene = scene;
+            Engine.s_Loading++;
+            try { build(); }
+            finally { Engine.s_Loading--; }
+            foreach (var root in scene.GetRootGameObjects()) Engine.RefreshActivation(root);
+            sceneLoaded?.Invoke(scene, mode);
+        }
+
+        internal static void Reset()
+        {
+            s_Builders.Clear();
+            s_Pending.Clear();
+            foreach (var h in new List<int>(s_Info.Keys)) if (h != -1) s_Info.Remove(h);
+            s_ActiveScene = default;
+            sceneLoaded = null;
+        }
+    }
+}
