@@ -13,6 +13,7 @@ namespace Cysharp.Threading.Tasks
     public readonly partial struct UniTask
     {
         public static UniTask CompletedTask => default;
+        public static UniTask<T> FromResult<T>(T value) => new UniTask<T>(value);
 
         public static UniTask FromCanceled(CancellationToken cancellationToken = default)
         {
@@ -130,6 +131,7 @@ namespace Cysharp.Threading.Tasks
             readonly List<Func<bool>> items = new(), added = new();
 
             public void Add(Func<bool> item) => added.Add(item);
+            public void Clear() { items.Clear(); added.Clear(); }
 
             // Items added while running wait for the next run.
             public void Run()
@@ -158,6 +160,9 @@ namespace Cysharp.Threading.Tasks
         };
 
         static int heartbeat = int.MinValue;
+
+        // A host reset tears the world down: waits of the old world never resume.
+        static PlayerLoopHelper() => Host.Resetting += () => { foreach (var runner in runners.Values) runner.Clear(); };
 
         internal static void Add(PlayerLoopTiming timing, Func<bool> item)
         {

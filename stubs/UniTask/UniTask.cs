@@ -112,7 +112,6 @@ namespace Cysharp.Threading.Tasks
 
         public Awaiter GetAwaiter() => new Awaiter(this);
 
-
         public readonly struct Awaiter : ICriticalNotifyCompletion
         {
             readonly UniTask<T> task;

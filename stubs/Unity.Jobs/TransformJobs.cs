@@ -29,6 +29,7 @@ namespace UnityEngine.Jobs
     {
         private readonly Transform _transform;
         internal TransformAccess(Transform transform) => _transform = transform;
+        public Vector3 position { readonly get => _transform.position; set => _transform.position = value; }
     }
 
     public interface IJobParallelForTransform

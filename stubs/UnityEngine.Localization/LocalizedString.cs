@@ -30,6 +30,7 @@ namespace UnityEngine.Localization
         public bool IsEmpty => string.IsNullOrEmpty(m_TableReference.TableCollectionName) || string.IsNullOrEmpty(m_TableEntryReference.Key);
 
         public void Add(string name, IVariable variable) => m_Variables[name] = variable;
+        public IVariable this[string name] { get => m_Variables[name]; set => m_Variables[name] = value; }
         public IEnumerator<KeyValuePair<string, IVariable>> GetEnumerator() => m_Variables.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 

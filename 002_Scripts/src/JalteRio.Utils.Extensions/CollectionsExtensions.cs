@@ -38,7 +38,7 @@ namespace JalteRio.Utils.Extensions
                 if (behaviour) behaviour.enabled = enabled;
         }
 
-        static class ListItems<T>
+        private static class ListItems<T>
         {
             [UnsafeAccessor(UnsafeAccessorKind.Field, Name = "_items")]
             public static extern ref T[] Get(List<T> list);

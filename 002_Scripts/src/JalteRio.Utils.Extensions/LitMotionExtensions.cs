@@ -28,11 +28,8 @@ namespace JalteRio.Utils.Extensions
         public static MotionHandle BindToLocalScale(this MotionBuilder<float, NoOptions, FloatMotionAdapter> builder, Transform transform) =>
             builder.Bind(transform, static (scale, target) => target.localScale = new Vector3(scale, scale, scale));
 
-        public static MotionHandle BindToMaterialVector(this MotionBuilder<Vector2, NoOptions, Vector2MotionAdapter> builder, Material material, string name)
-        {
-            int nameID = Shader.PropertyToID(name);
-            return builder.Bind(material, (vector, target) => target.SetVector(nameID, vector));
-        }
+        public static MotionHandle BindToMaterialVector(this MotionBuilder<Vector2, NoOptions, Vector2MotionAdapter> builder, Material material, string name) =>
+            builder.Bind(material, (vector, target) => target.SetVector(name, vector));
 
         /// <summary>Shows sprites[frame] on the renderer, looping over the sprites as the frame counts up.</summary>
         public static MotionHandle BindFlipbook(this MotionBuilder<int, IntegerOptions, IntMotionAdapter> builder, SpriteRenderer renderer, Sprite[] sprites) =>

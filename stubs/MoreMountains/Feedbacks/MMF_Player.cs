@@ -31,6 +31,8 @@ namespace MoreMountains.Feedbacks
             if (!_initialized) Initialization();
         }
 
+        protected virtual void OnDestroy() { }
+
         public virtual void Initialization(bool forceInitIfPlaying = false)
         {
             if (IsPlaying && !forceInitIfPlaying) return;

@@ -13,6 +13,12 @@ namespace Unity.Collections.LowLevel.Unsafe
 
         public readonly Span<T> AsSpan() => new(_buffer, 0, _length);
 
+        public T this[int index]
+        {
+            readonly get => (uint)index < (uint)_length ? _buffer[index] : throw new IndexOutOfRangeException();
+            set { if ((uint)index >= (uint)_length) throw new IndexOutOfRangeException(); _buffer[index] = value; }
+        }
+
         public void Add(in T value)
         {
             if (_length == _buffer.Length) Array.Resize(ref _buffer, _length * 2);

@@ -106,6 +106,7 @@ namespace UnityEngine
         public void SetFloat(int nameID, float value) => m_Floats[nameID] = value;
         public float GetFloat(int nameID) => m_Floats.TryGetValue(nameID, out float v) ? v : 0f;
         public void SetVector(string name, Vector4 value) => m_Vectors[Shader.PropertyToID(name)] = value;
+        public void SetVector(int nameID, Vector4 value) => m_Vectors[nameID] = value;
         public void SetColor(int nameID, Color value) => m_Vectors[nameID] = new Vector4(value.r, value.g, value.b, value.a);
         public Vector4 GetVector(int nameID) => m_Vectors.TryGetValue(nameID, out var v) ? v : default;
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);

@@ -2,6 +2,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 
@@ -49,6 +50,7 @@ namespace UnityEngine
         internal static Component CreateComponent(GameObject go, Type type)
         {
             var c = (Component)Activator.CreateInstance(type, true);
+            FillSerializedFields(c, 0);
             c.m_GameObject = go;
             c.name = go.name;
             if (c is MonoBehaviour mb)
@@ -58,6 +60,28 @@ namespace UnityEngine
                 mb.m_LateUpdate = Bind(mb, "LateUpdate");
             }
             return c;
+        }
+
+        // Unity's serializer leaves no serialized field null: strings, arrays, lists and [Serializable] classes get empty instances.
+        internal static void FillSerializedFields(object obj, int depth)
+        {
+            if (depth > 7 || obj.GetType().Assembly == typeof(Engine).Assembly) return;
+            foreach (var f in FieldsOf(obj.GetType()))
+            {
+                if (f.GetValue(obj) != null || f.FieldType.IsValueType) continue;
+                var t = f.FieldType;
+                object value = null;
+                if (t == typeof(string)) value = "";
+                else if (t.IsArray) value = Array.CreateInstance(t.GetElementType(), 0);
+                else if (typeof(Object).IsAssignableFrom(t) || t.IsAbstract || t.IsInterface || typeof(Delegate).IsAssignableFrom(t)) continue;
+                else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) value = Activator.CreateInstance(t);
+                else if ((t.IsSerializable || t.Assembly == typeof(Engine).Assembly) && t.GetConstructor(Type.EmptyTypes) != null && !f.IsDefined(typeof(SerializeReference), false))
+                {
+                    value = Activator.CreateInstance(t);
+                    FillSerializedFields(value, depth + 1);
+                }
+                if (value != null) f.SetValue(obj, value);
+            }
         }
 
         static Action Bind(MonoBehaviour mb, string name)
@@ -103,11 +127,20 @@ namespace UnityEngine
             }
         }
 
+        static readonly Dictionary<Type, int> s_Order = new();
+        internal static int OrderOf(Type type)
+        {
+            if (!s_Order.TryGetValue(type, out var order))
+                s_Order[type] = order = ((DefaultExecutionOrder)Attribute.GetCustomAttribute(type, typeof(DefaultExecutionOrder), true))?.order ?? 0;
+            return order;
+        }
+        internal static T[] ByExecutionOrder<T>(IEnumerable<T> components) where T : Component => components.OrderBy(c => OrderOf(c.GetType())).ToArray();
+
         internal static void RunStarts()
         {
             while (s_StartQueue.Count > 0)
             {
-                var batch = s_StartQueue.ToArray();
+                var batch = ByExecutionOrder(s_StartQueue);
                 s_StartQueue.Clear();
                 foreach (var c in batch)
                 {
@@ -235,7 +268,7 @@ namespace UnityEngine
             {
                 var copy = (ScriptableObject)Activator.CreateInstance(so.GetType(), true);
                 map[so] = copy;
-                CopyFields(so, copy, map, typeof(ScriptableObject));
+                CopyFields(so, copy, map);
                 copy.name = so.name + "(Clone)";
                 s_ScriptableObjects.Add(copy);
                 AwakeScriptableObject(copy);
@@ -251,7 +284,7 @@ namespace UnityEngine
                 var pairs = new List<(Component from, Component to)>();
                 root = CloneHierarchy(sourceGo, map, pairs);
                 foreach (var (from, to) in pairs)
-                    if (from is not Transform) CopyFields(from, to, map, typeof(Component));
+                    if (from is not Transform) CopyFields(from, to, map);
                 root.name = sourceGo.name + "(Clone)";
                 if (parent != null) root.m_Transform.SetParent(parent, worldSpace);
                 if (position.HasValue) root.m_Transform.position = position.Value;
@@ -277,7 +310,7 @@ namespace UnityEngine
             t.localRotation = source.m_Transform.localRotation;
             t.localScale = source.m_Transform.localScale;
             pairs.Add((source.m_Transform, t));
-            if (t.GetType() != typeof(Transform)) CopyFields(source.m_Transform, t, map, typeof(Transform));
+            if (t.GetType() != typeof(Transform)) CopyFields(source.m_Transform, t, map);
             foreach (var c in source.m_Components)
             {
                 if (c is Transform || c.m_Destroyed) continue;
@@ -298,11 +331,14 @@ namespace UnityEngine
 
         static readonly Dictionary<Type, FieldInfo[]> s_Fields = new();
 
-        static FieldInfo[] FieldsOf(Type type, Type stopAt)
+        static readonly HashSet<Type> s_CoreTypes = new() { typeof(object), typeof(Object), typeof(Component), typeof(Behaviour), typeof(MonoBehaviour), typeof(ScriptableObject), typeof(Transform) };
+
+        // The fields Unity would serialize: below the core base types; all fields of stand-in types, the serialized ones of the game's.
+        static FieldInfo[] FieldsOf(Type type)
         {
             if (s_Fields.TryGetValue(type, out var fields)) return fields;
             var list = new List<FieldInfo>();
-            for (var t = type; t != null && t != stopAt && t != typeof(Object) && t != typeof(object); t = t.BaseType)
+            for (var t = type; t != null && !s_CoreTypes.Contains(t); t = t.BaseType)
                 foreach (var f in t.GetFields(Flags))
                     if (!f.IsStatic && !f.IsInitOnly && !f.IsLiteral && (IsSerialized(f) || t.Assembly == typeof(Engine).Assembly)) list.Add(f);
             return s_Fields[type] = list.ToArray();
@@ -311,11 +347,9 @@ namespace UnityEngine
         static bool IsSerialized(FieldInfo f) =>
             !f.IsNotSerialized && (f.IsPublic || f.IsDefined(typeof(SerializeField), false) || f.IsDefined(typeof(SerializeReference), false));
 
-        internal static void CopyFields(object from, object to, Dictionary<object, object> map, Type stopAt)
+        internal static void CopyFields(object from, object to, Dictionary<object, object> map)
         {
-            if (from is MonoBehaviour) stopAt = typeof(MonoBehaviour);
-            else if (from is Behaviour) stopAt = typeof(Behaviour);
-            foreach (var f in FieldsOf(from.GetType(), stopAt))
+            foreach (var f in FieldsOf(from.GetType()))
             {
                 var value = f.GetValue(from);
                 if (value == null && !f.FieldType.IsValueType) { f.SetValue(to, null); continue; }

@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine's frame: advances Time, then walks the current player loop (FixedUpdate's systems as often as the fixed step says).
 using System;
+using System.Collections.Generic;
 using UnityEngine.LowLevel;
 
 namespace UnityEngine
@@ -49,17 +50,15 @@ namespace UnityEngine
 
         static void ForEachBehaviour(Func<MonoBehaviour, Action> pick)
         {
-            foreach (var go in Engine.s_GameObjects.ToArray())
+            var behaviours = new List<MonoBehaviour>();
+            foreach (var go in Engine.s_GameObjects)
+                if (go.activeInHierarchy)
+                    foreach (var c in go.m_Components) if (c is MonoBehaviour mb && pick(mb) != null) behaviours.Add(mb);
+            foreach (var mb in Engine.ByExecutionOrder(behaviours))
             {
-                if (!go.activeInHierarchy) continue;
-                foreach (var c in go.m_Components.ToArray())
-                {
-                    if (c is not MonoBehaviour mb || !mb.m_Started || !mb.m_EnableCalled || !mb.m_Enabled || mb.m_Destroyed) continue;
-                    var action = pick(mb);
-                    if (action == null) continue;
-                    try { action(); }
-                    catch (Exception e) { Debug.LogException(e, mb); }
-                }
+                if (!mb.m_Started || !mb.m_EnableCalled || !mb.m_Enabled || mb.m_Destroyed || !mb.m_GameObject.activeInHierarchy) continue;
+                try { pick(mb)(); }
+                catch (Exception e) { Debug.LogException(e, mb); }
             }
         }
 

@@ -7,6 +7,14 @@ namespace UnityEngine
     public enum FindObjectsSortMode { None, InstanceID }
     public enum FindObjectsInactive { Exclude, Include }
     public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public readonly struct EntityId : IEquatable<EntityId>
+    {
+        readonly int m_Id;
+        internal EntityId(int id) => m_Id = id;
+        public bool Equals(EntityId other) => m_Id == other.m_Id;
+        public override bool Equals(object obj) => obj is EntityId other && Equals(other);
+        public override int GetHashCode() => m_Id;
+    }
 
     public class Object
     {
@@ -19,6 +27,7 @@ namespace UnityEngine
         public string name { get => m_Name ?? ""; set => m_Name = value; }
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => m_InstanceID;
+        public EntityId GetEntityId() => new EntityId(m_InstanceID);
         public override string ToString() => $"{name} ({GetType().FullName})";
 
         public static bool operator ==(Object a, Object b)

@@ -94,7 +94,9 @@ namespace UnityEngine.SceneManagement
             Engine.s_Loading++;
             try { build(); }
             finally { Engine.s_Loading--; }
-            foreach (var root in scene.GetRootGameObjects()) Engine.RefreshActivation(root);
+            var components = new List<Component>();
+            foreach (var root in scene.GetRootGameObjects()) components.AddRange(root.GetComponentsInChildren<Component>(true));
+            foreach (var c in Engine.ByExecutionOrder(components)) Engine.RefreshComponent(c);
             sceneLoaded?.Invoke(scene, mode);
         }
 

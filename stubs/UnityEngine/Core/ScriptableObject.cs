@@ -12,6 +12,7 @@ namespace UnityEngine
         {
             var so = (ScriptableObject)Activator.CreateInstance(type, true);
             so.name = "";
+            Engine.FillSerializedFields(so, 0);
             Engine.s_ScriptableObjects.Add(so);
             Engine.AwakeScriptableObject(so);
             return so;

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Transform (Unity engine): the parent/child hierarchy with local and world position, rotation and scale.
+// Stand-in for UnityEngine.Transform and Matrix4x4 (Unity engine): the parent/child hierarchy with local and world position, rotation and scale.
 using System.Collections;
 using System.Collections.Generic;
 
@@ -109,6 +109,7 @@ namespace UnityEngine
             else rotation = Mul(q, rotation);
         }
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
+        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo) => Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -120,6 +121,14 @@ namespace UnityEngine
             if (m_Parent != null) p = m_Parent.InverseTransformPoint(p);
             var v = Rot(Conj(m_LocalRotation), p - m_LocalPosition);
             return new Vector3(Div(v.x, m_LocalScale.x), Div(v.y, m_LocalScale.y), Div(v.z, m_LocalScale.z));
+        }
+        public Matrix4x4 localToWorldMatrix
+        {
+            get
+            {
+                var o = TransformPoint(default);
+                return new Matrix4x4 { c0 = TransformPoint(new Vector3(1, 0, 0)) - o, c1 = TransformPoint(new Vector3(0, 1, 0)) - o, c2 = TransformPoint(new Vector3(0, 0, 1)) - o, c3 = o };
+            }
         }
         public Vector3 TransformDirection(Vector3 d) => Rot(rotation, d);
         public Vector3 InverseTransformDirection(Vector3 d) => Rot(Conj(rotation), d);
@@ -152,5 +161,11 @@ namespace UnityEngine
                 (xy + wz) * v.x + (1f - (xx + zz)) * v.y + (yz - wx) * v.z,
                 (xz - wy) * v.x + (yz + wx) * v.y + (1f - (xx + yy)) * v.z);
         }
+    }
+
+    public struct Matrix4x4
+    {
+        internal Vector3 c0, c1, c2, c3;
+        public Vector3 MultiplyPoint(Vector3 p) => c0 * p.x + c1 * p.y + c2 * p.z + c3;
     }
 }

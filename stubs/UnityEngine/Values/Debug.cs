@@ -5,6 +5,8 @@ namespace UnityEngine
 {
     public static class Debug
     {
+        // A development build, as in the editor; the host may turn it off.
+        public static bool isDebugBuild { get; set; } = true;
         public static void Log(object message, Object context = null) => Write(Console.Out, "", message, context);
         public static void LogWarning(object message, Object context = null) => Write(Console.Out, "Warning: ", message, context);
         public static void LogError(object message, Object context = null) => Write(Console.Error, "Error: ", message, context);

@@ -19,6 +19,7 @@ namespace UnityEngine
         public Vector2 min => new(xMin, yMin);
         public Vector2 max => new(xMax, yMax);
         public Vector2 center => new(m_XMin + m_Width / 2f, m_YMin + m_Height / 2f);
+        public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
     }
 
     [Serializable]

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Pool.ObjectPool<T> (Unity engine): a stack of released objects handed out again by Get.
+// Stand-in for UnityEngine.Pool.ObjectPool<T> and ListPool<T> (Unity engine): a stack of released objects handed out again by Get.
 using System;
 using System.Collections.Generic;
 
@@ -37,5 +37,12 @@ namespace UnityEngine.Pool
             if (_stack.Count < _maxSize) _stack.Push(element);
             else _onDestroy?.Invoke(element);
         }
+    }
+
+    public static class ListPool<T>
+    {
+        static readonly ObjectPool<List<T>> s_Pool = new(() => new List<T>(), actionOnRelease: list => list.Clear());
+        public static List<T> Get() => s_Pool.Get();
+        public static void Release(List<T> toRelease) => s_Pool.Release(toRelease);
     }
 }
