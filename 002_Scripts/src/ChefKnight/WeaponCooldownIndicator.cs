@@ -401,6 +401,16 @@ namespace JalteRio.ChefKnight
             _fillImage.fillAmount = _fillInReverse ? 1 - percent : percent;
         }
 
+        private bool IsWeaponUnlocked()
+        {
+            return _weaponType switch
+            {
+                WeaponType.RollingPin => MMSingleton<RollingPinThrower>.HasInstance && MMSingleton<RollingPinThrower>.Instance.IsUnlocked,
+                WeaponType.Staff => MMSingleton<SpinningStaffCooldownManager>.HasInstance && MMSingleton<SpinningStaffCooldownManager>.Instance.IsUnlocked,
+                _ => false
+            };
+        }
+
         private bool TryGetIsReady(out bool isReady)
         {
             switch (_weaponType)

@@ -1,5 +1,4 @@
 using System;
-using JalteRio.ChefKnight.Audio;
 using JalteRio.ChefKnight.Visuals;
 using JalteRio.Utils;
 using Cysharp.Threading.Tasks;
@@ -27,5 +26,14 @@ namespace JalteRio.ChefKnight.Environment
 
         [SerializeField]
         protected Transform[] _secondarySpawnPoints;
+
+        // Runs the pattern twice: the biome's hazard at the spawn points, and its secondary hazard at the secondary ones.
+        protected override void SpawnHazards(in HazardConfig config)
+        {
+            var cancellationToken = MMSingleton<RunManager>.Instance.LevelOverCancellationToken;
+            StartHazardPattern(in config, CreatePrimarySpawnSource(), cancellationToken);
+            StartHazardPattern(in config, CreateSpawnSource(SecondaryHazardPrefab, SecondaryTelegraph, _secondarySpawnPoints,
+                _randomSpawnArea, default, _avoidPlayerOnSpawn, _playerAvoidanceRadius), cancellationToken);
+        }
     }
 }

@@ -107,6 +107,58 @@ namespace JalteRio.ChefKnight
 
 		public static event UnityAction<Inventory<ItemUnion>> OnGainResource;
 
+		public static int LevelsInCurrentBiome { get; private set; }
+		public BiomeConfig SelectedBiomeAtRunStart => _selectedBiomeAtRunStart;
+		public BiomeConfig CurrentRunBiome => MMSingleton<GameManager>.Instance.BiomesConfig[SelectedBiomeIndexAtRunStart];
+		public LevelConfig CurrentLevelConfig => ((IReadOnlyList<LevelConfig>)_selectedBiomeAtRunStart)[CurrentLevelIndex];
+		// The player's level score progress multiplier makes each room's kill-score requirement smaller.
+		public uint killScoreRequirementAfterPlayerBonus =>
+			(uint)Mathf.CeilToInt(CurrentLevelConfig.killScoreRequirement / Mathf.Max(_levelScoreProgressMultiplier, 0.0001f));
+		private float _levelScoreProgressMultiplier = 1f;
+
+		public async UniTask InitRound()
+		{
+			if (RoundInProgress)
+				return;
+
+			var gameManager = MMSingleton<GameManager>.Instance;
+			SelectedBiomeIndexAtRunStart = gameManager.BiomeSelection.SelectedBiome;
+			_selectedBiomeAtRunStart = gameManager.BiomesConfig[SelectedBiomeIndexAtRunStart];
+			LevelsInCurrentBiome = _selectedBiomeAtRunStart.Count;
+			CurrentLevelIndex = 0;
+			currentKillScore = 0;
+			enemiesKilled = 0;
+			levelProgressBarFilled = false;
+			wasFinalBossKilled = false;
+			bossDeathEndSequenceInProgress = false;
+			_endRunRequested = false;
+			IsExitingDungeon = false;
+			IsTransitioningRoom = false;
+			bossSpawned = null;
+			resourcesCollectedInRound = new();
+
+			await MoveToDungeonInternal(destroyCancellationToken);
+
+			Instantiate(_playerPrefab);
+			BindHudResourceBank();
+			OnStatsChanged();
+			baseTimerSeconds = PlayerStatsManager.Instance.Stats.level.levelTimer;
+			remainingTime = baseTimerSeconds;
+			RunTime.Restart();
+			_levelOverCancellationTokenSource = new CancellationTokenSource();
+			RoundInProgress = true;
+
+			OnRunStarted?.Invoke();
+			OnLevelStarted?.Invoke();
+			SaveDataHandler.Instance.data.IncreaseAmountOfAttempts();
+		}
+
+		private void OnStatsChanged()
+		{
+			if (PlayerStatsManager.Instance)
+				_levelScoreProgressMultiplier = PlayerStatsManager.Instance.Stats.level.levelScoreProgressMultiplier;
+		}
+
 		protected override void Awake()
 		{
 			base.Awake();

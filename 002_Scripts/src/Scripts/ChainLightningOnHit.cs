@@ -1,9 +1,11 @@
 using System.Collections.Generic;
 using JalteRio.ChefKnight.Pool;
+using JalteRio.ChefKnight.Progression;
 using JalteRio.ChefKnight.Visuals;
 using JalteRio.Utils.Extensions;
 using Cysharp.Threading.Tasks;
 using MoreMountains.Feedbacks;
+using MoreMountains.Tools;
 using UnityEngine;
 using static JalteRio.ChefKnight.Progression.Stats;
 using static UnityEngine.Object;
@@ -75,6 +77,49 @@ namespace JalteRio.ChefKnight
     #endregion
 
     #region Methods
+        // On a proc, chains lightning from the hit target through the other live non-player targets.
+        private void OnProjectileHit( IDamageable target )
+        {
+            if ( !_isConfigured || target == null || !PlayerStatsManager.Instance )
+            {
+                return;
+            }
+
+            Weapon weaponStats = PlayerStatsManager.Instance.Stats.weapon;
+            if ( !weaponStats.IsLightningUnlocked() || !TryRollLightningProc( weaponStats.lightningProcChance ) )
+            {
+                return;
+            }
+
+            ChainLightningTier critTier = RollCritTier( in weaponStats );
+            DamageableTargeting.CollectNonPlayerTargetsNonAlloc( _chainTargets, exclude: target );
+
+            ChainLightning.ChainTargets( transform,
+                                         target,
+                                         _chainTargets,
+                                         GetLightningChainCount( in weaponStats, critTier ),
+                                         GetLightningDamage( in weaponStats, critTier ),
+                                         _projectile.Direction,
+                                         _params.hitDelay,
+                                         _params.directionWeight,
+                                         _params.distanceWeight,
+                                         _params.chainRangeShort,
+                                         _params.chainRangeWide,
+                                         GetHitVFXPool( critTier ),
+                                         _chainVFXPool,
+                                         GetChainMaterial( critTier ),
+                                         destroyCancellationToken ).Forget();
+
+            if ( _params.lightningSound )
+            {
+                MMSoundManagerSoundPlayEvent.Trigger( _params.lightningSound,
+                                                      MMSoundManager.MMSoundManagerTracks.Sfx,
+                                                      target.transform.position,
+                                                      audioGroup: _params.audioGroupHit,
+                                                      pitch: _params.lightningPitch.Random() );
+            }
+        }
+
         private static bool TryRollLightningProc( float procChance )
         {
             _lightningProcProgress += procChance;

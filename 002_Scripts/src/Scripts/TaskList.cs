@@ -51,7 +51,8 @@ namespace JalteRio.ChefKnight
             BiomeId previousKnownBiome = BiomeId.None;
             for (int i = 0; i < _tasks.Length; i++)
             {
-                BiomeId declaredBiome = _tasks[i].BuildKey().biome;
+                StatKey declaredKey = _tasks[i].BuildKey();
+                BiomeId declaredBiome = declaredKey.HasBiome ? declaredKey.biome : BiomeId.None;
                 effectiveBiomes.Add(declaredBiome);
 
                 if (declaredBiome.IsGameplayBiome())

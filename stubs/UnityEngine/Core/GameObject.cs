@@ -56,7 +56,7 @@ namespace UnityEngine
             m_Components.Add(c);
             foreach (RequireComponent req in componentType.GetCustomAttributes(typeof(RequireComponent), true))
                 foreach (var t in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-                    if (t != null && GetComponent(t) == null) AddComponent(t);
+                    if (t != null && !t.IsAbstract && GetComponent(t) == null) AddComponent(t);
             Engine.RefreshComponent(c);
             return c;
         }

@@ -38,6 +38,8 @@ namespace JalteRio.ChefKnight.Progression
         private ContactFilter2D _scanFilter;
         private Collider2D[] _scanResults;
 
+        private float PickupRadius => PlayerStatsManager.Instance.Stats.player.pickupRange;
+
         private void Awake()
         {
             _scanFilter = new ContactFilter2D

@@ -127,6 +127,18 @@ namespace JalteRio.ChefKnight.Pool
                 this.pool = pool;
                 _index = index;
             }
+
+            private ref InlinePool Pool
+            {
+                [MethodImpl(MethodImplOptions.AggressiveInlining)]
+                get => ref pool._pools[_index];
+            }
+
+            public T Get(Vector3 position, Quaternion rotation) => Pool.Get(this, position, rotation);
+
+            public void Release(T element) => Pool.Release(element);
+
+            public void Clear() => Pool.Clear();
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -181,6 +193,30 @@ namespace JalteRio.ChefKnight.Pool
 
                 _pool.Add(element);
                 element.IsActive = false;
+            }
+
+            private T PopOrCreateElement(Handle handle, Vector3 position, Quaternion rotation)
+            {
+                while (_pool.Count > 0)
+                {
+                    T pooled = null;
+                    foreach (var component in _pool)
+                    {
+                        pooled = component;
+                        break;
+                    }
+
+                    _pool.Remove(pooled);
+                    if (pooled)
+                    {
+                        pooled.transform.SetPositionAndRotation(position, rotation);
+                        return pooled;
+                    }
+                }
+
+                var created = Object.Instantiate(prefab, position, rotation, handle.pool.transform);
+                created.Pool = handle;
+                return created;
             }
         }
 

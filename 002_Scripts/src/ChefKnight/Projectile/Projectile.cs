@@ -1,4 +1,6 @@
 using JalteRio.ChefKnight.Pool;
+using JalteRio.ChefKnight.Progression;
+using JalteRio.Utils.Extensions;
 using Cysharp.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.Events;
@@ -41,6 +43,14 @@ namespace JalteRio.ChefKnight
         }
 
         public bool ForceCriticalHit { get; set; }
+
+        protected Stats.Weapon WeaponStats => PlayerStatsManager.Instance.Stats.weapon;
+        protected float _maxTravelTime => WeaponStats.knifeTravelTime;
+        protected float _maxRange => WeaponStats.meleeRange;
+
+        public float GetSpeed() => WeaponStats.GetSpeed(ProjectileType);
+        public float GetDamage() => WeaponStats.GetEffectiveDamage(ProjectileType);
+        public float GetKnockback() => WeaponStats.GetKnockback(ProjectileType);
 
         protected virtual void Awake()
         {
@@ -115,6 +125,21 @@ namespace JalteRio.ChefKnight
             {
                 OnFinalCollision();
             }
+        }
+
+        // Deals the rolled (or forced critical) damage, knocks the target back and raises the hit/kill events.
+        protected virtual void HitTarget(IDamageable target)
+        {
+            var roll = ForceCriticalHit ? WeaponStats.RollCriticalDamage(ProjectileType) : WeaponStats.RollDamage(ProjectileType);
+            var hpBefore = target.CurrentHP;
+            target.TakeDamage(roll.damage, transform, roll.isCritical);
+            WeaponDamageTracker.RegisterAppliedDamage(this.GetDamageSource(), hpBefore, target);
+            if (target is IKnockbackAble knockbackAble && target.enabled)
+                knockbackAble.TakeKnockback(GetKnockback(), transform.Direction(target.transform).normalized);
+
+            InvokeOnProjectileHit(target);
+            if (hpBefore > 0f && target.CurrentHP <= 0f)
+                OnEnemyKilled();
         }
 
         public virtual void OnFinalCollision()

@@ -24,7 +24,7 @@ namespace JalteRio.ChefKnight.Economy
         public StackedObject<Resource> this[int index] => _ingredients[index];
 
         public ReadOnlySpan<StackedObject<Resource>>.Enumerator GetEnumerator() => 
-            _ingredients.AsSpan().GetEnumerator();
+            new ReadOnlySpan<StackedObject<Resource>>(_ingredients).GetEnumerator();
         
         IEnumerator<StackedObject<Resource>> IEnumerable<StackedObject<Resource>>.GetEnumerator()
         {
@@ -104,6 +104,9 @@ namespace JalteRio.ChefKnight.Economy
             return true;
         }
         
+        public static float GetEffectiveSeasoningTime(this Recipe recipe) =>
+            recipe.SeasoningTime / Mathf.Max(PlayerStatsManager.Instance.Stats.cooking.seasoningRateMultiplier, 0.0001F);
+
         public static bool Contains(this ReadOnlyMemory<StackedObject<Resource>> recipe, Resource ingredient) =>
             recipe.AsValueEnumerable().Any(ingredientCountPair => ingredientCountPair.obj.Equals(ingredient));
 

@@ -34,6 +34,16 @@ namespace JalteRio.ChefKnight.Economy
             taken = new StackedObject<TItem>(item, stacks);
             return true;
         }
+        public static bool TryTake<TItem>(this Inventory<TItem> inventory, int index, ulong stacks, out StackedObject<TItem> taken)
+        {
+            if ((uint)index >= (uint)inventory.Count)
+            {
+                taken = default;
+                return false;
+            }
+
+            return TryTake(inventory, inventory.AsReadOnly()[index].obj, stacks, out taken);
+        }
         public static int FindExisting<TItem>(this ReadOnlySpan<StackedObject<TItem>> inventory, TItem item)
         {
             for (var i = 0; i < inventory.Length; i++)

@@ -57,6 +57,7 @@ namespace JalteRio.ChefKnight.Visuals
         #endregion
 
         #region Properties
+        public AnimationParameters Animation => _animation;
         #endregion
 
         #region Method

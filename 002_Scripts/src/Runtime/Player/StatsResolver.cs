@@ -26,6 +26,16 @@ namespace JalteRio.ChefKnight.Progression
 			return Mathf.CeilToInt(normalDamage * typeMultiplier * adrenalineMultiplier);
 		}
 
+		// Damage multiplier while the player's adrenaline boost is active.
+		public static float GetAdrenalineDamageMultiplier()
+		{
+			PlayerManager player = PlayerManager.TryGetInstance();
+			if (!player || !player.AdrenalineBoostManager || !player.AdrenalineBoostManager.IsActive || !PlayerStatsManager.Instance)
+				return 1f;
+
+			return Mathf.Max(1f, PlayerStatsManager.Instance.Stats.adrenaline.adrenalineBoostDamageMultiplier);
+		}
+
 		public static DamageRoll RollDamage(in this Stats.Weapon weaponStats, ProjectileType projectileType)
 		{
 			int normalDamage = weaponStats.GetEffectiveDamage(projectileType);

@@ -8,11 +8,8 @@ using UnityEngine.SceneManagement;
 using Cysharp.Threading.Tasks;
 using MoreMountains.Tools;
 using LitMotion;
+using LitMotion.Extensions;
 using JalteRio.ChefKnight.IO;
-using JalteRio.ChefKnight.LevelGeneration;
-using JalteRio.ChefKnight.Ingredients;
-using JalteRio.ChefKnight.Inventory;
-using JalteRio.ChefKnight.Player;
 using JalteRio.ChefKnight.Visuals;
 
 namespace JalteRio.ChefKnight.UI

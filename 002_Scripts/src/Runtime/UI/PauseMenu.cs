@@ -5,7 +5,6 @@ using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using MoreMountains.Tools;
 using JalteRio.ChefKnight.IO;
-using JalteRio.ChefKnight.Inventory;
 using JalteRio.Utils.Outline;
 using Cysharp.Threading.Tasks;
 
@@ -28,6 +27,25 @@ namespace JalteRio.ChefKnight.UI
         private JumpFloodOutlineFeature _outlineFeature;
 
         private InputListener _input;
+
+        private void Awake()
+        {
+            _input = InputListener.Instance;
+            if (!TryRegisterSingleton())
+                return;
+
+            _input.Pause.performed += OnPauseInput;
+        }
+
+        private void OnDestroy()
+        {
+            if (Instance != this)
+                return;
+
+            Instance = null;
+            if (_input)
+                _input.Pause.performed -= OnPauseInput;
+        }
 
         private void OnEnable()
         {

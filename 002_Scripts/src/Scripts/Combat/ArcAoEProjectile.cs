@@ -78,7 +78,6 @@ namespace JalteRio.ChefKnight
         public override void LaunchAtTarget(IDamageable target)
         {
             LaunchToPosition(target.transform.position);
-            InvokeOnLaunchProjectile();
         }
 
         protected override void HitTarget(IDamageable target)

@@ -413,6 +413,14 @@ namespace JalteRio.ChefKnight.Economy
             _capacityFullText.gameObject.SetActive(Output.Count > 0 && !MMSingleton<PlayerKitchenController>.Instance.CanHold);
         }
 
+        private void UpdateInteractableCooldown()
+        {
+            _interactionModule.SetInteractionCooldownMultiplier(PlayerStatsManager.Instance.Stats.cooking.potPickupRateMultiplier);
+        }
+
+        private static float GetCookingTime(Recipe recipe) =>
+            recipe.CookingTime / Mathf.Max(PlayerStatsManager.Instance.Stats.cooking.potCookingRateMultiplier, 0.0001f);
+
         private void OnStatsChanged()
         {
             UpdateInteractableCooldown();

@@ -93,6 +93,20 @@ namespace JalteRio.ChefKnight.Economy
             _interactionModule.SetInteractionCooldownMultiplier(GetCappedCooldownMultiplier());
         }
 
+        // Throws per second are capped; the part of the deposit rate above the cap is carried by each throw instead.
+        private float GetCappedCooldownMultiplier()
+        {
+            float depositRate = PlayerStatsManager.Instance.Stats.cooking.potDepositRateMultiplier;
+            float baseCooldown = _interactionModule.BaseInteractionCooldown;
+            return baseCooldown > 0 ? Mathf.Min(depositRate, _maxSingleIngredientThrowsPerSecond * baseCooldown) : depositRate;
+        }
+
+        private double GetIngredientValuePerThrow()
+        {
+            float cappedMultiplier = GetCappedCooldownMultiplier();
+            return cappedMultiplier > 0 ? PlayerStatsManager.Instance.Stats.cooking.potDepositRateMultiplier / (double)cappedMultiplier : 1d;
+        }
+
         private ulong GetDepositsForThisThrow()
         {
             double totalIngredientValuePerThrow = GetIngredientValuePerThrow();

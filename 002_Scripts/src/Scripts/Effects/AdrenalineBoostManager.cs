@@ -12,6 +12,12 @@ namespace JalteRio.ChefKnight
 
         public float RemainingTime => _remainingTime;
 
+        public float BaseAttackRangeMultiplier => GetActiveMultiplier(PlayerStatsManager.Instance ? PlayerStatsManager.Instance.Stats.adrenaline.adrenalineBoostAttackRangeMultiplier : 1f);
+
+        public float AttackSpeedMultiplier => GetActiveMultiplier(PlayerStatsManager.Instance ? PlayerStatsManager.Instance.Stats.adrenaline.adrenalineBoostAttackSpeedMultiplier : 1f);
+
+        float GetActiveMultiplier(float boostMultiplier) => IsActive ? Mathf.Max(1f, boostMultiplier) : 1f;
+
         public static event Action<StateChangedEvent> OnStateChanged;
 
         void OnEnable()

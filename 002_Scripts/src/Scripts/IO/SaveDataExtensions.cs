@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using JalteRio.ChefKnight.Economy;
-using JalteRio.ChefKnight.RecipeSystem;
 using JalteRio.ChefKnight.UI;
 using Unity.Mathematics;
 using UnityEngine;

@@ -53,7 +53,7 @@ namespace JalteRio.ChefKnight.IO
 					string newParentDirectory = Path.GetDirectoryName(FullPath);
 					try
 					{
-						Directory.Delete(newParentDirectory, true);
+						if (Directory.Exists(newParentDirectory)) Directory.Delete(newParentDirectory, true);
 						Directory.Move(parentDirectory, newParentDirectory); 
 					}
 					catch (IOException e)

@@ -33,8 +33,12 @@ namespace JalteRio.ChefKnight
         [SerializeField]
         private PlayerMovement _playerMovement;
 
+        [SerializeField, Min(1)]
+        private int _maxInventorySize = 5;
+
         public Visuals.ItemTower FoodTower => _foodTowerController;
         public PlayerMovement PlayerMovement => _playerMovement;
+        public int MaxInventorySize => _maxInventorySize;
 
         public event UnityAction OnFoodAddedToInventory;
 

@@ -80,6 +80,12 @@ namespace JalteRio.ChefKnight
 			PlayerHealthManager.TakeDamage(amount);
 		}
 
+		private void OnResourceBagPickup()
+		{
+			if (_MMF_OnResourceBagPickup)
+				_MMF_OnResourceBagPickup.PlayFeedbacks();
+		}
+
 		private void Die()
 		{
 			DisableInputs();

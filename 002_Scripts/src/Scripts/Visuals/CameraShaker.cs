@@ -8,7 +8,7 @@ namespace JalteRio.ChefKnight.Visuals
     {
         public override void ShakeCamera(float duration, float amplitude, float frequency, float amplitudeX, float amplitudeY, float amplitudeZ, bool useUnscaledTime)
         {
-            amplitude *= IO.SettingsData.Instance[SettingFloat.CameraShake];
+            amplitude *= IO.SettingsData.Instance[SettingFloat.ScreenShake];
 
             if (Mathf.Approximately(amplitude, 0.0f)) return;
 

@@ -28,13 +28,13 @@ namespace JalteRio.ChefKnight.Visuals
 
        void LateUpdate()
         {
-            if (_inputListener.CurrentControlScheme == ControlScheme.KeyboardMouse)
+            if (_inputListener.CurrentControlScheme == InputListener.ControlScheme.KeyboardAndMouse)
                 transform.position = (Vector2)_camera.ScreenToWorldPoint(_screenPos);
         }
 
         void CacheScreen(Vector2 pos)
         {
-            if (_inputListener.CurrentControlScheme == ControlScheme.KeyboardMouse)
+            if (_inputListener.CurrentControlScheme == InputListener.ControlScheme.KeyboardAndMouse)
                 _screenPos = pos;
             
         }       

@@ -117,7 +117,7 @@ namespace JalteRio.ChefKnight.Economy
 
             // Only field resources grow with amount. Other resources keep their authored 1x scale.
             // VisualScaleMultiplier is applied separately from the amount scale and is reset to 1 in OnDisable.
-            if (_resource == null || _resource.Type != Resource.ResourceType.Feild) {
+            if (_resource == null || _resource.Type != ResourceType.Feild) {
                 transform.localScale = _baseScale * _visualScaleMultiplier;
                 return;
             }

@@ -7,6 +7,7 @@ namespace JalteRio.ChefKnight.UI;
 public class DamageNumberVisualsConfig : ScriptableObject {
 
     [SerializeField] private Visuals _visuals;
+    public Visuals Visual => _visuals;
 
     [Serializable] public struct Visuals {
 

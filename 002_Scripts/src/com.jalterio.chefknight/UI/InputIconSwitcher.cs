@@ -52,7 +52,7 @@ namespace JalteRio.ChefKnight.UI {
         private void OnControlSchemeChanged(PlayerMovement.ControlMode controlMode) {
             if (_inputListener.CurrentControlScheme != IO.InputListener.ControlScheme.XboxController)
                 return;
-            OnControlSchemeChanged(controlMode == PlayerMovement.ControlMode.FollowCursor
+            OnControlSchemeChanged(controlMode == PlayerMovement.ControlMode.Mouse
                 ? PlayerMovement.EnableAimTowardsMovementMode ? IO.InputListener.ControlScheme.SwordMove : IO.InputListener.ControlScheme.XboxController
                 : IO.InputListener.ControlScheme.JoystickMove);
         }

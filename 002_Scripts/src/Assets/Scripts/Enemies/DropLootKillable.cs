@@ -98,9 +98,26 @@ namespace JalteRio.ChefKnight
                     visualPickupCount,
                     _launchDirection,
                     _compressedDropLaunchArc,
-                    startAfterPlayerCollection: false,
+                    isFake: false,
                     visualScaleMultiplier: _compressedDropVisualScaleMultiplier);
             }
+        }
+
+        // The chest's own roll for the override resource, raised by the chest currency bonus stat.
+        private int GetCurrencyChestAmount()
+        {
+            int amount = 0;
+            foreach (DropProfile drop in _drops)
+            {
+                if (drop.resource != _overrideResource)
+                    continue;
+
+                amount = drop.amount.Random();
+                break;
+            }
+
+            float bonusPercent = PlayerStatsManager.Instance ? PlayerStatsManager.Instance.Stats.chests.currencyPerChestBonusPercent : 0f;
+            return Mathf.CeilToInt(amount * (1f + bonusPercent / 100f));
         }
 
         private int GetCompressedVisualPickupCount(ulong totalAmount)

@@ -1,5 +1,4 @@
 using JalteRio.ChefKnight.Pool;
-using JalteRio.ChefKnight.Utils;
 using JalteRio.Utils;
 using JalteRio.Utils.Extensions;
 using UnityEngine;

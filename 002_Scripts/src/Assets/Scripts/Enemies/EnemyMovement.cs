@@ -1,6 +1,4 @@
-using JalteRio.ChefKnight.Brains;
 using JalteRio.ChefKnight.Environment;
-using JalteRio.ChefKnight.Physics;
 using JalteRio.Utils.Extensions;
 using Cysharp.Threading.Tasks;
 using Unity.Mathematics;
@@ -48,7 +46,7 @@ namespace JalteRio.ChefKnight
 
             Vector2 targetVelocity =
                 data.baseSpeed * GetEffectiveSpeedMultiplier() * _moveDir;
-            rb.linearVelocity = Vector2.Lerp(targetVelocity, rb.linearVelocity, alpha);
+            rb.linearVelocity = Vector2.Lerp(rb.linearVelocity, targetVelocity, alpha);
         }
     }
 }

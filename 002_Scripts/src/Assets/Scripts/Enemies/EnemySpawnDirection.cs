@@ -1,4 +1,3 @@
-using JalteRio.ChefKnight.Brains;
 using JalteRio.Utils.Extensions;
 using UnityEngine;
 

@@ -113,6 +113,52 @@ namespace JalteRio.ChefKnight
             return SaveDataHandler.Instance.data.biomesCompleted;
         }
 
+        // Shows the selected biome's picture and its enemies, named only once the player has met them.
+        private void RefreshPreview()
+        {
+            BiomesCollection biomes = GameManager.Instance.BiomesConfig;
+            if (!biomes || (uint)SelectedBiome >= (uint)biomes.Count)
+            {
+                SetPreviewVisible(false);
+                return;
+            }
+
+            BiomeConfig biome = biomes[SelectedBiome];
+            SetPreviewVisible(true);
+            if (_biomePreviewImage)
+            {
+                _biomePreviewImage.sprite = biome.selectionPreviewImage;
+                _biomePreviewImage.enabled = biome.selectionPreviewImage;
+            }
+
+            EnemyData[] enemies = biome.selectionPreviewEnemies ?? Array.Empty<EnemyData>();
+            int slotCount = Mathf.Min(_enemyPreviewSlots.Length, EnemyPreviewSlotCount);
+            for (int i = 0; i < slotCount; i++)
+                _enemyIntroFloorBuffer[i] = i < enemies.Length ? GetIntroFloor(biome, enemies[i]) : 0;
+
+            SaveData save = SaveDataHandler.Instance.data;
+            for (int i = 0; i < slotCount; i++)
+            {
+                EnemyData enemy = i < enemies.Length ? enemies[i] : null;
+                SetEnemySlot(i, enemy, save.IsEnemyRevealed(enemy, _enemyIntroFloorBuffer[i]));
+            }
+        }
+
+        // The first floor (1-based) of the biome whose waves hold the enemy, 0 when none does.
+        private static int GetIntroFloor(BiomeConfig biome, EnemyData enemy)
+        {
+            int floor = 0;
+            foreach (LevelConfig level in (System.Collections.Generic.IReadOnlyList<LevelConfig>)biome)
+            {
+                floor++;
+                foreach (EnemySpawnEntry entry in level.Enemies)
+                    if (entry.enemy == enemy)
+                        return floor;
+            }
+
+            return 0;
+        }
+
         private void SetEnemySlot(int slotIndex, EnemyData enemy, bool revealed)
         {
             if ((uint)slotIndex >= (uint)_enemyPreviewSlots.Length)

@@ -11,6 +11,7 @@ namespace JalteRio.ChefKnight
     {
         [SerializeField] private BiomeConfig[] _biomeConfigs;
         BiomeConfig IReadOnlyList<BiomeConfig>.this[int index] => _biomeConfigs[index];
+        public BiomeConfig this[int index] => _biomeConfigs[index];
         public int Count => _biomeConfigs.Length;
 
         public ReadOnlySpan<BiomeConfig>.Enumerator GetEnumerator() => new ReadOnlySpan<BiomeConfig>(_biomeConfigs).GetEnumerator();

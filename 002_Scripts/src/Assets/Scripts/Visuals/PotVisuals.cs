@@ -66,7 +66,7 @@ namespace JalteRio.ChefKnight.Visuals
             public Light2D[] lights;
             public Sprite[] sprites;
 
-            public bool Active { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly set => parent.SetActive(value); }
+            public readonly bool Active { [MethodImpl(MethodImplOptions.AggressiveInlining)] set => parent.SetActive(value); }
 
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             public readonly void SetVisuals(float scale, float intensity, float radius)
@@ -240,7 +240,7 @@ namespace JalteRio.ChefKnight.Visuals
 
             await UniTask.WaitWhile(_cooker, static c => c.IsCooking, cancellationToken: cancellationToken);
 
-            await LMotion.Create(mat.GetFloat(BOIL_RATE), _water.boilRate.min, _durationUp)
+            await LMotion.Create(mat.GetFloat(BOIL_RATE), _water.boilRate.min, _durationDown)
                 .WithEase(_easeDown)
                 .BindToMaterialFloat(mat, BOIL_RATE)
                 .ToUniTask(cancellationToken);

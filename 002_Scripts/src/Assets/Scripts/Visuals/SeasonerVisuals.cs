@@ -132,6 +132,28 @@ namespace JalteRio.ChefKnight.Visuals
             CancelScheduledParticleStop();
         }
 
+        private void Update()
+        {
+            if (_isSeasoningActive)
+            {
+                _seasoningElapsedTime += Time.deltaTime;
+                _currentRotation = _seasoningStartRotation + _seasoningElapsedTime * _handleSpinRate;
+            }
+            else if (_isHandleStopping)
+            {
+                UpdateHandleStop();
+            }
+
+            if (_handle)
+            {
+                Vector3 eulers = _handle.localEulerAngles;
+                eulers.z = _currentRotation * 360f;
+                _handle.localEulerAngles = eulers;
+            }
+
+            UpdateTopSway(PlayerStatsManager.Instance.Stats.cooking.seasoningRateMultiplier);
+        }
+
         public bool TryTakeOutputVisual(out Item visuals) => _outputTower.Remove(out visuals);
 
         public void AddDish(Dish dish, Vector2 startPosition, Item visuals, Action onArrived, Action onCanceled)
@@ -231,6 +253,16 @@ namespace JalteRio.ChefKnight.Visuals
                     visuals.Release();
                 }
             }
+        }
+
+        private async UniTask FlyDishToTarget(Item visuals, Transform target, CancellationToken cancellationToken)
+        {
+            Vector2 startPosition = visuals.transform.position;
+            visuals.transform.SetParent(target);
+            visuals.transform.SetLocalPositionAndRotation(Vector3.zero, Quaternion.identity);
+            startPosition = target.InverseTransformPoint(startPosition);
+
+            await _dishFlyingAnimation.Animation.Animate(visuals, startPosition).ToUniTask(cancellationToken);
         }
 
         private async UniTaskVoid MoveDishToSeasoningSpot(Item dish, float totalSeasoningTime, CancellationToken cancellationToken)

@@ -11,6 +11,10 @@ namespace JalteRio.ChefKnight
 
         [SerializeField] private Rect _border;
 
+        public Rect Border => _border;
+
+        public Bounds GetBounds() => new(_border.center, new Vector3(_border.width, _border.height));
+
         private void Awake()
         {
             Instance = this;

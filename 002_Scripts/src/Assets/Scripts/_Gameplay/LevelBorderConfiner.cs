@@ -92,6 +92,16 @@ namespace JalteRio.ChefKnight
                 this.borders = borders;
                 this.normals = normals;
             }
+
+            public void Execute(int index, TransformAccess transform)
+            {
+                Vector3 position = transform.position;
+                float x = math.clamp(position.x, borders.min.x, borders.max.x);
+                float y = math.clamp(position.y, borders.min.y, borders.max.y);
+                // Points away from the wall that was hit, zero when inside.
+                normals[index] = new float2(math.sign(x - position.x), math.sign(y - position.y));
+                transform.position = new Vector3(x, y, position.z);
+            }
         }
     }
 }

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Threading;
-using JalteRio.Characters;
 using JalteRio.ChefKnight.Environment;
-using JalteRio.Transitions.Core;
 using JalteRio.Utils;
 using JalteRio.Utils.Extensions;
 using LitMotion;

@@ -49,6 +49,9 @@ namespace JalteRio.ChefKnight
         [SerializeField] private float _maxPercentOfAnimation = .8f;
         [SerializeField] private OrderingType _orderingType;
         
+        public float BaseRange => PlayerStatsManager.Instance.Stats.weapon.meleeRange * GetAdrenalineBaseAttackRangeMultiplier();
+        public float BaseAngle => PlayerStatsManager.Instance.Stats.weapon.meleeAngle;
+        float FireRate => PlayerStatsManager.Instance.Stats.weapon.meleeAttackSpeed * GetAdrenalineAttackSpeedMultiplier();
         public float EffectiveRange => BaseRange * _phantomRangeMultiplier;
         public float EffectiveAngle => BaseAngle * _phantomRangeMultiplier;
 

@@ -69,6 +69,50 @@ namespace JalteRio.ChefKnight.Economy
             return default;
         }
 
+        // Index in the inventory of the recipe ingredient that the pot holds least of, relative to what the recipe needs; -1 if none.
+        public static int FindOptimalIngredient(Recipe recipe, ReadOnlySpan<StackedObject<ItemUnion>> inventory, ReadOnlySpan<StackedObject<ItemUnion>> pot)
+        {
+            if (!recipe)
+            {
+                return -1;
+            }
+
+            int bestIndex = -1;
+            float bestFill = float.MaxValue;
+
+            for (int i = 0; i < inventory.Length; i++)
+            {
+                StackedObject<ItemUnion> stack = inventory[i];
+                if (stack.stacks == 0 || !stack.obj.IsResource)
+                {
+                    continue;
+                }
+
+                ulong required = 0;
+                foreach (StackedObject<Resource> ingredient in recipe)
+                {
+                    if (ingredient.obj == stack.obj.resource)
+                    {
+                        required += ingredient.stacks;
+                    }
+                }
+
+                if (required == 0)
+                {
+                    continue;
+                }
+
+                float fill = pot.Sum(stack.obj, static (potStack, item) => potStack.obj.Equals(item) ? potStack.stacks : 0UL) / (float)required;
+                if (fill < bestFill)
+                {
+                    bestFill = fill;
+                    bestIndex = i;
+                }
+            }
+
+            return bestIndex;
+        }
+
         private static bool IsNullRef<T>(in T source)
         {
             return Unsafe.IsNullRef(ref Unsafe.AsRef(in source));

@@ -171,6 +171,44 @@ namespace JalteRio.ChefKnight.UI
             ArmNextFrame().Forget();
         }
 
+        // Waits a frame so the press that raised the prompt cannot also confirm it.
+        private async UniTaskVoid ArmNextFrame()
+        {
+            if (await UniTask.NextFrame(destroyCancellationToken).SuppressCancellationThrow()
+                || _armed || !gameObject.activeSelf)
+            {
+                return;
+            }
+
+            _input = MMPersistentSingleton<InputListener>.Instance;
+            GetAction(_primary.Input).performed += OnPrimary;
+
+            if (_hasSecondary)
+            {
+                GetAction(_secondary.Input).performed += OnSecondary;
+            }
+
+            _armed = true;
+        }
+
+        private void Disarm()
+        {
+            if (!_armed)
+            {
+                return;
+            }
+
+            _armed = false;
+            GetAction(_primary.Input).performed -= OnPrimary;
+
+            if (_hasSecondary)
+            {
+                GetAction(_secondary.Input).performed -= OnSecondary;
+            }
+        }
+
+        private InputAction GetAction(PromptInput input) => input == PromptInput.Cancel ? _input.Cancel : _input.Submit;
+
         private void OnPrimary(InputAction.CallbackContext _) => Invoke(_primary);
 
         private void OnSecondary(InputAction.CallbackContext _) => Invoke(_secondary);

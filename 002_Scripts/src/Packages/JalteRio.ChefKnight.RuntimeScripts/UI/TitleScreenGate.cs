@@ -62,6 +62,31 @@ namespace JalteRio.ChefKnight.UI
             _titleScreen.SetActive(true);
         }
 
+        private void ArmGate()
+        {
+            _titleScreen.SetActive(false);
+            _gateVisuals.SetActive(true);
+
+            if (_armed || !_input)
+            {
+                return;
+            }
+
+            _input.Submit.performed += OnSubmit;
+            _armed = true;
+        }
+
+        private void DisarmGate()
+        {
+            if (!_armed)
+            {
+                return;
+            }
+
+            _armed = false;
+            _input.Submit.performed -= OnSubmit;
+        }
+
         private void OnSubmit(InputAction.CallbackContext context)
         {
             if (SystemPrompt.IsOpen)

@@ -193,6 +193,25 @@ namespace JalteRio.ChefKnight.Economy
             DepositFoodAnimated(visuals, reservation, destroyCancellationToken).Forget();
         }
 
+        // The dish at the counter sets the pace; each sale in a row, up to the combo stat, speeds the next one up.
+        public float GetCurrentSellingTime()
+        {
+            var cooking = PlayerStatsManager.Instance.Stats.cooking;
+            ItemUnion current = foodQueue.TryPeek(out ItemUnion next) ? next : _lastSoldDish;
+            if (!current.IsDish)
+            {
+                return 0f;
+            }
+
+            float speed = math.max(cooking.shopSellSpeedMultiplier, 0.0001f) * (1 + math.min(_sellingCombo, cooking.sellingCombo));
+            return current.dish.recipe.SellingTime / speed;
+        }
+
+        private void UpdateInteractableCooldown()
+        {
+            _interactionModule.SetInteractionCooldownMultiplier(PlayerStatsManager.Instance.Stats.cooking.shopDepositRateMultiplier);
+        }
+
         private void UpdateSellingCombo()
         {
             _sellingCombo = math.min(_sellingCombo + 1, (uint)foodQueue.Count);

@@ -4,6 +4,7 @@ using Unity.Collections;
 using Unity.Mathematics;
 using UnityEngine;
 using static Unity.Mathematics.math;
+using Random = UnityEngine.Random;
 
 namespace JalteRio.ChefKnight
 {
@@ -14,6 +15,8 @@ namespace JalteRio.ChefKnight
         private RectangleSpawnAreaConfig _spawnArea;
 
         private ValidSpawnPositionsCache _validSpawnPositionsCache;
+
+        public Rectangle SpawnRect => _spawnArea.spawnRect;
 
         private void Awake()
         {

@@ -5,6 +5,7 @@ using Unity.Collections;
 using Unity.Mathematics;
 using UnityEngine;
 using static Unity.Mathematics.math;
+using Random = UnityEngine.Random;
 
 namespace JalteRio.ChefKnight
 {

@@ -1,4 +1,5 @@
 using Cysharp.Threading.Tasks;
+using JalteRio.ChefKnight.IO;
 using MoreMountains.Feedbacks;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -7,7 +8,23 @@ namespace JalteRio.ChefKnight.Visuals
 {
 	public class CutscenePlayer : MMF_Player 
 	{
+		InputListener _input;
+
 		void OnAdvanceInput(InputAction.CallbackContext _) => ResumeFeedbacks();
+
+		protected override void Start()
+		{
+			base.Start();
+			_input = InputListener.Instance;
+			_input.Submit.performed += OnAdvanceInput;
+		}
+
+		protected override void OnDestroy()
+		{
+			base.OnDestroy();
+			if (_input)
+				_input.Submit.performed -= OnAdvanceInput;
+		}
 
         public static async UniTask CompleteCutscene(GameObject cutscenePrefab, System.Threading.CancellationToken cancellationToken)
         {

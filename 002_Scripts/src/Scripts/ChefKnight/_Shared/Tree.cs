@@ -133,6 +133,12 @@ namespace JalteRio.ChefKnight
                 get => ref tree._nodes[index];
             }
 
+            public ref T Value
+            {
+                [MethodImpl(MethodImplOptions.AggressiveInlining)]
+                get => ref NodeInternal.value;
+            }
+
             public NodeHandle Parent
             {
                 get

@@ -1,3 +1,4 @@
+using JalteRio.ChefKnight.Progression;
 using MoreMountains.Feedbacks;
 using MoreMountains.Tools;
 using UnityEngine;
@@ -20,6 +21,8 @@ namespace JalteRio.ChefKnight
         public event UnityAction OnRollingPinOffCooldown;
         public event UnityAction<float> OnCooldownPercentChanged;
 
+        public float Cooldown => PlayerStatsManager.Instance.Stats.weapon.rollingPinCooldown;
+        public bool IsUnlocked => PlayerStatsManager.Instance.Stats.weapon.IsRollingPinUnlocked();
         public bool IsOnCooldown => Time.time < _lastFireTime + Cooldown;
         public bool IsReady => IsUnlocked && Cooldown >= 0f && !IsOnCooldown;
         public float CooldownPercent

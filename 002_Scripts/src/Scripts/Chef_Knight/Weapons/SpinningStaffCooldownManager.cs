@@ -1,3 +1,4 @@
+using JalteRio.ChefKnight.Progression;
 using MoreMountains.Tools;
 using UnityEngine;
 using UnityEngine.Events;
@@ -17,6 +18,8 @@ namespace JalteRio.ChefKnight
         
         public event UnityAction OnStaffFired, OnStaffDurationOver, OnStaffOffCooldown;
         public event UnityAction<float> OnCooldownPercentChanged;
+        public float Cooldown => PlayerStatsManager.Instance.Stats.weapon.staffCooldown;
+        public bool IsUnlocked => PlayerStatsManager.Instance.Stats.weapon.IsStaffUnlocked();
         public bool IsOnCooldown => Time.time < _lastFireTime + Cooldown;
         public bool IsReady => IsUnlocked && Cooldown >= 0f && !IsOnCooldown && !isCurrentlyActive;
         public bool IsStaffActive => _staffWeapon && _staffWeapon.enabled;
@@ -67,6 +70,33 @@ namespace JalteRio.ChefKnight
             RemainingTime -= Time.deltaTime;
             if (_staffWeapon.enabled && RemainingTime <= 0f)
                 DeactivateWeapon();
+        }
+
+        private void TryFire()
+        {
+            if (!IsReady || UI.PauseMenu.Instance.IsOpen || Time.timeScale <= 0f)
+                return;
+
+            isCurrentlyActive = true;
+            _lastFireTime = Time.time;
+            _wasOnCooldownLastFrame = true;
+            _hasRaisedReadyEventSinceLastFire = false;
+
+            OnStaffFired?.Invoke();
+            OnCooldownPercentChanged?.Invoke(0f);
+        }
+
+        // Called once the extend animation completes: the staff starts dealing damage for its duration.
+        private void ActivateWeapon()
+        {
+            ResetStaffSize();
+            RemainingTime = PlayerStatsManager.Instance.Stats.weapon.staffDuration;
+            _staffWeapon.enabled = true;
+        }
+
+        private void ResetStaffSize()
+        {
+            _staffWeapon.transform.localScale = Vector3.one * PlayerStatsManager.Instance.Stats.weapon.staffStartSize;
         }
 
         private void DeactivateWeapon()

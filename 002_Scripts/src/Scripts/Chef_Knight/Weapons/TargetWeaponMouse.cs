@@ -1,3 +1,4 @@
+using JalteRio.ChefKnight.Progression;
 using MoreMountains.Tools;
 using UnityEngine;
 
@@ -12,6 +13,8 @@ namespace JalteRio.ChefKnight
         private float _attackTimer = 0;
         public float TotalTime => FireRate > 0f ? (1f / FireRate) : float.PositiveInfinity;
         public float CurrentTimer => _attackTimer;
+        private float FireRate => PlayerStatsManager.Instance.Stats.weapon.hammerFireRate;
+        private bool IsUnlocked => PlayerStatsManager.Instance.Stats.weapon.IsHammerUnlocked();
 
         private Vector2 _screenPos;
         private Camera _camera;

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using JalteRio.ChefKnight.UI;
 using MoreMountains.Tools;
 using UnityEngine;
@@ -43,6 +44,34 @@ namespace JalteRio.ChefKnight
         private void OnDisable()
         {
             ResourceBag.OnBagPickUpStatic -= GoldenSlimeSucked;
+        }
+
+        // Each bag grants its damage boost (plus an extra every 6 bags) and, every X bags, a bigger ingredient drop.
+        private void GoldenSlimeSucked()
+        {
+            if (!saveInstance)
+                return;
+
+            resourceBagsCollected++;
+            Progression.Stats.ResourceBags bagStats = saveInstance.Stats.resourceBags;
+            int newDamageBoost = bagStats.damageBoostPerBag + (resourceBagsCollected % 6 == 0 ? bagStats.damageBoostPer6Bags : 0);
+            Vector3 position = PlayerManager.HasInstance ? PlayerManager.Current.transform.position : transform.position;
+            var numbers = new List<ResourceNumberData>(2);
+
+            if (newDamageBoost != 0)
+            {
+                damageBoost += newDamageBoost;
+                numbers.Add(new ResourceNumberData(position, newDamageBoost, damageBoostIcon, Color.white));
+            }
+
+            if (bagStats.increaseIngredientDropRatePerXBags > 0 && resourceBagsCollected % bagStats.increaseIngredientDropRatePerXBags == 0)
+            {
+                ingredientDropBoostAmount++;
+                numbers.Add(new ResourceNumberData(position, 1, ingredientDropBoostIcon, Color.white));
+            }
+
+            if (numbers.Count > 0 && BuffNumbersSpawner.Instance)
+                BuffNumbersSpawner.Instance.ShowNumbers(numbers).Forget();
         }
     }
 }

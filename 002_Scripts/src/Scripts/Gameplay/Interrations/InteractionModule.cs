@@ -211,9 +211,9 @@ namespace JalteRio.ChefKnight
         private void TriggerInteractionTick()
         {
             OnInteractTick?.Invoke();
-            if (OnInteractionStartedFeedback)
+            if (OnInteractionTickFeedback)
             {
-                OnInteractionStartedFeedback.PlayFeedbacks();
+                OnInteractionTickFeedback.PlayFeedbacks();
             }
         }
 
@@ -224,6 +224,10 @@ namespace JalteRio.ChefKnight
             _isInteracting = false;
             CurrentInteractions--;
             OnInteractEnd?.Invoke();
+            if (OnInteractionEndFeedback)
+            {
+                OnInteractionEndFeedback.PlayFeedbacks();
+            }
         }
 
         public void SetInteractionCooldownMultiplier(float newCooldownMultiplier)

@@ -62,6 +62,7 @@ namespace JalteRio.ChefKnight.Economy
         private Recipe _selectedRecipe;
 
         public bool IsCooking => _isCooking;
+        public bool Unlocked => PlayerStatsManager.Instance.Stats.cooking.IsSeasoningStationUnlocked;
 
         private void Awake()
         {
@@ -191,7 +192,7 @@ namespace JalteRio.ChefKnight.Economy
                 _visuals.AddDish(dish, startPosition, visuals, onArrived: () =>
                 {
                     _pendingInputArrivals.Arrive(reservation, CommitInputDish);
-                }, onCancelled: () =>
+                }, onCanceled: () =>
                 {
                     _pendingInputArrivals.Cancel(reservation, CommitInputDish);
                 });
@@ -269,7 +270,7 @@ namespace JalteRio.ChefKnight.Economy
             _spiceInputBlock.ShowTemporaryMissingRequirement(
                 spice.Icon,
                 MissingSpiceFeedbackDuration,
-                onComplete: () => RefreshDisplayBlocks(forceRebind: true));
+                refreshState: () => RefreshDisplayBlocks(forceRebind: true));
         }
 
         public void RefreshSeasoningPreview()
@@ -287,6 +288,17 @@ namespace JalteRio.ChefKnight.Economy
             UpdateInteractableState();
             UpdateInteractableCooldown();
             RefreshDisplayBlocks();
+        }
+
+        private void UpdateInteractableCooldown()
+        {
+            _interactionModule.SetInteractionCooldownMultiplier(PlayerStatsManager.Instance.Stats.cooking.potPickupRateMultiplier);
+        }
+
+        // A seasoned dish goes up one tier; the extra-seasoning chance lifts it a tier further.
+        private static void SeasonDish(ref Dish dish)
+        {
+            dish.tier = (byte)(PlayerStatsManager.Instance.Stats.cooking.seasoningExtraChance.TryRoll() ? 2 : 1);
         }
 
         private void UpdateCookingProgressVisuals()
@@ -396,10 +408,10 @@ namespace JalteRio.ChefKnight.Economy
 
             if (_visuals)
             {
-                _visuals.FinishSeasoning(dish, onArrived: () =>
+                _visuals.FinishSeasoning(dish, onOutputArrived: () =>
                 {
                     _pendingOutputArrivals.Arrive(reservation, CommitOutputDish);
-                }, onCancelled: () =>
+                }, onCanceled: () =>
                 {
                     _pendingOutputArrivals.Cancel(reservation, CommitOutputDish);
                 });

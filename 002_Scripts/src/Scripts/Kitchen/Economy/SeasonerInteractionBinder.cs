@@ -14,6 +14,8 @@ namespace JalteRio.ChefKnight.Economy
 
         private Seasoner.SpiceSupplyMode _lastObservedSpiceSupplyMode;
 
+        private bool Unlocked => _seasoner.Unlocked;
+
         private void Awake()
         {
             _interactionModule.OnPlayerEnterRange.AddListener(UpdateInteractableState);
@@ -110,6 +112,11 @@ namespace JalteRio.ChefKnight.Economy
             var carriedInventory = PlayerKitchenController.Instance.CarriedInventory;
             _interactionModule.InteractionEnabled = !carriedInventory.NullOrEmpty() && _seasoner.FindOptimalDish(carriedInventory);
             _seasoner.RefreshSeasoningPreview();
+        }
+
+        private void UpdateInteractableCooldown()
+        {
+            _interactionModule.SetInteractionCooldownMultiplier(PlayerStatsManager.Instance.Stats.cooking.seasoningDepositRateMultiplier);
         }
 
         private void OnStatsChanged()

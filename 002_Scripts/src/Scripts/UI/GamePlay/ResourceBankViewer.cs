@@ -5,7 +5,6 @@ using System.Linq;
 using Unity.Mathematics;
 using JalteRio.ChefKnight.Economy;
 using JalteRio.ChefKnight.IO;
-using JalteRio.ChefKnight.Meta;
 using JalteRio.ChefKnight.Progression;
 using JalteRio.Utils;
 using JalteRio.Utils.Extensions;
@@ -256,7 +255,7 @@ namespace JalteRio.ChefKnight.UI
                 }
 
                 Resource resource = FindResource(type);
-                if (data.IsResourceRevealed(resource) && resource)
+                if (resource && data.IsResourceRevealed(resource))
                 {
                     _revealedResources[type] = resource;
                 }

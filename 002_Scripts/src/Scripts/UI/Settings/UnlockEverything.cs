@@ -86,6 +86,30 @@ namespace JalteRio.ChefKnight.UI.Settings
 			}, Tree<Skill>.NodeHandle.Invalid);
 		}
 
+		// Grants the resources that the skill levels not yet bought would cost.
+		private static bool AddRemainingSkillCosts(SkillTree skillTree, bool invokeCheated = true)
+		{
+			if (!skillTree || !SaveDataHandler.Instance)
+				return false;
+
+			byte[] levels = SaveDataHandler.Instance.data.skillLevels;
+			var costs = new System.Collections.Generic.Dictionary<Resource, ulong>();
+			foreach (var skillNode in skillTree)
+			{
+				var costPerLevel = skillNode.Value.costPerLevel;
+				int level = levels != null && skillNode.index < levels.Length ? levels[skillNode.index] : 0;
+				for (; costPerLevel != null && level < costPerLevel.Length; level++)
+				{
+					var cost = costPerLevel[level];
+					if (cost.obj)
+						costs[cost.obj] = (costs.TryGetValue(cost.obj, out ulong sum) ? sum : 0UL) + cost.stacks;
+				}
+			}
+
+			GrantResources(costs);
+			return costs.Count > 0;
+		}
+
 		private static bool GrantResources(System.Collections.Generic.IEnumerable<System.Collections.Generic.KeyValuePair<Resource, ulong>> resources)
 		{
 			foreach (var entry in resources)
@@ -109,7 +133,7 @@ namespace JalteRio.ChefKnight.UI.Settings
 			if (!skillTree || !SaveDataHandler.Instance)
 				return;
 
-			var data = SaveDataHandler.Instance.data;
+			ref var data = ref SaveDataHandler.Instance.data;
 			data.EnsureSkillLevelsSize(skillTree.Count);
 			ClampSkillLevels(skillTree, data.skillLevels);
 			mutation(skillTree, data.skillLevels, selectedSkillNode);

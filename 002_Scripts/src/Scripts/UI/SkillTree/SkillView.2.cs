@@ -45,6 +45,11 @@ namespace JalteRio.ChefKnight.UI.SkillTree
 			return PlayerInventory.Instance.CanAfford(skillView.skillNode.Value.costPerLevel[GetLevel(in skillView)]);
 		}
 
+		public static bool FullyBought(this in SkillViewData skillView)
+		{
+			return GetLevel(in skillView) >= skillView.skillNode.Value.Levels;
+		}
+
 		public static Sprite GetIcon(this in SkillViewData skillView)
 		{
 			return skillView.skillNode.Value.icon;

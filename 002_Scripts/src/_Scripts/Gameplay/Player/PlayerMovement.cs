@@ -1,6 +1,5 @@
 using JalteRio.ChefKnight.IO;
 using JalteRio.ChefKnight.UI;
-using JalteRio.ChefKnight.VisualFX;
 using MoreMountains.Tools;
 using UnityEngine;
 using UnityEngine.Events;
@@ -88,6 +87,9 @@ namespace JalteRio.ChefKnight
         public static event UnityAction<ControlMode> OnControlModeChanged;
 
         private float BasePersistentMovementSpeed => PlayerStatsManager.Instance.BasePlayerMovementSpeed;
+        private float PersistentMovementSpeed => PlayerStatsManager.Instance.Stats.player.movementSpeed;
+        private float AdrenalineBoostSpeedMultiplier => PlayerStatsManager.Instance.Stats.adrenaline.adrenalineBoostSpeedMultiplier;
+        private float StaffMovementSpeedBoost => PlayerStatsManager.Instance.Stats.player.staffMovementSpeedBoost;
 
         private void Awake()
         {

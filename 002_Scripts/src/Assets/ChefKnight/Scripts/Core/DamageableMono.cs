@@ -4,7 +4,7 @@ using UnityEngine.Events;
 using Object = UnityEngine.Object;
 
 namespace JalteRio.ChefKnight {
-	public class DamageableMono : MonoBehaviour, IDamageable {
+	public class DamageableMono : MonoBehaviour, IDamageable, IKillable, ILockOnAble {
 
 		public event UnityAction<DamageTakenEvent> DamageTaken;
 

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using JalteRio.ChefKnight.Pool;
+using JalteRio.ChefKnight.Progression;
 using JalteRio.Utils;
 using JalteRio.Utils.Collections;
 using JalteRio.Utils.Extensions;
@@ -9,6 +10,7 @@ using Cysharp.Threading.Tasks;
 using MoreMountains.Tools;
 using Unity.Mathematics;
 using UnityEngine;
+using Random = UnityEngine.Random;
 
 namespace JalteRio.ChefKnight
 {
@@ -93,6 +95,84 @@ namespace JalteRio.ChefKnight
 
         public void SpawnEnemySingleOnEnemyDeath(IKillable kill) =>
             SpawnEnemySingleOnEnemyDeathAsync(this.GetCancellationTokenOnDestroy()).Forget();
+
+        private void StartLevel()
+        {
+            _cancellationTokenSource.TryCancel();
+            CancellationToken cancellationToken = this.GetCancellationTokenSource(ref _cancellationTokenSource);
+            EnemyManager enemyManager = EnemyManager.Instance;
+            if (!enemyManager || !MMSingleton<RunManager>.HasInstance)
+                return;
+
+            _spawnCandidates = BuildSpawnCandidates(enemyManager, MMSingleton<RunManager>.Instance.CurrentLevelConfig.Enemies);
+            _spawnCandidateCredits = new float[_spawnCandidates.Length];
+            _warnedAboutMissingSpawnEntries = false;
+            _nextThrottledSpawnTime = 0f;
+            _roomSpawningEnabled = true;
+
+            SpawnLevelAsync(enemyManager, PlayerStatsManager.Instance.Stats.level, cancellationToken).Forget();
+        }
+
+        // Waits a frame so the room is set up (previous enemies released, player placed), then spawns its enemies.
+        private async UniTaskVoid SpawnLevelAsync(EnemyManager enemyManager, Progression.Stats.Level levelStats,
+            CancellationToken cancellationToken)
+        {
+            if (await UniTask.Yield(cancellationToken).SuppressCancellationThrow())
+                return;
+
+            SpawnRoomEntryWave(enemyManager, levelStats.GetRoomEntryEnemiesForBiome(CurrentRunBiomeIndex));
+            if (levelStats.IsEnemyWaveSpawningUnlocked())
+                await SpawnWavesAsync(enemyManager, levelStats, cancellationToken);
+        }
+
+        // Room-entry enemies appear together, spread over the spawn area.
+        private void SpawnRoomEntryWave(EnemyManager enemyManager, int count)
+        {
+            count = Mathf.Min(count, GetAvailableRegularEnemySlots(enemyManager));
+            if (count <= 0)
+                return;
+
+            System.Span<float2> points = stackalloc float2[count];
+            GetSpawnPoints(enemyManager, points);
+            float2 playerPosition = GetPlayerPosition();
+            foreach (float2 point in points)
+                SpawnEnemySingle(enemyManager, point, playerPosition);
+        }
+
+        private async UniTask SpawnWavesAsync(EnemyManager enemyManager, Progression.Stats.Level levelStats,
+            CancellationToken cancellationToken)
+        {
+            uint enemiesPerWave = levelStats.GetEnemiesPerWaveForBiome(CurrentRunBiomeIndex);
+            while (_roomSpawningEnabled && !cancellationToken.IsCancellationRequested)
+            {
+                if (await UniTask.WaitForSeconds(levelStats.waveSpawnInterval, cancellationToken: cancellationToken).SuppressCancellationThrow())
+                    return;
+
+                // Enemies of a wave come one after the other, faster and faster.
+                float interval = _spawnInterval;
+                for (uint i = 0; i < enemiesPerWave && HasAvailableRegularEnemySlot(enemyManager); i++)
+                {
+                    if (!await WaitForThrottledSpawnSlot(cancellationToken))
+                        return;
+
+                    SpawnEnemySingle(enemyManager, GetSpawnPoint(enemyManager), GetPlayerPosition());
+                    if (await UniTask.WaitForSeconds(interval, cancellationToken: cancellationToken).SuppressCancellationThrow())
+                        return;
+                    interval *= _spawnIntervalDecay;
+                }
+            }
+        }
+
+        private async UniTaskVoid SpawnEnemySingleOnEnemyDeathAsync(CancellationToken cancellationToken)
+        {
+            EnemyManager enemyManager = EnemyManager.Instance;
+            if (!_roomSpawningEnabled || !enemyManager || !HasAvailableRegularEnemySlot(enemyManager)
+                || !RollFloatSpawnChance(PlayerStatsManager.Instance.Stats.level.chanceToSpawnEnemyOnEnemyDeath))
+                return;
+
+            if (await WaitForThrottledSpawnSlot(cancellationToken))
+                SpawnEnemySingle(enemyManager, GetSpawnPoint(enemyManager), GetPlayerPosition());
+        }
 
         private async UniTask<bool> WaitForThrottledSpawnSlot(CancellationToken cancellationToken)
         {

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using JalteRio.ChefKnight.Pool;
 using JalteRio.Utils.Extensions;
 using LitMotion;
 using Unity.Mathematics;

@@ -1,5 +1,5 @@
 using JalteRio.Utils.Extensions;
-using JalteRio.Utils.Spring;
+using static JalteRio.Utils.Spring;
 using UnityEngine;
 
 namespace JalteRio.ChefKnight.Visuals

@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using Cysharp.Threading.Tasks;
 using JalteRio.ChefKnight.Environment;
 using JalteRio.ChefKnight.IO;
 using JalteRio.Utils.Extensions;
@@ -13,6 +14,7 @@ namespace JalteRio.ChefKnight
     {
         [field: SerializeField] public BiomeSelection BiomeSelection { get; private set; }
         [field: SerializeField] public BiomesCollection BiomesConfig { get; private set; }
+        public BiomeConfig CurrentBiome => BiomesConfig[BiomeSelection.SelectedBiome];
         [Obsolete("Use InputListener.Instance instead.")]
         public IO.InputListener InputListener => IO.InputListener.Instance;
         [field: SerializeField] public PlayerKitchenController PlayerKitchenController { get; private set; }
@@ -26,6 +28,7 @@ namespace JalteRio.ChefKnight
         
         protected override void Awake()
         {
+            base.Awake();
             BiomeSelection.UpdateButtons();
         }
 

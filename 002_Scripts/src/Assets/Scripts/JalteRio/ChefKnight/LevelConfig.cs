@@ -14,6 +14,7 @@ namespace JalteRio.ChefKnight
         public int carnivorousPlantHealth;
 
         public readonly ReadOnlySpan<EnemySpawnEntry> Enemies => _enemies;
+        public readonly ReadOnlySpan<HazardConfig> Hazards => _hazards;
 
     }
 }

@@ -17,6 +17,9 @@ namespace JalteRio.ChefKnight
         private Stats _stats;
         public static PlayerStatsManager Instance { get; private set; } = null;
         public static event Action OnStatsChanged;
+        public ref readonly Stats Stats => ref _stats;
+        public ref readonly BaseStats.BuffDefinitions BuffDefinitions => ref _baseStats.RunBuffDefinitions;
+        public float BasePlayerMovementSpeed => _baseStats.Stats.player.movementSpeed;
 
         private void Awake()
         {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using JalteRio.ChefKnight.Audio;
 using MoreMountains.Tools;
 using UnityEngine;
 
@@ -79,6 +78,29 @@ namespace JalteRio.ChefKnight.Economy
         {
             _foodParentTransform.localPosition = new Vector3(_foodParentNewXPosition,
                 _foodParentTransform.localPosition.y, _foodParentTransform.localPosition.z);
+        }
+
+        private void Update()
+        {
+            var cooking = PlayerStatsManager.Instance.Stats.cooking;
+            var unlocked = _isPotAssistant ? cooking.IsPotAutomationUnlocked : cooking.IsSeasonerAutomationUnlocked;
+            var throwRate = _isPotAssistant ? cooking.potOutputAutomationFireRate : cooking.seasonerOutputAutomationFireRate;
+
+            if (!unlocked || throwRate <= 0 || !Input.TryPeek(out _))
+            {
+                StopAutomation();
+                return;
+            }
+
+            var continuousLoop = throwRate >= NaturalContinuousThrowRate;
+            BeginAutomationIfNeeded(throwRate, continuousLoop);
+
+            if (!_hasThrownSinceAutomationStarted)
+                UpdateFirstScheduledThrow(throwRate, continuousLoop);
+            else if (continuousLoop)
+                UpdateContinuousLoop(throwRate);
+            else
+                UpdateDiscreteThrows(throwRate);
         }
 
         private void BeginAutomationIfNeeded(float throwRate, bool continuousLoop)

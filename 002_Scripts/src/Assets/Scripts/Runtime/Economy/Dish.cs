@@ -1,6 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
-using JalteRio.ChefKnight.Progression.Stats;
+using static JalteRio.ChefKnight.Progression.Stats;
 using UnityEngine;
 
 namespace JalteRio.ChefKnight.Economy
@@ -53,6 +53,10 @@ namespace JalteRio.ChefKnight.Economy
     public static class DishExtensions
     {
         public static bool Seasonable(this in Dish dish) => dish.tier == 0 && dish.recipe.Spice;
+
+        public static ulong SellingValue(this in Dish dish) => dish.SellingValue(PlayerStatsManager.Instance.Stats.cooking);
+
+        public static float SeasoningValueMultiplier(this in Dish dish) => dish.SeasoningValueMultiplier(PlayerStatsManager.Instance.Stats.cooking);
 
         public static ulong SellingValue(this in Dish dish, in Cooking stats)
         {

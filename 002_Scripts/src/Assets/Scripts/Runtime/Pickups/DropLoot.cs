@@ -5,14 +5,14 @@ using System.Threading;
 using JalteRio.ChefKnight.Pool;
 using Cysharp.Threading.Tasks;
 using JalteRio.ChefKnight.Visuals;
-using JalteRio.ChefKnight.Audio;
 using UnityEngine;
 using JalteRio.Utils;
 using JalteRio.Utils.Extensions;
 using LitMotion;
 using LitMotion.Extensions;
+using Math = System.Math;
 
-namespace JalteRio.ChefKnight.Pickups
+namespace JalteRio.ChefKnight.Economy
 {
     public static class DropProfileExtensions
     {
@@ -39,6 +39,8 @@ namespace JalteRio.ChefKnight.Pickups
             duration = new MinMax(0.1f, 0.5f),
             ease = Ease.InSine
         };
+
+        public LaunchSettings Launch => _launch;
 
         [Serializable]
         public struct LaunchSettings
@@ -268,7 +270,7 @@ namespace JalteRio.ChefKnight.Pickups
                 ? maxCountByAmount
                 : Mathf.Clamp(requestedVisualSpawnCount, 1, maxCountByAmount);
 
-            if (isFake || !resource || resource.Type != Resource.Types.Ingredient)
+            if (isFake || !resource || resource.Type != ResourceType.Ingredient)
                 return requestedCount;
 
             var densityCap = GetIngredientVisualPickupDensityCap();
@@ -304,11 +306,55 @@ namespace JalteRio.ChefKnight.Pickups
                 if (!resourceDrop.gameObject.activeSelf || resourceDrop.Grabbed || !resourceDrop.Resource)
                     continue;
 
-                if (resourceDrop.Resource.Type == Resource.Types.Ingredient)
+                if (resourceDrop.Resource.Type == ResourceType.Ingredient)
                     count++;
             }
 
             return count;
+        }
+
+        // Rolls the profile's chance (a chance above 1 gives guaranteed rolls) and sums a random amount for each roll.
+        public static bool TryResolveDropCount(CancellationToken cancellationToken, in DropProfile drop, out ulong spawnCount)
+        {
+            spawnCount = 0;
+            if (cancellationToken.IsCancellationRequested || !drop.resource)
+                return false;
+
+            for (var rolls = RollChance(drop.spawnChance); rolls > 0; rolls--)
+                spawnCount += (ulong)Mathf.Max(0, drop.GetRandomSpawnAmount());
+
+            return spawnCount > 0;
+        }
+
+        // A fake pickup is only shown: it cannot be collected and goes back to the pool once it has landed.
+        private static async UniTaskVoid SpawnPickupSingle(MultiPool<ResourceDrop>.Handle pool, DropLootAnimation animation,
+            Resource resource, ulong amount, CancellationToken cancellationToken, Vector2 spawnPosition,
+            float launchDirection, bool isFake, bool constrainToLevelBorder, float visualScaleMultiplier)
+        {
+            if (amount == 0 || cancellationToken.IsCancellationRequested)
+                return;
+
+            var pickup = (ResourceDrop)pool.GetSafe();
+            pickup.transform.position = spawnPosition;
+            pickup.Resource = resource;
+            pickup.Amount = amount;
+            pickup.VisualScaleMultiplier = visualScaleMultiplier;
+            if (isFake && pickup.Collider)
+                pickup.Collider.enabled = false;
+
+            Func<Vector2, Vector2> constrain = constrainToLevelBorder && LevelBorder.Instance ? ConstrainToLevelBorder : null;
+            var canceled = await animation.Launch.Run(pickup.transform, spawnPosition, launchDirection, constrain)
+                .ToUniTask(cancellationToken).SuppressCancellationThrow();
+
+            if (isFake && !canceled && pickup && pickup.IsActive)
+                pickup.ReleaseSafe(false);
+        }
+
+        private static Vector2 ConstrainToLevelBorder(Vector2 position)
+        {
+            var border = LevelBorder.Instance.Border;
+            return new Vector2(Mathf.Clamp(position.x, border.xMin, border.xMax),
+                Mathf.Clamp(position.y, border.yMin, border.yMax));
         }
 
         private static int RollChance(float normalizedChance)

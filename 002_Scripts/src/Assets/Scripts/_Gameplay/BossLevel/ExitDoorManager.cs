@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using JalteRio.Utils.Debug;
 using JalteRio.Utils.Extensions;
 using JalteRio.ChefKnight.IO;
 using Cysharp.Threading.Tasks;

@@ -1,4 +1,5 @@
 using JalteRio.ChefKnight.IO;
+using JalteRio.ChefKnight.Progression;
 using JalteRio.Utils;
 using JalteRio.Utils.Extensions;
 using MoreMountains.Tools;
@@ -89,6 +90,30 @@ namespace JalteRio.ChefKnight
                 recipeScrollSpawnPoint = GetSingleHaltonPoint();
 
             SpawnChest(_recipeScrollPrefab, recipeScrollSpawnPoint);
+        }
+
+        // The room's guaranteed extra chests, plus one more on a roll of the chest spawn chance, once gem chests are unlocked.
+        private static int GetChestCountToSpawn()
+        {
+            if(!PlayerStatsManager.Instance || !MMSingleton<RunManager>.HasInstance)
+                return 0;
+
+            var stats = PlayerStatsManager.Instance.Stats;
+            if(!stats.player.IsGemChestUnlocked())
+                return 0;
+
+            int count = MMSingleton<RunManager>.Instance.CurrentLevelIndex switch
+            {
+                0 => stats.chests.guaranteedExtraRoom1,
+                1 => stats.chests.guaranteedExtraRoom2,
+                2 => stats.chests.guaranteedExtraRoom3,
+                3 => stats.chests.guaranteedExtraRoom4,
+                _ => stats.chests.guaranteedExtraRoom5
+            };
+            if(UnityEngine.Random.Range(0f, 100f) < stats.chests.spawnChancePercent)
+                count++;
+
+            return Mathf.Max(0, count);
         }
 
         private bool ShouldSpawnRecipeScroll()

@@ -136,6 +136,61 @@ namespace JalteRio.ChefKnight.Environment
 
         protected abstract void SpawnHazards(in HazardConfig config);
 
+        // Starts the hazards of the level that just began.
+        private void SpawnHazards()
+        {
+            if (!MMSingleton<RunManager>.HasInstance) return;
+
+            foreach (HazardConfig config in MMSingleton<RunManager>.Instance.CurrentLevelConfig.Hazards)
+                TrySpawnHazards(in config);
+        }
+
+        public Hazard SpawnHazard(Hazard hazardPrefab, Transform spawnPoint, Vector3 position) =>
+            SpawnHazardAt(hazardPrefab ? hazardPrefab : HazardPrefab, spawnPoint, position);
+
+        public Hazard SpawnSecondaryHazard(Hazard hazardPrefab, Transform spawnPoint, Vector3 position) =>
+            SpawnHazardAt(hazardPrefab ? hazardPrefab : MMSingleton<GameManager>.Instance.CurrentBiome.secondaryHazard,
+                spawnPoint, position);
+
+        private Hazard SpawnHazardAt(Hazard hazardPrefab, Transform spawnPoint, Vector3 position)
+        {
+            if (!hazardPrefab || !CanRunDungeonHazards()) return null;
+
+            return this[hazardPrefab].Get(position, spawnPoint ? spawnPoint.rotation : Quaternion.identity);
+        }
+
+        protected virtual List<Transform2D> GenerateSpawnPointPoses(in HazardConfig config, in HazardSpawnSource spawnSource)
+        {
+            List<Transform2D> selectedSpawnsList = new();
+            int spawnCount = config.spawnCount.Random();
+            if (spawnCount <= 0 || spawnSource.spawnPoints == null) return selectedSpawnsList;
+
+            Transform[] spawnPoints = (Transform[])spawnSource.spawnPoints.Clone();
+            float sqrAvoidance = config.spawnAvoidanceRadius * config.spawnAvoidanceRadius;
+            float wallAvoidanceRadius = GetWallAvoidanceRadius(config);
+            for (int i = 0; i < spawnPoints.Length && selectedSpawnsList.Count < spawnCount; i++)
+            {
+                int swapIndex = Random.Range(i, spawnPoints.Length);
+                (spawnPoints[i], spawnPoints[swapIndex]) = (spawnPoints[swapIndex], spawnPoints[i]);
+                if (!spawnPoints[i]) continue;
+
+                Transform2D candidatePose = spawnPoints[i];
+                if (CanUsePose(selectedSpawnsList, candidatePose, sqrAvoidance, wallAvoidanceRadius,
+                        spawnSource.hazardPrefab, in spawnSource))
+                    selectedSpawnsList.Add(candidatePose);
+            }
+
+            return selectedSpawnsList;
+        }
+
+        private static float2 ClampToLevelBorder(float2 position)
+        {
+            if (!LevelBorder.Instance) return position;
+
+            Rect border = LevelBorder.Instance.Border;
+            return new float2(Mathf.Clamp(position.x, border.xMin, border.xMax), Mathf.Clamp(position.y, border.yMin, border.yMax));
+        }
+
         protected HazardSpawnSource CreatePrimarySpawnSource(float2 telegraphOffset = default,
             bool avoidPlayerOnSpawn = false, float playerAvoidanceRadius = 0f)
         {

@@ -40,7 +40,23 @@ namespace JalteRio.ChefKnight.UI
         protected InventorySlotHandle _view;
 
         public Sprite IconSprite => _icon.sprite;
-        public virtual InventorySlotHandle View => _view;
+        public virtual InventorySlotHandle View
+        {
+            get => _view;
+            set
+            {
+                UnsubscribeFromInventory();
+                _view = value;
+
+                if (!_view || !isActiveAndEnabled)
+                {
+                    return;
+                }
+
+                RefreshFromView();
+                SubscribeToInventory();
+            }
+        }
 
         protected override void OnEnable()
         {
@@ -97,6 +113,28 @@ namespace JalteRio.ChefKnight.UI
             _spendFeedbackInstances.Add(feedback);
             RefreshSpendFeedbackStack();
             StartCoroutine(SpendFeedbackRoutine(feedback));
+        }
+
+        public bool DisplaysItem(in ItemUnion item) => _view && _view.item == item;
+
+        protected virtual void UpdateCount(ItemUnion item, ulong count)
+        {
+            if (!DisplaysItem(item) || !_count)
+            {
+                return;
+            }
+
+            _count.text = FormatCount(item, count);
+        }
+
+        private void RefreshFromView()
+        {
+            if (_icon)
+            {
+                _icon.sprite = _view.item.Icon;
+            }
+
+            UpdateCount(_view.item, _view.Inventory[_view.item]);
         }
 
         private void SubscribeToInventory()

@@ -1,3 +1,4 @@
+using JalteRio.ChefKnight.IO;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
@@ -9,6 +10,13 @@ namespace JalteRio.ChefKnight.UI
     {
         [SerializeField]
         private Button _button;
+
+        private void OnEnable() => InputListener.Instance.Cancel.performed += ClickButton;
+
+        private void OnDisable()
+        {
+            if (InputListener.HasInstance) InputListener.Instance.Cancel.performed -= ClickButton;
+        }
 
         private void ClickButton(InputAction.CallbackContext callbackContext)
         {

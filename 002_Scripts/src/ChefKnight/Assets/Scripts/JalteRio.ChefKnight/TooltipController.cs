@@ -67,6 +67,7 @@ namespace JalteRio.ChefKnight
             _toolip.SetData(skill, stacks);
             Visible = true;
             ForceLayoutPass();
+            _followCTS?.TryCancel();
             FollowAsync(_canvas, ToolTipTrans, itemRect, pixelOffset, this.GetCancellationTokenSource(ref _followCTS))
                 .Forget();
         }
@@ -92,6 +93,8 @@ namespace JalteRio.ChefKnight
         }
 
         public void ToggleCanDisplay() => _canDisplay = !_canDisplay;
+
+        private bool IsShowingItem(Tree<Skill>.NodeHandle skill) => Visible && _currentKey == skill;
 
         static async UniTask FollowAsync(Canvas canvas, RectTransform follower, RectTransform target,
             Vector2 offset, CancellationToken cancellationToken)

@@ -11,6 +11,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.Events;
 using UnityEngine.Localization;
 using UnityEngine.Localization.Components;
+using UnityEngine.Localization.SmartFormat.PersistentVariables;
 using UnityEngine.UI;
 
 namespace JalteRio.ChefKnight
@@ -42,6 +43,83 @@ namespace JalteRio.ChefKnight
         {
             public StringBuilder sb;
             public bool maxLevel;
+            public float baseValue;
+        }
+
+        public void SetData(Tree<Skill>.NodeHandle skill, byte stacks)
+        {
+            _skillHandle = skill;
+            _currentLevel = stacks;
+            ref Skill value = ref skill.Value;
+            bool maxLevel = stacks >= value.Levels;
+
+            titleText.text = value.name.GetLocalizedString();
+            value.description[DESCRIPTION_VALUE_VARIABLE_NAME] = new StringVariable { Value = FormatDescriptionValue(in value) };
+            description.StringReference = value.description;
+            description.RefreshString();
+            RefreshStatValueComparison(in value, maxLevel);
+            RefreshCost(in value, maxLevel);
+        }
+
+        private void OnResourceChanged(ItemUnion item, ulong stacks)
+        {
+            if (_skillHandle)
+            {
+                RefreshCost(in _skillHandle.Value, _currentLevel >= _skillHandle.Value.Levels);
+            }
+        }
+
+        private static string FormatDescriptionValue(in Skill skill)
+        {
+            if (!skill.stat.statType.IsFloat)
+            {
+                return skill.stat.statInt.ToString(INT_FORMAT);
+            }
+
+            return UsesPercentageDescription(in skill)
+                ? (RoundSkillPercentageValue(skill.stat.statFloat) * 100f).ToString(FLOAT_FORMAT)
+                : skill.stat.statFloat.ToString(FLOAT_FORMAT);
+        }
+
+        // Green row: the player's stat now and after the next level (only now at max level).
+        private void RefreshStatValueComparison(in Skill skill, bool maxLevel)
+        {
+            var comparison = new ComparisonText { sb = new StringBuilder(), maxLevel = maxLevel };
+            bool shown = false;
+            if (!ShouldHideStatValueComparison(in skill) && PlayerStatsManager.Instance)
+            {
+                Stats stats = PlayerStatsManager.Instance.Stats;
+                StatType statType = skill.stat.statType;
+                if (statType.IsFloat)
+                {
+                    float before = stats.GetRef<float>(statType);
+                    float delta = skill.stat.statFloat;
+                    bool percentage = UsesNormalizedPercentageDisplay(in skill);
+                    comparison.baseValue = before - delta * _currentLevel;
+                    shown = TryAppendConfiguredPercentageComparison(ref comparison, in skill, before, before + delta)
+                            || (percentage && !skill.showRealBasePercentageValueComparison
+                                ? TryAppendFloatComparison(ref comparison, delta * _currentLevel, delta * (_currentLevel + 1), true, true)
+                                : TryAppendFloatComparison(ref comparison, before, before + delta, percentage, percentage));
+                }
+                else
+                {
+                    int before = stats.GetRef<int>(statType);
+                    comparison.baseValue = before - skill.stat.statInt * _currentLevel;
+                    shown = TryAppendConfiguredPercentageComparison(ref comparison, in skill, before, before + skill.stat.statInt)
+                            || TryAppendIntComparison(ref comparison, before, before + skill.stat.statInt);
+                }
+            }
+
+            statValueComparison.text = comparison.sb.ToString();
+            statValueComparison.gameObject.SetActive(shown);
+        }
+
+        private static bool TryAppendSkillPercentageComparison(ref ComparisonText comparison, in Skill skill,
+            float before, float after)
+        {
+            return skill.showRealBasePercentageValueComparison && skill.stat.statType.IsFloat
+                ? TryAppendPercentComparison(ref comparison, before, after)
+                : TryAppendRelativePercentComparison(ref comparison, before, after, comparison.baseValue);
         }
 
         protected override void OnEnable()
@@ -113,7 +191,7 @@ namespace JalteRio.ChefKnight
             var playerCount = PlayerInventory.Instance[newCost.obj];
             cost.margin = _originalCostTextOffsets;
             cost.text = CurrencyDisplayFormatter.FormatSkillTreeNodePrice(newCost.stacks);
-            cost.color = playerCount < newCost ? Color.red : Color.gold;
+            cost.color = playerCount < newCost.stacks ? Color.red : Color.gold;
             costIcon.sprite = newCost.obj.Icon;
             costIconParent.gameObject.SetActive(true);
         }

@@ -19,6 +19,18 @@ namespace JalteRio.ChefKnight
             _selectable = GetComponent<Selectable>();
         }
 
+        void OnEnable()
+        {
+            OnDefaultButtonDisabled += TrySelectThis;
+            TrySelectThis(new InputAction.CallbackContext());
+        }
+
+        void OnDisable()
+        {
+            OnDefaultButtonDisabled -= TrySelectThis;
+            OnDefaultButtonDisabled?.Invoke(gameObject);
+        }
+
         void TrySelectThis(GameObject go)
         {
             if (go != gameObject) TrySelectThis(new InputAction.CallbackContext());

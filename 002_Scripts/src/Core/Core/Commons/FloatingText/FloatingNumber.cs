@@ -14,6 +14,10 @@ namespace JalteRio.ChefKnight
 
         private Graphic[] _graphics;
 
+        protected FloatingNumberAnimationConfig.Animation Animation => _config;
+
+        protected Vector2 GetMovementTarget() => (Vector2)transform.position + Animation.movement.Random();
+
         public abstract void ReleaseNumber();
 
         protected virtual void Awake()

@@ -7,6 +7,8 @@ namespace JalteRio.ChefKnight
     public class FloatingNumberAnimationConfig : ScriptableObject
     {
         [SerializeField] private Animation _animation;
+
+        public static implicit operator Animation(FloatingNumberAnimationConfig config) => config._animation;
         
         [System.Serializable]
         public struct Animation

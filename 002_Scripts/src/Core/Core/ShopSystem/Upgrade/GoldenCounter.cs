@@ -21,7 +21,7 @@ namespace JalteRio.ChefKnight
             RunManager.OnRunStarted -= Reset;
         }
 
-        private void Reset() => goldenSlimesCollected = 0;
+        private void Reset() => counterText.text = (goldenSlimesCollected = 0).ToString();
 
         void UpdateCounter()
         {

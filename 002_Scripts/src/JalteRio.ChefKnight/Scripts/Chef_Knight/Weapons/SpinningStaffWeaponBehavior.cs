@@ -1,5 +1,6 @@
 using System.Collections.Generic;
-using JalteRio.ChefKnight.Progression.Stats;
+using JalteRio.ChefKnight.Progression;
+using static JalteRio.ChefKnight.Progression.Stats;
 using JalteRio.Utils.Extensions;
 using Unity.Collections;
 using UnityEngine;
@@ -17,6 +18,7 @@ namespace JalteRio.ChefKnight
         
         private float _nextTimestampCleanup;
 
+        public float DamageTicksPerSecond => PlayerStatsManager.Instance.Stats.weapon.staffHitsPerSecond;
         private float _damageInterval => (1f / DamageTicksPerSecond);
         
         private void OnEnable()
@@ -177,6 +179,18 @@ namespace JalteRio.ChefKnight
                 
                 _expiredDamageTargets.Clear();
             }
+        }
+
+        private float GetDamage() => PlayerStatsManager.Instance.Stats.weapon.GetEffectiveDamage(ProjectileType.QuarterSpatula);
+
+        private float GetKnockback() => PlayerStatsManager.Instance.Stats.weapon.GetKnockback(ProjectileType.QuarterSpatula);
+
+        // Each kill grows the staff and keeps it out longer.
+        private void OnEnemyKilled()
+        {
+            var stats = PlayerStatsManager.Instance.Stats.weapon;
+            _manager.GrowStaff(stats.staffGrowOnKill);
+            _manager.ExtendDuration(stats.staffExtendOnKill);
         }
 
         private void HitTarget(IDamageable target)

@@ -46,12 +46,12 @@ namespace JalteRio.ChefKnight
 
         private void Update()
         {
-            if (!targetCamera || (_playerMovement.CurrentMode == PlayerMovement.MovementMode.Direct && PlayerMovement.EnableAimTowardsMovementMode))
+            if (!targetCamera || (_playerMovement.CurrentMode == PlayerMovement.ControlMode.Keyboard && PlayerMovement.EnableAimTowardsMovementMode))
                 return;
 
             Vector2 pointerWorldOrPosition;
 
-            if (inputListener.CurrentControlScheme == ControlScheme.Keyboard)
+            if (inputListener.CurrentControlScheme == InputListener.ControlScheme.KeyboardAndMouse)
             {
                 Vector3 screenPoint = new Vector3(
                     _lastAimInput.x,

@@ -40,7 +40,7 @@ namespace JalteRio.ChefKnight
 
         private void Update()
         {
-            if (_playerMovement.CurrentMode != PlayerMovement.MovementMode.Direct ||
+            if (_playerMovement.CurrentMode != PlayerMovement.ControlMode.Keyboard ||
                 !PlayerMovement.EnableAimTowardsMovementMode)
                 return;
             

@@ -40,6 +40,20 @@ namespace JalteRio.ChefKnight
             RefreshHearts();
         }
 
+        // One heart image per point of the player's maximum health.
+        private void RebuildHearts()
+        {
+            int maxHealth = PlayerStatsManager.Instance ? PlayerStatsManager.Instance.Stats.player.health : _hearts.Count;
+
+            while (_hearts.Count > maxHealth)
+            {
+                Destroy(_hearts[^1].gameObject);
+                _hearts.RemoveAt(_hearts.Count - 1);
+            }
+
+            while (_hearts.Count < maxHealth)
+                _hearts.Add(Instantiate(_heartPrefab, _heartsContainer.transform));
+        }
 
         private void RefreshHearts()
         {

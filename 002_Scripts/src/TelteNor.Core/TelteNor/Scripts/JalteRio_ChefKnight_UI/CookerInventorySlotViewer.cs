@@ -132,6 +132,22 @@ namespace JalteRio.ChefKnight.UI
             if (_disableWhenEmpty) ToggleActiveness(false);
         }
         
+        protected override void UpdateCount(ItemUnion item, ulong count)
+        {
+            base.UpdateCount(item, count);
+            if (!_cooker || !DisplaysItem(item) || !item.IsResource)
+                return;
+
+            bool enough = _checkPlayerInventory
+                ? PlayerHasEnoughOfIngredient(_cooker, item, out ulong neededStacks)
+                : _cooker.HasEnoughOfIngredient(item, out neededStacks);
+            UpdateVisualsByIsMeetingRecipeQuota(enough, neededStacks);
+
+            if (count != _lastCount)
+                TriggerFeedbacksOnInventoryChange(isAdded: count > _lastCount);
+            _lastCount = count;
+        }
+
         public void SetSprite(Sprite sprite)
         {
             if (_showingTemporaryRequirement)
@@ -300,7 +316,7 @@ namespace JalteRio.ChefKnight.UI
 
         public bool PlayerHasEnoughOfIngredient(Cooker cooker, Resource ingredient, out ulong neededStacks)
         {
-            return cooker.CurrentRecipe.HasEnoughOfIngredientForRecipe(ingredient, PlayerInventory.Instance, out neededStacks);
+            return RecipeExtensions.HasEnoughOfIngredientForRecipe(cooker.CurrentRecipe, ingredient, PlayerInventory.Instance, out neededStacks);
         }
 
         protected override void OnDisable()

@@ -1,8 +1,5 @@
 using JalteRio.ChefKnight.Economy;
 using JalteRio.ChefKnight.Pool;
-using JalteRio.ChefKnight.Upgrades;
-using JalteRio.ChefKnight.UserInterface;
-using JalteRio.ChefKnight.VisualFlair;
 using JalteRio.Utils.Extensions;
 using Cysharp.Threading.Tasks;
 using MoreMountains.Feedbacks;

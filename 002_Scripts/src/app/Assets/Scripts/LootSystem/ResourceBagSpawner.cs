@@ -5,11 +5,8 @@ using System.Threading;
 using JalteRio.ChefKnight.Economy;
 using JalteRio.ChefKnight.Pool;
 using JalteRio.ChefKnight.Progression;
-using JalteRio.ChefKnight.Upgrades;
-using JalteRio.ChefKnight.UserInterface;
 using JalteRio.Utils;
 using JalteRio.Utils.Collections;
-using JalteRio.Utils.Curves;
 using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.Events;
@@ -55,6 +52,12 @@ namespace JalteRio.ChefKnight
 
         private static bool CurrentBiomeAllowsSpiceBags =>
             MMSingleton<GameManager>.Instance != null && MMSingleton<GameManager>.Instance.CurrentBiome.spiceDrop != null;
+
+        private static Stats.ResourceBags Stats => PlayerStatsManager.Instance.Stats.resourceBags;
+
+        // Bags are unlocked once the stats spawn any: at level start or in waves.
+        private static bool BagsUnlocked =>
+            PlayerStatsManager.Instance && (Stats.bagsAtLevelStart > 0u || Stats.bagsPerWave > 0u);
 
         private static uint EffectiveMaxBags =>
             !BagsUnlocked || !CurrentBiomeAllowsSpiceBags
@@ -202,6 +205,23 @@ namespace JalteRio.ChefKnight
 
             SpawnStartBags();
             SpawnBagsContinuously(this.GetCancellationTokenSource(ref _cancellationTokenSource)).Forget();
+        }
+
+        private void OnPickup(ResourceBag bag)
+        {
+            if (_MMF_OnPickupGlobal) _MMF_OnPickupGlobal.PlayFeedbacks();
+        }
+
+        private void SpawnStartBags()
+        {
+            int bagsCount = Mathf.Min((int)Stats.bagsAtLevelStart, (int)EffectiveMaxBags);
+            if (bagsCount <= 0) return;
+
+            Span<float2> spawnPoints = stackalloc float2[bagsCount];
+            GetSpawnPoints(spawnPoints);
+            float2 playerPosition = GetPlayerPosition();
+            foreach (float2 spawnPoint in spawnPoints)
+                SpawnBagSingle(spawnPoint, playerPosition);
         }
 
         private void OnFloorEnd()

@@ -23,6 +23,16 @@ namespace JalteRio.ChefKnight
                 Killable.OnDeath -= OnDeath;
         }
 
+        private void OnDeath(IKillable killable)
+        {
+            PlayerStatsManager statsManager = PlayerStatsManager.Instance;
+            if (!statsManager)
+                return;
+
+            TryGrantDamageBuff(in statsManager.Stats);
+            TryActivateAdrenaline(in statsManager.Stats);
+        }
+
         private static void TryGrantDamageBuff(in Stats stats)
         {
             if (!RunBuffManager.Instance)

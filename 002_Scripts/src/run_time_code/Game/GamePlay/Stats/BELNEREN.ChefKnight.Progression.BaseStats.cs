@@ -12,6 +12,9 @@ namespace JalteRio.ChefKnight.Progression
         [Header("Run Buff Definitions")]
         [SerializeField] private BuffDefinitions _buffDefinitions;
 
+        public Stats Stats => _stats;
+        public ref readonly BuffDefinitions RunBuffDefinitions => ref _buffDefinitions;
+
         [Serializable]
         public struct BuffDefinitions
         {

@@ -25,6 +25,10 @@ namespace JalteRio.ChefKnight.UI.SkillTree
         private const int NavigationFrameGrace = 1;
         private int _lastNavigationFrame = -1;
 
+        private void OnEnable() => DisplayTooltipOnHover.OnSkillSelected += OnSkillSelected;
+
+        private void OnDisable() => DisplayTooltipOnHover.OnSkillSelected -= OnSkillSelected;
+
         private void OnSkillSelected(RectTransform skillTransform)
         {
             if (!ShouldCenterOnSelection() || !_scrollRect || !_scrollRect.content || !skillTransform)
@@ -80,7 +84,7 @@ namespace JalteRio.ChefKnight.UI.SkillTree
             if (_isDragging || !InputListener.Instance)
                 return false;
 
-            if (InputListener.Instance.CurrentControlScheme == ControlScheme.Keyboard)
+            if (InputListener.Instance.CurrentControlScheme == InputListener.ControlScheme.KeyboardAndMouse)
                 return _lastNavigationWasKeyboard && (Time.frameCount - _lastNavigationFrame <= NavigationFrameGrace);
 
             return _lastNavigationWasGamepad || _lastNavigationFrame < 0;

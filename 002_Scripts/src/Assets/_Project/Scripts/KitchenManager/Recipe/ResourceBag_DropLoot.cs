@@ -1,6 +1,5 @@
 using System;
 using JalteRio.ChefKnight.Economy;
-using JalteRio.ChefKnight.Utilities;
 using MoreMountains.Tools;
 using Unity.Mathematics;
 using UnityEngine;
@@ -35,6 +34,25 @@ namespace JalteRio.ChefKnight
         void OnDisable()
         {
             resourceBag.OnPickUp -= DropLoot;
+        }
+
+        private void DropLoot(ResourceBag bag)
+        {
+            Vector2 position = bag.transform.position;
+            if (!_useCurrentBiomeSpiceDrop)
+            {
+                Economy.DropLoot.Drop(_drops, _animation, position, _launchDirection);
+                return;
+            }
+
+            // The bag drops the spice of the biome the run takes place in.
+            Resource spice = MMSingleton<GameManager>.Instance.CurrentBiome.spiceDrop;
+            foreach (DropLoot.DropProfile profile in _drops)
+            {
+                DropLoot.DropProfile drop = profile;
+                if (spice) drop.resource = spice;
+                Economy.DropLoot.Drop(in drop, _animation, position, _launchDirection);
+            }
         }
     }
 }

@@ -1,4 +1,6 @@
 using System.Threading;
+using JalteRio.ChefKnight.Pool;
+using JalteRio.ChefKnight.Visuals;
 using Cysharp.Threading.Tasks;
 using UnityEngine;
 
@@ -9,6 +11,8 @@ namespace JalteRio.ChefKnight.Environment {
         [SerializeField] private Hazard _projectile = default;
         [SerializeField] private bool _isSecondaryHazard = false;
         [SerializeField] private bool _fireOnEnable = false;
+        [SerializeField] private VFX _telegraph = default;
+        [SerializeField, Min(0f)] private float _telegraphDuration = 0.5f;
 
         private void OnEnable() {
             if (_fireOnEnable) {
@@ -38,6 +42,15 @@ namespace JalteRio.ChefKnight.Environment {
                 var spawnedHazard = spawnedProjectile.GetComponent<Hazard>();
                 spawnedHazard?.Fire(targetDir, _velocity, GetDungeonCancellationToken(), -1);
             }
+        }
+
+        // Shows the marker where the projectile will emerge; false when cancelled before the telegraph ends.
+        private async UniTask<bool> SpawnMarkerTelegraph(CancellationToken cancellationToken) {
+            if (_telegraph) {
+                VFXPool.Instance[_telegraph].Get(transform.position);
+            }
+
+            return !await UniTask.WaitForSeconds(_telegraphDuration, cancellationToken: cancellationToken).SuppressCancellationThrow();
         }
 
         private static CancellationToken GetDungeonCancellationToken() {

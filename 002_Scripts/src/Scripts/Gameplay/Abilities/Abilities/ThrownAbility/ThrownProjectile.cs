@@ -1,12 +1,10 @@
 using UnityEngine;
-using JalteRio.ChefKnight.Pools;
 using JalteRio.Utils.Extensions;
 using JalteRio.Utils;
 using MoreMountains.Tools;
 using System.Threading;
 using Cysharp.Threading.Tasks;
 using Random = UnityEngine.Random;
-using JalteRio.ChefKnight.Graphics;
 
 namespace JalteRio.ChefKnight
 {

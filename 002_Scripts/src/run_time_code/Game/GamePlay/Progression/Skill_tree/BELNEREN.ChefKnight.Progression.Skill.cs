@@ -14,6 +14,7 @@ namespace JalteRio.ChefKnight.Progression
         public LocalizedString description;
         public Sprite icon;
         public StackedObject<Resource>[] costPerLevel;
+        [HideInInspector] public SkillPlannedBiomeStage[] costPerBiomeStage;
         public StatDelta stat;
 
         [Tooltip("When enabled, hides the green before/after stat row in the tooltip for this skill.")]
@@ -48,9 +49,9 @@ namespace JalteRio.ChefKnight.Progression
         {
             [FieldOffset(0)] public StatType statType;
 
-            [FieldOffset(4)] public int statInt;
+            [FieldOffset(16)] public int statInt;
 
-            [NonSerialized, FieldOffset(4)] public float statFloat;
+            [NonSerialized, FieldOffset(16)] public float statFloat;
 
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             public static implicit operator StatType(in StatDelta statDelta) => statDelta.statType;

@@ -12,7 +12,7 @@ namespace JalteRio.ChefKnight
         public readonly StatKind kind;
         [FieldOffset(0)]
         public readonly Economy.ContentDefinition id;
-        [FieldOffset(0)]
+        [FieldOffset(12)]
         public readonly BiomeId biome;
         public bool HasId => kind.IDDependant();
         public bool HasBiome => kind.BiomeDependant();

@@ -929,6 +929,29 @@ namespace JalteRio.ChefKnight
             }
         }
 
+        // Speeds the pin up by the bounce multiplier and plays a random bounce sound.
+        private void OnBounce()
+        {
+            float speedMultiplier = WeaponStats.rollingPinBounceSpeedMultiplier;
+            if (speedMultiplier > 0f)
+            {
+                _currentBounceSpeed *= speedMultiplier;
+                _rb.linearVelocity = Direction * _currentBounceSpeed;
+            }
+
+            if (_bounceSounds == null || _bounceSounds.Count == 0)
+            {
+                return;
+            }
+
+            MMSoundManagerSoundPlayEvent.Trigger(
+                _bounceSounds[Random.Range(0, _bounceSounds.Count)],
+                MMSoundManager.MMSoundManagerTracks.Sfx,
+                transform.position,
+                audioGroup: _bounceAudioGroup,
+                pitch: _bounceSoundPitchRange.Random());
+        }
+
         private void PlayFinalCollisionSound()
         {
             if (_finalCollisionSound)

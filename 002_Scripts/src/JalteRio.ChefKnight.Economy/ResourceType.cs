@@ -1,0 +1,11 @@
+namespace JalteRio.ChefKnight.Economy
+{
+    public enum ResourceType
+    {
+        Gold,
+        Ingredient,
+        SecondaryCurrency,
+        Tickets,
+        Feild
+    }
+}

@@ -1,0 +1,8 @@
+namespace JalteRio.ChefKnight.Progression
+{
+    public enum SkillConnectionShape
+    {
+        Straight,
+        Circular
+    }
+}

@@ -1,0 +1,9 @@
+namespace JalteRio.ChefKnight
+{
+    public enum ChainLightningTier
+    {
+        Normal,
+        Crit,
+        MegaCrit
+    }
+}

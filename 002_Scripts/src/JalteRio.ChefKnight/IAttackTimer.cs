@@ -1,0 +1,8 @@
+namespace JalteRio.ChefKnight
+{
+    public interface IAttackTimer
+    {
+        float CurrentTimer { get; }
+        float TotalTime { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace JalteRio.ChefKnight
+{
+    public interface IKnockbackAble
+    {
+        void TakeKnockback(float amount, Vector2 direction);
+    }
+}

@@ -1,0 +1,7 @@
+namespace JalteRio.ChefKnight
+{
+    public interface ILockOnAble
+    {
+        float LastLockOnTime { get; set; }
+    }
+}

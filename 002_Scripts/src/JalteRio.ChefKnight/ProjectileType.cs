@@ -1,0 +1,10 @@
+namespace JalteRio.ChefKnight
+{
+	public enum ProjectileType
+	{
+		ThrowingKnife,
+		QuarterSpatula,
+		RollingPin,
+		Hammer
+	}
+}

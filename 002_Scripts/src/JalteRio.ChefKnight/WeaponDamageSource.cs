@@ -1,0 +1,11 @@
+namespace JalteRio.ChefKnight
+{
+    public enum WeaponDamageSource
+    {
+        ThrowingKnife,
+        RollingPin,
+        QuarterSpatula,
+        Hammer,
+        Lightning
+    }
+}
