@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine's frame: advances Time, then walks the current player loop (FixedUpdate's systems as often as the fixed step says).
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using UnityEngine.LowLevel;
 
 namespace UnityEngine
@@ -11,6 +12,7 @@ namespace UnityEngine
 
         internal static void Run(float unscaledDelta)
         {
+            SynchronizationContext.SetSynchronizationContext(MainThreadContext.Instance);
             Time.frameCount++;
             Time.unscaledDeltaTime = unscaledDelta;
             Time.unscaledTime += unscaledDelta;
@@ -66,8 +68,32 @@ namespace UnityEngine
         internal static void UpdateBehaviours() { Engine.RunStarts(); ForEachBehaviour(mb => mb.m_Update); }
         internal static void LateUpdateBehaviours() { Engine.RunStarts(); ForEachBehaviour(mb => mb.m_LateUpdate); }
         internal static void DelayedDynamicFrameRate() { Engine.RunInvokes(); Coroutines.Run(Coroutines.Phase.Update); }
+        internal static void DelayedTasks() => MainThreadContext.Instance.Execute();
         internal static void Physics2DStep() => Physics2D.Simulate(Time.fixedDeltaTime);
         internal static void UpdatePreloading() => SceneManagement.SceneManager.UpdateLoading();
         internal static void EndOfFrame() { Coroutines.Run(Coroutines.Phase.EndOfFrame); Engine.FlushDestroyed(); }
+    }
+
+    // Unity's main-thread SynchronizationContext: continuations posted to it run inside the next frame.
+    internal sealed class MainThreadContext : SynchronizationContext
+    {
+        internal static readonly MainThreadContext Instance = new();
+        readonly Queue<(SendOrPostCallback callback, object state)> m_Queue = new();
+
+        public override void Post(SendOrPostCallback d, object state) { lock (m_Queue) m_Queue.Enqueue((d, state)); }
+        public override void Send(SendOrPostCallback d, object state) => d(state);
+
+        internal void Execute()
+        {
+            int count;
+            lock (m_Queue) count = m_Queue.Count;
+            for (int i = 0; i < count; i++)
+            {
+                (SendOrPostCallback callback, object state) item;
+                lock (m_Queue) item = m_Queue.Dequeue();
+                try { item.callback(item.state); }
+                catch (Exception e) { Debug.LogException(e); }
+            }
+        }
     }
 }

@@ -45,7 +45,8 @@ namespace UnityEngine.LowLevel
                         S(typeof(global::UnityEngine.PlayerLoop.PreUpdate.PhysicsUpdate)), S(typeof(global::UnityEngine.PlayerLoop.PreUpdate.WindUpdate)), S(typeof(global::UnityEngine.PlayerLoop.PreUpdate.SendMouseEvents))),
                     Phase(typeof(global::UnityEngine.PlayerLoop.Update),
                         S(typeof(global::UnityEngine.PlayerLoop.Update.ScriptRunBehaviourUpdate), Frame.UpdateBehaviours),
-                        S(typeof(global::UnityEngine.PlayerLoop.Update.ScriptRunDelayedDynamicFrameRate), Frame.DelayedDynamicFrameRate)),
+                        S(typeof(global::UnityEngine.PlayerLoop.Update.ScriptRunDelayedDynamicFrameRate), Frame.DelayedDynamicFrameRate),
+                        S(typeof(global::UnityEngine.PlayerLoop.Update.ScriptRunDelayedTasks), Frame.DelayedTasks)),
                     Phase(typeof(global::UnityEngine.PlayerLoop.PreLateUpdate),
                         S(typeof(global::UnityEngine.PlayerLoop.PreLateUpdate.ScriptRunBehaviourLateUpdate), Frame.LateUpdateBehaviours),
                         S(typeof(global::UnityEngine.PlayerLoop.PreLateUpdate.PhysicsLateUpdate)), S(typeof(global::UnityEngine.PlayerLoop.PreLateUpdate.UpdateNetworkManager))),
@@ -74,7 +75,7 @@ namespace UnityEngine.PlayerLoop
         public struct Physics2DFixedUpdate { } public struct ScriptRunDelayedFixedFrameRate { }
     }
     public struct PreUpdate { public struct PhysicsUpdate { } public struct WindUpdate { } public struct SendMouseEvents { } }
-    public struct Update { public struct ScriptRunBehaviourUpdate { } public struct ScriptRunDelayedDynamicFrameRate { } }
+    public struct Update { public struct ScriptRunBehaviourUpdate { } public struct ScriptRunDelayedDynamicFrameRate { } public struct ScriptRunDelayedTasks { } }
     public struct PreLateUpdate { public struct ScriptRunBehaviourLateUpdate { } public struct PhysicsLateUpdate { } public struct UpdateNetworkManager { } }
     public struct PostLateUpdate
     {
