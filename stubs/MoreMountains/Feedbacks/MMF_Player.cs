@@ -10,8 +10,12 @@ namespace MoreMountains.Feedbacks
         // The feedbacks as the inspector lists them (set by the host).
         public List<MMF_Feedback> FeedbacksList = new();
 
+        // Feel's "Play on Start" initialization setting.
+        public bool AutoPlayOnStart;
+
         bool _initialized;
         float _playTime;
+        readonly List<MMF_Feedback> _delayed = new();
 
         public bool IsPlaying { get; protected set; }
 
@@ -21,7 +25,7 @@ namespace MoreMountains.Feedbacks
             {
                 float total = 0f;
                 foreach (var feedback in FeedbacksList)
-                    if (feedback != null && feedback.Active) total = Mathf.Max(total, feedback.FeedbackDuration);
+                    if (feedback != null && feedback.Active) total = Mathf.Max(total, feedback.Timing.InitialDelay + feedback.FeedbackDuration);
                 return total;
             }
         }
@@ -29,6 +33,7 @@ namespace MoreMountains.Feedbacks
         protected virtual void Start()
         {
             if (!_initialized) Initialization();
+            if (AutoPlayOnStart) PlayFeedbacks();
         }
 
         protected virtual void OnDestroy() { }
@@ -48,14 +53,20 @@ namespace MoreMountains.Feedbacks
             IsPlaying = true;
             _playTime = 0f;
             var position = transform.position;
+            _delayed.Clear();
             foreach (var feedback in FeedbacksList.ToArray())
-                if (feedback != null && feedback.Active) feedback.Play(position, 1f);
+                if (feedback != null && feedback.Active)
+                {
+                    if (feedback.Timing.InitialDelay > 0f) _delayed.Add(feedback);
+                    else feedback.Play(position, 1f);
+                }
             if (TotalDuration <= 0f) IsPlaying = false;
         }
 
         public virtual void StopFeedbacks()
         {
             IsPlaying = false;
+            _delayed.Clear();
         }
 
         // No feedback here holds the sequence (Feel's pauses and holding pauses), so there is nothing to resume.
@@ -75,6 +86,8 @@ namespace MoreMountains.Feedbacks
         {
             if (!IsPlaying) return;
             _playTime += Time.deltaTime;
+            foreach (var feedback in _delayed.ToArray())
+                if (_playTime >= feedback.Timing.InitialDelay) { _delayed.Remove(feedback); feedback.Play(transform.position, 1f); }
             if (_playTime >= TotalDuration) IsPlaying = false;
         }
     }
@@ -83,6 +96,7 @@ namespace MoreMountains.Feedbacks
     public abstract class MMF_Feedback
     {
         public bool Active = true;
+        public MMFeedbackTiming Timing = new();
 
         // Seconds this feedback lasts once played (from the inspector; set by the host).
         public virtual float FeedbackDuration { get; set; }
@@ -92,6 +106,21 @@ namespace MoreMountains.Feedbacks
 
         protected virtual void CustomInitialization(MMF_Player owner) { }
         protected abstract void CustomPlayFeedback(Vector3 position, float feedbacksIntensity = 1.0f);
+    }
+
+    [Serializable]
+    public class MMFeedbackTiming
+    {
+        public float InitialDelay;
+    }
+
+    // Feel's Destroy feedback: destroys its target object when played.
+    [Serializable]
+    public class MMF_Destroy : MMF_Feedback
+    {
+        public GameObject TargetGameObject;
+
+        protected override void CustomPlayFeedback(Vector3 position, float feedbacksIntensity = 1.0f) => UnityEngine.Object.Destroy(TargetGameObject);
     }
 
     [Serializable]

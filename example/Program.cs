@@ -1,0 +1,76 @@
+using System;
+using System.IO;
+using JalteRio.ChefKnight;
+using JalteRio.ChefKnight.IO;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace ChefKnight.Example
+{
+    // The host: does what Unity does for the game (boot, scenes, frames, input) and prints what the game did.
+    // First start: New game, the intro, the first run played through, then the kitchen. Later starts: Continue into the kitchen.
+    public static class Program
+    {
+        public static void Main(string[] args)
+        {
+            Application.persistentDataPath = args.Length > 0 ? args[0] : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ChefKnight");
+            Report.Line($"save folder {Application.persistentDataPath}");
+            Boot();
+            Host.RunFrames(10);
+
+            bool canContinue = GameObject.Find("Continue") != null;
+            Report.Line($"title screen: New Game, {(canContinue ? "Continue, " : "")}Exit");
+            if (canContinue) ContinueToKitchen();
+            else
+            {
+                NewGameToFirstRun();
+                Play.Player();
+                Play.Enemies();
+                Play.Loot();
+                Play.Run();
+                Play.Kitchen();
+                Play.Skills();
+                Play.Tasks();
+                Play.Audio();
+            }
+            Quit();
+        }
+
+        // Closing the window: Unity sends OnApplicationQuit, and the game saves.
+        public static void Quit()
+        {
+            Report.Line("closing the game");
+            Application.Quit();
+            Report.Line($"saved: {SaveDataHandler.Instance.data.amountOfAttempts} attempt(s), {SaveDataHandler.Instance.data.totalPlayTime:0}s played");
+        }
+
+        public static void Boot()
+        {
+            Host.RegisterScene(0, "Title", TitleScene.Build);
+            Host.RegisterScene(1, "Game", GameScene.Build);
+            Report.Hook();
+            Host.Boot(typeof(GameManager).Assembly);
+        }
+
+        public static void Click(string button)
+        {
+            Report.Line($"click '{button}'");
+            GameObject.Find(button).GetComponent<Button>().onClick.Invoke();
+        }
+
+        public static void NewGameToFirstRun()
+        {
+            Click("New Game");
+            Host.RunUntil(() => RunManager.HasInstance && RunManager.Instance.RoundInProgress, 60 * 30);
+            Host.RunSeconds(2f);
+            Report.Line($"attempt {SaveDataHandler.Instance.data.amountOfAttempts}, save file {(File.Exists(SaveDataHandler.Instance.FullPath) ? "written" : "missing")}");
+        }
+
+        public static void ContinueToKitchen()
+        {
+            Click("Continue");
+            Host.RunUntil(() => GameScene.Kitchen && GameScene.Kitchen.activeInHierarchy, 60 * 30);
+            Report.Line($"kitchen open: {GameScene.Kitchen && GameScene.Kitchen.activeInHierarchy}, attempts so far {SaveDataHandler.Instance.data.amountOfAttempts}");
+        }
+    }
+}

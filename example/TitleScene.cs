@@ -1,0 +1,66 @@
+using JalteRio.ChefKnight;
+using JalteRio.ChefKnight.IO;
+using JalteRio.ChefKnight.UI;
+using JalteRio.ChefKnight.Visuals;
+using MoreMountains.Feedbacks;
+using MoreMountains.Tools;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.EventSystems;
+using UnityEngine.Localization.Components;
+
+namespace ChefKnight.Example
+{
+    // Scene 0: the title screen.
+    public static class TitleScene
+    {
+        public static void Build()
+        {
+            Content.Load();
+            var systems = Make.Object("Systems");
+            systems.Add<EventSystem>();
+            Make.Object("Sound Manager").Add<MMSoundManager>();
+            Make.Object("Input").Add<InputListener>();
+            var music = systems.Add<AudioSource>();
+            music.clip = Make.Clip("Title Theme", 60f);
+            music.loop = true;
+            music.Play();
+
+            var canvas = Make.UI("Title Canvas");
+            canvas.Add<Canvas>();
+            var mainMenu = Make.UI("Main Menu", canvas.transform, active: false);
+            var gate = Make.UI("Sign-in Gate", canvas.transform, active: false);
+            canvas.Add<TitleScreenGate>(("_titleScreen", mainMenu), ("_gateVisuals", gate));
+
+            var textBox = Make.UI("Text Box", canvas.transform).Add<TextBox>(
+                ("_title", Make.UI("Title", canvas.transform).Add<LocalizeStringEvent>()),
+                ("_body", Make.UI("Body", canvas.transform).Add<LocalizeStringEvent>()));
+            textBox.Set("_confirm", Make.Button("Confirm", textBox.transform, textBox.InvokeConfirm));
+
+            var menu = mainMenu.Add<MainMenuButtons>(
+                ("_ui", canvas),
+                ("_backgroundMusic", music),
+                ("_hideDuringCutscene", mainMenu),
+                ("_startGameTitle", Make.String("StartGame.Title")),
+                ("_startGameBody", Make.String("StartGame.Body")),
+                ("_startCutscene", new AssetReferenceGameObject("Cutscenes/Intro")));
+            menu.Set("newGame", Make.Button("New Game", mainMenu.transform, menu.NewGame).gameObject);
+            menu.Set("_continue", Make.Button("Continue", mainMenu.transform, menu.Continue).gameObject);
+            Make.Button("Exit", mainMenu.transform, menu.ExitGame);
+
+            var reset = Make.UI("Delete Save", mainMenu.transform).Add<ResetProgress>(
+                ("_deleteSaveTitle", Make.String("DeleteSave.Title")), ("_deleteSaveBody", Make.String("DeleteSave.Body")));
+            reset.gameObject.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(reset.DeleteSave);
+        }
+
+        // The intro cutscene: a feedback player that plays on start and, at its end, destroys itself.
+        public static GameObject IntroCutscene()
+        {
+            var prefab = Make.Prefab("Intro Cutscene");
+            var player = prefab.Add<CutscenePlayer>();
+            player.AutoPlayOnStart = true;
+            player.FeedbacksList.Add(new MMF_Destroy { TargetGameObject = prefab, Timing = new MMFeedbackTiming { InitialDelay = 3f } });
+            return prefab;
+        }
+    }
+}
