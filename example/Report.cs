@@ -12,8 +12,12 @@ namespace ChefKnight.Example
 
         public static void Line(string text) => Write($"[{Time.unscaledTime,7:0.00}s] {text}");
 
+        static bool s_Hooked;
+
         public static void Hook()
         {
+            if (s_Hooked) return;
+            s_Hooked = true;
             SceneManager.sceneLoaded += (scene, _) => Line($"scene {scene.buildIndex} '{scene.name}' loaded");
             RunManager.OnRunStarted += () => Line($"run started in biome {RunManager.Instance.SelectedBiomeIndexAtRunStart}, {RunManager.Instance.remainingTime:0}s of hunger");
             RunManager.OnLevelStarted += () => Line($"room {RunManager.Instance.CurrentLevelIndex + 1} of {RunManager.LevelsInCurrentBiome} started, {RunManager.Instance.killScoreRequirementAfterPlayerBonus} kills to open the door");

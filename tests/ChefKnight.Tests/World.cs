@@ -1,15 +1,34 @@
 using System.IO;
+using ChefKnight.Example;
+using JalteRio.ChefKnight;
 using UnityEngine;
 
 namespace ChefKnight.Tests
 {
-    // A fresh engine world and a fresh save folder for each test.
+    // A fresh engine world and a fresh save folder for each test; the game started as the example host starts it.
     static class World
     {
         public static void Reset()
         {
             Host.Reset();
             Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "ChefKnightTests", Path.GetRandomFileName());
+        }
+
+        // Boots to the title screen.
+        public static void Boot()
+        {
+            Reset();
+            Report.Write = _ => { };
+            Program.Boot();
+            Host.RunFrames(10);
+        }
+
+        // Title screen, New game, the intro, and the first run's first room.
+        public static RunManager StartFirstRun()
+        {
+            Boot();
+            Program.NewGameToFirstRun();
+            return RunManager.Instance;
         }
     }
 }
