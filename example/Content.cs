@@ -35,6 +35,7 @@ namespace ChefKnight.Example
             Strings();
             Mixer = AudioMixer.Create("Mixer", "Master", "Master/Music", "Master/SFX");
             Settings = Host.CreateAsset<SettingsDataHandler>("SettingsData", s => s.Set("_audioMixer", Mixer).Set("_fileName", "settings.json"));
+            SettingsScene.Localization();
             Lookup = Host.CreateAsset<ContentLookup>("ContentLookup");
             Save = Host.CreateAsset<SaveDataHandler>("SaveData", s => s.Set("_resourceLookup", Lookup).Set("_fileName", "save.json"));
             var fade = ScriptableObject.CreateInstance<FullScreenPassRendererFeature>();

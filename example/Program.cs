@@ -23,6 +23,7 @@ namespace ChefKnight.Example
             if (canContinue) ContinueToKitchen();
             else
             {
+                Play.Settings();
                 NewGameToFirstRun();
                 Play.Player();
                 Play.Enemies();

@@ -47,6 +47,9 @@ namespace ChefKnight.Example
             menu.Set("newGame", Make.Button("New Game", mainMenu.transform, menu.NewGame).gameObject);
             menu.Set("_continue", Make.Button("Continue", mainMenu.transform, menu.Continue).gameObject);
             Make.Button("Exit", mainMenu.transform, menu.ExitGame);
+            var settings = SettingsScene.BuildScreen(canvas.transform);
+            Make.Button("Open Settings", mainMenu.transform, () => settings.SetActive(true));
+            SettingsScene.BuildAppliers(systems.transform);
 
             var reset = Make.UI("Delete Save", mainMenu.transform).Add<ResetProgress>(
                 ("_deleteSaveTitle", Make.String("DeleteSave.Title")), ("_deleteSaveBody", Make.String("DeleteSave.Body")));
