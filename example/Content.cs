@@ -41,11 +41,11 @@ namespace ChefKnight.Example
             var fade = ScriptableObject.CreateInstance<FullScreenPassRendererFeature>();
             fade.passMaterial = new Material(Shader.Find("Fade"));
             Transition = Host.CreateAsset<ScreenTransition>("ScreenTransition", s => s.Set("_fadeScreenFeature", fade).Set("_audio", Make.Clip("Whoosh")));
-            BaseStats = Host.CreateAsset<BaseStats>("BaseStats", b => b.Set("_stats", Stats()));
-            SkillTree = Host.CreateAsset<SkillTree>("SkillTree", t => Skills(t));
-            Biomes = Host.CreateAsset<BiomesCollection>("Biomes", b => b.Set("_biomeConfigs", new[] { Meadow() }));
-            Register(Lookup);
+            BaseStats = Host.CreateAsset<BaseStats>("BaseStats", b => b.Set("_stats", Stats()).Set("_buffDefinitions", RunBuffs()));
+            Biomes = Host.CreateAsset<BiomesCollection>("Biomes", b => b.Set("_biomeConfigs", new[] { Meadow(), Caves() }));
             Prefabs();
+            SkillTree = Host.CreateAsset<SkillTree>("SkillTree", t => Skills(t));
+            Register(Lookup);
         }
 
         // A content id, as the editor gives each asset a GUID.
@@ -57,21 +57,41 @@ namespace ChefKnight.Example
         static Stats Stats()
         {
             var stats = new Stats();
-            stats.player.health = 3;
+            stats.player.health = 5;
             stats.player.iFramesDuration = 0.5f;
+            stats.player.movementSpeed = 5f;
+            // The weapons: the knife cone, the rolling pin and the staff from the start; the hammer and the lightning once unlocked.
+            stats.weapon.baseDamage = 10; stats.weapon.meleeDamageMultiplier = 1f; stats.weapon.meleeCritChance = 0.1f; stats.weapon.meleeCritDamageMultiplier = 2f;
+            stats.weapon.meleeAttackSpeed = 2f; stats.weapon.meleeAttackKnockback = 1f; stats.weapon.meleeAngle = 60f; stats.weapon.meleeRange = 5f; stats.weapon.knifeTravelTime = 0.25f;
+            stats.weapon.rollingPinUnlocked = 1; stats.weapon.rollingPinDamageMultiplier = 2f; stats.weapon.rollingPinKnockback = 3f; stats.weapon.rollingPinCooldown = 3f;
+            stats.weapon.rollingPinProjectileSpeed = 12f; stats.weapon.rollingPinStartSize = 1f; stats.weapon.rollingPinDuration = 2f; stats.weapon.rollingPinBounces = 2;
+            stats.weapon.staffUnlocked = 1; stats.weapon.staffDamageMultiplier = 0.5f; stats.weapon.staffKnockback = 1f; stats.weapon.staffCooldown = 8f;
+            stats.weapon.staffHitsPerSecond = 4f; stats.weapon.staffStartSize = 1f; stats.weapon.staffDuration = 3f;
+            stats.weapon.hammerDamageMultiplier = 2f; stats.weapon.hammerFireRate = 0.5f; stats.weapon.hammerAoESize = 1.5f; stats.weapon.hammerKnockback = 2f;
+            stats.weapon.lightningDamageMultiplier = 0.5f; stats.weapon.lightningProcChance = 0.25f; stats.weapon.lightningChains = 2;
             stats.level.levelTimer = 60;
             stats.level.levelScoreProgressMultiplier = 1f;
+            // The enemy waves: two on entering a room, two more every five seconds.
+            stats.level.enemiesPerWaveBiome1 = 2; stats.level.roomEntryEnemyWaveMultiplier = 1f; stats.level.waveSpawnInterval = 5f; stats.level.enemyWaveSpawningUnlocked = 1;
+            stats.level.enemiesPerWaveBiome2 = stats.level.enemiesPerWaveBiome1; // the caves, the second biome
+            stats.buffs.baseDamageOnChestKilled = 1;
+            stats.adrenaline.adrenalineBoostOnChestKilled = 1;
+            stats.adrenaline.adrenalineBoostDuration = 3f;
+            stats.adrenaline.adrenalineBoostDamageMultiplier = 1.5f;
             return stats;
         }
 
         static BiomeConfig Meadow()
         {
-            var level = new LevelConfig { killScoreRequirement = 2 };
+            var level = new LevelConfig { killScoreRequirement = 2 }.Set("_enemies", RoomEnemies).Set("_hazards", RoomHazards);
             return new BiomeConfig
             {
                 hungerDrainMultiplier = 1f,
+                hazard = GooStream, secondaryHazard = SnatcherPlant, hazardTelegraph = HazardTelegraph, secondaryHazardTelegraph = PlantTelegraph,
                 dungeonPrefab = new UnityEngine.AddressableAssets.AssetReferenceGameObject("Dungeons/Meadow"),
                 name = Make.String("Biome.Meadow"),
+                endBoss = Boss,
+                endBossHealth = 40f,
             }.Set("_levelConfigs", new[] { level, level });
         }
 

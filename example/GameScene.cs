@@ -47,6 +47,7 @@ namespace ChefKnight.Example
                 ("_deathScreenResourceBank", Make.UI("Death Screen Bank", deathScreen.transform).Add<ResourceBankViewer>()),
                 ("_hudResourceBank", Make.UI("HUD Bank", Canvas.transform).Add<ResourceBankViewer>()));
             systems.Add<StartGame>(("_kitchen", Kitchen));
+            TitleScene.BuildGameMenu(Canvas.transform);
             SettingsScene.BuildAppliers(systems.transform);
             BuildRun(systems);
             BuildPlayer(systems);

@@ -23,16 +23,5 @@ namespace ChefKnight.Example
             TasksContent();
             AudioContent();
         }
-
-        static void PlayerContent()
-        {
-
-            var player = Make.Prefab("Player", typeof(Rigidbody2D), typeof(CircleCollider2D), typeof(PlayerHealthManager), typeof(MMF_Player));
-            var health = player.Add<PlayerHealthManager>(("_onDamageFeedback", player.GetComponent<MMF_Player>()), ("_onDeathFeedback", player.GetComponent<MMF_Player>()));
-            Player = player.Add<PlayerManager>(
-                ("<PlayerHealthManager>k__BackingField", health),
-                ("<Rigidbody>k__BackingField", player.GetComponent<Rigidbody2D>()),
-                ("<Collider>k__BackingField", player.GetComponent<CircleCollider2D>()));
-        }
     }
 }

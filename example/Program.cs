@@ -62,6 +62,7 @@ namespace ChefKnight.Example
         public static void NewGameToFirstRun()
         {
             Click("New Game");
+            if (Host.RunUntil(() => UnityEngine.Object.FindFirstObjectByType<JalteRio.ChefKnight.Visuals.CutscenePlayer>(), 60 * 10)) Report.Line("intro cutscene playing");
             Host.RunUntil(() => RunManager.HasInstance && RunManager.Instance.RoundInProgress, 60 * 30);
             Host.RunSeconds(2f);
             Report.Line($"attempt {SaveDataHandler.Instance.data.amountOfAttempts}, save file {(File.Exists(SaveDataHandler.Instance.FullPath) ? "written" : "missing")}");
@@ -70,6 +71,7 @@ namespace ChefKnight.Example
         public static void ContinueToKitchen()
         {
             Click("Continue");
+            Report.Line($"save loaded: {SaveDataHandler.Instance.data.amountOfAttempts} attempt(s), {SaveDataHandler.Instance.data.totalPlayTime:0}s played");
             Host.RunUntil(() => GameScene.Kitchen && GameScene.Kitchen.activeInHierarchy, 60 * 30);
             Report.Line($"kitchen open: {GameScene.Kitchen && GameScene.Kitchen.activeInHierarchy}, attempts so far {SaveDataHandler.Instance.data.amountOfAttempts}");
         }

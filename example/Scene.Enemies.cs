@@ -1,4 +1,19 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using JalteRio.ChefKnight;
+using JalteRio.ChefKnight.Environment;
+using JalteRio.ChefKnight.UI;
+using JalteRio.ChefKnight.Visuals;
+using JalteRio.Utils;
+using JalteRio.Utils.Outline;
+using MoreMountains.Feedbacks;
+using TMPro;
 using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.Localization.Settings;
+using UnityEngine.Rendering.Universal;
+using UnityEngine.UI;
 
 namespace ChefKnight.Example
 {
@@ -7,21 +22,408 @@ namespace ChefKnight.Example
     {
         static void BuildEnemies(GameObject systems)
         {
+            systems.Add<ColliderDamageableLookup>();
+            systems.Add<VFXPool>();
+            systems.Add<EnemyReport>();
+            var enemies = Make.Object("Enemies");
+            enemies.Add<EnemyManager>(("<SpawnArea>k__BackingField", Content.SpawnArea(enemies, new RectangleSpawnArea.Rectangle { widthInternal = 10f, heightInternal = 4.5f, widthExternal = 15f, heightExternal = 6.5f })));
+            Make.UI("Enemy Health Bars", Canvas.transform).Add<EnemyHealthBarPool>(("_healthBarPrefab", Content.HealthBar));
         }
     }
 
     public static partial class Content
     {
+        // The project's physics layers of enemies and of hazards (plants, goo, seeds); the player's is its prefab's.
+        public const int EnemyLayer = 8, HazardLayer = 9, PlantHeadLayer = 11;
+        // The room: as wide and high as the goo streams take it (GooStreamBehaviour's RoomWidth and RoomHeight).
+        public static readonly Rect Room = new(-17.5f, -7.725f, 35f, 15.45f);
+
+        static EnemyData s_Slime, s_Rat, s_Boss;
+        public static EnemyData Slime => s_Slime ? s_Slime : s_Slime = EnemyKind("Slime", 2f, 4f, 1f);
+        public static EnemyData Rat => s_Rat ? s_Rat : s_Rat = EnemyKind("Rat", 3f, 8f, 1f);
+        public static EnemyData Boss => s_Boss ? s_Boss : s_Boss = EnemyKind("Slime King", 1.2f, 2f, 0.2f);
+
+        // The rooms' enemies and hazards: two kinds in waves, and goo streams with snatcher plants every few seconds.
+        public static EnemySpawnEntry[] RoomEnemies => new[]
+        {
+            new EnemySpawnEntry { enemy = Slime, health = 30, spawnWeight = 2f },
+            new EnemySpawnEntry { enemy = Rat, health = 20, spawnWeight = 1f },
+        };
+        public static HazardConfig[] RoomHazards => new[]
+        {
+            new HazardConfig
+            {
+                spawnCount = new MinMaxInt(1, 1), initialSpawnDelay = new MinMax(1f, 1f), spawnInterval = new MinMax(7f, 9f),
+                telegraphInterval = 0.6f, spawnMode = HazardConfig.SpawnMode.SpawnPoints, spawnAvoidanceRadius = 2f, enemyDamageOverride = -1f,
+            },
+        };
+
+        // The biome's hazards and their telegraphs; hazards hurt what is on any layer but theirs.
+        const int HazardDamage = ~(1 << HazardLayer);
+        static Hazard s_GooStream, s_SnatcherPlant;
+        static VFXSprite s_HazardTelegraph, s_PlantTelegraph;
+        public static Hazard GooStream => s_GooStream ? s_GooStream : s_GooStream = GooStreamPrefab();
+        public static Hazard SnatcherPlant => s_SnatcherPlant ? s_SnatcherPlant : s_SnatcherPlant = SnatcherPlantPrefab();
+        public static VFXSprite HazardTelegraph => s_HazardTelegraph ? s_HazardTelegraph : s_HazardTelegraph = Telegraph("Goo Telegraph");
+        public static VFXSprite PlantTelegraph => s_PlantTelegraph ? s_PlantTelegraph : s_PlantTelegraph = Telegraph("Plant Telegraph");
+        public static EnemyHealthBar HealthBar { get; private set; }
+
+        static EnemyData EnemyKind(string name, float speed, float acceleration, float knockback) => Define<EnemyData>(name, d =>
+        {
+            d.DisplayName = Make.String("Enemy." + name);
+            d.MovementData = Host.CreateAsset<EnemyMovementData>(name + " Movement", m => { m.baseSpeed = speed; m.acceleration = acceleration; });
+            d.knockbackCoefficient = knockback;
+        });
+
         static void EnemiesContent(GameObject dungeon)
         {
+            foreach (var (key, text) in new[] { ("Enemy.Slime", "Slime"), ("Enemy.Rat", "Rat"), ("Enemy.Slime King", "Slime King") })
+                LocalizationSettings.AddString("UI", key, "en", text);
+            int playerMask = 1 << Player.gameObject.layer;
+            // The layer collision matrix: a plant's head gets no contacts with enemies; its lunge bites them through its overlaps, once each.
+            Physics2D.IgnoreLayerCollision(PlantHeadLayer, EnemyLayer);
+            Slime.EnemyPrefab = EnemyPrefab(Slime, 0.5f, playerMask);
+            Rat.EnemyPrefab = EnemyPrefab(Rat, 0.4f, playerMask);
+            Boss.EnemyPrefab = EnemyPrefab(Boss, 1.2f, playerMask);
+            Boss.EnemyPrefab.gameObject.Add<BossDeathRoomClearExplosion>(("_enemy", Boss.EnemyPrefab), ("explosionParticles", Boss.EnemyPrefab.gameObject.Add<ParticleSystem>()), ("explosionSound", Make.Clip("Explosion")));
+            HealthBar = HealthBarPrefab();
+
+            // The level: its border, which keeps enemies inside and flips their way at the walls.
+            var border = Make.Object("Level Border", dungeon.transform);
+            var levelBorder = border.Add<LevelBorder>(("_border", Room));
+            var confiner = border.Add<LevelBorderConfiner>(("_levelBorder", levelBorder));
+            border.Add<FlipMovementOnCollision>(("_confiner", confiner));
+
+            // The enemies' spawner (their pools, registry and spawn area are the scene's: they outlive a change of biome's dungeon).
+            Make.Object("Enemy Spawner", dungeon.transform).Add<EnemySpawner>(("_playerAvoidance", 6f));
+
+            // The hazards: goo streams out of the sewer openings, snatcher plants on their spots.
+            var hazards = Make.Object("Hazards", dungeon.transform);
+            var gooPoints = new[] { SewerOpening(hazards, "LeftUp", new Vector3(-17.5f, 4f), Quaternion.identity), SewerOpening(hazards, "RightDown", new Vector3(17.5f, -3.5f), Quaternion.Euler(0f, 0f, 180f)), SewerOpening(hazards, "Top", new Vector3(-8f, 7.7f), Quaternion.Euler(0f, 0f, 270f)) };
+            var plantPoints = new[] { new Vector3(13.5f, 5.5f), new Vector3(-13.5f, -5.5f), new Vector3(13.5f, -6f), new Vector3(-6f, 6f) }.Select((p, i) => Spot(hazards, $"Plant Spot {i + 1}", p)).ToArray();
+            hazards.Add<HazardSpawnerHybrid>(("_spawnPoints", gooPoints), ("_secondarySpawnPoints", plantPoints),
+                ("_randomSpawnArea", SpawnArea(Make.Object("Hazard Area", hazards.transform), new RectangleSpawnArea.Rectangle { widthInternal = 10f, heightInternal = 4f, widthExternal = 15f, heightExternal = 6f })),
+                ("_avoidPlayerOnSpawn", true));
+
+            SeedTurret(dungeon.transform);
+
+            // Decoration: a random few of its pieces show in each room; a flag rises when the boss falls.
+            var decoration = Make.Object("Decoration", dungeon.transform).Add<RoomDecorationVariation>(("minEnabledChildren", 1), ("maxEnabledChildren", 2));
+            foreach (var (name, position) in new[] { ("Rock", new Vector3(-5f, 5.5f)), ("Bush", new Vector3(12f, -6f)), ("Barrel", new Vector3(-13f, -6f)) })
+                Sprite(name, decoration.transform, position);
+            var flag = Sprite("Victory Flag", dungeon.transform, new Vector3(0f, 6.5f));
+            var pulse = flag.gameObject.Add<ScalePulse>();
+            pulse.enabled = false;
+            Make.Object("Victory Flag Trigger", dungeon.transform).Add<EnableOnBossDeath>(("_toEnable", pulse), ("_biome", 0));
+        }
+
+        // An enemy: a trigger body that moves along its way, stays in the border, hurts the player it touches, shows its health and outline.
+        static BasicEnemy EnemyPrefab(EnemyData data, float radius, int playerMask)
+        {
+            var prefab = Make.Prefab(data.name, typeof(Rigidbody2D));
+            prefab.layer = EnemyLayer;
+            var rb = prefab.GetComponent<Rigidbody2D>();
+            var body = prefab.Add<CircleCollider2D>();
+            body.radius = radius;
+            body.isTrigger = true;
+            var enemy = prefab.Add<BasicEnemy>(("<Data>k__BackingField", data), ("<Collider>k__BackingField", body), ("_rb", rb));
+            var movement = prefab.Add<EnemyMovement>(("rb", rb), ("enemy", enemy));
+            prefab.Add<EnemySpawnDirection>(("_enemy", enemy), ("_movement", movement));
+            prefab.Add<ConfineTransformToLevelBorder>(("_identifier", movement));
+            var contact = prefab.Add<DealDamageOnTriggerStay>(("damageableLayers", (LayerMask)playerMask), ("applyKnockback", false));
+            var sprite = Sprite("Sprite", prefab.transform, Vector3.zero);
+            prefab.Add<EnemySpriteFlipper>(("spriteTransform", sprite.transform), ("enemyMovement", movement), ("rb", rb));
+            prefab.Add<EnemyVisualsController>(("_damageable", enemy), ("_enemy", enemy), ("_animator", sprite.gameObject.Add<Animator>()), ("_mmfAnimateAbleParent", sprite.transform));
+            prefab.Add<EnemySpawnSequence>(("_sequenceDuration", 0.3f), ("_disableUntilSequenceComplete", new Behaviour[] { movement, contact }));
+            prefab.Add<OutlineOnTarget>(("_target", enemy), ("_outline", sprite.gameObject.Add<JumpFloodOutlineTarget>()));
+            prefab.Add<BindHealthBar>(("_damageable", enemy));
+            prefab.Add<ShowDamageNumbers>(("_damageable", enemy));
+            return enemy;
+        }
+
+        static EnemyHealthBar HealthBarPrefab()
+        {
+            var prefab = Make.Prefab("Enemy Health Bar", typeof(RectTransform));
+            var slider = Make.UI("Bar", prefab.transform).Add<Slider>();
+            return prefab.Add<EnemyHealthBar>(("_slider", slider), ("_text", Make.Text("Health", prefab.transform)));
+        }
+
+        static VFXSprite Telegraph(string name)
+        {
+            var prefab = Make.Prefab(name);
+            var renderer = prefab.Add<SpriteRenderer>();
+            renderer.sprite = Make.Sprite(name);
+            return prefab.Add<VFXSprite>(("_spriteRenderer", renderer));
+        }
+
+        // A goo stream: shoots out of its opening to the far wall, lingers, retracts, hurting what stands in it.
+        static Hazard GooStreamPrefab()
+        {
+            var prefab = Make.Prefab("Goo Stream");
+            prefab.layer = HazardLayer;
+            var hazard = prefab.Add<Hazard>();
+            var box = prefab.Add<BoxCollider2D>();
+            box.isTrigger = true;
+            var sprites = new[] { Make.Sprite("Goo 1"), Make.Sprite("Goo 2") };
+            prefab.Add<GooStreamBehaviour>(("_hazard", hazard), ("_collider", box), ("_startSprites", sprites), ("_endSprites", sprites),
+                ("_beam", Sprite("Beam", prefab.transform, Vector3.zero)), ("_end", Sprite("End", prefab.transform, Vector3.zero)),
+                ("_start", Sprite("Start", prefab.transform, Vector3.zero)), ("_closingCap", Sprite("Cap", prefab.transform, Vector3.zero)),
+                ("_scaleUpDuration", 0.4f), ("_lingerDuration", 1.5f), ("_scaleDownDuration", 0.4f));
+            prefab.Add<DealDamageOnTriggerStay>(("damageableLayers", (LayerMask)HazardDamage), ("enemyDamage", 0.2f));
+            return hazard;
+        }
+
+        // A snatcher plant: lunges its head at the player near it, biting what the head meets; released after its death feedback.
+        static Hazard SnatcherPlantPrefab()
+        {
+            var prefab = Make.Prefab("Snatcher Plant");
+            prefab.layer = HazardLayer;
+            var hazard = prefab.Add<Hazard>(("_applySpawnRotation", false));
+            var body = prefab.Add<CircleCollider2D>();
+            body.isTrigger = true;
+            var health = prefab.Add<DamageableMono>(("<MainCollider>k__BackingField", body), ("<MaxHealth>k__BackingField", 4f));
+            var detectionObject = Make.Object("Detection", prefab.transform);
+            var detection = detectionObject.Add<CircleCollider2D>();
+            detection.radius = 3f;
+            detection.isTrigger = true;
+            var head = Make.Object("Head", prefab.transform);
+            head.layer = PlantHeadLayer;
+            head.transform.localPosition = new Vector3(0.3f, 0.5f);
+            var headCollider = head.Add<CircleCollider2D>();
+            headCollider.radius = 0.45f;
+            headCollider.isTrigger = true;
+            var bite = head.Add<DealDamageOnTriggerEnter>(("damageableLayers", (LayerMask)HazardDamage), ("enemyDamage", 3f));
+            Sprite("Mouth", head.transform, Vector3.zero);
+            var audio = Make.Object("Audio", prefab.transform);
+            var plant = prefab.Add<SnatcherPlantBehaviour>(("_detectionCollider", detection), ("_hitCollider", headCollider), ("_hitDamage", bite),
+                ("_hazardTelegraphFeedback", Make.Object("Telegraph Feedback", prefab.transform).Add<MMF_Player>()),
+                ("_attackSpeed", 8f), ("_retractTime", 0.3f), ("_attackDelay", 0.1f), ("_retractDelay", 0.2f), ("_chargeUpTime", new MinMax(0.4f, 1.2f)),
+                ("_stemVisual", Sprite("Stem", prefab.transform, Vector3.zero).transform), ("_openMouthSprite", Make.Sprite("Open Mouth")),
+                ("_killable", health), ("_biteAudioSource", audio.Add<AudioSource>()), ("_lungeAudioSource", audio.AddComponent<AudioSource>()));
+            detectionObject.Add<SetTargetOnTriggerEnter>(("_setTarget", plant));
+            prefab.Add<CarnivorousPlantAvoidanceSource>(("detectionCollider", detection), ("damageable", health), ("avoidanceRadius", 4f), ("hardRadius", 1.5f));
+            prefab.Add<ReleaseHazardAfterDeathFeedback>(("_hazard", hazard), ("_killable", health), ("_extraDelay", 0.5f));
+            return hazard;
+        }
+
+        // A seed: flies from the turret and hurts the first thing it hits.
+        static Hazard SeedPrefab()
+        {
+            var prefab = Make.Prefab("Seed");
+            prefab.layer = HazardLayer;
+            var hazard = prefab.Add<Hazard>();
+            prefab.Add<CircleCollider2D>().isTrigger = true;
+            var damage = prefab.Add<DealDamageOnTriggerEnter>(("damageableLayers", (LayerMask)HazardDamage), ("enemyDamage", 2f));
+            prefab.Add<LimitHitCount>(("_maxHitCount", 1u), ("_dealDamageOnTrigger", damage), ("_hazard", hazard));
+            Sprite("Sprite", prefab.transform, Vector3.zero);
+            return hazard;
+        }
+
+        // A seed turret on the left wall, fired by the pressure plate in front of it, which rests for its cooldown after each shot.
+        static void SeedTurret(Transform dungeon)
+        {
+            var turret = Make.Object("Seed Turret", dungeon);
+            turret.transform.localPosition = new Vector3(-15f, 0f);
+            var fire = turret.Add<FireProjectileHazard>(("_projectile", SeedPrefab()), ("_telegraph", Telegraph("Seed Marker")), ("_telegraphDuration", 0.3f), ("_velocity", 8f));
+            var plate = Make.Object("Pressure Plate", turret.transform);
+            plate.transform.localPosition = new Vector3(4f, 0f);
+            plate.Add<BoxCollider2D>().isTrigger = true;
+            var pressurePlate = plate.Add<PressurePlate>(("_fireProjectile", fire));
+            plate.Add<PressurePlateCooldown>(("_pressurePlate", pressurePlate), ("_cooldown", 3f), ("_mmfCooldownFeedback", plate.Add<MMF_Player>()));
+            plate.Add<ScalePulse>();
+            var visuals = turret.Add<ChangeVisualsBasedOnWallDirection>(("_parentHazard", turret.transform), ("_pressurePlate", plate.transform),
+                ("_spriteRenderer", Sprite("Turret", turret.transform, Vector3.zero)),
+                ("_upperWallSprite", Make.Sprite("Turret Up")), ("_leftWallSprite", Make.Sprite("Turret Left")), ("_rightWallSprite", Make.Sprite("Turret Right")));
+            turret.Add<MoveToLevelBorder>(("_changeVisualsBasedOnWallDirection", visuals));
+        }
+
+        static Transform SewerOpening(GameObject hazards, string name, Vector3 position, Quaternion rotation)
+        {
+            var point = Spot(hazards, name, position);
+            point.rotation = rotation;
+            var light = Make.Object("Sewer Light", point);
+            var audio = Make.Object("Audio", light.transform);
+            light.Add<SewerLightController>(("_light", light.Add<Light2D>()), ("_emergeAudioSource", audio.Add<AudioSource>()), ("_eruptionAudioSource", audio.AddComponent<AudioSource>()));
+            return point;
+        }
+
+        static Transform Spot(GameObject parent, string name, Vector3 position)
+        {
+            var spot = Make.Object(name, parent.transform).transform;
+            spot.localPosition = position;
+            return spot;
+        }
+
+        static SpriteRenderer Sprite(string name, Transform parent, Vector3 position)
+        {
+            var go = Make.Object(name, parent);
+            go.transform.localPosition = position;
+            var renderer = go.Add<SpriteRenderer>();
+            renderer.sprite = Make.Sprite(name);
+            return renderer;
+        }
+
+        // A RectangleSpawnArea around the room's centre, between its inner and outer rectangles.
+        internal static RectangleSpawnArea SpawnArea(GameObject go, RectangleSpawnArea.Rectangle rectangle)
+        {
+            var area = go.Add<RectangleSpawnArea>();
+            object config = typeof(RectangleSpawnArea).GetField("_spawnArea", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(area);
+            Host.SetField(config, "spawnRect", rectangle);
+            Host.SetField(config, "_count", 16);
+            Host.SetField(area, "_spawnArea", config);
+            return area;
+        }
+    }
+
+    // Prints what the enemies and hazards do as the frames run: spawns in waves, hits dealt by enemies and hazards, pressure plates firing.
+    public sealed class EnemyReport : MonoBehaviour
+    {
+        readonly HashSet<Object> _seen = new();
+        readonly HashSet<BasicEnemy> _alive = new();
+        readonly List<string> _spawned = new();
+        readonly Dictionary<(Object, object), float> _lastHit = new();
+        static bool s_Hooked;
+
+        void Awake()
+        {
+            if (s_Hooked) return;
+            s_Hooked = true;
+            IKillable.OnDeathStatic += killable => Report.Line(killable switch
+            {
+                BasicEnemy enemy => $"{Play.Name(enemy)} died at {Play.At(enemy.transform)}",
+                Component component => $"{component.name.Replace("(Clone)", "")} died at {Play.At(component.transform)}",
+                _ => "something died",
+            });
+            RunManager.BossAboutToDie += () => Report.Line($"the boss is about to die: its explosion clears the room, {Play.Alive().Count(e => e.CurrentHP <= 0f && e.Data != Content.Boss)} enemies caught");
+            RunManager.BossDeath += () => Report.Line("the boss died");
+        }
+
+        void LateUpdate()
+        {
+            if (!EnemyManager.Instance) return;
+            _spawned.Clear();
+            foreach (var enemy in Play.Alive())
+            {
+                if (_alive.Add(enemy)) _spawned.Add($"{Play.Name(enemy)} {Play.At(enemy.transform)}{(enemy.Data == Content.Boss ? $" with {enemy.MaxHealth:0} hp" : "")}");
+                if (!_seen.Add(enemy)) continue;
+                enemy.GetComponent<DealDamageOnTrigger>().DamageDealt += target => Hit(enemy, "bumped into", target);
+            }
+            _alive.RemoveWhere(e => !e || !e.IsActive);
+            if (_spawned.Count > 0) Report.Line($"{_spawned.Count} enem{(_spawned.Count == 1 ? "y" : "ies")} spawned: {string.Join(", ", _spawned)}; {_alive.Count} alive");
+
+            if (!HazardSpawner.Instance) return;
+            foreach (var hazard in HazardSpawner.Instance.GetComponentsInChildren<Hazard>())
+            {
+                if (!_seen.Add(hazard)) continue;
+                Report.Line($"{Play.Name(hazard)} appeared at {Play.At(hazard.transform)}");
+                foreach (var damage in hazard.GetComponentsInChildren<DealDamageOnTrigger>(true))
+                    damage.DamageDealt += target => Hit(hazard, "hit", target);
+            }
+            foreach (var plate in FindObjectsByType<PressurePlate>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+                if (_seen.Add(plate)) plate.ProjectileFired += () => Report.Line("the pressure plate fires a seed from the turret");
+        }
+
+        // A hit, once a second for the same pair (damage-on-stay hits every physics step).
+        void Hit(Component source, string verb, IDamageable target)
+        {
+            if (_lastHit.TryGetValue((source, target), out float last) && Time.time - last < 1f) return;
+            _lastHit[(source, target)] = Time.time;
+            Report.Line($"{Play.Name(source)} {verb} {Play.Name(target)}");
         }
     }
 
     // The example's scripted play of this part, printed as it happens.
     public static partial class Play
     {
+        public static IEnumerable<BasicEnemy> Alive() => EnemyManager.Instance ? EnemyManager.Instance.ActiveEnemies.ToArray() : new BasicEnemy[0];
+        public static string Name(object o) => o switch
+        {
+            BasicEnemy enemy when enemy.Data => enemy.Data.name,
+            PlayerManager => "the player",
+            Component component => component.name.Replace("(Clone)", ""),
+            _ => o?.ToString(),
+        };
+        public static string At(Transform t) => $"({t.position.x:0.0}, {t.position.y:0.0})";
+
         public static void Enemies()
         {
+            var run = RunManager.Instance;
+            if (!run.RoundInProgress) { Report.Line("enemies: the run is over already"); return; }
+            Report.Line($"room {run.CurrentLevelIndex + 1}: {Alive().Count()} enemies alive, spawned in waves inside the border {Content.Room.min}-{Content.Room.max}");
+
+            // An enemy accelerates to its speed along its way; the border keeps it in and turns it back at the walls.
+            var enemy = Alive().FirstOrDefault(e => e.CurrentHP > 0f);
+            if (enemy)
+            {
+                var movement = enemy.GetComponent<EnemyMovement>();
+                Vector2 from = enemy.transform.position;
+                Host.RunSeconds(1f);
+                Vector2 to = enemy.transform.position;
+                Report.Line($"{Name(enemy)} moves {(to - from).magnitude:0.0} in 1s along ({movement.CurrentMoveDirection.x:0.00}, {movement.CurrentMoveDirection.y:0.00}), speed {enemy.Rigidbody.linearVelocity.magnitude:0.0} of its {enemy.Data.MovementData.baseSpeed:0.0}, inside the border: {Content.Room.Contains(to)}");
+            }
+
+            // The chef walks onto the pressure plate in front of the seed turret, off it and on again during its cooldown, and once more after it.
+            // The turret shoots toward the cursor: it points at an enemy off the plate's line, or up.
+            var plate = Object.FindAnyObjectByType<PressurePlate>(FindObjectsInactive.Include);
+            Vector2 turret = plate.transform.parent.position;
+            var mark = Alive().Select(e => (Vector2)e.transform.position).Where(p => Vector2.Dot((p - turret).normalized, Vector2.right) < 0.85f).DefaultIfEmpty(turret + new Vector2(0f, 6f)).First();
+            PointCursorAt(mark);
+            Report.Line($"the cursor points the turret at {mark}");
+            int fired = 0;
+            plate.ProjectileFired += Fired;
+            Walk(plate.transform.position + new Vector3(2f, 0f));
+            Walk(plate.transform.position);
+            Host.RunSeconds(0.5f);
+            Walk(plate.transform.position + new Vector3(2f, 0f));
+            Walk(plate.transform.position);
+            Report.Line($"on and off the plate within its cooldown: {fired} seed(s) fired, plate armed: {plate.enabled}");
+            Host.RunUntil(() => plate.enabled, 60 * 5);
+            Walk(plate.transform.position + new Vector3(2f, 0f));
+            Walk(plate.transform.position);
+            Host.RunSeconds(0.5f);
+            Report.Line($"after the cooldown: {fired} seed(s) fired");
+            plate.ProjectileFired -= Fired;
+
+            // The fight goes on: the weapons strike, hazards erupt; an enemy the weapons miss is struck through IDamageable.
+            int deaths = 0;
+            IKillable.OnDeathStatic += Count;
+            Host.RunSeconds(4f);
+            var target = Alive().FirstOrDefault(e => e.CurrentHP > 0f && e.Data != Content.Boss);
+            if (deaths == 0 && target)
+            {
+                Report.Line($"hitting {Name(target)} for {target.CurrentHP:0} through IDamageable");
+                ((IDamageable)target).TakeDamage(target.CurrentHP, null);
+                Host.RunSeconds(1f);
+            }
+            IKillable.OnDeathStatic -= Count;
+            var enemies = Alive().ToArray();
+            Report.Line($"after the fight: {deaths} died, {enemies.Length} alive, all inside the border: {enemies.All(e => Content.Room.Contains(e.transform.position))}; run in progress: {run.RoundInProgress}");
+
+            void Count(IKillable killable) { if (killable is BasicEnemy) deaths++; }
+            void Fired() => fired++;
+        }
+
+        // Moves the mouse to the screen point where the main camera shows the world point.
+        static void PointCursorAt(Vector2 world)
+        {
+            var camera = Camera.main;
+            float h = camera.orthographicSize, w = h * Screen.width / Screen.height;
+            var d = world - (Vector2)camera.transform.position;
+            Mouse.current.position.SetValue(new Vector2((d.x / w + 1f) * 0.5f * Screen.width, (d.y / h + 1f) * 0.5f * Screen.height));
+        }
+
+        // Holds the arrow keys toward a point until the player stands on it.
+        static void Walk(Vector2 to)
+        {
+            var player = PlayerManager.Instance.transform;
+            (Key key, bool on)[] Keys(Vector2 d) => new[] { (Key.D, d.x > 0.2f), (Key.A, d.x < -0.2f), (Key.W, d.y > 0.2f), (Key.S, d.y < -0.2f) };
+            Host.RunUntil(() =>
+            {
+                var keys = Keys(to - (Vector2)player.position);
+                foreach (var (key, on) in keys) Keyboard.current.SetKey(key, on);
+                return keys.All(k => !k.on) || !RunManager.Instance.RoundInProgress;
+            }, 60 * 10);
+            foreach (var (key, _) in Keys(Vector2.zero)) Keyboard.current.SetKey(key, false);
         }
     }
 }

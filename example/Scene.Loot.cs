@@ -1,27 +1,299 @@
+using System;
+using System.Linq;
+using AYellowpaper.SerializedCollections;
+using JalteRio.ChefKnight;
+using JalteRio.ChefKnight.Economy;
+using JalteRio.ChefKnight.Progression;
+using JalteRio.ChefKnight.UI;
+using JalteRio.ChefKnight.Visuals;
+using JalteRio.Utils;
+using MoreMountains.Feedbacks;
+using TMPro;
 using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.Localization.Settings;
+using UnityEngine.UI;
+using DropProfile = JalteRio.ChefKnight.Economy.DropLoot.DropProfile;
+using Object = UnityEngine.Object;
 
 namespace ChefKnight.Example
 {
     // J9 and J10, loot, pickups, wallet and inventories: scene objects, assets and prefabs.
     public static partial class GameScene
     {
+        public static GameObject KitchenWallet { get; private set; }
+
         static void BuildLoot(GameObject systems)
         {
+            var pickups = Make.Object("Pickups");
+            pickups.Add<PickupsManager>(("_resourceDropPrefab", Content.ResourceDrop), ("_pickupSound", pickups.Add<MMF_Player>()));
+            if (!Object.FindFirstObjectByType<VFXPool>()) Make.Object("VFX Pool").Add<VFXPool>();
+
+            // The run's HUD and death-screen banks, and the kitchen's view of the wallet.
+            foreach (var bank in Object.FindObjectsByType<ResourceBankViewer>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+                if (bank.name is "HUD Bank" or "Death Screen Bank") Slots(bank);
+            KitchenWallet = Make.UI("Kitchen Wallet", Kitchen.transform);
+            KitchenWallet.Add<ViewPlayerInventory>(("_viewer", Slots(KitchenWallet.Add<ResourceBankViewer>())));
+            var golden = Make.Text("Golden Counter", Canvas.transform);
+            golden.gameObject.Add<GoldenCounter>(("counterText", golden));
+            Play.HookLoot();
+        }
+
+        static ResourceBankViewer Slots(ResourceBankViewer bank)
+        {
+            var slots = new ViewAbleCollection<InventorySlotViewer, LayoutGroup, InventorySlotHandle>();
+            Host.SetField(slots, "_prefab", Content.InventorySlot);
+            Host.SetField(slots, "_container", bank.gameObject.Add<HorizontalLayoutGroup>());
+            return bank.Set("_resourceViews", slots);
         }
     }
 
     public static partial class Content
     {
+        public static Resource Tomato { get; private set; }
+        public static Resource Cheese { get; private set; }
+        public static Resource Pepper { get; private set; }
+        public static Resource Gold { get; private set; }
+        public static Resource Gem { get; private set; }
+        public static Resource Crown { get; private set; }
+        public static DropLootAnimation DropLaunch { get; private set; }
+        public static ResourceDrop ResourceDrop { get; private set; }
+        public static InventorySlotViewer InventorySlot { get; private set; }
+        public static GameObject GemChest { get; private set; }
+        public static GameObject RecipeScroll { get; private set; }
+
+        public const int PickupLayer = 10;
+
         static void LootContent(GameObject dungeon)
         {
+            Tomato = Resource("Tomato", ResourceType.Ingredient, BiomeId.Meadow);
+            Cheese = Resource("Cheese", ResourceType.Ingredient, BiomeId.Meadow);
+            Pepper = Resource("Pepper", ResourceType.Feild, BiomeId.Meadow);
+            Gold = Resource("Gold", ResourceType.Gold, BiomeId.None);
+            Gem = Resource("Gem", ResourceType.SecondaryCurrency, BiomeId.None);
+            Crown = Resource("Crown", ResourceType.Tickets, BiomeId.Meadow);
+            DropLaunch = Host.CreateAsset<DropLootAnimation>("Drop Launch", a => a.Set("_launch", new DropLootAnimation.LaunchSettings
+            {
+                delay = 0.05f, directionRandomRange = 60, distance = new MinMax(0.5f, 1.5f), duration = new MinMax(0.2f, 0.4f), ease = LitMotion.Ease.OutQuad,
+            }));
+
+            // The player picks up what lands within its pickup range; gem chests and spice bags come with the first skills' stats.
+            var stats = BaseStats.Stats;
+            stats.player.pickupRange = 2.5f;
+            stats.player.gemChestUnlocked = 1;
+            stats.chests.guaranteedExtraRoom1 = stats.chests.guaranteedExtraRoom2 = 1;
+            stats.resourceBags = new Stats.ResourceBags { bagsAtLevelStart = 1, bagsPerWave = 1, bagSpawnInterval = 8, maxBags = 2 };
+            BaseStats.Set("_stats", stats);
+            Biomes.Set("_biomeConfigs", Biomes.Select(b => { b.spiceDrop ??= Pepper; return b; }).ToArray());
+
+            // Enemies drop ingredients; the boss gives the round its biome's token (the first of its drops).
+            foreach (var enemy in Object.FindObjectsByType<EnemyData>(FindObjectsSortMode.InstanceID))
+            {
+                if (enemy.Drops.IsEmpty) enemy.Set("_drops", enemy == Boss ? new[] { Profile(Crown, 1, 1) } : new[] { Profile(Tomato, 1, 2), Profile(Cheese, 1, 1, 0.5f) });
+                var prefab = enemy.EnemyPrefab;
+                if (!prefab || prefab.GetComponent<DropLootEnemy>() || prefab.GetComponent<DropLootBoss>()) continue;
+                if (enemy == Boss) prefab.gameObject.Add<DropLootBoss>(("_enemy", prefab), ("_animation", DropLaunch));
+                else prefab.gameObject.Add<DropLootEnemy>(("_enemy", prefab), ("_animation", DropLaunch));
+            }
+
+            var drop = Make.Prefab("Resource Drop", typeof(SpriteRenderer), typeof(CircleCollider2D), typeof(TrailRenderer));
+            drop.layer = PickupLayer;
+            var dropCollider = drop.GetComponent<CircleCollider2D>();
+            dropCollider.isTrigger = true;
+            dropCollider.radius = 0.3f;
+            ResourceDrop = drop.Add<ResourceDrop>(("_spriteRenderer", drop.GetComponent<SpriteRenderer>()), ("_collider", dropCollider), ("_trailRenderer", drop.GetComponent<TrailRenderer>()));
+
+            var slot = Make.Prefab("Inventory Slot");
+            InventorySlot = slot.Add<InventorySlotViewer>(("_count", Child<TextMeshProUGUI>(slot, "Count")), ("_icon", Child<Image>(slot, "Icon")));
+
+            PlayerPickup();
+            LootRoom(dungeon);
+        }
+
+        static Resource Resource(string name, ResourceType type, BiomeId biome)
+        {
+            LocalizationSettings.AddString("UI", "Resource." + name, "en", name);
+            return Define<Resource>(name, r => r.Set("<DisplayName>k__BackingField", Make.String("Resource." + name)).Set("<Type>k__BackingField", type).Set("_biome", biome));
+        }
+
+        public static DropProfile Profile(Resource resource, int min, int max, float chance = 1f) =>
+            new() { resource = resource, amount = new MinMaxInt(min, max), spawnChance = chance };
+
+        static T Child<T>(GameObject parent, string name, params Type[] components) where T : Component
+        {
+            var child = Make.Prefab(name, components);
+            child.transform.SetParent(parent.transform, false);
+            return child.GetComponent<T>() ?? child.AddComponent<T>();
+        }
+
+        // The player's pickup range: a scan of the pickup layer each physics step, the pan flip and its rising sound.
+        static void PlayerPickup()
+        {
+            var pan = Make.Prefab("Pickup Pan", typeof(Animation));
+            var panVfx = pan.Add<VFXAnimation>(("_animation", pan.GetComponent<Animation>()));
+            var range = Child<CircleCollider2D>(Player.gameObject, "Pickup Range");
+            range.isTrigger = true;
+            var sound = range.gameObject.Add<RisingInteractionSoundController>(("_audioClip", Make.Clip("Pan")));
+            var manager = range.gameObject.Add<PlayerPickupManager>(("PICKUP_ABLE_LAYER", (LayerMask)(1 << PickupLayer)), ("_pickupPanPrefab", panVfx), ("_pickupPanSoundController", sound));
+            range.gameObject.Add<PickupCollider>(("_pullCollider", range), ("playerPickupManager", manager),
+                ("_thingsToPull", PickupCollider.PullMask.Pickups | PickupCollider.PullMask.PickupsWorlds), ("_scanLayerMask", (LayerMask)(1 << PickupLayer)));
+        }
+
+        // The room's loot: gem chests and the recipe scroll, spice bags, and the pot the pickups fly into.
+        static void LootRoom(GameObject dungeon)
+        {
+            GemChest = Make.Prefab("Gem Chest", typeof(SpriteRenderer), typeof(CircleCollider2D));
+            var chestCollider = GemChest.GetComponent<CircleCollider2D>();
+            chestCollider.isTrigger = true;
+            var chest = GemChest.Add<DamageableMono>(("<MainCollider>k__BackingField", chestCollider), ("<MaxHealth>k__BackingField", 10f));
+            GemChest.Add<DisableOnDeath>(("_killable", chest), ("_toDisable", new Behaviour[] { chestCollider }));
+            GemChest.Add<DropLootKillable>(("_killable", chest), ("_animation", DropLaunch), ("_drops", new[] { Profile(Gem, 3, 6) }),
+                ("_overrideResourceAmountFromChestStats", true), ("_overrideResource", Gem), ("_compressOverrideResourceVisualDrops", true));
+
+            var scroll = RecipeScroll = Make.Prefab("Recipe Scroll", typeof(CircleCollider2D));
+            var scrollCollider = scroll.GetComponent<CircleCollider2D>();
+            scrollCollider.isTrigger = true;
+            scroll.Add<RecipeScrollPickup>(("_collider", scrollCollider), ("_playerLayer", (LayerMask)(1 << Player.gameObject.layer)));
+
+            var bag = Make.Prefab("Spice Bag", typeof(SpriteRenderer), typeof(CircleCollider2D), typeof(MMF_Player));
+            bag.GetComponent<CircleCollider2D>().isTrigger = true;
+            var resourceBag = bag.Add<ResourceBag>(("<Collider>k__BackingField", bag.GetComponent<CircleCollider2D>()), ("playerLayer", (LayerMask)(1 << Player.gameObject.layer)),
+                ("MMF_OnSpawn", bag.GetComponent<MMF_Player>()), ("MMF_OnPickUp", bag.GetComponent<MMF_Player>()));
+            bag.Add<ResourceBagDropLoot>(("resourceBag", resourceBag), ("_animation", DropLaunch), ("_useCurrentBiomeSpiceDrop", true), ("_drops", new[] { Profile(Pepper, 2, 3) }));
+
+            var loot = Child<Transform>(dungeon, "Loot").gameObject;
+            var area = Child<RectangleSpawnArea>(loot, "Loot Area");
+            var config = Activator.CreateInstance(typeof(RectangleSpawnArea).GetNestedType("RectangleSpawnAreaConfig", System.Reflection.BindingFlags.NonPublic));
+            Host.SetField(config, "spawnRect", new RectangleSpawnArea.Rectangle { widthInternal = 2, heightInternal = 2, widthExternal = 6, heightExternal = 3.5f });
+            Host.SetField(config, "_count", 16);
+            area.Set("_spawnArea", config);
+            Child<Transform>(loot, "Gem Chests").gameObject.Add<GemChestSpawner>(("_gemChestPrefab", GemChest), ("_recipeScrollPrefab", scroll), ("_spawnArea", area));
+            Child<Transform>(loot, "Spice Bags").gameObject.Add<ResourceBagSpawner>(("_resourceBagPrefab", resourceBag), ("BagResource", Pepper), ("_spawnArea", area),
+                ("_MMF_OnPickupGlobal", Child<MMF_Player>(loot, "Bag Pickup Feedback")));
+            var pot = Child<PotPickupManager>(loot, "Pot");
+            pot.transform.localPosition = new Vector3(0, 5, 0);
+        }
+
+        // Every content definition of the example, resolvable by its id (as the save loads items).
+        static partial void Register(ContentLookup lookup)
+        {
+            var all = new SerializedDictionary<Hash128, ContentDefinition>();
+            foreach (var content in Object.FindObjectsByType<ContentDefinition>(FindObjectsSortMode.InstanceID))
+                if (content.Id != default) all[content.Id] = content;
+            lookup.Set("_lookup", all);
         }
     }
 
     // The example's scripted play of this part, printed as it happens.
     public static partial class Play
     {
+        static bool s_LootHooked;
+
+        public static void HookLoot()
+        {
+            if (s_LootHooked) return;
+            s_LootHooked = true;
+            PlayerPickupManager.OnPickUpStatic += p => { if (p is ResourceDrop d) Report.Line($"picked up {d.Amount} {d.Resource.name}: it reached the pot"); };
+            RunManager.OnGainResource += round => Report.Line($"round resources: {Describe(round)}");
+            ResourceBag.OnBagPickUpStatic += () => Report.Line("spice bag picked up");
+            IKillable.OnDeathStatic += k => { if (k is DamageableMono chest && chest.GetComponent<DropLootKillable>()) Report.Line($"gem chest broken at {Pos(chest.transform)}"); };
+            RunManager.OnLevelStarted += () =>
+            {
+                var scroll = Object.FindFirstObjectByType<RecipeScrollPickup>();
+                if (scroll) Report.Line($"a recipe scroll lies at {Pos(scroll.transform)}");
+            };
+            GameManager.OnGameplayScreenClosed += () => Report.Line($"wallet in the kitchen: {Describe(PlayerInventory.Instance)}");
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += (scene, _) =>
+            {
+                if (scene.buildIndex == 1) Report.Line($"wallet from the save: {Describe(PlayerInventory.Instance)}");
+            };
+        }
+
+        public static string Describe(in Inventory<ItemUnion> inventory)
+        {
+            var items = inventory.Where(s => s.stacks > 0 && s.obj).Select(s => $"{s.stacks} {(s.obj.IsResource ? s.obj.resource.name : s.obj.ToString())}").ToArray();
+            return items.Length == 0 ? "empty" : string.Join(", ", items);
+        }
+
+        static string Pos(Transform t) => $"({t.position.x:0.0}, {t.position.y:0.0})";
+
+        // What a bank view shows: the icon and count of each of its active slots.
+        public static string Shows(ResourceBankViewer bank)
+        {
+            var slots = bank.GetComponentsInChildren<InventorySlotViewer>().Select(v => $"{v.GetComponentInChildren<TextMeshProUGUI>().text} {v.IconSprite?.name}").ToArray();
+            return slots.Length == 0 ? "nothing" : string.Join(", ", slots);
+        }
+
+        // The drops lying in the room, not yet picked up, away from the exit door (which would end the room).
+        public static ResourceDrop[] DropsOnTheFloor() => PickupsManager.Instance.Values.OfType<ResourceDrop>()
+            .Where(d => d && d.IsActive && !d.Grabbed && d.transform.position.y < 3.5f).ToArray();
+
+        // Walks the player (by the keyboard) until it is within reach of the target.
+        public static bool WalkTo(Func<Vector2> target, float reach, int maxFrames)
+        {
+            var keyboard = Keyboard.current;
+            bool arrived = Host.RunUntil(() =>
+            {
+                var delta = target() - (Vector2)PlayerManager.Instance.transform.position;
+                keyboard.SetKey(Key.D, delta.x > 0.2f); keyboard.SetKey(Key.A, delta.x < -0.2f);
+                keyboard.SetKey(Key.W, delta.y > 0.2f); keyboard.SetKey(Key.S, delta.y < -0.2f);
+                return delta.magnitude <= reach;
+            }, maxFrames);
+            foreach (var key in new[] { Key.W, Key.A, Key.S, Key.D }) keyboard.SetKey(key, false);
+            return arrived;
+        }
+
+        // Walks to the nearest drops until they are in the pickup range, and lets them fly to the pot.
+        static void CollectDrops(int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                var player = (Vector2)PlayerManager.Instance.transform.position;
+                var drop = DropsOnTheFloor().OrderBy(d => ((Vector2)d.transform.position - player).sqrMagnitude).FirstOrDefault();
+                if (!drop) break;
+                WalkTo(() => drop.transform.position, 1f, 90);
+            }
+            Host.RunSeconds(1f);
+        }
+
         public static void Loot()
         {
+            var run = RunManager.Instance;
+            Report.Line($"wallet: {Describe(PlayerInventory.Instance)}; this round: {Describe(run.ResourcesCollectedInRound)}");
+
+            var player = PlayerManager.Instance.transform;
+            var enemy = EnemyManager.Instance.ActiveEnemies.ToArray().Where(e => e.CurrentHP > 0f)
+                .OrderBy(e => (e.transform.position - player.position).sqrMagnitude).FirstOrDefault();
+            if (enemy)
+            {
+                Report.Line($"{enemy.Data.name} at {Pos(enemy.transform)} drops {string.Join(" and ", enemy.Data.Drops.ToArray().Select(d => $"{d.amount.min}-{d.amount.max} {d.resource.name} ({d.spawnChance:P0})"))}");
+                WalkTo(() => enemy.transform.position, 2.5f, 120);
+                Host.RunUntil(() => enemy.CurrentHP <= 0f, 120);
+                Host.RunFrames(30);
+            }
+            Report.Line($"on the floor: {string.Join(", ", DropsOnTheFloor().Select(d => $"{d.Amount} {d.Resource.name} {Pos(d.transform)}"))}");
+            CollectDrops(3);
+
+            var chest = Object.FindObjectsByType<DropLootKillable>(FindObjectsSortMode.InstanceID).Select(c => c.GetComponent<DamageableMono>()).FirstOrDefault(c => c.enabled);
+            if (chest)
+            {
+                Report.Line($"gem chest at {Pos(chest.transform)}: walking up to it");
+                WalkTo(() => chest.transform.position, 2f, 120);
+                Host.RunUntil(() => !chest.enabled, 120);
+                Host.RunFrames(30);
+                CollectDrops(3);
+            }
+
+            var bag = ResourceBagSpawner.Instance ? ResourceBagSpawner.Instance.Values.FirstOrDefault(b => b && b.IsActive) : null;
+            if (bag)
+            {
+                Report.Line($"spice bag at {Pos(bag.transform)}: walking onto it");
+                WalkTo(() => bag.transform.position, 0.3f, 120);
+                Host.RunFrames(30);
+                CollectDrops(3);
+            }
+            Report.Line($"wallet: {Describe(PlayerInventory.Instance)}; this round: {Describe(run.ResourcesCollectedInRound)}");
+            Report.Line($"HUD bank shows {Shows(GameObject.Find("HUD Bank").GetComponent<ResourceBankViewer>())}, bags counter {GameObject.Find("Golden Counter").GetComponent<TextMeshProUGUI>().text}; run in progress: {run.RoundInProgress}");
         }
     }
 }

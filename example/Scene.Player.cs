@@ -1,4 +1,13 @@
+using JalteRio.ChefKnight;
+using JalteRio.ChefKnight.IO;
+using JalteRio.ChefKnight.IO.Binding;
+using JalteRio.ChefKnight.Visuals;
+using MoreMountains.Feedbacks;
+using TMPro;
 using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+using static JalteRio.ChefKnight.IO.SettingsData;
 
 namespace ChefKnight.Example
 {
@@ -7,14 +16,338 @@ namespace ChefKnight.Example
     {
         static void BuildPlayer(GameObject systems)
         {
+            // The camera the cursor is read through (the game's main camera, looking at the room).
+            var camera = Make.Object("Main Camera");
+            camera.tag = "MainCamera";
+            camera.transform.position = new Vector3(0f, 0f, -10f);
+            camera.Add<Camera>().orthographicSize = 9f;
+
+            // The pools and the lookup the weapons hit through.
+            PlayerReport.Hook();
+            systems.Add<ColliderDamageableLookup>();
+            systems.Add<ProjectileSpawner>();
+            systems.Add<VFXPool>();
+            Make.Object("Damage Numbers", Canvas.transform).Add<DamageNumberSpawner>(("_prefab", Content.DamageNumber));
+
+            // HUD: the hearts and the two cooldown icons.
+            var hearts = Make.UI("Hearts", Canvas.transform).Add<HorizontalLayoutGroup>();
+            Make.UI("Health Bar", Canvas.transform).Add<PlayerHealthBar>(("_heartsContainer", hearts), ("_heartPrefab", Content.Heart),
+                ("_heartFull", Make.Sprite("Heart Full")), ("_heartEmpty", Make.Sprite("Heart Empty")));
+            CooldownIcon("Rolling Pin Icon", WeaponCooldownIndicator.WeaponType.RollingPin);
+            CooldownIcon("Staff Icon", WeaponCooldownIndicator.WeaponType.Staff);
+        }
+
+        static void CooldownIcon(string name, WeaponCooldownIndicator.WeaponType type)
+        {
+            var icon = Make.UI(name, Canvas.transform, active: false);
+            Image Part(string part) => Make.UI(part, icon.transform).Add<Image>();
+            icon.Add<WeaponCooldownIndicator>(("_fillImage", Part("Fill")), ("_backgroundImage", Part("Background")), ("_borderImage", Part("Border")),
+                ("_iconImage", Part("Icon")), ("_lockImage", Part("Lock")), ("_inputImage", Part("Input")),
+                ("_cooldownOverFeedback", icon.Add<MMF_Player>()), ("_readyLoopFeedback", Make.UI("Ready Loop", icon.transform).Add<MMF_Player>()),
+                ("_displayLocked", true), ("_weaponType", type));
+            icon.SetActive(true);
+        }
+    }
+
+    public static partial class Content
+    {
+        public static ThrownProjectile Knife { get; private set; }
+        public static RollingPinProjectile RollingPin { get; private set; }
+        public static ArcAoEProjectile Hammer { get; private set; }
+        public static DamageNumber DamageNumber { get; private set; }
+        public static Image Heart { get; private set; }
+
+        static void PlayerContent()
+        {
+            Knife = KnifePrefab();
+            RollingPin = RollingPinPrefab();
+            Hammer = HammerPrefab();
+            DamageNumber = DamageNumberPrefab();
+            Heart = Make.Prefab("Heart").Add<Image>();
+
+            var player = Make.Prefab("Player", typeof(Rigidbody2D), typeof(CircleCollider2D), typeof(Animator));
+            player.tag = "Player";
+            var body = player.GetComponent<Rigidbody2D>();
+            var collider = player.GetComponent<CircleCollider2D>();
+            collider.radius = 0.4f;
+            var sprite = Make.Object("Sprite", player.transform).Add<SpriteRenderer>();
+            sprite.sprite = Make.Sprite("Chef");
+            var health = player.Add<PlayerHealthManager>(("_onDamageFeedback", Feedback("Damage Feedback", player)), ("_onDeathFeedback", Feedback("Death Feedback", player)));
+            var movement = player.Add<PlayerMovement>(("animator", player.GetComponent<Animator>()), ("spriteRenderer", sprite));
+            player.Add<BindSettingToMouseMovement>(("_setting", SettingBool.MoveToCursor), ("_playerMovement", movement));
+            player.Add<BindSettingToAimAtMovement>(("_setting", SettingBool.AimAtMovementDirection), ("_playerMovement", movement));
+            player.Add<PlayerFootstepAudio>(("_playerRigidbody", body), ("_footstepClip", Make.Clip("Footstep", 0.2f)));
+            player.Add<PlayerVisualsController>(("_spriteRenderer", sprite));
+            var adrenaline = player.Add<AdrenalineBoostManager>();
+            var statEvents = player.Add<GameplayStatEventManager>();
+
+            // The aim turns toward the cursor or stick (or the movement, by the aim setting); the knife cone and the rolling pin follow it.
+            var aim = Make.Object("Aim", player.transform);
+            aim.Add<CursorAimer2D>(("_playerMovement", movement), ("targetToRotate", aim.transform));
+            aim.Add<DirectionalAimer2D>(("_playerMovement", movement), ("targetToRotate", aim.transform));
+
+            var cone = Make.Object("Knife Cone", aim.transform);
+            var knives = cone.Add<SpawnProjectileOnFire>(("_projectilePrefab", Knife), ("_projectileSpawnPoint", cone.transform));
+            var weapon = cone.Add<MeleeConeWeapon>(("muzzle", cone.transform), ("stats", Host.CreateAsset<MainWeaponHardConfig>("MainWeaponHardConfig")),
+                ("spawnProjectileOnFire", knives));
+            var coneLength = Make.Object("Cone Length", cone.transform);
+            cone.Add<ConeWeaponVisualController>(("_weapon", weapon), ("_coneLengthController", coneLength.transform),
+                ("_coneBackground", Make.Object("Cone", coneLength.transform).Add<SpriteRenderer>()),
+                ("_coneChargeFill", Make.Object("Cone Charge", coneLength.transform).Add<SpriteRenderer>()),
+                ("_attackFeedback", Feedback("Attack Feedback", cone)), ("_throwFeedback", Feedback("Throw Feedback", cone)));
+
+            var pin = Make.Object("Rolling Pin", player.transform);
+            pin.Add<RollingPinThrower>(("_spawnProjectileOnFire", pin.Add<SpawnProjectileOnFire>(("_projectilePrefab", RollingPin), ("_projectileSpawnPoint", aim.transform))),
+                ("_muzzle", aim.transform), ("_fireFeedback", Feedback("Fire Feedback", pin)));
+
+            // The spinning staff: out on the alternate input for its duration, hurting and pulling the enemies it sweeps.
+            var staff = Make.Object("Spinning Staff", player.transform);
+            var staffWeapon = Make.Object("Staff Weapon", staff.transform);
+            var staffCollider = staffWeapon.Add<CircleCollider2D>();
+            staffCollider.isTrigger = true;
+            staffCollider.radius = 1.5f;
+            var staffVisuals = Make.Object("Staff Visuals", staffWeapon.transform);
+            staffVisuals.Add<SpriteRenderer>().sprite = Make.Sprite("Staff");
+            var manager = staff.Add<SpinningStaffCooldownManager>();
+            var staffBehavior = staffWeapon.Add<SpinningStaffWeaponBehavior>(("_manager", manager), ("_collider", staffCollider));
+            var staffVisual = staff.Add<SpinningStaffVisualController>(("_manager", manager), ("_weaponBehavior", staffBehavior), ("_visuals", staffVisuals.transform),
+                ("_animator", staff.Add<Animator>()), ("_extendAnimationTime", 0.2f), ("_retractAnimationTime", 0.2f), ("_loopingWhooshSound", staff.Add<AudioSource>()));
+            manager.Set("_staffWeapon", staffBehavior).Set("_visualController", staffVisual);
+
+            // The hammers, thrown on their fire rate at the cursor and at the toughest enemy near, once the stats unlock them.
+            var hammer = Make.Object("Hammer", player.transform);
+            var hammers = hammer.Add<SpawnProjectileOnFire>(("_projectilePrefab", Hammer));
+            hammer.Add<TargetWeaponCursor>(("spawnProjectileOnFire", hammers));
+            var randomHammer = hammer.Add<TargetWeaponRandom>(("spawnProjectileOnFire", hammers), ("_enemyLayers", (LayerMask)~0), ("_distanceLimit", 6f));
+            var hammerFill = Make.UI("Hammer Charge", hammer.transform).Add<Image>();
+            hammer.Add<BindFireRateToImageFill>(("_attackTimer", randomHammer), ("_image", hammerFill));
+
+            Player = player.Add<PlayerManager>(
+                ("<PlayerHealthManager>k__BackingField", health),
+                ("<Rigidbody>k__BackingField", body),
+                ("<Collider>k__BackingField", collider),
+                ("<PlayerMovement>k__BackingField", movement),
+                ("<GameplayStatEventManager>k__BackingField", statEvents),
+                ("<AdrenalineBoostManager>k__BackingField", adrenaline),
+                ("<MeleeConeWeapon>k__BackingField", weapon));
+            player.GetComponent<PlayerVisualsController>().Set("_playerManager", Player);
+        }
+
+        static MMF_Player Feedback(string name, GameObject parent) => Make.Object(name, parent.transform).Add<MMF_Player>();
+
+        static ThrownProjectile KnifePrefab()
+        {
+            var knife = Make.Prefab("Knife", typeof(Rigidbody2D), typeof(CircleCollider2D));
+            var collider = knife.GetComponent<CircleCollider2D>();
+            collider.isTrigger = true;
+            collider.radius = 0.15f;
+            var visual = Make.Object("Visual", knife.transform);
+            visual.Add<SpriteRenderer>();
+            var projectile = knife.Add<ThrownProjectile>(("_rb", knife.GetComponent<Rigidbody2D>()), ("_visualRoot", visual.transform),
+                ("_originalSprite", Make.Sprite("Knife")), ("_stuckSprite", Make.Sprite("Knife Stuck")), ("_stickDuration", 0.5f), ("_fadeDuration", 0.25f));
+            knife.Add<ProjectileFeedbacks>(("_projectile", projectile), ("_hitFeedback", Feedback("Hit Feedback", knife)));
+            var lightning = Host.CreateAsset<ChainLightningParams>("ChainLightning", p =>
+            {
+                p.chainVFX = VfxPrefab<ChainAnimation>("Lightning Chain");
+                p.normal = new ChainLightningTierVisuals { hitVFX = VfxPrefab<VFXParticleSystem>("Lightning Hit"), chainMaterial = new Material(Shader.Find("Lightning")) };
+                p.lightningSound = Make.Clip("Zap", 0.3f);
+            });
+            knife.Add<ChainLightningOnHit>(("_projectile", projectile), ("_params", lightning));
+            return projectile;
+        }
+
+        static RollingPinProjectile RollingPinPrefab()
+        {
+            var pin = Make.Prefab("Rolling Pin Projectile", typeof(Rigidbody2D), typeof(CircleCollider2D), typeof(CapsuleCollider2D));
+            pin.GetComponent<CircleCollider2D>().isTrigger = true;
+            var scaling = Make.Object("Visual", pin.transform);
+            scaling.Add<SpriteRenderer>().sprite = Make.Sprite("Rolling Pin");
+            return pin.Add<RollingPinProjectile>(("<ProjectileType>k__BackingField", ProjectileType.RollingPin), ("_rb", pin.GetComponent<Rigidbody2D>()),
+                ("_scalingTransform", scaling.transform), ("_nonTriggerCollider", pin.GetComponent<CapsuleCollider2D>()), ("_finalCollisionSound", Make.Clip("Crash", 0.5f)));
+        }
+
+        static ArcAoEProjectile HammerPrefab()
+        {
+            var hammer = Make.Prefab("Hammer Projectile", typeof(Rigidbody2D));
+            var renderer = Make.Object("Visual", hammer.transform).Add<SpriteRenderer>();
+            renderer.sprite = Make.Sprite("Hammer");
+            return hammer.Add<ArcAoEProjectile>(("<ProjectileType>k__BackingField", ProjectileType.Hammer), ("_rb", hammer.GetComponent<Rigidbody2D>()),
+                ("_layersToHit", (LayerMask)~0), ("_renderer", renderer), ("_startScale", 1f), ("_endScale", 1f),
+                ("_impactVfx", VfxPrefab<VFXParticleSystem>("Hammer Impact")), ("_shadowPrefab", VfxPrefab<VFXSprite>("Hammer Shadow")));
+        }
+
+        static T VfxPrefab<T>(string name) where T : VFX
+        {
+            var vfx = Make.Prefab(name);
+            if (typeof(VFXParticleSystem).IsAssignableFrom(typeof(T)))
+                return vfx.Add<T>(("_particleSystem", vfx.Add<ParticleSystem>()));
+            var sprite = vfx.Add<SpriteRenderer>();
+            var result = vfx.Add<T>(("_spriteRenderer", sprite));
+            if (result is ChainAnimation) result.Set("_renderer", (Renderer)sprite);
+            return result;
+        }
+
+        static DamageNumber DamageNumberPrefab()
+        {
+            var number = Make.Prefab("Damage Number");
+            var animation = Host.CreateAsset<FloatingNumberAnimationConfig>("DamageNumberAnimation", a => a.Set("_animation", new FloatingNumberAnimationConfig.Animation
+            {
+                movement = new JalteRio.Utils.MinMax2(new Vector2(-0.2f, 0.5f), new Vector2(0.2f, 0.8f)), maximumScale = 1.3f, duration = 0.6f,
+            }));
+            return number.Add<DamageNumber>(("_text", number.Add<TextMeshProUGUI>()), ("_config", animation));
         }
     }
 
     // The example's scripted play of this part, printed as it happens.
     public static partial class Play
     {
+        // In room 1: walk by the keyboard, aim by the mouse, let the knives fly, take a touch, throw the rolling pin, spin the staff.
         public static void Player()
         {
+            var player = PlayerManager.Instance;
+            var health = player.PlayerHealthManager;
+            var aim = player.transform.Find("Aim");
+            Report.Line($"player at {PlayerAt(player.transform)}, {health.CurrentHealth} hearts, control scheme {InputListener.Instance.CurrentControlScheme}");
+
+            HoldKeys(0.6f, Key.D);
+            Report.Line($"held D for 0.6s: player at {PlayerAt(player.transform)}");
+            HoldKeys(0.6f, Key.W, Key.A);
+            Report.Line($"held W+A for 0.6s: player at {PlayerAt(player.transform)}, moving by {player.PlayerMovement.CurrentMode}");
+
+            AimAt(player.transform.position + new Vector3(-3f, 0f));
+            Host.RunSeconds(0.5f);
+            Report.Line($"cursor 3 left of the player: aim turned to {aim.eulerAngles.z:0} degrees");
+
+            // The knife cone throws at what the cursor points to.
+            var enemy = NearestEnemy(30);
+            if (enemy)
+            {
+                Report.Line($"aiming at {enemy.Data.name} {PlayerAt(enemy.transform)}, {Vector2.Distance(enemy.transform.position, player.transform.position):0.0} away");
+                Host.RunUntil(() => { AimAt(enemy.transform.position); return !enemy.isActiveAndEnabled || enemy.CurrentHP <= 0f; }, 60 * 5);
+            }
+
+            // A touch: walk into an enemy with the aim turned away, then turn on it and step back.
+            int before = health.CurrentHealth;
+            enemy = NearestEnemy(30);
+            if (enemy)
+            {
+                Report.Line($"walking into {enemy.Data.name} {PlayerAt(enemy.transform)} with the aim turned away");
+                Host.RunUntil(() =>
+                {
+                    Vector2 to = enemy.transform.position - player.transform.position;
+                    AimAt(player.transform.position - (Vector3)to);
+                    Steer(to);
+                    return health.CurrentHealth < before || !enemy.isActiveAndEnabled;
+                }, 60 * 6);
+                Steer(Vector2.zero);
+                Report.Line($"health {before} -> {health.CurrentHealth}, invincible {health.IsInvincible}");
+                Host.RunSeconds(0.3f);
+                Report.Line($"0.3s later, still invincible: health {health.CurrentHealth}");
+                Host.RunUntil(() => { AimAt(enemy.transform.position); return !enemy.isActiveAndEnabled; }, 60 * 3);
+            }
+
+            // The rolling pin on the left button, refused again until its cooldown is over.
+            var pin = RollingPinThrower.Instance;
+            enemy = NearestEnemy(30);
+            AimAt(enemy ? enemy.transform.position : player.transform.position + new Vector3(1f, 0f));
+            Host.RunSeconds(0.3f);
+            ClickButton(Mouse.current.leftButton);
+            Report.Line($"left click: rolling pin {(pin.IsOnCooldown ? "thrown" : "not thrown")}, cooldown {pin.CooldownPercent:P0}");
+            Host.RunSeconds(0.5f);
+            ClickButton(Mouse.current.leftButton);
+            Report.Line($"left click again: {(pin.CooldownPercent < 0.5f ? "refused during its cooldown" : "thrown")}, cooldown {pin.CooldownPercent:P0}");
+
+            // The spinning staff on the right button: out for its duration, then put away.
+            var staff = SpinningStaffCooldownManager.Instance;
+            ClickButton(Mouse.current.rightButton);
+            Host.RunSeconds(0.4f);
+            Report.Line($"right click: spinning staff {(staff.IsStaffActive ? $"out for {staff.RemainingTime:0.0}s" : "not out")}");
+            Host.RunUntil(() => !staff.IsStaffActive, 60 * 10);
+            Report.Line($"staff put away, ready again in {staff.Cooldown:0}s");
+
+            var damage = WeaponDamageTracker.Instance.CurrentRunBreakdown;
+            Report.Line($"damage dealt: knife {damage.throwingKnifeDamage:0}, rolling pin {damage.rollingPinDamage:0}, staff {damage.quarterSpatulaDamage:0}, hammer {damage.hammerDamage:0}, lightning {damage.lightningDamage:0}");
+            Report.Line($"player at {PlayerAt(player.transform)}, {health.CurrentHealth} hearts, run in progress {RunManager.Instance.RoundInProgress}");
+        }
+
+        static BasicEnemy NearestEnemy(float seconds)
+        {
+            BasicEnemy nearest = null;
+            Host.RunUntil(() =>
+            {
+                float best = float.MaxValue;
+                foreach (var e in EnemyManager.Instance.ActiveEnemies.Span)
+                {
+                    float d = Vector2.Distance(e.transform.position, PlayerManager.Instance.transform.position);
+                    if (e.isActiveAndEnabled && e.CurrentHP > 0f && d < best) (best, nearest) = (d, e);
+                }
+                return nearest;
+            }, (int)(seconds * 60));
+            return nearest;
+        }
+
+        static string PlayerAt(Transform t) => $"({t.position.x:0.0}, {t.position.y:0.0})";
+
+        static void HoldKeys(float seconds, params Key[] keys)
+        {
+            foreach (var key in keys) Keyboard.current.SetKey(key, true);
+            Host.RunSeconds(seconds);
+            foreach (var key in keys) Keyboard.current.SetKey(key, false);
+            Host.RunSeconds(0.2f);
+        }
+
+        // Holds the keys of the direction nearest to the way (none for zero).
+        static void Steer(Vector2 way)
+        {
+            var keyboard = Keyboard.current;
+            float slope = 0.4f * way.magnitude;
+            keyboard.SetKey(Key.D, way.x > slope);
+            keyboard.SetKey(Key.A, way.x < -slope);
+            keyboard.SetKey(Key.W, way.y > slope);
+            keyboard.SetKey(Key.S, way.y < -slope);
+        }
+
+        static void ClickButton(UnityEngine.InputSystem.Controls.ButtonControl button)
+        {
+            button.SetValue(1f);
+            Host.RunFrames(2);
+            button.SetValue(0f);
+            Host.RunFrames(2);
+        }
+
+        // Moves the mouse to the screen point where the main camera shows the world point.
+        static void AimAt(Vector3 world)
+        {
+            var camera = Camera.main;
+            float h = camera.orthographicSize, w = h * Screen.width / Screen.height;
+            var d = world - camera.transform.position;
+            Mouse.current.position.SetValue(new Vector2((d.x / w + 1f) * 0.5f * Screen.width, (d.y / h + 1f) * 0.5f * Screen.height));
+        }
+    }
+
+    // Prints what the weapons do, hooked once per player: each projectile's hits and kills.
+    public static class PlayerReport
+    {
+        static bool s_Hooked;
+        static readonly System.Collections.Generic.HashSet<Projectile> s_Projectiles = new();
+
+        public static void Hook()
+        {
+            if (s_Hooked) return;
+            s_Hooked = true;
+            RunManager.OnRunStarted += () =>
+            {
+                foreach (var spawner in PlayerManager.Instance.GetComponentsInChildren<SpawnProjectileOnFire>(true))
+                    spawner.onProjectileFired += OnFired;
+            };
+            PlayerHealthManager.OnDamageTaken += () => Report.Line($"hearts left: {PlayerManager.Instance.PlayerHealthManager.CurrentHealth}, invincible for {PlayerStatsManager.Instance.Stats.player.iFramesDuration}s");
+        }
+
+        static void OnFired(Projectile projectile)
+        {
+            if (!s_Projectiles.Add(projectile)) return;
+            string weapon = projectile.ProjectileType switch { ProjectileType.ThrowingKnife => "knife", ProjectileType.RollingPin => "rolling pin", _ => "hammer" };
+            projectile.OnProjectileHit += target => Report.Line($"{weapon} hit {(target is BasicEnemy e ? e.Data.name : ((Component)target).name)}: {target.CurrentHP:0}/{target.MaxHealth:0} hp left");
         }
     }
 }

@@ -1,4 +1,16 @@
+using System.Linq;
+using JalteRio.ChefKnight;
+using JalteRio.ChefKnight.Economy;
+using JalteRio.ChefKnight.IO;
+using JalteRio.ChefKnight.UI;
+using JalteRio.Utils.Outline;
+using MoreMountains.Feedbacks;
+using TMPro;
 using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.InputSystem;
+using UnityEngine.Localization.Settings;
+using UnityEngine.UI;
 
 namespace ChefKnight.Example
 {
@@ -7,21 +19,207 @@ namespace ChefKnight.Example
     {
         static void BuildRun(GameObject systems)
         {
+            var runManager = systems.GetComponent<RunManager>();
+            systems.Add<PauseTimerUntillEnemyKilled>();
+
+            // The run HUD: shown with the dungeon, both put away in the kitchen; the kill-score bar as soon as the round is over.
+            var hud = Make.UI("Run HUD", Canvas.transform, active: false);
+            var progress = Make.UI("Level Progression Bar", hud.transform);
+            progress.Add<LevelProgressionBar>(("_slider", progress.Add<Slider>()), ("_roomIconImage", Make.UI("Room Icon", progress.transform).Add<Image>()),
+                ("_normalRoomIconSprite", Make.Sprite("Room Icon")), ("_finalRoomIconSprite", Make.Sprite("Boss Room Icon")));
+            Make.UI("Floor", hud.transform).Add<LevelNumberText>(("_text", Make.Text("Floor Text", hud.transform)), ("showFloorOnly", true));
+            Make.UI("Biome Name", hud.transform).Add<LevelNumberText>(("_text", Make.Text("Biome Name Text", hud.transform)));
+            var timer = Make.UI("Run Timer", hud.transform);
+            timer.Add<RunTimer>(("_slider", timer.Add<Slider>()), ("_tickingAudio", Sound("Timer Ticking", timer, loop: true)), ("_ringAudio", Sound("Timer Ring", timer)));
+            Make.UI("Goo Counter", hud.transform).Add<GooCounter>(("counterText", Make.Text("Goo Count", hud.transform)));
+            hud.Add<DisableOnRoundOver>(("_toDisable", new Behaviour[0]), ("_toDeactivate", new[] { progress }));
+            Host.SetField(runManager, "_dungeonObjects", new[] { Dungeon, hud, progress });
+            Host.SetField(runManager, "_outroCutscene", new AssetReferenceGameObject("Cutscenes/Ending"));
+
+            // The death screen's way back to the kitchen.
+            Make.Button("Back To Kitchen", Canvas.transform.Find("Death Screen"), runManager.ReturnToKitchen);
+
+            // The biome buttons of the level select, refreshed when a boss unlocks the next biome.
+            var biomeSelection = systems.GetComponent<GameManager>().BiomeSelection;
+            var group = Make.UI("Toggle Group", biomeSelection.transform).Add<ToggleGroup>();
+            var toggles = Enumerable.Range(0, Content.Biomes.Count).Select(i =>
+            {
+                var toggle = Make.UI($"Biome {i + 1}", group.transform).Add<Toggle>(("m_Group", group));
+                var button = toggle.gameObject.Add<BiomeSelectionToggle>(("<_toggle>k__BackingField", toggle), ("lockedImage", Make.UI("Locked", toggle.transform)));
+                toggle.onValueChanged.AddListener(_ => button.OnValueChanged());
+                return button;
+            }).ToArray();
+            Host.SetField(biomeSelection, "_biomeSelectionToggles", toggles);
+
+            // The pause menu: always there, its panel opened and closed by the pause input.
+            var pause = Make.UI("Pause Menu", Canvas.transform);
+            var panel = Make.UI("Pause Panel", pause.transform, active: false);
+            var endLevel = Make.Button("End Level", panel.transform, null);
+            var pauseMenu = pause.Add<PauseMenu>(("_pauseMenu", panel), ("_endLevelButton", endLevel), ("_outlineFeature", ScriptableObject.CreateInstance<JumpFloodOutlineFeature>()));
+            endLevel.onClick.AddListener(pauseMenu.EndLevelButtonCallback);
+            Make.Button("Resume", panel.transform, pauseMenu.BackButtonCallback);
+        }
+
+        static AudioSource Sound(string clip, GameObject on, bool loop = false)
+        {
+            var source = Make.Object(clip, on.transform).Add<AudioSource>();
+            source.clip = Make.Clip(clip);
+            source.loop = loop;
+            return source;
         }
     }
 
     public static partial class Content
     {
+        // The dungeon's exit door: a trigger the player walks into once the room's kill score is reached.
         static void RunContent(GameObject dungeon)
         {
+            foreach (var (key, english, french) in new[] { ("Biome.Caves", "Caves", "Grottes"), ("Biome.Meadow", "Meadow", "Prairie") })
+            {
+                LocalizationSettings.AddString("UI", key, "en", english);
+                LocalizationSettings.AddString("UI", key, "fr", french);
+            }
+            var door = Make.Prefab("Exit Door", typeof(SpriteRenderer), typeof(BoxCollider2D), typeof(MMF_Player));
+            door.transform.SetParent(dungeon.transform, false);
+            door.transform.position = new Vector3(0f, 6f, 0f);
+            var trigger = door.GetComponent<BoxCollider2D>();
+            trigger.isTrigger = true;
+            trigger.size = new Vector2(2f, 1f);
+            var blocker = Make.Prefab("Door Blocker", typeof(SpriteRenderer));
+            blocker.transform.SetParent(door.transform, false);
+            door.Add<ExitDoorManager>(("doorTrigger", trigger), ("doorBlockerDebugVisual", blocker), ("doorOpenFeedback", door.GetComponent<MMF_Player>()),
+                ("doorSpriteRenderer", door.GetComponent<SpriteRenderer>()), ("blockerSpriteRenderer", blocker.GetComponent<SpriteRenderer>()));
+            Host.RegisterAsset("Cutscenes/Ending", TitleScene.IntroCutscene());
+        }
+
+        // The second biome: the meadow's rooms in the dark, where hunger drains faster; unlocked by the meadow's boss.
+        static BiomeConfig Caves()
+        {
+            var caves = Meadow();
+            caves.name = Make.String("Biome.Caves");
+            caves.hungerDrainMultiplier = 1.5f;
+            caves.turnOffTheLights = true;
+            return caves;
         }
     }
 
     // The example's scripted play of this part, printed as it happens.
     public static partial class Play
     {
+        static bool s_RunHooked;
+
+        static void HookRun()
+        {
+            if (s_RunHooked) return;
+            s_RunHooked = true;
+            RunManager.DuringLevelTransition += () => Report.Line($"room change: the dungeon moves the player to {PlayerManager.Instance.transform.position}");
+            RunManager.BossAboutToDie += () => Report.Line("boss defeated");
+            RunManager.BossDeath += () => Report.Line("boss death: the room's ingredients are collected");
+        }
+
         public static void Run()
         {
+            HookRun();
+            var run = RunManager.Instance;
+            if (run.RoundInProgress) Room1ToBoss(run);
+            else Report.Line("the first run is already over");
+            Report.Line($"run over: boss killed {run.wasFinalBossKilled}, hunger left {run.remainingTime:0.0}s, HUD kill-score bar shown: {Canvas("Level Progression Bar").activeSelf}");
+            Host.RunUntil(() => Canvas("Death Screen").activeSelf, 60 * 10);
+            var stats = run.RoundStatistics;
+            var damage = stats.weaponDamageBreakdown;
+            Report.Line($"death screen: {stats.enemiesKilled} enemies killed in {stats.timeElapsed:0.0}s; collected {Items(stats.resourcesCollected)}; the screen's bank shows {Canvas("Death Screen Bank").GetComponentsInChildren<InventorySlotViewer>().Length} slot(s)");
+            Report.Line($"death screen: damage by weapon: knife {damage.throwingKnifeDamage:0}, rolling pin {damage.rollingPinDamage:0}, staff {damage.quarterSpatulaDamage:0}, hammer {damage.hammerDamage:0}, lightning {damage.lightningDamage:0}");
+            Report.Line($"'New Biome Unlocked' shown: {Canvas("New Biome Unlocked").activeSelf}; biomes unlocked up to {SaveDataHandler.Instance.data.biomesCompleted}; biome buttons interactable: {string.Join(", ", Object.FindObjectsByType<BiomeSelectionToggle>(FindObjectsInactive.Include, FindObjectsSortMode.None).OrderBy(t => t.BiomeIndex).Select(t => t._toggle.interactable))}; selected biome {GameManager.Instance.BiomeSelection.SelectedBiome}");
+
+            Program.Click("Back To Kitchen");
+            Host.RunUntil(() => GameScene.Kitchen.activeInHierarchy && !PlayerManager.HasInstance, 60 * 10);
+            Host.RunSeconds(1f);
+            Report.Line($"kitchen open: {GameScene.Kitchen.activeInHierarchy}, player gone: {!PlayerManager.HasInstance}, run HUD shown: {Canvas("Run HUD").activeSelf}, save: {SaveDataHandler.Instance.data.amountOfAttempts} attempt(s), biomes unlocked up to {SaveDataHandler.Instance.data.biomesCompleted}");
         }
+
+        // The first run from where the other parts left it: pause and resume, kill score, door, next room, boss.
+        static void Room1ToBoss(RunManager run)
+        {
+            Report.Line($"run: room {run.CurrentLevelIndex + 1}, kill score {run.currentKillScore}/{run.killScoreRequirementAfterPlayerBonus}, hunger {run.remainingTime:0.0}s, HUD floor '{Text("Floor Text")}' biome '{Text("Biome Name Text")}' goo {Text("Goo Count")}");
+
+            // Escape opens the pause menu: the run clock and the hunger stop; Escape again resumes them.
+            Press(Key.Escape);
+            float clock = RunTime.Time, hunger = run.remainingTime;
+            Host.RunSeconds(1f);
+            Report.Line($"pause menu open: {PauseMenu.Instance.IsOpen}, time scale {Time.timeScale}; in 1s the run clock advanced {RunTime.Time - clock:0.00}s, hunger {hunger - run.remainingTime:0.00}s");
+            Press(Key.Escape);
+            clock = RunTime.Time;
+            Host.RunSeconds(1f);
+            Report.Line($"pause menu open: {PauseMenu.Instance.IsOpen}, time scale {Time.timeScale}; in 1s the run clock advanced {RunTime.Time - clock:0.00}s");
+
+            // The player fights until the room's kill score opens the door, then walks into it.
+            Fight(() => !run.RoundInProgress || DoorTrigger().enabled);
+            if (!run.RoundInProgress) return;
+            Report.Line($"door trigger enabled: {DoorTrigger().enabled}; walking to the door at {Place(DoorTrigger().transform)}");
+            WalkTo(DoorTrigger().transform.position, () => run.IsTransitioningRoom || !run.RoundInProgress);
+            Host.RunUntil(() => !run.IsTransitioningRoom, 60 * 5);
+            if (!run.RoundInProgress) return;
+            Report.Line($"room {run.CurrentLevelIndex + 1}: player at {Place(PlayerManager.Instance.transform)}, kill score {run.currentKillScore}/{run.killScoreRequirementAfterPlayerBonus}, HUD floor '{Text("Floor Text")}', room icon '{Canvas("Room Icon").GetComponent<Image>().sprite.name}', door shown: {Door().GetComponent<SpriteRenderer>().enabled}");
+
+            // On the last room the kill score brings the boss out at the door; its death ends the run.
+            Fight(() => !run.RoundInProgress || Foes().Any(e => e.Data == run.CurrentRunBiome.endBoss));
+            var boss = Foes().FirstOrDefault(e => e.Data == run.CurrentRunBiome.endBoss);
+            if (boss) Report.Line($"boss {boss.Data.name} out at {Place(boss.transform)} with {boss.CurrentHP:0} hp; kill score {run.currentKillScore}/{run.killScoreRequirementAfterPlayerBonus}");
+            Fight(() => !run.RoundInProgress);
+        }
+
+        public static void Press(Key key)
+        {
+            Report.Line($"press {key}");
+            Keyboard.current.SetKey(key, true);
+            Host.RunFrames(1);
+            Keyboard.current.SetKey(key, false);
+            Host.RunFrames(1);
+        }
+
+        static BasicEnemy[] Foes() => EnemyManager.Instance.ActiveEnemies.ToArray();
+
+        static string Place(Transform t) => $"({t.position.x:0.0}, {t.position.y:0.0})";
+
+        static string Items(Inventory<ItemUnion> items) => string.Join(", ", items.Where(s => s.stacks > 0).Select(s => $"{s.stacks} {(s.obj.IsResource ? s.obj.resource.name : s.obj.ToString())}"));
+
+        static GameObject Door() => Object.FindAnyObjectByType<ExitDoorManager>().gameObject;
+
+        static Collider2D DoorTrigger() => Door().GetComponent<Collider2D>();
+
+        // Holds the arrow keys toward a point, or toward what it follows, until done.
+        public static void WalkTo(Vector2 target, System.Func<bool> done) => Walk(() => (target, 0.2f), done);
+
+        static void Walk(System.Func<(Vector2 point, float near)> toward, System.Func<bool> done)
+        {
+            var keys = new[] { Key.UpArrow, Key.DownArrow, Key.LeftArrow, Key.RightArrow };
+            Host.RunUntil(() =>
+            {
+                var (point, near) = toward();
+                Vector2 way = point - (Vector2)PlayerManager.Instance.transform.position;
+                bool go = way.magnitude > near;
+                bool[] held = { go && way.y > 0.2f, go && way.y < -0.2f, go && way.x < -0.2f, go && way.x > 0.2f };
+                for (int i = 0; i < keys.Length; i++) Keyboard.current.SetKey(keys[i], held[i]);
+                return done();
+            }, 60 * 60);
+            foreach (var key in keys) Keyboard.current.SetKey(key, false);
+        }
+
+        // The player hunts: aims at the boss, or else at the nearest enemy, and walks up to it; the knife cone throws where the aim points.
+        static void Fight(System.Func<bool> done) => Walk(() =>
+        {
+            Vector2 player = PlayerManager.Instance.transform.position;
+            var prey = Foes().Where(e => e.CurrentHP > 0f).OrderBy(e => e.Data != RunManager.Instance.CurrentRunBiome.endBoss)
+                .ThenBy(e => ((Vector2)e.transform.position - player).sqrMagnitude).FirstOrDefault();
+            if (!prey) return (player, 1f);
+            var camera = Camera.main;
+            Vector2 view = new(camera.orthographicSize * Screen.width / Screen.height, camera.orthographicSize), on = prey.transform.position - camera.transform.position;
+            Mouse.current.position.SetValue(new Vector2((on.x / view.x + 1f) * 0.5f * Screen.width, (on.y / view.y + 1f) * 0.5f * Screen.height));
+            return (prey.transform.position, 4f);
+        }, done);
+
+        static GameObject Canvas(string name) => GameScene.Canvas.GetComponentsInChildren<Transform>(true).First(t => t.name == name).gameObject;
+
+        static string Text(string name) => Canvas(name).GetComponent<TMP_Text>().text;
     }
 }

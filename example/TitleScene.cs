@@ -1,9 +1,11 @@
 using JalteRio.ChefKnight;
 using JalteRio.ChefKnight.IO;
 using JalteRio.ChefKnight.UI;
+using JalteRio.ChefKnight.UI.Settings;
 using JalteRio.ChefKnight.Visuals;
 using MoreMountains.Feedbacks;
 using MoreMountains.Tools;
+using TMPro;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.EventSystems;
@@ -30,11 +32,10 @@ namespace ChefKnight.Example
             canvas.Add<Canvas>();
             var mainMenu = Make.UI("Main Menu", canvas.transform, active: false);
             var gate = Make.UI("Sign-in Gate", canvas.transform, active: false);
-            canvas.Add<TitleScreenGate>(("_titleScreen", mainMenu), ("_gateVisuals", gate));
+            canvas.Add<TitleScreenGate>(("_titleScreen", mainMenu), ("_gateVisuals", gate), ("_confirmSound", Content.ConfirmSound));
 
-            var textBox = Make.UI("Text Box", canvas.transform).Add<TextBox>(
-                ("_title", Make.UI("Title", canvas.transform).Add<LocalizeStringEvent>()),
-                ("_body", Make.UI("Body", canvas.transform).Add<LocalizeStringEvent>()));
+            var textBox = Make.UI("Text Box", canvas.transform).Add<TextBox>();
+            textBox.Set("_title", Label("Text Box Title", textBox.transform)).Set("_body", Label("Text Box Body", textBox.transform));
             textBox.Set("_confirm", Make.Button("Confirm", textBox.transform, textBox.InvokeConfirm));
 
             var menu = mainMenu.Add<MainMenuButtons>(
@@ -54,6 +55,39 @@ namespace ChefKnight.Example
             var reset = Make.UI("Delete Save", mainMenu.transform).Add<ResetProgress>(
                 ("_deleteSaveTitle", Make.String("DeleteSave.Title")), ("_deleteSaveBody", Make.String("DeleteSave.Body")));
             reset.gameObject.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(reset.DeleteSave);
+
+            // The system prompt, a root object of the title scene that stays for the whole game.
+            var prompt = Make.UI("System Prompt");
+            prompt.Add<SystemPrompt>(
+                ("_titleLocalized", Label("Prompt Title", prompt.transform)), ("_titleText", prompt.transform.Find("Prompt Title").GetComponent<TMP_Text>()),
+                ("_bodyLocalized", Label("Prompt Body", prompt.transform)), ("_bodyText", prompt.transform.Find("Prompt Body").GetComponent<TMP_Text>()),
+                ("_primaryView", Option("Prompt Confirm", prompt.transform)), ("_secondaryView", Option("Prompt Back", prompt.transform)),
+                ("_openSound", Content.PromptOpenSound), ("_confirmSound", Content.ConfirmSound));
+        }
+
+        // Scene 1's way back to the title: the shop's Main Menu button; and the developer's Unlock Everything button.
+        public static void BuildGameMenu(Transform canvas)
+        {
+            var mainMenu = Make.UI("Main Menu Button", canvas).Add<ReturnToMainMenuButton>(("_feedbackPlayer", Make.UI("Main Menu Feedback", canvas).Add<MMF_Player>()));
+            mainMenu.gameObject.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(mainMenu.ReturnToMainMenu);
+            var unlock = Make.UI("Unlock Everything", canvas).Add<UnlockEverything>();
+            unlock.gameObject.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(unlock.OnUnlockEverythingButtonPressed);
+        }
+
+        // A localized text: the string event writes each new text into the label, as the scene wires it.
+        static LocalizeStringEvent Label(string name, Transform parent)
+        {
+            var text = Make.Text(name, parent);
+            var localized = text.gameObject.Add<LocalizeStringEvent>();
+            localized.OnUpdateString.AddListener(value => text.text = value);
+            return localized;
+        }
+
+        static PromptOptionView Option(string name, Transform parent)
+        {
+            var root = Make.UI(name, parent);
+            return new PromptOptionView().Set("_root", root).Set("_labelLocalized", Label(name + " Label", root.transform))
+                .Set("_labelText", root.GetComponentInChildren<TMP_Text>());
         }
 
         // The intro cutscene: a feedback player that plays on start and, at its end, destroys itself.

@@ -11,12 +11,14 @@ namespace JalteRio.ChefKnight.IO
 		public int biomesCompleted;
 		public int amountOfAttempts;
 		public float totalPlayTime;
-		public int currentTaskIndex;
+		public int currentTaskIndex = -1; // no task until TaskFlowController gives the first one
 		public ulong currentTaskBaseline;
 		public int latestUnlockedRecipeIndex;
 		public byte[] skillLevels;
 		public Inventory<ItemUnion> resources;
 		public GameplayStatistics gameplayStatistics;
 		public List<string> seenTutorials;
+
+		public SaveData() { }
 	}
 }

@@ -223,6 +223,7 @@ namespace UnityEngine
                     if (so.m_EnableCalled) { so.m_EnableCalled = false; Invoke(so, "OnDisable"); }
                     if (so.m_Awoken) Invoke(so, "OnDestroy");
                     so.m_Destroyed = true;
+                    so.m_Pin.Dispose();
                     s_ScriptableObjects.Remove(so);
                     break;
                 default:
@@ -243,6 +244,7 @@ namespace UnityEngine
                 mb.m_DestroyCts?.Cancel();
             }
             c.m_Destroyed = true;
+            c.m_Pin.Dispose();
         }
 
         internal static void InvokeLater(MonoBehaviour mb, string method, float time, float repeat) => s_Invokes.Add((mb, method, time, repeat));

@@ -23,6 +23,10 @@ namespace UnityEngine
         internal bool m_Destroyed;
         internal bool m_DestroyPending;
         string m_Name;
+        // Unity's heap does not move objects and the game keeps raw pointers into its scripts' fields (UnsafeResourceBankRef): they stay pinned until destroyed.
+        internal System.Runtime.InteropServices.PinnedGCHandle<Object> m_Pin;
+
+        public Object() { if (this is MonoBehaviour or ScriptableObject) m_Pin = new(this); }
 
         public string name { get => m_Name ?? ""; set => m_Name = value; }
         public HideFlags hideFlags { get; set; }

@@ -15,6 +15,7 @@ namespace JalteRio.ChefKnight
     /// ApplyEffectAll flow is untouched. The list clears when a run starts
     /// and when it ends.
     /// </summary>
+    [DefaultExecutionOrder(-900_000_001)] // clears before PlayerStatsManager reloads at a run's end
     public class RunBuffManager : MonoBehaviour
     {
         [SerializeField] private Vector3 _popupOffset = new Vector3(0f, 2.5f, 0f);

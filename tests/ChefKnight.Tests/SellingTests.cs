@@ -1,0 +1,36 @@
+using System.Linq;
+using ChefKnight.Example;
+using JalteRio.ChefKnight;
+using JalteRio.ChefKnight.Economy;
+using JalteRio.ChefKnight.Visuals;
+using UnityEngine;
+using Xunit;
+using static ChefKnight.Tests.KitchenTests;
+
+namespace ChefKnight.Tests
+{
+    // J13, selling: the shop takes the carried dishes and sells them to the queue for their selling value.
+    public class SellingTests
+    {
+        [Fact]
+        public void ASoldDishCreditsItsSellingValueToTheWallet()
+        {
+            OpenKitchen();
+            var chef = GameScene.Chef;
+            var dish = new Dish(Content.TomatoSoup, 1);
+            chef.CarryFood(dish, null);
+            chef.CarryFood(new Dish(Content.TomatoSoup), null);
+            Play.WalkToStation(GameScene.ShopStation);
+            Play.Interact(0.5f);
+            Assert.Empty(chef.CarriedInventory);
+
+            Assert.True(Host.RunUntil(() => Wallet(Content.Gold) > 0, 60 * 5));
+            Assert.Equal(dish.SellingValue(), Wallet(Content.Gold));
+            Assert.Contains(Object.FindObjectsByType<ResourceNumber>(FindObjectsSortMode.None), n => n.GetComponent<TMPro.TextMeshProUGUI>().text == $"+{dish.SellingValue()}");
+            Assert.Contains(Object.FindObjectsByType<Customer>(FindObjectsSortMode.None), c => c.GetComponentInChildren<Item>());
+
+            Assert.True(Host.RunUntil(() => GameScene.Shop.foodQueue.Count == 0, 60 * 5));
+            Assert.Equal(dish.SellingValue() + new Dish(Content.TomatoSoup).SellingValue(), Wallet(Content.Gold));
+        }
+    }
+}

@@ -1,0 +1,86 @@
+using System.Linq;
+using ChefKnight.Example;
+using JalteRio.ChefKnight;
+using JalteRio.ChefKnight.Economy;
+using JalteRio.ChefKnight.IO;
+using JalteRio.ChefKnight.Progression;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+namespace ChefKnight.Tests
+{
+    public class SkillTreeTests
+    {
+        static ulong Gold => PlayerInventory.Instance[Content.Gold];
+        static byte[] Levels => SaveDataHandler.Instance.data.skillLevels;
+        static Stats Stats => PlayerStatsManager.Instance.Stats;
+
+        // The kitchen after the first run, with gold in the wallet.
+        static void KitchenWithGold(ulong gold)
+        {
+            KitchenTests.OpenKitchen();
+            KitchenTests.Give(Content.Gold, gold);
+        }
+
+        [Fact]
+        public void BuyingASkillAtTheUpgradeTableSpendsItsCostRaisesItsLevelAndTheStat()
+        {
+            KitchenWithGold(15);
+            int damage = Stats.weapon.baseDamage;
+            Play.WalkToStation(GameScene.UpgradeTable);
+            Play.Interact();
+            Host.RunSeconds(0.5f);
+            Assert.True(GameScene.UpgradeScreen.activeSelf);
+            var views = GameScene.SkillTreeView.SkillViews.ToArray();
+            Assert.True(views[0].IsBuyable && !views[0].IsFullyBought);
+            Assert.True(views[1].IsPreviewOnly);
+            Assert.False(GameScene.KnifeRack.activeSelf);
+            var tooltip = Object.FindAnyObjectByType<TooltipView>().GetComponentsInChildren<TMP_Text>(true);
+            Assert.Equal("10", tooltip.First(t => t.name == "Cost").text);
+            Assert.Equal($"{damage} -> {damage + 1}", tooltip.First(t => t.name == "Stat Comparison").text);
+
+            Program.Click("Sharp Knives");
+            Assert.Equal(5UL, Gold);
+            Assert.Equal(1, Levels[0]);
+            Assert.Equal(damage + 1, Stats.weapon.baseDamage);
+            Assert.Equal(1UL, GameManager.Instance.GameplayStatistics.TotalSkillsBought);
+            Assert.True(views[1].IsBuyable);
+            Assert.True(GameScene.KnifeRack.activeSelf);
+
+            // The next run starts with the skill in the stats; the save keeps the level.
+            Play.Interact();
+            GameManager.Instance.StartRound();
+            Assert.True(Host.RunUntil(() => RunManager.Instance.RoundInProgress, 600));
+            Assert.Equal(damage + 1, Stats.weapon.baseDamage);
+            Assert.Equal(1, SaveDataHandler.Instance.data.skillLevels[0]);
+        }
+
+        [Fact]
+        public void APurchaseIsRefusedWhenUnaffordableWithTheParentUnboughtOrAtTheMaximumLevel()
+        {
+            KitchenWithGold(5);
+            var tree = Content.SkillTree;
+            int health = Stats.player.health;
+            int purchases = 0;
+            void Count(PurchaseSkill.Event _) => purchases++;
+            PurchaseSkill.OnSkillPurchased += Count;
+
+            Assert.False(tree[0].TryPurchaseSkill(Levels));
+            PlayerInventory.TryAddAndReveal(Content.Gold, 100);
+            Assert.False(tree[2].TryPurchaseSkill(Levels));
+            Assert.Equal(105UL, Gold);
+            Assert.Equal(0, purchases);
+
+            Assert.True(tree[0].TryPurchaseSkill(Levels));
+            Assert.True(tree[0].TryPurchaseSkill(Levels));
+            Assert.False(tree[0].TryPurchaseSkill(Levels));
+            Assert.True(tree[2].TryPurchaseSkill(Levels));
+            Assert.Equal(new byte[] { 2, 0, 1 }, Levels);
+            Assert.Equal(105UL - 10 - 20 - 25, Gold);
+            Assert.Equal(health + 1, Stats.player.health);
+            PurchaseSkill.OnSkillPurchased -= Count;
+            Assert.Equal(3, purchases);
+        }
+    }
+}

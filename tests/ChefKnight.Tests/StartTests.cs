@@ -1,0 +1,150 @@
+using System.IO;
+using ChefKnight.Example;
+using JalteRio.ChefKnight;
+using JalteRio.ChefKnight.IO;
+using JalteRio.ChefKnight.UI;
+using JalteRio.ChefKnight.Visuals;
+using TMPro;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+namespace ChefKnight.Tests
+{
+    public class StartTests
+    {
+        static bool Shown(string name) => GameObject.Find(name) != null;
+        static int Scene => SceneManager.GetActiveScene().buildIndex;
+        static SaveDataHandler Save => SaveDataHandler.Instance;
+
+        // A later start of the game on the same save folder; console: the developer's fake console user is in the title scene.
+        static void Restart(bool console = false)
+        {
+            var folder = Application.persistentDataPath;
+            Host.Reset();
+            Application.persistentDataPath = folder;
+            if (!console) { Program.Boot(); Host.RunFrames(10); return; }
+            Host.RegisterScene(0, "Title", () => { TitleScene.Build(); Make.Object("Console User").Add<FakeConsoleUserProvider>(); });
+            Host.RegisterScene(1, "Game", GameScene.Build);
+            Host.Boot(typeof(GameManager).Assembly);
+            Host.RunFrames(10);
+        }
+
+        static void Press(Gamepad gamepad)
+        {
+            gamepad.buttonSouth.SetValue(1f);
+            Host.RunFrames(2);
+            gamepad.buttonSouth.SetValue(0f);
+            Host.RunFrames(1);
+        }
+
+        [Fact]
+        public void NewGameWithoutSavePlaysTheIntroIntoTheFirstRun()
+        {
+            World.Boot();
+            Assert.True(Shown("New Game"));
+            Assert.False(Shown("Continue"));
+            Assert.False(Shown("Delete Save"));
+
+            Program.Click("New Game");
+            Assert.True(Host.RunUntil(() => Object.FindFirstObjectByType<CutscenePlayer>(), 300));
+            Assert.Equal(0, Scene);
+            Assert.False(Shown("Main Menu"));
+            Assert.True(Host.RunUntil(() => RunManager.HasInstance && RunManager.Instance.RoundInProgress, 1800));
+
+            Assert.Equal(1, Scene);
+            Assert.False(Object.FindFirstObjectByType<CutscenePlayer>());
+            Assert.False(GameScene.Kitchen.activeSelf);
+            Assert.Equal(1, Save.data.amountOfAttempts);
+            Assert.True(File.Exists(Save.FullPath));
+            Host.RunSeconds(1.5f);
+            Assert.False(Content.Transition.FadeFeature.isActive);
+        }
+
+        [Fact]
+        public void WithASaveContinueOpensTheKitchenAndNewGameResetsAfterConfirming()
+        {
+            World.StartFirstRun();
+            Program.Quit();
+            Restart();
+            Assert.True(Shown("Continue"));
+            Assert.True(Shown("Delete Save"));
+
+            Program.ContinueToKitchen();
+            Assert.Equal(1, Scene);
+            Assert.True(GameScene.Kitchen.activeInHierarchy);
+            Assert.False(RunManager.Instance.RoundInProgress);
+            Assert.Equal(1, Save.data.amountOfAttempts);
+
+            Program.Click("Main Menu Button");
+            Assert.True(Host.RunUntil(() => Scene == 0 && Shown("New Game"), 600));
+            Program.Click("New Game");
+            Assert.True(Shown("Text Box"));
+            Assert.Equal("Start a new game?", GameObject.Find("Text Box Title").GetComponent<TMP_Text>().text);
+            Host.RunSeconds(2f);
+            Assert.Equal(0, Scene);
+            Assert.True(File.Exists(Save.FullPath));
+
+            Program.Click("Confirm");
+            Assert.False(File.Exists(Save.FullPath));
+            Assert.Equal(0, Save.data.amountOfAttempts);
+            Assert.True(Host.RunUntil(() => Scene == 1 && RunManager.Instance.RoundInProgress, 1800));
+            Assert.Equal(1, Save.data.amountOfAttempts);
+
+            TitleScreenReturn.Return();
+            Assert.True(Host.RunUntil(() => Scene == 0 && Shown("Exit"), 600));
+            Assert.True(File.Exists(Save.FullPath));
+            Program.Click("Delete Save");
+            Assert.Equal("Delete save?", GameObject.Find("Text Box Title").GetComponent<TMP_Text>().text);
+            Program.Click("Confirm");
+            Assert.False(File.Exists(Save.FullPath));
+            Assert.False(Shown("Delete Save"));
+            Program.Click("Exit");
+            Assert.True(Application.quitRequested);
+        }
+
+        [Fact]
+        public void OnAConsoleTheGateWaitsForAGamepadSignInThenMovesTheLegacySave()
+        {
+            World.StartFirstRun();
+            Program.Quit();
+            string legacy = Save.FullPath;
+            Restart(console: true);
+            Assert.True(Shown("Sign-in Gate"));
+            Assert.False(Shown("New Game"));
+
+            Keyboard.current.SetKey(Key.Enter, true);
+            Host.RunSeconds(2f);
+            Keyboard.current.SetKey(Key.Enter, false);
+            Assert.False(PlatformUser.IsSignedIn);
+            Assert.True(Shown("Sign-in Gate"));
+
+            var gamepad = InputSystem.AddDevice<Gamepad>();
+            bool confirmed = false;
+            SystemPrompt.Show(Make.String("DeleteSave.Title"), Make.String("DeleteSave.Body"), new PromptAction(PromptInput.Submit, Make.String("DeleteSave.Title"), () => confirmed = true));
+            Host.RunFrames(2);
+            Assert.Equal("Delete save?", GameObject.Find("Prompt Title").GetComponent<TMP_Text>().text);
+            Assert.Equal(0f, Time.timeScale);
+            Press(gamepad);
+            Assert.True(confirmed);
+            Assert.False(SystemPrompt.IsOpen);
+            Assert.Equal(1f, Time.timeScale);
+            Host.RunSeconds(2f);
+            Assert.False(PlatformUser.IsSignedIn);
+
+            Press(gamepad);
+            Assert.True(Host.RunUntil(() => Shown("New Game"), 300));
+            Assert.True(PlatformUser.IsSignedIn);
+            Assert.False(Shown("Sign-in Gate"));
+            Assert.True(Shown("Continue"));
+
+            Program.ContinueToKitchen();
+            Assert.True(GameScene.Kitchen.activeInHierarchy);
+            Assert.Equal(1, Save.data.amountOfAttempts);
+            Assert.Contains("fake-console-user", Save.FullPath);
+            Assert.True(File.Exists(Save.FullPath));
+            Assert.False(File.Exists(legacy));
+        }
+    }
+}
