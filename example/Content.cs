@@ -57,16 +57,17 @@ namespace ChefKnight.Example
         static Stats Stats()
         {
             var stats = new Stats();
-            stats.player.health = 5;
-            stats.player.iFramesDuration = 0.5f;
+            stats.player.health = 6;
+            stats.player.iFramesDuration = 1f;
             stats.player.movementSpeed = 5f;
             // The weapons: the knife cone, the rolling pin and the staff from the start; the hammer and the lightning once unlocked.
             stats.weapon.baseDamage = 10; stats.weapon.meleeDamageMultiplier = 1f; stats.weapon.meleeCritChance = 0.1f; stats.weapon.meleeCritDamageMultiplier = 2f;
             stats.weapon.meleeAttackSpeed = 2f; stats.weapon.meleeAttackKnockback = 1f; stats.weapon.meleeAngle = 60f; stats.weapon.meleeRange = 5f; stats.weapon.knifeTravelTime = 0.25f;
             stats.weapon.rollingPinUnlocked = 1; stats.weapon.rollingPinDamageMultiplier = 2f; stats.weapon.rollingPinKnockback = 3f; stats.weapon.rollingPinCooldown = 3f;
             stats.weapon.rollingPinProjectileSpeed = 12f; stats.weapon.rollingPinStartSize = 1f; stats.weapon.rollingPinDuration = 2f; stats.weapon.rollingPinBounces = 2;
-            stats.weapon.staffUnlocked = 1; stats.weapon.staffDamageMultiplier = 0.5f; stats.weapon.staffKnockback = 1f; stats.weapon.staffCooldown = 8f;
-            stats.weapon.staffHitsPerSecond = 4f; stats.weapon.staffStartSize = 1f; stats.weapon.staffDuration = 3f;
+            stats.weapon.staffUnlocked = 1; stats.weapon.staffDamageMultiplier = 1f; stats.weapon.staffKnockback = 4f; stats.weapon.staffCooldown = 8f;
+            stats.weapon.staffHitsPerSecond = 4f; stats.weapon.staffStartSize = 1f; stats.weapon.staffDuration = 3f; stats.weapon.staffPullStrength = 30f; stats.weapon.staffPullRangeMultiplier = 2f;
+            stats.weapon.staffPullDeadZoneRadius = 0.5f; stats.weapon.staffPullPeakDistancePercent = 0.5f; stats.weapon.staffPullOuterEdgeMultiplier = 0.3f;
             stats.weapon.hammerDamageMultiplier = 2f; stats.weapon.hammerFireRate = 0.5f; stats.weapon.hammerAoESize = 1.5f; stats.weapon.hammerKnockback = 2f;
             stats.weapon.lightningDamageMultiplier = 0.5f; stats.weapon.lightningProcChance = 0.25f; stats.weapon.lightningChains = 2;
             stats.level.levelTimer = 60;

@@ -8,6 +8,7 @@ using MoreMountains.Tools;
 using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.UI;
 using UnityEngine.Localization.Settings;
 using UnityEngine.UI;
 using Scheme = JalteRio.ChefKnight.IO.InputListener.ControlScheme;
@@ -29,8 +30,17 @@ namespace ChefKnight.Example
             var bgm = music.Add<BackgroundMusicController>(("_kitchenTracks", Content.KitchenTracks), ("_combatTracksByBiome", Content.CombatTracks), ("_musicAudioGroup", musicGroup));
 
             // The level select's start button: the run starts in the selected biome and the music crossfades to its combat track.
+            // A gamepad finds it selected; its shoulders switch the biome tabs; the back input presses the Back button.
             var gameManager = systems.GetComponent<GameManager>();
-            Make.Button("Start Run", gameManager.BiomeSelection.transform, gameManager.StartRound).onClick.AddListener(bgm.SwitchToCombatMusic);
+            var levelSelect = gameManager.BiomeSelection.transform;
+            var start = Make.Button("Start Run", levelSelect, gameManager.StartRound);
+            start.onClick.AddListener(bgm.SwitchToCombatMusic);
+            start.gameObject.Add<AutoSelectThisButton>();
+            var back = Make.Button("Back", levelSelect, () => KitchenUIManager.Instance.TryClosingLevelSelectPanel());
+            back.gameObject.Add<InvokeCancelButtonOnBackInput>(("_button", back));
+            var tabs = levelSelect.GetComponentInChildren<ToggleGroup>(true);
+            tabs.gameObject.Add<ToggleCollectionTabSwitch>(("_toggles", tabs.GetComponentsInChildren<Toggle>(true)));
+            systems.Add<InputSystemUIInputModule>(("m_ActionsAsset", Content.UIActions));
 
             // Repeated kitchen interactions (throwing into the pot, sales, dishes, skills) rise in pitch.
             var rising = Make.Object("Rising Interaction Sounds", systems.transform);
@@ -41,7 +51,7 @@ namespace ChefKnight.Example
             rising.Add<RisingInteractionSoundManager>(("SoundControllers", controllers));
 
             // The cursor, the FPS counter (debug tools only), the platform-gated entries and the input prompt of the HUD.
-            systems.Add<CursorIconSwitcher>().Set("defaultCursor", new Texture2D()).Set("clickedCursor", new Texture2D());
+            systems.Add<CursorIconSwitcher>(("defaultCursor", new Texture2D()), ("clickedCursor", new Texture2D()));
             systems.Add<PlatformUserProbe>();
             var bar = Make.UI("Platform Bar", Canvas.transform);
             var fps = Make.Text("FPS Counter", bar.transform);
@@ -64,6 +74,7 @@ namespace ChefKnight.Example
         public static AudioClip[] KitchenTracks { get; private set; }
         public static AudioClip[] CombatTracks { get; private set; }
         public static SerializedDictionary<Scheme, InputIconSwitcher.SpriteInfo> InteractIcons { get; private set; }
+        public static InputActionAsset UIActions { get; private set; }
         public static UISoundCue PromptOpenSound { get; private set; }
         public static UISoundCue ConfirmSound { get; private set; }
 
@@ -71,6 +82,11 @@ namespace ChefKnight.Example
         {
             KitchenTracks = new[] { Make.Clip("Kitchen Theme", 120f) };
             CombatTracks = new[] { Make.Clip("Meadow Battle", 120f), Make.Clip("Caves Battle", 120f) };
+            // The UI actions of the input module: the shoulders (or Tab) change tabs.
+            UIActions = ScriptableObject.CreateInstance<InputActionAsset>();
+            UIActions.AddActionMap("UI").AddAction("ChangeTab").AddCompositeBinding("1DAxis")
+                .With("Negative", "<Gamepad>/leftShoulder").With("Positive", "<Gamepad>/rightShoulder").With("Positive", "<Keyboard>/tab");
+            UIActions.Enable();
             PromptOpenSound = new UISoundCue().Set("_clip", Make.Clip("Prompt Open", 0.3f)).Set("_minPitch", 0.95f).Set("_maxPitch", 1.05f);
             ConfirmSound = new UISoundCue().Set("_clip", Make.Clip("Confirm", 0.2f)).Set("_minPitch", 0.95f).Set("_maxPitch", 1.05f);
             InteractIcons = new();
@@ -102,10 +118,10 @@ namespace ChefKnight.Example
             .Select(s => $"{(s.clip ? s.clip.name : "none")} {s.volume:0.00}{(s.isPlaying ? "" : " (stopped)")}"));
 
         // Runs frames and lists the sounds the sound manager started meanwhile (clip, volume, pitch).
-        static List<string> Listen(int frames, System.Func<bool> until = null)
+        static List<string> Listen(int frames, int enough = int.MaxValue)
         {
             var heard = new List<string>();
-            for (int i = 0; i < frames && (until == null || !until()); i++)
+            for (int i = 0; i < frames && heard.Count < enough; i++)
             {
                 Host.RunFrames(1);
                 foreach (var source in MMSoundManager.Current.Sounds.Select(s => s.Source).Where(s => s && s.isPlaying))
@@ -138,8 +154,9 @@ namespace ChefKnight.Example
             StartRunFromLevelSelect(() => Report.Line($"crossfading: {Music()}"));
             Host.RunSeconds(1f);
             Report.Line($"run started: {Music()}");
-            var heard = Listen(60 * 15);
-            Report.Line($"sound cues of 15s of the run: {Cues(heard)}");
+            float listening = Time.time;
+            var heard = Listen(60 * 40, enough: 8);
+            Report.Line($"sound cues of {Time.time - listening:0}s of the run: {Cues(heard)}");
             EndRunBackToKitchen(() => Report.Line($"death screen: {Music()}"));
             Host.RunSeconds(1f);
             Report.Line($"back in the kitchen: {Music()}");
@@ -176,6 +193,18 @@ namespace ChefKnight.Example
             gamepad = InputSystem.AddDevice<Gamepad>("Xbox Controller");
             PressButton(gamepad.buttonSouth);
             Report.Line($"gamepad plugged back in and confirmed: system prompt open {SystemPrompt.IsOpen}, time scale {Time.timeScale}");
+
+            // With the gamepad the level select opens on its start button; the shoulders switch the biome tab; the back button closes it.
+            var biomes = GameManager.Instance.BiomeSelection;
+            KitchenUIManager.Instance.ToggleLevelSelectPanel();
+            Host.RunFrames(3);
+            Report.Line($"level select open {KitchenUIManager.Instance.IsLevelSelectPanelActive}: selected '{UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject?.name}', biome {biomes.SelectedBiome + 1}");
+            PressButton(gamepad.rightShoulder);
+            Report.Line($"right shoulder: biome {biomes.SelectedBiome + 1}");
+            PressButton(gamepad.leftShoulder);
+            Report.Line($"left shoulder: biome {biomes.SelectedBiome + 1}");
+            PressButton(gamepad.buttonEast);
+            Report.Line($"back button: level select open {KitchenUIManager.Instance.IsLevelSelectPanelActive}");
             PressButton(Keyboard.current[Key.Backspace]);
             Report.Line($"keyboard used: control scheme {InputListener.Instance.CurrentControlScheme}, interact icon '{icon.sprite.name}'; kitchen open {GameScene.Kitchen.activeInHierarchy}");
         }

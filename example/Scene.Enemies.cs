@@ -53,7 +53,7 @@ namespace ChefKnight.Example
         {
             new HazardConfig
             {
-                spawnCount = new MinMaxInt(1, 1), initialSpawnDelay = new MinMax(1f, 1f), spawnInterval = new MinMax(7f, 9f),
+                spawnCount = new MinMaxInt(1, 1), initialSpawnDelay = new MinMax(1f, 1f), spawnInterval = new MinMax(10f, 12f),
                 telegraphInterval = 0.6f, spawnMode = HazardConfig.SpawnMode.SpawnPoints, spawnAvoidanceRadius = 2f, enemyDamageOverride = -1f,
             },
         };
@@ -101,9 +101,7 @@ namespace ChefKnight.Example
             var hazards = Make.Object("Hazards", dungeon.transform);
             var gooPoints = new[] { SewerOpening(hazards, "LeftUp", new Vector3(-17.5f, 4f), Quaternion.identity), SewerOpening(hazards, "RightDown", new Vector3(17.5f, -3.5f), Quaternion.Euler(0f, 0f, 180f)), SewerOpening(hazards, "Top", new Vector3(-8f, 7.7f), Quaternion.Euler(0f, 0f, 270f)) };
             var plantPoints = new[] { new Vector3(13.5f, 5.5f), new Vector3(-13.5f, -5.5f), new Vector3(13.5f, -6f), new Vector3(-6f, 6f) }.Select((p, i) => Spot(hazards, $"Plant Spot {i + 1}", p)).ToArray();
-            hazards.Add<HazardSpawnerHybrid>(("_spawnPoints", gooPoints), ("_secondarySpawnPoints", plantPoints),
-                ("_randomSpawnArea", SpawnArea(Make.Object("Hazard Area", hazards.transform), new RectangleSpawnArea.Rectangle { widthInternal = 10f, heightInternal = 4f, widthExternal = 15f, heightExternal = 6f })),
-                ("_avoidPlayerOnSpawn", true));
+            hazards.Add<HazardSpawnerHybrid>(("_spawnPoints", gooPoints), ("_secondarySpawnPoints", plantPoints), ("_avoidPlayerOnSpawn", true));
 
             SeedTurret(dungeon.transform);
 
@@ -184,7 +182,7 @@ namespace ChefKnight.Example
             var health = prefab.Add<DamageableMono>(("<MainCollider>k__BackingField", body), ("<MaxHealth>k__BackingField", 4f));
             var detectionObject = Make.Object("Detection", prefab.transform);
             var detection = detectionObject.Add<CircleCollider2D>();
-            detection.radius = 3f;
+            detection.radius = 2.5f;
             detection.isTrigger = true;
             var head = Make.Object("Head", prefab.transform);
             head.layer = PlantHeadLayer;
@@ -197,7 +195,7 @@ namespace ChefKnight.Example
             var audio = Make.Object("Audio", prefab.transform);
             var plant = prefab.Add<SnatcherPlantBehaviour>(("_detectionCollider", detection), ("_hitCollider", headCollider), ("_hitDamage", bite),
                 ("_hazardTelegraphFeedback", Make.Object("Telegraph Feedback", prefab.transform).Add<MMF_Player>()),
-                ("_attackSpeed", 8f), ("_retractTime", 0.3f), ("_attackDelay", 0.1f), ("_retractDelay", 0.2f), ("_chargeUpTime", new MinMax(0.4f, 1.2f)),
+                ("_attackSpeed", 8f), ("_retractTime", 0.3f), ("_attackDelay", 0.1f), ("_retractDelay", 0.2f), ("_chargeUpTime", new MinMax(1f, 2.5f)),
                 ("_stemVisual", Sprite("Stem", prefab.transform, Vector3.zero).transform), ("_openMouthSprite", Make.Sprite("Open Mouth")),
                 ("_killable", health), ("_biteAudioSource", audio.Add<AudioSource>()), ("_lungeAudioSource", audio.AddComponent<AudioSource>()));
             detectionObject.Add<SetTargetOnTriggerEnter>(("_setTarget", plant));
@@ -282,21 +280,31 @@ namespace ChefKnight.Example
         readonly HashSet<BasicEnemy> _alive = new();
         readonly List<string> _spawned = new();
         readonly Dictionary<(Object, object), float> _lastHit = new();
-        static bool s_Hooked;
 
         void Awake()
         {
-            if (s_Hooked) return;
-            s_Hooked = true;
-            IKillable.OnDeathStatic += killable => Report.Line(killable switch
-            {
-                BasicEnemy enemy => $"{Play.Name(enemy)} died at {Play.At(enemy.transform)}",
-                Component component => $"{component.name.Replace("(Clone)", "")} died at {Play.At(component.transform)}",
-                _ => "something died",
-            });
-            RunManager.BossAboutToDie += () => Report.Line($"the boss is about to die: its explosion clears the room, {Play.Alive().Count(e => e.CurrentHP <= 0f && e.Data != Content.Boss)} enemies caught");
-            RunManager.BossDeath += () => Report.Line("the boss died");
+            IKillable.OnDeathStatic += Died;
+            RunManager.BossAboutToDie += BossAboutToDie;
+            RunManager.BossDeath += BossDied;
+            RunManager.OnLevelStarted += Decoration;
         }
+
+        void OnDestroy()
+        {
+            IKillable.OnDeathStatic -= Died;
+            RunManager.BossAboutToDie -= BossAboutToDie;
+            RunManager.BossDeath -= BossDied;
+            RunManager.OnLevelStarted -= Decoration;
+        }
+
+        static void Decoration() => Report.Line($"room decoration: {string.Join(", ", FindAnyObjectByType<RoomDecorationVariation>().transform.Cast<Transform>().Where(t => t.gameObject.activeSelf).Select(t => t.name))}");
+
+        static void Died(IKillable killable) => Report.Line($"{Play.Name(killable)} died at {Play.At(((Component)killable).transform)}");
+
+        // The boss's explosion has just struck: the enemies alive last frame that it left without health.
+        void BossAboutToDie() => Report.Line($"the boss is about to die: its explosion clears the room, {_alive.Count(e => e && e.Data != Content.Boss && e.CurrentHP <= 0f)} enemies caught");
+
+        static void BossDied() => Report.Line("the boss died");
 
         void LateUpdate()
         {
@@ -321,6 +329,8 @@ namespace ChefKnight.Example
             }
             foreach (var plate in FindObjectsByType<PressurePlate>(FindObjectsInactive.Include, FindObjectsSortMode.None))
                 if (_seen.Add(plate)) plate.ProjectileFired += () => Report.Line("the pressure plate fires a seed from the turret");
+            var flag = GameObject.Find("Victory Flag");
+            if (flag && flag.GetComponent<ScalePulse>().enabled && _seen.Add(flag)) Report.Line("the victory flag rises and pulses");
         }
 
         // A hit, once a second for the same pair (damage-on-stay hits every physics step).

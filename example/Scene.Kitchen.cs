@@ -121,9 +121,10 @@ namespace ChefKnight.Example
             return tower;
         }
 
-        static CookerInventorySlotViewer SlotViewer(GameObject go, bool disableWhenEmpty = false) => go.Add<CookerInventorySlotViewer>(
+        // A station's slot, shown even when empty.
+        static CookerInventorySlotViewer SlotViewer(GameObject go) => go.Add<CookerInventorySlotViewer>(
             ("_count", Make.Text("Count", go.transform)), ("_icon", Make.UI("Icon", go.transform).AddComponent<Image>()),
-            ("_disableWhenEmpty", disableWhenEmpty), ("_goodColor", new Color(0f, 1f, 0f, 1f)), ("_badColor", Color.red));
+            ("_disableWhenEmpty", false), ("_goodColor", new Color(0f, 1f, 0f, 1f)), ("_badColor", Color.red));
 
         // The ingredients of the pot's recipe, one slot each with "+" signs between them.
         static CookerInventoryViewer IngredientsViewer(string name, Transform parent)

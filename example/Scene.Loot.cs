@@ -82,7 +82,9 @@ namespace ChefKnight.Example
             stats.player.pickupRange = 2.5f;
             stats.player.gemChestUnlocked = 1;
             stats.chests.guaranteedExtraRoom1 = stats.chests.guaranteedExtraRoom2 = 1;
-            stats.resourceBags = new Stats.ResourceBags { bagsAtLevelStart = 1, bagsPerWave = 1, bagSpawnInterval = 8, maxBags = 2 };
+            stats.resourceBags.bagsAtLevelStart = stats.resourceBags.bagsPerWave = 1;
+            stats.resourceBags.bagSpawnInterval = 8;
+            stats.resourceBags.maxBags = 2;
             BaseStats.Set("_stats", stats);
             Biomes.Set("_biomeConfigs", Biomes.Select(b => { b.spiceDrop ??= Pepper; return b; }).ToArray());
 
@@ -162,11 +164,7 @@ namespace ChefKnight.Example
             bag.Add<ResourceBagDropLoot>(("resourceBag", resourceBag), ("_animation", DropLaunch), ("_useCurrentBiomeSpiceDrop", true), ("_drops", new[] { Profile(Pepper, 2, 3) }));
 
             var loot = Child<Transform>(dungeon, "Loot").gameObject;
-            var area = Child<RectangleSpawnArea>(loot, "Loot Area");
-            var config = Activator.CreateInstance(typeof(RectangleSpawnArea).GetNestedType("RectangleSpawnAreaConfig", System.Reflection.BindingFlags.NonPublic));
-            Host.SetField(config, "spawnRect", new RectangleSpawnArea.Rectangle { widthInternal = 2, heightInternal = 2, widthExternal = 6, heightExternal = 3.5f });
-            Host.SetField(config, "_count", 16);
-            area.Set("_spawnArea", config);
+            var area = SpawnArea(Child<Transform>(loot, "Loot Area").gameObject, new RectangleSpawnArea.Rectangle { widthInternal = 2, heightInternal = 2, widthExternal = 6, heightExternal = 3.5f });
             Child<Transform>(loot, "Gem Chests").gameObject.Add<GemChestSpawner>(("_gemChestPrefab", GemChest), ("_recipeScrollPrefab", scroll), ("_spawnArea", area));
             Child<Transform>(loot, "Spice Bags").gameObject.Add<ResourceBagSpawner>(("_resourceBagPrefab", resourceBag), ("BagResource", Pepper), ("_spawnArea", area),
                 ("_MMF_OnPickupGlobal", Child<MMF_Player>(loot, "Bag Pickup Feedback")));
@@ -225,11 +223,11 @@ namespace ChefKnight.Example
         }
 
         // The drops lying in the room, not yet picked up, away from the exit door (which would end the room).
-        public static ResourceDrop[] DropsOnTheFloor() => PickupsManager.Instance.Values.OfType<ResourceDrop>()
+        static ResourceDrop[] DropsOnTheFloor() => PickupsManager.Instance.Values.OfType<ResourceDrop>()
             .Where(d => d && d.IsActive && !d.Grabbed && d.transform.position.y < 3.5f).ToArray();
 
         // Walks the player (by the keyboard) until it is within reach of the target.
-        public static bool WalkTo(Func<Vector2> target, float reach, int maxFrames)
+        static bool WalkNear(Func<Vector2> target, float reach, int maxFrames)
         {
             var keyboard = Keyboard.current;
             bool arrived = Host.RunUntil(() =>
@@ -251,7 +249,7 @@ namespace ChefKnight.Example
                 var player = (Vector2)PlayerManager.Instance.transform.position;
                 var drop = DropsOnTheFloor().OrderBy(d => ((Vector2)d.transform.position - player).sqrMagnitude).FirstOrDefault();
                 if (!drop) break;
-                WalkTo(() => drop.transform.position, 1f, 90);
+                WalkNear(() => drop.transform.position, 1f, 120);
             }
             Host.RunSeconds(1f);
         }
@@ -260,16 +258,29 @@ namespace ChefKnight.Example
         {
             var run = RunManager.Instance;
             Report.Line($"wallet: {Describe(PlayerInventory.Instance)}; this round: {Describe(run.ResourcesCollectedInRound)}");
+            Report.Line($"enemies drop {string.Join(" and ", Content.Slime.Drops.ToArray().Select(d => $"{d.amount.min}-{d.amount.max} {d.resource.name} ({d.spawnChance:P0})"))}");
 
-            var player = PlayerManager.Instance.transform;
-            var enemy = EnemyManager.Instance.ActiveEnemies.ToArray().Where(e => e.CurrentHP > 0f)
-                .OrderBy(e => (e.transform.position - player.position).sqrMagnitude).FirstOrDefault();
-            if (enemy)
+            var bag = ResourceBagSpawner.Instance ? ResourceBagSpawner.Instance.Values.FirstOrDefault(b => b && b.IsActive) : null;
+            if (bag)
             {
-                Report.Line($"{enemy.Data.name} at {Pos(enemy.transform)} drops {string.Join(" and ", enemy.Data.Drops.ToArray().Select(d => $"{d.amount.min}-{d.amount.max} {d.resource.name} ({d.spawnChance:P0})"))}");
-                WalkTo(() => enemy.transform.position, 2.5f, 120);
-                Host.RunUntil(() => enemy.CurrentHP <= 0f, 120);
+                Report.Line($"spice bag at {Pos(bag.transform)}: walking onto it");
+                WalkNear(() => bag.transform.position, 0.3f, 300);
                 Host.RunFrames(30);
+                CollectDrops(2);
+            }
+
+            if (DropsOnTheFloor().Length == 0)
+            {
+                var player = PlayerManager.Instance.transform;
+                var enemy = EnemyManager.Instance.ActiveEnemies.ToArray().Where(e => e.CurrentHP > 0f)
+                    .OrderBy(e => (e.transform.position - player.position).sqrMagnitude).FirstOrDefault();
+                if (enemy)
+                {
+                    Report.Line($"walking up to {enemy.Data.name} at {Pos(enemy.transform)}");
+                    WalkNear(() => enemy.transform.position, 2.5f, 120);
+                    Host.RunUntil(() => enemy.CurrentHP <= 0f, 90);
+                    Host.RunFrames(30);
+                }
             }
             Report.Line($"on the floor: {string.Join(", ", DropsOnTheFloor().Select(d => $"{d.Amount} {d.Resource.name} {Pos(d.transform)}"))}");
             CollectDrops(3);
@@ -278,19 +289,10 @@ namespace ChefKnight.Example
             if (chest)
             {
                 Report.Line($"gem chest at {Pos(chest.transform)}: walking up to it");
-                WalkTo(() => chest.transform.position, 2f, 120);
-                Host.RunUntil(() => !chest.enabled, 120);
+                WalkNear(() => chest.transform.position, 2f, 180);
+                Host.RunUntil(() => !chest.enabled, 60);
                 Host.RunFrames(30);
-                CollectDrops(3);
-            }
-
-            var bag = ResourceBagSpawner.Instance ? ResourceBagSpawner.Instance.Values.FirstOrDefault(b => b && b.IsActive) : null;
-            if (bag)
-            {
-                Report.Line($"spice bag at {Pos(bag.transform)}: walking onto it");
-                WalkTo(() => bag.transform.position, 0.3f, 120);
-                Host.RunFrames(30);
-                CollectDrops(3);
+                CollectDrops(2);
             }
             Report.Line($"wallet: {Describe(PlayerInventory.Instance)}; this round: {Describe(run.ResourcesCollectedInRound)}");
             Report.Line($"HUD bank shows {Shows(GameObject.Find("HUD Bank").GetComponent<ResourceBankViewer>())}, bags counter {GameObject.Find("Golden Counter").GetComponent<TextMeshProUGUI>().text}; run in progress: {run.RoundInProgress}");

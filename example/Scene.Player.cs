@@ -22,30 +22,30 @@ namespace ChefKnight.Example
             camera.transform.position = new Vector3(0f, 0f, -10f);
             camera.Add<Camera>().orthographicSize = 9f;
 
-            // The pools and the lookup the weapons hit through.
             PlayerReport.Hook();
+            // The pools and the lookup the weapons hit through, and the damage numbers over what they hit.
             systems.Add<ColliderDamageableLookup>();
             systems.Add<ProjectileSpawner>();
             systems.Add<VFXPool>();
             Make.Object("Damage Numbers", Canvas.transform).Add<DamageNumberSpawner>(("_prefab", Content.DamageNumber));
 
-            // HUD: the hearts and the two cooldown icons.
-            var hearts = Make.UI("Hearts", Canvas.transform).Add<HorizontalLayoutGroup>();
-            Make.UI("Health Bar", Canvas.transform).Add<PlayerHealthBar>(("_heartsContainer", hearts), ("_heartPrefab", Content.Heart),
+            // The run HUD's hearts and the two cooldown icons.
+            var hud = Canvas.transform.Find("Run HUD") ?? Canvas.transform;
+            var hearts = Make.UI("Hearts", hud).Add<HorizontalLayoutGroup>();
+            Make.UI("Health Bar", hud).Add<PlayerHealthBar>(("_heartsContainer", hearts), ("_heartPrefab", Content.Heart),
                 ("_heartFull", Make.Sprite("Heart Full")), ("_heartEmpty", Make.Sprite("Heart Empty")));
-            CooldownIcon("Rolling Pin Icon", WeaponCooldownIndicator.WeaponType.RollingPin);
-            CooldownIcon("Staff Icon", WeaponCooldownIndicator.WeaponType.Staff);
+            CooldownIcon("Rolling Pin Icon", hud, WeaponCooldownIndicator.WeaponType.RollingPin);
+            CooldownIcon("Staff Icon", hud, WeaponCooldownIndicator.WeaponType.Staff);
         }
 
-        static void CooldownIcon(string name, WeaponCooldownIndicator.WeaponType type)
+        static void CooldownIcon(string name, Transform hud, WeaponCooldownIndicator.WeaponType type)
         {
-            var icon = Make.UI(name, Canvas.transform, active: false);
+            var icon = Make.UI(name, hud);
             Image Part(string part) => Make.UI(part, icon.transform).Add<Image>();
             icon.Add<WeaponCooldownIndicator>(("_fillImage", Part("Fill")), ("_backgroundImage", Part("Background")), ("_borderImage", Part("Border")),
                 ("_iconImage", Part("Icon")), ("_lockImage", Part("Lock")), ("_inputImage", Part("Input")),
                 ("_cooldownOverFeedback", icon.Add<MMF_Player>()), ("_readyLoopFeedback", Make.UI("Ready Loop", icon.transform).Add<MMF_Player>()),
                 ("_displayLocked", true), ("_weaponType", type));
-            icon.SetActive(true);
         }
     }
 
@@ -201,7 +201,7 @@ namespace ChefKnight.Example
     // The example's scripted play of this part, printed as it happens.
     public static partial class Play
     {
-        // In room 1: walk by the keyboard, aim by the mouse, let the knives fly, take a touch, throw the rolling pin, spin the staff.
+        // In room 1: walk by the keyboard, aim by the mouse, take a touch, let the knives fly, throw the rolling pin, spin the staff.
         public static void Player()
         {
             var player = PlayerManager.Instance;
@@ -218,56 +218,81 @@ namespace ChefKnight.Example
             Host.RunSeconds(0.5f);
             Report.Line($"cursor 3 left of the player: aim turned to {aim.eulerAngles.z:0} degrees");
 
-            // The knife cone throws at what the cursor points to.
-            var enemy = NearestEnemy(30);
-            if (enemy)
-            {
-                Report.Line($"aiming at {enemy.Data.name} {PlayerAt(enemy.transform)}, {Vector2.Distance(enemy.transform.position, player.transform.position):0.0} away");
-                Host.RunUntil(() => { AimAt(enemy.transform.position); return !enemy.isActiveAndEnabled || enemy.CurrentHP <= 0f; }, 60 * 5);
-            }
-
-            // A touch: walk into an enemy with the aim turned away, then turn on it and step back.
+            // A touch: walk into an enemy with the aim turned away, then turn the cursor on it for the knife cone.
             int before = health.CurrentHealth;
-            enemy = NearestEnemy(30);
+            var enemy = NearestEnemy(6f);
             if (enemy)
             {
                 Report.Line($"walking into {enemy.Data.name} {PlayerAt(enemy.transform)} with the aim turned away");
-                Host.RunUntil(() =>
-                {
-                    Vector2 to = enemy.transform.position - player.transform.position;
-                    AimAt(player.transform.position - (Vector3)to);
-                    Steer(to);
-                    return health.CurrentHealth < before || !enemy.isActiveAndEnabled;
-                }, 60 * 6);
+                Host.RunUntil(() => { SweepInto(enemy); return health.CurrentHealth < before || !Alive(enemy); }, 60 * 6);
                 Steer(Vector2.zero);
                 Report.Line($"health {before} -> {health.CurrentHealth}, invincible {health.IsInvincible}");
-                Host.RunSeconds(0.3f);
-                Report.Line($"0.3s later, still invincible: health {health.CurrentHealth}");
-                Host.RunUntil(() => { AimAt(enemy.transform.position); return !enemy.isActiveAndEnabled; }, 60 * 3);
+                Host.RunUntil(() => { AimAt(enemy.transform.position); return !health.IsInvincible; }, 60);
+                Report.Line($"invincibility over: health {health.CurrentHealth}");
+                Host.RunUntil(() => { AimAt(enemy.transform.position); return !Alive(enemy); }, 60 * 3);
+                Report.Line($"{enemy.Data.name} {(Alive(enemy) ? "still standing" : "down")}; knife damage so far {WeaponDamageTracker.Instance.CurrentRunBreakdown.throwingKnifeDamage:0}");
             }
 
-            // The rolling pin on the left button, refused again until its cooldown is over.
+            // The rolling pin on the left button at the nearest enemy (from beyond the knives' reach), refused again until its cooldown is over.
             var pin = RollingPinThrower.Instance;
-            enemy = NearestEnemy(30);
-            AimAt(enemy ? enemy.transform.position : player.transform.position + new Vector3(1f, 0f));
-            Host.RunSeconds(0.3f);
+            enemy = NearestEnemy(6f);
+            if (enemy) Host.RunUntil(() => { Approach(enemy, 6f); AimAt(enemy.transform.position); return Vector2.Distance(enemy.transform.position, player.transform.position) < 6.5f; }, 60 * 4);
+            Steer(Vector2.zero);
             ClickButton(Mouse.current.leftButton);
             Report.Line($"left click: rolling pin {(pin.IsOnCooldown ? "thrown" : "not thrown")}, cooldown {pin.CooldownPercent:P0}");
-            Host.RunSeconds(0.5f);
+            Fight(0.5f);
             ClickButton(Mouse.current.leftButton);
             Report.Line($"left click again: {(pin.CooldownPercent < 0.5f ? "refused during its cooldown" : "thrown")}, cooldown {pin.CooldownPercent:P0}");
+            Fight(1f);
 
-            // The spinning staff on the right button: out for its duration, then put away.
+            // The spinning staff on the right button: out for its duration, swept into the nearest enemy with the knives turned away.
             var staff = SpinningStaffCooldownManager.Instance;
+            enemy = NearestEnemy(6f);
+            if (enemy) Host.RunUntil(() => { Approach(enemy, 3f); AimAt(enemy.transform.position); return Vector2.Distance(enemy.transform.position, player.transform.position) < 3.5f || !Alive(enemy); }, 60 * 5);
+            Steer(Vector2.zero);
             ClickButton(Mouse.current.rightButton);
-            Host.RunSeconds(0.4f);
-            Report.Line($"right click: spinning staff {(staff.IsStaffActive ? $"out for {staff.RemainingTime:0.0}s" : "not out")}");
-            Host.RunUntil(() => !staff.IsStaffActive, 60 * 10);
-            Report.Line($"staff put away, ready again in {staff.Cooldown:0}s");
+            bool drawn = Host.RunUntil(() => staff.IsStaffActive, 60);
+            Report.Line($"right click: spinning staff {(drawn ? $"out for {staff.RemainingTime:0.0}s" : "not out")}");
+            Host.RunUntil(() =>
+            {
+                enemy = NearestEnemy(0f);
+                if (enemy) SweepInto(enemy);
+                else Steer(Vector2.zero);
+                return !staff.IsStaffActive;
+            }, 60 * 10);
+            Steer(Vector2.zero);
+            Report.Line($"staff put away, ready again in {staff.Cooldown:0}s; staff damage {WeaponDamageTracker.Instance.CurrentRunBreakdown.quarterSpatulaDamage:0}");
 
             var damage = WeaponDamageTracker.Instance.CurrentRunBreakdown;
             Report.Line($"damage dealt: knife {damage.throwingKnifeDamage:0}, rolling pin {damage.rollingPinDamage:0}, staff {damage.quarterSpatulaDamage:0}, hammer {damage.hammerDamage:0}, lightning {damage.lightningDamage:0}");
             Report.Line($"player at {PlayerAt(player.transform)}, {health.CurrentHealth} hearts, run in progress {RunManager.Instance.RoundInProgress}");
+            int full = 0, hearts = 0;
+            foreach (var heart in GameObject.Find("Hearts").GetComponentsInChildren<Image>()) { hearts++; if (heart.sprite.name == "Heart Full") full++; }
+            static string Icon(string name) => $"{GameObject.Find(name).transform.Find("Fill").GetComponent<Image>().fillAmount:P0}";
+            Report.Line($"HUD: {full} of {hearts} hearts full; cooldown icons: rolling pin {Icon("Rolling Pin Icon")}, staff {Icon("Staff Icon")}");
+        }
+
+        static bool Alive(BasicEnemy enemy) => enemy.isActiveAndEnabled && enemy.CurrentHP > 0f;
+
+        // Stands and fights: the cursor stays on the nearest enemy.
+        static void Fight(float seconds)
+        {
+            Host.RunUntil(() => { var e = NearestEnemy(0f); if (e) AimAt(e.transform.position); return false; }, (int)(seconds * 60));
+        }
+
+        // Walks into the enemy with the cursor on the other side, so that the knives fly away from it.
+        static void SweepInto(BasicEnemy enemy)
+        {
+            var player = PlayerManager.Instance.transform.position;
+            Vector2 to = enemy.transform.position - player;
+            AimAt(player - (Vector3)to);
+            Steer(to);
+        }
+
+        static void Approach(BasicEnemy enemy, float distance)
+        {
+            Vector2 to = enemy.transform.position - PlayerManager.Instance.transform.position;
+            Steer(to.magnitude > distance ? to : Vector2.zero);
         }
 
         static BasicEnemy NearestEnemy(float seconds)
@@ -279,7 +304,7 @@ namespace ChefKnight.Example
                 foreach (var e in EnemyManager.Instance.ActiveEnemies.Span)
                 {
                     float d = Vector2.Distance(e.transform.position, PlayerManager.Instance.transform.position);
-                    if (e.isActiveAndEnabled && e.CurrentHP > 0f && d < best) (best, nearest) = (d, e);
+                    if (Alive(e) && d < best) (best, nearest) = (d, e);
                 }
                 return nearest;
             }, (int)(seconds * 60));

@@ -283,8 +283,7 @@ namespace ChefKnight.Example
             if (chest)
             {
                 Report.Line($"gem chest at {(Vector2)chest.transform.position}, {chest.CurrentHP:0} hp");
-                WalkTo(() => chest.transform.position, 1.5f, 60 * 6);
-                Host.RunUntil(() => { AimAt(chest.transform.position); return !chest.enabled; }, 60 * 10);
+                WalkTo(chest.transform.position, () => { AimAt(chest.transform.position); return !chest.enabled; });
                 Host.RunFrames(10);
             }
             Report.Line($"HUD buffs: {HudBuffs()}; buff popups showing: {string.Join(", ", Object.FindObjectsByType<BuffNumber>(FindObjectsSortMode.InstanceID).Select(n => n.GetComponent<TMP_Text>().text))}; adrenaline active {PlayerManager.Instance.AdrenalineBoostManager.IsActive}");

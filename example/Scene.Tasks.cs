@@ -134,18 +134,19 @@ namespace ChefKnight.Example
         static string TaskHud() => GameScene.Canvas.transform.Find("Task HUD").gameObject.activeSelf ? $"'{UiText("Task Objective")}' {UiText("Task Progress")}" : "hidden";
         static ulong Gems() => JalteRio.ChefKnight.Economy.PlayerInventory.Instance[Content.Gem];
 
-        // Prints the task the save brings back, and the task widget each time the active task's statistic changes.
+        // Prints the task the save brings back, and (after the task flow's own refresh) the task widget each time the active task's statistic changes.
         public static void HookTasks()
         {
             if (s_TasksHooked) return;
             s_TasksHooked = true;
-            SaveDataHandler.Instance.data.gameplayStatistics.StatChanged += key =>
-            {
-                if (TaskManager.ActiveTask && TaskManager.ActiveTask.task.BuildKey().Equals(key)) Report.Line($"task progress {TaskManager.GetProgress()}/{TaskManager.ActiveTask.GetTarget()}, HUD {TaskHud()}");
-            };
             UnityEngine.SceneManagement.SceneManager.sceneLoaded += (scene, _) =>
             {
-                if (scene.buildIndex == 1) Report.Line($"task from the save: {SaveDataHandler.Instance.data.currentTaskIndex + 1} of {Content.Tasks.Count}, HUD {TaskHud()}; tutorials seen: [{string.Join(", ", SaveDataHandler.Instance.data.seenTutorials)}]");
+                if (scene.buildIndex != 1) return;
+                Report.Line($"task from the save: {(TaskManager.ActiveTask ? $"{SaveDataHandler.Instance.data.currentTaskIndex + 1} of {Content.Tasks.Count}" : "none")}, HUD {TaskHud()}; tutorials seen: [{string.Join(", ", SaveDataHandler.Instance.data.seenTutorials)}]");
+                SaveDataHandler.Instance.data.gameplayStatistics.StatChanged += key =>
+                {
+                    if (TaskManager.ActiveTask && TaskManager.ActiveTask.task.BuildKey().Equals(key)) Report.Line($"task progress {TaskManager.GetProgress()}/{TaskManager.ActiveTask.GetTarget()}, HUD {TaskHud()}");
+                };
             };
         }
 

@@ -47,7 +47,8 @@ namespace ChefKnight.Tests
             Host.RunFrames(2);
 
             var level = PlayerStatsManager.Instance.Stats.level;
-            var area = Enemies.SpawnArea.SpawnRect.ExternalToRect();
+            var spawnRect = Enemies.SpawnArea.SpawnRect.ExternalToRect();
+            var area = new Rect(spawnRect.xMin - 0.25f, spawnRect.yMin - 0.25f, spawnRect.width + 0.5f, spawnRect.height + 0.5f); // a frame's step of leeway
             var entry = Alive;
             Assert.Equal(level.GetRoomEntryEnemiesForBiome(0), entry.Length);
             Assert.All(entry, e => Assert.True(area.Contains(e.transform.position)));
@@ -106,6 +107,7 @@ namespace ChefKnight.Tests
             {
                 slime.TakeDamage(25f, null);
                 Assert.False(slime.enabled);
+                Assert.False(bar.gameObject.activeSelf);
                 Assert.Equal(0, deaths);
                 Host.RunSeconds(0.5f);
                 Assert.Equal(1, deaths);
@@ -113,7 +115,6 @@ namespace ChefKnight.Tests
             finally { IKillable.OnDeathStatic -= Died; }
             Assert.DoesNotContain(slime, Alive);
             Assert.False(slime.gameObject.activeSelf);
-            Assert.False(bar.gameObject.activeSelf);
 
             int made = Enemies.GetComponentsInChildren<BasicEnemy>(true).Length;
             var again = Enemies.SpawnEnemy(new Vector2(-10f, 2f), Content.Slime, 30f);

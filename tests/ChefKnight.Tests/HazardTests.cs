@@ -5,6 +5,7 @@ using JalteRio.ChefKnight;
 using JalteRio.ChefKnight.Environment;
 using JalteRio.ChefKnight.Visuals;
 using UnityEngine;
+using UnityEngine.Rendering.Universal;
 using Xunit;
 
 namespace ChefKnight.Tests
@@ -45,6 +46,7 @@ namespace ChefKnight.Tests
             Program.Click("New Game");
             Host.RunUntil(() => RunManager.HasInstance && RunManager.Instance.RoundInProgress, 1800);
             var config = RunManager.Instance.CurrentLevelConfig.Hazards[0];
+            Assert.InRange(Object.FindAnyObjectByType<RoomDecorationVariation>().transform.Cast<Transform>().Count(t => t.gameObject.activeSelf), 1, 2);
 
             Assert.Empty(AppearedWithin(config.initialSpawnDelay.min + 0.2f));
             Assert.Contains(VFXPool.Instance.GetComponentsInChildren<VFX>(), t => t.name.StartsWith("Goo Telegraph"));
@@ -66,7 +68,9 @@ namespace ChefKnight.Tests
         public void AGooStreamReachesAcrossTheRoomHurtsWhatStandsInItAndGoesBackToItsPool()
         {
             FirstRunCleared();
-            var goo = AppearedWithin(10f, typeof(GooStreamBehaviour)).First(h => h.GetComponent<GooStreamBehaviour>());
+            var goo = AppearedWithin(12f, typeof(GooStreamBehaviour)).First(h => h.GetComponent<GooStreamBehaviour>());
+            var opening = HazardSpawner.Instance.transform.Cast<Transform>().First(p => Vector2.Distance(p.position, goo.transform.position) < 0.01f);
+            Assert.True(opening.GetComponentInChildren<Light2D>().intensity > 0.5f);
             Host.RunSeconds(0.5f);
             var box = goo.GetComponent<BoxCollider2D>();
             Assert.True(box.size.x > 15f);
@@ -86,6 +90,7 @@ namespace ChefKnight.Tests
             var turret = plate.transform.parent;
             Assert.True(Host.RunUntil(() => plate.enabled, 60 * 3));
             Assert.Equal(LevelBorder.Instance.Border.xMin, turret.position.x);
+            Assert.Equal("Turret Left", turret.GetComponentInChildren<SpriteRenderer>().sprite.name);
             int fired = 0;
             plate.ProjectileFired += () => fired++;
             var player = PlayerManager.Instance.transform;
@@ -124,12 +129,14 @@ namespace ChefKnight.Tests
             player.position = plant.transform.position + toCentre * 2.5f;
             var rat = EnemyManager.Instance.SpawnEnemy(plant.transform.position + toCentre * 1.2f, Content.Rat, 100f);
             rat.GetComponent<EnemyMovement>().CurrentMoveDirection = Vector2.zero;
+            int bites = 0;
+            rat.DamageTaken += hit => { if (hit.amountDealt == 3f) bites++; };
             Host.RunFrames(3);
             Assert.Same(player, plant.target);
 
-            Assert.True(Host.RunUntil(() => rat.CurrentHP < 100f, 60 * 3));
+            Assert.True(Host.RunUntil(() => bites > 0, 60 * 3));
             Host.RunSeconds(0.5f);
-            Assert.Equal(97f, rat.CurrentHP);
+            Assert.Equal(1, bites);
             player.position = Vector3.zero;
             Host.RunFrames(3);
             Assert.Null(plant.target);

@@ -41,7 +41,8 @@ namespace ChefKnight.Tests
 
             var drops = Floor().Where(d => Vector2.Distance(d.transform.position, at) < 2.5f).ToArray();
             Assert.All(drops, d => Assert.Contains(d.Resource, new[] { Content.Tomato, Content.Cheese }));
-            Assert.InRange(Sum(drops, Content.Tomato), 1UL, 2UL);
+            ulong tomatoes = Sum(drops, Content.Tomato);
+            Assert.InRange(tomatoes, 1UL, 2UL);
             Assert.InRange(Sum(drops, Content.Cheese), 0UL, 1UL);
 
             var pickedUp = new List<IPickupAble>();
@@ -50,9 +51,11 @@ namespace ChefKnight.Tests
             PickUp(drops);
             PlayerPickupManager.OnPickUpStatic -= pickedUp.Add;
 
+            // Each drop reached the pot, and was credited to the wallet and to the round alike (with whatever else the knife's kills dropped meanwhile).
             Assert.All(drops, d => Assert.Contains(d, pickedUp));
-            Assert.Equal(wallet + Sum(drops, Content.Tomato), PlayerInventory.Instance[Content.Tomato]);
-            Assert.Equal(round + Sum(drops, Content.Tomato), run.ResourcesCollectedInRound[Content.Tomato]);
+            ulong gained = PlayerInventory.Instance[Content.Tomato] - wallet;
+            Assert.InRange(gained, tomatoes, ulong.MaxValue);
+            Assert.Equal(round + gained, run.ResourcesCollectedInRound[Content.Tomato]);
         }
 
         [Fact]
@@ -103,11 +106,11 @@ namespace ChefKnight.Tests
             Assert.False(scroll);
             Assert.Equal(1, data.latestUnlockedRecipeIndex);
 
-            Assert.Equal(2, KitchenManager.Instance.Recipes.Length);
+            int last = data.latestUnlockedRecipeIndex = KitchenManager.Instance.Recipes.Length - 1;
             scroll = Object.Instantiate(Content.RecipeScroll, PlayerManager.Instance.transform.position, Quaternion.identity);
             Host.RunFrames(5);
             Assert.True(scroll);
-            Assert.Equal(1, data.latestUnlockedRecipeIndex);
+            Assert.Equal(last, data.latestUnlockedRecipeIndex);
         }
 
         [Fact]

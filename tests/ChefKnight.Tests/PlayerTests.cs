@@ -2,6 +2,7 @@ using System.Linq;
 using ChefKnight.Example;
 using JalteRio.ChefKnight;
 using JalteRio.ChefKnight.IO;
+using MoreMountains.Tools;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
@@ -12,14 +13,6 @@ namespace ChefKnight.Tests
     public class PlayerTests
     {
         static Transform Aim => PlayerManager.Instance.transform.Find("Aim");
-
-        static void AimAt(Vector2 world)
-        {
-            var camera = Camera.main;
-            float h = camera.orthographicSize, w = h * Screen.width / Screen.height;
-            var d = world - (Vector2)camera.transform.position;
-            Mouse.current.position.SetValue(new Vector2((d.x / w + 1f) * 0.5f * Screen.width, (d.y / h + 1f) * 0.5f * Screen.height));
-        }
 
         [Fact]
         public void KeyboardMovesThePlayerAtItsSpeedAndTheCursorTurnsTheAim()
@@ -37,7 +30,7 @@ namespace ChefKnight.Tests
             Assert.InRange(player.transform.position.x - start.x, 3.5f, 5.5f);
             Assert.Equal(start.y, player.transform.position.y, 3);
 
-            AimAt(player.transform.position + new Vector3(-3f, 0f));
+            WeaponTests.AimAt(player.transform.position + new Vector3(-3f, 0f));
             Host.RunSeconds(0.5f);
             Assert.Equal(180f, Aim.eulerAngles.z, 0);
         }
@@ -71,8 +64,7 @@ namespace ChefKnight.Tests
         [Fact]
         public void HeartsFollowHealthTheSpriteBlinksWhileInvincibleAndHealingStopsAtTheMaximum()
         {
-            World.StartFirstRun();
-            var player = PlayerManager.Instance;
+            var player = WeaponTests.QuietRoom();
             var health = player.PlayerHealthManager;
             var sprite = player.transform.Find("Sprite").GetComponent<SpriteRenderer>();
             var hearts = GameObject.Find("Hearts").GetComponentsInChildren<Image>();
@@ -84,7 +76,7 @@ namespace ChefKnight.Tests
             Assert.Equal(max, hearts.Length);
             Assert.Equal(now, hearts.Count(h => h.sprite.name == "Heart Full"));
             bool blinked = false;
-            Host.RunUntil(() => (blinked |= !sprite.enabled) && !health.IsInvincible, 60);
+            Host.RunUntil(() => (blinked |= !sprite.enabled) && !health.IsInvincible, 60 * 3);
             Host.RunFrames(10);
             Assert.True(blinked);
             Assert.True(sprite.enabled);
@@ -95,13 +87,29 @@ namespace ChefKnight.Tests
         }
 
         [Fact]
+        public void TheRunAnimationsFootstepSoundsOnlyWhileThePlayerMoves()
+        {
+            World.StartFirstRun();
+            var steps = PlayerManager.Instance.GetComponent<PlayerFootstepAudio>();
+            int Playing() => MMSoundManager.Current.Sounds.Count(s => s.Source.clip.name == "Footstep" && s.Source.isPlaying);
+
+            steps.PlayFootstep();
+            Assert.Equal(0, Playing());
+            Keyboard.current.SetKey(Key.D, true);
+            Host.RunSeconds(0.5f);
+            steps.PlayFootstep();
+            Keyboard.current.SetKey(Key.D, false);
+            Assert.Equal(1, Playing());
+        }
+
+        [Fact]
         public void WithMouseMovementOnThePlayerWalksToTheCursor()
         {
             World.StartFirstRun();
             var player = PlayerManager.Instance;
             SettingsData.Instance[SettingsData.SettingBool.MoveToCursor] = true;
             var target = (Vector2)player.transform.position + new Vector2(4f, 2f);
-            AimAt(target);
+            WeaponTests.AimAt(target);
             Host.RunSeconds(2f);
             Assert.Equal(PlayerMovement.ControlMode.Mouse, player.PlayerMovement.CurrentMode);
             Assert.True(Vector2.Distance(target, player.transform.position) < 0.3f);

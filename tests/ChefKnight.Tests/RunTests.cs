@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using ChefKnight.Example;
 using JalteRio.ChefKnight;
+using JalteRio.ChefKnight.Economy;
 using JalteRio.ChefKnight.IO;
 using JalteRio.ChefKnight.UI;
 using UnityEngine;
@@ -91,16 +92,22 @@ namespace ChefKnight.Tests
             Assert.Equal(RunTime.Time - clock, hunger - run.remainingTime, 3);
             Assert.Equal(run.remainingTime, UI("Run Timer").GetComponent<Slider>().value, 1);
 
+            run.AddResource(Content.Tomato, 2);
+            WeaponDamageTracker.RegisterDamage(WeaponDamageSource.Hammer, 5f);
+            // The last half second of hunger, skipping the minute in between.
             run.remainingTime = 0.5f;
             Assert.True(Host.RunUntil(() => !run.RoundInProgress, 60));
+            Assert.True(run.remainingTime < 0f);
             Assert.False(UI("Level Progression Bar").activeSelf);
             Assert.False(UI("Death Screen").activeSelf);
             Assert.True(Host.RunUntil(() => UI("Death Screen").activeSelf, 70));
             var stats = run.RoundStatistics;
             Assert.Equal(RunTime.Time, stats.timeElapsed);
             Assert.Equal(GameManager.Instance.GameplayStatistics.TotalEnemiesKilled, stats.enemiesKilled);
-            Assert.Equal(run.ResourcesCollectedInRound.Sum(s => (long)s.stacks), stats.resourcesCollected.Sum(s => (long)s.stacks));
+            Assert.True(stats.resourcesCollected[Content.Tomato] >= 2);
+            Assert.Equal(PlayerInventory.Instance[Content.Tomato], stats.resourcesCollected[Content.Tomato]);
             Assert.Equal(WeaponDamageTracker.Instance.LastCompletedRunBreakdown, stats.weaponDamageBreakdown);
+            Assert.True(stats.weaponDamageBreakdown.hammerDamage >= 5f);
             Assert.False(run.wasFinalBossKilled);
             Assert.False(UI("New Biome Unlocked").activeSelf);
             Assert.Equal(0, SaveDataHandler.Instance.data.biomesCompleted);

@@ -60,7 +60,7 @@ namespace ChefKnight.Tests
             IKillable.OnDeathStatic += Killed;
             RunBuffManager.OnBuffGranted += Granted;
             var enemy = Object.FindObjectsByType<BasicEnemy>(FindObjectsSortMode.InstanceID).First(e => e.isActiveAndEnabled);
-            enemy.TakeDamage(enemy.CurrentHP);
+            enemy.TakeDamage(enemy.CurrentHP, null);
             Host.RunUntil(() => kills > 0, 600);
             IKillable.OnDeathStatic -= Killed;
             RunBuffManager.OnBuffGranted -= Granted;

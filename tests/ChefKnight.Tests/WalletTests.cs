@@ -1,8 +1,6 @@
 using System.Collections.Generic;
-using System.Linq;
 using ChefKnight.Example;
 using JalteRio.ChefKnight.Economy;
-using JalteRio.ChefKnight.IO;
 using JalteRio.ChefKnight.UI;
 using UnityEngine;
 using Xunit;
@@ -56,7 +54,7 @@ namespace ChefKnight.Tests
             Assert.Equal(new ulong[] { 5, 0 }, changes);
             Assert.DoesNotContain(PlayerInventory.Instance, s => s.obj == Content.Gold);
             Assert.DoesNotContain("Gold", Play.Shows(bank));
-            Assert.False(PlayerInventory.Instance.TryTake(Content.Tomato, 1, out _));
+            Assert.False(PlayerInventory.Instance.TryTake(Content.Gold, 1, out _));
         }
     }
 }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using ChefKnight.Example;
 using JalteRio.ChefKnight;
+using JalteRio.ChefKnight.Environment;
 using JalteRio.ChefKnight.IO;
 using JalteRio.ChefKnight.Progression;
 using TMPro;
@@ -13,11 +14,13 @@ namespace ChefKnight.Tests
 {
     public class WeaponTests
     {
-        // The first run's room 1 with its own enemies gone and no more coming, the aim turned to the right: the test places its enemies.
-        static PlayerManager QuietRoom()
+        // The first run's room 1 with its own enemies gone, no more coming and no hazards, the aim turned to the right: the test places its enemies.
+        internal static PlayerManager QuietRoom()
         {
             World.StartFirstRun();
             Object.Destroy(Object.FindAnyObjectByType<EnemySpawner>());
+            Object.Destroy(HazardSpawner.Instance.gameObject);
+            Object.Destroy(Object.FindAnyObjectByType<PressurePlate>(FindObjectsInactive.Include).gameObject);
             EnemyManager.Instance.ReleaseAllEnemies();
             AimAt(new Vector2(5f, 0f));
             Host.RunSeconds(0.5f);
@@ -37,7 +40,8 @@ namespace ChefKnight.Tests
 
         static WeaponDamageBreakdown Damage => WeaponDamageTracker.Instance.CurrentRunBreakdown;
 
-        static void AimAt(Vector2 world)
+        // The mouse on the screen point where the main camera shows the world point.
+        internal static void AimAt(Vector2 world)
         {
             var camera = Camera.main;
             float h = camera.orthographicSize, w = h * Screen.width / Screen.height;
@@ -162,7 +166,7 @@ namespace ChefKnight.Tests
             enemy.DamageTaken += e => dealt = e.amountDealt;
             RunHeld(1f, () => false, enemy);
             Assert.True(dealt > 0f);
-            Assert.Equal(0, numbers.childCount);
+            Assert.Empty(numbers.GetComponentsInChildren<DamageNumber>());
 
             SettingsData.Instance[SettingsData.SettingBool.DamageNumbers] = true;
             dealt = 0f;

@@ -29,7 +29,6 @@ namespace UnityEngine
         public void GetComponentsInChildren<T>(List<T> results) => m_GameObject.GetComponentsInChildren(false, results);
         public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => m_GameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_GameObject.GetComponentsInParent<T>(includeInactive);
         public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => m_GameObject.SendMessage(methodName, value, options);
 
         internal virtual bool EnabledSelf => true;
@@ -63,8 +62,6 @@ namespace UnityEngine
             }
         }
         public bool didStart => m_Started;
-        public bool didAwake => m_Awoken;
-        public bool useGUILayout { get; set; }
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -79,11 +76,6 @@ namespace UnityEngine
             Coroutines.Step(co);
             return co;
         }
-        public Coroutine StartCoroutine(string methodName)
-        {
-            var m = GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
-            return StartCoroutine((IEnumerator)m.Invoke(this, null));
-        }
         public void StopCoroutine(Coroutine routine) { if (routine != null) Coroutines.Stop(routine); }
         public void StopCoroutine(IEnumerator routine)
         {
@@ -91,12 +83,5 @@ namespace UnityEngine
         }
         public void StopAllCoroutines() { foreach (var co in m_Coroutines.ToArray()) Coroutines.Stop(co); }
 
-        public void Invoke(string methodName, float time) => Engine.InvokeLater(this, methodName, Time.time + time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => Engine.InvokeLater(this, methodName, Time.time + time, repeatRate);
-        public void CancelInvoke() => Engine.CancelInvoke(this, null);
-        public void CancelInvoke(string methodName) => Engine.CancelInvoke(this, methodName);
-        public bool IsInvoking(string methodName) => Engine.IsInvoking(this, methodName);
-
-        public static void print(object message) => Debug.Log(message);
     }
 }

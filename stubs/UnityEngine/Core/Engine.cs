@@ -15,7 +15,6 @@ namespace UnityEngine
         internal static readonly List<Object> s_DestroyQueue = new();
         internal static readonly List<(Object obj, float time)> s_DelayedDestroy = new();
         internal static readonly List<Component> s_StartQueue = new();
-        internal static readonly List<(MonoBehaviour mb, string method, float time, float repeat)> s_Invokes = new();
         internal static bool s_CreatingAsset, s_CreatingRectTransform;
         internal static int s_Loading;
 
@@ -239,26 +238,11 @@ namespace UnityEngine
             if (c is MonoBehaviour mb)
             {
                 foreach (var co in mb.m_Coroutines.ToArray()) Coroutines.Stop(co);
-                CancelInvoke(mb, null);
                 if (c.m_Awoken) Invoke(c, "OnDestroy");
                 mb.m_DestroyCts?.Cancel();
             }
             c.m_Destroyed = true;
             c.m_Pin.Dispose();
-        }
-
-        internal static void InvokeLater(MonoBehaviour mb, string method, float time, float repeat) => s_Invokes.Add((mb, method, time, repeat));
-        internal static void CancelInvoke(MonoBehaviour mb, string method) => s_Invokes.RemoveAll(i => ReferenceEquals(i.mb, mb) && (method == null || i.method == method));
-        internal static bool IsInvoking(MonoBehaviour mb, string method) => s_Invokes.Exists(i => ReferenceEquals(i.mb, mb) && i.method == method);
-        internal static void RunInvokes()
-        {
-            foreach (var entry in s_Invokes.ToArray())
-            {
-                if (entry.time > Time.time || !s_Invokes.Remove(entry)) continue;
-                if (!entry.mb) continue;
-                if (entry.repeat >= 0f) s_Invokes.Add((entry.mb, entry.method, entry.time + Math.Max(entry.repeat, 1e-4f), entry.repeat));
-                if (entry.mb.isActiveAndEnabled) Invoke(entry.mb, entry.method);
-            }
         }
 
         // Instantiate: copies the object (with its children), pointing references inside the copy at the copy.

@@ -67,7 +67,7 @@ namespace UnityEngine
         internal static void FixedUpdateBehaviours() { Engine.RunStarts(); ForEachBehaviour(mb => mb.m_FixedUpdate); }
         internal static void UpdateBehaviours() { Engine.RunStarts(); ForEachBehaviour(mb => mb.m_Update); }
         internal static void LateUpdateBehaviours() { Engine.RunStarts(); ForEachBehaviour(mb => mb.m_LateUpdate); }
-        internal static void DelayedDynamicFrameRate() { Engine.RunInvokes(); Coroutines.Run(Coroutines.Phase.Update); }
+        internal static void DelayedDynamicFrameRate() { Coroutines.Run(Coroutines.Phase.Update); }
         internal static void DelayedTasks() => MainThreadContext.Instance.Execute();
         internal static void Physics2DStep() => Physics2D.Simulate(Time.fixedDeltaTime);
         internal static void UpdatePreloading() => SceneManagement.SceneManager.UpdateLoading();

@@ -6,7 +6,6 @@ namespace UnityEngine
 {
     public enum FindObjectsSortMode { None, InstanceID }
     public enum FindObjectsInactive { Exclude, Include }
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
     public readonly struct EntityId : IEquatable<EntityId>
     {
         readonly int m_Id;
@@ -29,7 +28,6 @@ namespace UnityEngine
         public Object() { if (this is MonoBehaviour or ScriptableObject) m_Pin = new(this); }
 
         public string name { get => m_Name ?? ""; set => m_Name = value; }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => m_InstanceID;
         public EntityId GetEntityId() => new EntityId(m_InstanceID);
         public override string ToString() => $"{name} ({GetType().FullName})";
@@ -65,8 +63,6 @@ namespace UnityEngine
             obj.m_DestroyPending = true;
             Engine.s_DestroyQueue.Add(obj);
         }
-        public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Engine.DestroyNow(obj);
 
         public static void DontDestroyOnLoad(Object target)
         {
@@ -90,9 +86,5 @@ namespace UnityEngine
         }
         public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
         public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindFirstObjectByType<T>(findObjectsInactive);
-        public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindFirstObjectByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude);
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindObjectsByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude, FindObjectsSortMode.None);
     }
 }

@@ -11,7 +11,6 @@ namespace UnityEngine
         public bool isDone { get; internal set; }
         public float progress { get; internal set; }
         public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
         public event Action<AsyncOperation> completed;
         internal void Complete() { isDone = true; progress = 1f; completed?.Invoke(this); }
     }
@@ -28,7 +27,6 @@ namespace UnityEngine.SceneManagement
         public int handle => m_Handle;
         public int buildIndex => SceneManager.s_Info.TryGetValue(m_Handle, out var i) ? i.index : -1;
         public string name => SceneManager.s_Info.TryGetValue(m_Handle, out var i) ? i.name : null;
-        public bool isLoaded => SceneManager.s_Info.ContainsKey(m_Handle);
         public bool IsValid() => m_Handle != 0;
         public GameObject[] GetRootGameObjects()
         {

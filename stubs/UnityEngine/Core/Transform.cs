@@ -14,11 +14,9 @@ namespace UnityEngine
         Quaternion m_LocalRotation = new Quaternion(0, 0, 0, 1);
         Vector3 m_LocalScale = new Vector3(1, 1, 1);
 
-        public bool hasChanged { get; set; }
-
-        public Vector3 localPosition { get => m_LocalPosition; set { m_LocalPosition = value; hasChanged = true; } }
-        public Quaternion localRotation { get => m_LocalRotation; set { m_LocalRotation = value; hasChanged = true; } }
-        public Vector3 localScale { get => m_LocalScale; set { m_LocalScale = value; hasChanged = true; } }
+        public Vector3 localPosition { get => m_LocalPosition; set => m_LocalPosition = value; }
+        public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = value; }
+        public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
 
         public Vector3 position
         {
@@ -56,8 +54,6 @@ namespace UnityEngine
             m_Parent.m_Children.Remove(this);
             m_Parent.m_Children.Insert(Mathf.Clamp(index, 0, m_Parent.m_Children.Count), this);
         }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public bool IsChildOf(Transform parent) { for (var t = this; t != null; t = t.m_Parent) if (t == parent) return true; return false; }
         public IEnumerator GetEnumerator() => new List<Transform>(m_Children).GetEnumerator();
 
@@ -93,14 +89,9 @@ namespace UnityEngine
             if (wasActive != gameObject.activeInHierarchy) Engine.RefreshActivation(gameObject);
         }
         static void MarkAsset(Transform t) { t.gameObject.m_IsAsset = true; foreach (var c in t.m_Children) MarkAsset(c); }
-        public void DetachChildren() { foreach (var c in m_Children.ToArray()) c.SetParent(null, true); }
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
         public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { this.localPosition = localPosition; this.localRotation = localRotation; }
-        public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation) { position = this.position; rotation = this.rotation; }
-        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
-        public void Translate(Vector3 translation, Space relativeTo) => position += relativeTo == Space.World ? translation : Rot(rotation, translation);
-        public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z));
         public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
         public void Rotate(Vector3 eulers, Space relativeTo)
         {
@@ -130,10 +121,6 @@ namespace UnityEngine
                 return new Matrix4x4 { c0 = TransformPoint(new Vector3(1, 0, 0)) - o, c1 = TransformPoint(new Vector3(0, 1, 0)) - o, c2 = TransformPoint(new Vector3(0, 0, 1)) - o, c3 = o };
             }
         }
-        public Vector3 TransformDirection(Vector3 d) => Rot(rotation, d);
-        public Vector3 InverseTransformDirection(Vector3 d) => Rot(Conj(rotation), d);
-        public Vector3 TransformVector(Vector3 v) { var s = lossyScale; return Rot(rotation, new Vector3(v.x * s.x, v.y * s.y, v.z * s.z)); }
-        public Vector3 InverseTransformVector(Vector3 v) { var s = lossyScale; var r = Rot(Conj(rotation), v); return new Vector3(Div(r.x, s.x), Div(r.y, s.y), Div(r.z, s.z)); }
 
         static Quaternion FromTo(Vector3 a, Vector3 b)
         {
