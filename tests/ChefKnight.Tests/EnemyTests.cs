@@ -23,14 +23,14 @@ namespace ChefKnight.Tests
             return run;
         }
 
-        // The enemies that came into the registry, frame by frame, over some seconds.
-        static List<BasicEnemy> SpawnedWithin(float seconds)
+        // The enemies that came into the registry, frame by frame, over some seconds, and where they came.
+        static List<(BasicEnemy enemy, Vector3 at)> SpawnedWithin(float seconds)
         {
             var known = new HashSet<BasicEnemy>(Alive);
-            var spawned = new List<BasicEnemy>();
+            var spawned = new List<(BasicEnemy, Vector3)>();
             Host.RunUntil(() =>
             {
-                foreach (var enemy in Alive) if (known.Add(enemy)) spawned.Add(enemy);
+                foreach (var enemy in Alive) if (known.Add(enemy)) spawned.Add((enemy, enemy.transform.position));
                 known.IntersectWith(Alive);
                 return false;
             }, Mathf.CeilToInt(seconds / Host.FrameDeltaTime));
@@ -58,7 +58,7 @@ namespace ChefKnight.Tests
             Assert.Empty(SpawnedWithin(level.waveSpawnInterval - 0.5f));
             var wave = SpawnedWithin(1.5f);
             Assert.Equal((int)level.GetEnemiesPerWaveForBiome(0), wave.Count);
-            Assert.All(wave, e => Assert.True(area.Contains(e.transform.position)));
+            Assert.All(wave, e => Assert.True(area.Contains(e.at)));
         }
 
         [Fact]

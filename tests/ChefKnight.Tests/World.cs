@@ -11,6 +11,7 @@ namespace ChefKnight.Tests
         public static void Reset()
         {
             Host.Reset();
+            Random.InitState(1);
             Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "ChefKnightTests", Path.GetRandomFileName());
         }
 
