@@ -15,6 +15,7 @@ namespace ChefKnight.Example
         {
             Application.persistentDataPath = args.Length > 0 ? args[0] : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ChefKnight");
             Report.Line($"save folder {Application.persistentDataPath}");
+            UnityEngine.Random.InitState(1);
             Boot();
             Host.RunFrames(10);
 

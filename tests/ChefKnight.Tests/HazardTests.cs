@@ -13,6 +13,7 @@ namespace ChefKnight.Tests
     public class HazardTests
     {
         static Hazard[] Active => HazardSpawner.Instance.GetComponentsInChildren<Hazard>();
+        static Transform[] SpawnPoints => HazardSpawner.Instance.transform.Cast<Transform>().Where(p => !p.GetComponent<Hazard>()).ToArray();
 
         // The hazards that came out of the spawner's pools, frame by frame, over some seconds or until one is of the given kind.
         static List<Hazard> AppearedWithin(float seconds, System.Type until = null)
@@ -53,7 +54,7 @@ namespace ChefKnight.Tests
             var first = AppearedWithin(config.telegraphInterval);
             var goo = first.Single(h => h.GetComponent<GooStreamBehaviour>());
             var plant = first.Single(h => h.GetComponent<SnatcherPlantBehaviour>());
-            var points = HazardSpawner.Instance.transform.Cast<Transform>().ToArray();
+            var points = SpawnPoints;
             Assert.Contains(points, p => Vector2.Distance(p.position, goo.transform.position) < 0.01f && Vector2.Dot(p.right, goo.transform.right) > 0.99f);
             Assert.Contains(points, p => Vector2.Distance(p.position, plant.transform.position) < 0.01f);
 
@@ -69,7 +70,7 @@ namespace ChefKnight.Tests
         {
             FirstRunCleared();
             var goo = AppearedWithin(12f, typeof(GooStreamBehaviour)).First(h => h.GetComponent<GooStreamBehaviour>());
-            var opening = HazardSpawner.Instance.transform.Cast<Transform>().First(p => Vector2.Distance(p.position, goo.transform.position) < 0.01f);
+            var opening = SpawnPoints.First(p => Vector2.Distance(p.position, goo.transform.position) < 0.01f);
             Assert.True(opening.GetComponentInChildren<Light2D>().intensity > 0.5f);
             Host.RunSeconds(0.5f);
             var box = goo.GetComponent<BoxCollider2D>();
