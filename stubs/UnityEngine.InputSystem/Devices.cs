@@ -29,10 +29,8 @@ namespace UnityEngine.InputSystem
 
     public enum Key
     {
-        None, Space, Enter, Tab, Backspace, Escape, Delete,
-        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9, Digit0,
-        LeftShift, RightShift, LeftAlt, RightAlt, LeftCtrl, RightCtrl,
+        None, Space, Enter, Tab, Backspace, Escape,
+        A, D, E, S, W,
         LeftArrow, RightArrow, UpArrow, DownArrow,
     }
 
