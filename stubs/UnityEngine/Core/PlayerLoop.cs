@@ -9,7 +9,6 @@ namespace UnityEngine.LowLevel
         public Type type;
         public PlayerLoopSystem[] subSystemList;
         public UpdateFunction updateDelegate;
-        public override string ToString() => type?.Name ?? "";
     }
 
     public static class PlayerLoop
