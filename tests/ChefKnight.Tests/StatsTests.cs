@@ -31,7 +31,7 @@ namespace ChefKnight.Tests
             Object.Instantiate(Content.GemChest, new Vector3(5f, 5f, 0f), Quaternion.identity);
             BreakChests();
             Assert.Equal(damage + 1, Stats.weapon.baseDamage);
-            Assert.Equal(new[] { $"+{damage + 1 - baseDamage}" }, HudBuffs);
+            Assert.Equal(new[] { $"{damage + 1 - baseDamage}" }, HudBuffs);
 
             // A reload during the round (a purchase, a stats refresh) keeps the buff.
             PlayerStatsManager.Instance.ReloadStats();

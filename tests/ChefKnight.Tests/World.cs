@@ -1,4 +1,5 @@
 using System.IO;
+using System.Reflection;
 using ChefKnight.Example;
 using JalteRio.ChefKnight;
 using UnityEngine;
@@ -11,6 +12,8 @@ namespace ChefKnight.Tests
         public static void Reset()
         {
             Host.Reset();
+            // The game's statics last the whole play session; a new world starts with no disconnect prompt up.
+            typeof(JalteRio.ChefKnight.UI.ControllerDisconnectPrompt).GetField("_showing", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
             Random.InitState(1);
             Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "ChefKnightTests", Path.GetRandomFileName());
         }

@@ -41,7 +41,7 @@ namespace JalteRio.ChefKnight.Environment
         {
             _pressurePlate.enabled = false;
             _mmfCooldownFeedback.PlayFeedbacks();
-            await UniTask.WaitForSeconds(_cooldown, cancellationToken: cancellationToken).SuppressCancellationThrow();
+            await UniTask.WaitForSeconds(_cooldown, cancellationToken: cancellationToken);
             await _mmfCooldownFeedback.ResumeFeedbacksUniTask();
             _pressurePlate.enabled = true;
         }

@@ -51,8 +51,7 @@ namespace JalteRio.ChefKnight
             BiomeId previousKnownBiome = BiomeId.None;
             for (int i = 0; i < _tasks.Length; i++)
             {
-                StatKey declaredKey = _tasks[i].BuildKey();
-                BiomeId declaredBiome = declaredKey.HasBiome ? declaredKey.biome : BiomeId.None;
+                BiomeId declaredBiome = _tasks[i].BuildKey().biome;
                 effectiveBiomes.Add(declaredBiome);
 
                 if (declaredBiome.IsGameplayBiome())

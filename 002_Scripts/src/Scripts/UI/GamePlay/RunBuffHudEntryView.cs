@@ -13,7 +13,7 @@ namespace JalteRio.ChefKnight.UI
 
         public void SetState(RunBuffDefinition definition, float totalAmount)
         {
-            SetState(definition.Icon, definition.Tint, definition.FormatAmount(totalAmount));
+            SetState(definition.Icon, definition.Tint, totalAmount.ToString());
         }
 
         public void SetState(Sprite icon, Color tint, string amountText)

@@ -133,7 +133,7 @@ namespace JalteRio.ChefKnight.UI.Settings
 			if (!skillTree || !SaveDataHandler.Instance)
 				return;
 
-			ref var data = ref SaveDataHandler.Instance.data;
+			var data = SaveDataHandler.Instance.data;
 			data.EnsureSkillLevelsSize(skillTree.Count);
 			ClampSkillLevels(skillTree, data.skillLevels);
 			mutation(skillTree, data.skillLevels, selectedSkillNode);

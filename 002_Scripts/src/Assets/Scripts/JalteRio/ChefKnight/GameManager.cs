@@ -28,7 +28,6 @@ namespace JalteRio.ChefKnight
         
         protected override void Awake()
         {
-            base.Awake();
             BiomeSelection.UpdateButtons();
         }
 

@@ -67,7 +67,6 @@ namespace JalteRio.ChefKnight
             _toolip.SetData(skill, stacks);
             Visible = true;
             ForceLayoutPass();
-            _followCTS?.TryCancel();
             FollowAsync(_canvas, ToolTipTrans, itemRect, pixelOffset, this.GetCancellationTokenSource(ref _followCTS))
                 .Forget();
         }

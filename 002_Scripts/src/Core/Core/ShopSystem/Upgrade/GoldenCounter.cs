@@ -21,7 +21,7 @@ namespace JalteRio.ChefKnight
             RunManager.OnRunStarted -= Reset;
         }
 
-        private void Reset() => counterText.text = (goldenSlimesCollected = 0).ToString();
+        private void Reset() => goldenSlimesCollected = 0;
 
         void UpdateCounter()
         {

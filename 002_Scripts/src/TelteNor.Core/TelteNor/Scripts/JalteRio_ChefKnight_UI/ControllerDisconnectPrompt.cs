@@ -25,7 +25,6 @@ namespace JalteRio.ChefKnight.UI
             _title = new LocalizedString("Generic", "Controller Disconnected");
             _body = new LocalizedString("Generic", "Controller Disconnected Body");
             _label = new LocalizedString("Generic", "Ok");
-            _showing = false;
 
             InputSystem.onDeviceChange -= OnDeviceChange;
             InputSystem.onDeviceChange += OnDeviceChange;

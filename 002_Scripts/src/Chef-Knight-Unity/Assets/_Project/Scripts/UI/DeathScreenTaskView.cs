@@ -178,7 +178,7 @@ namespace JalteRio.ChefKnight
 
         private static ulong LerpLong(ulong from, ulong to, float t)
         {
-            return (ulong)Math.Round(from + (((double)to - from) * t));
+            return (ulong)Math.Round(from + ((double)(to - from) * t));
         }
     }
 }

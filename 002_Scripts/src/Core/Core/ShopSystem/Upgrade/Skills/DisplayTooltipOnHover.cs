@@ -67,11 +67,11 @@ namespace JalteRio.ChefKnight
 
         public void OnDeselect(BaseEventData eventData)
         {
-            _hovering = false;
             if (!enabled || !skillView.IsVisible)
             {
                 return;
             }
+            _hovering = false;
             if (TooltipController.Instance)
             {
                 TooltipController.Instance.Hide();
