@@ -3,20 +3,21 @@ using Unity.Mathematics;
 
 namespace JalteRio.Utils
 {
-    /// <summary>A rotation in the plane: reads as its angle in radians, and turns a vector when multiplied with it.</summary>
+    // A rotation around z, kept in degrees as transforms give it; reads as its angle in radians.
     [Serializable]
     public struct Rotation2D
     {
-        public float radians;
+        public float degrees;
 
-        public Rotation2D(float radians) => this.radians = radians;
+        public Rotation2D(float degrees) => this.degrees = degrees;
 
-        public static implicit operator float(Rotation2D rotation) => rotation.radians;
+        public static implicit operator float(Rotation2D rotation) => math.radians(rotation.degrees);
 
         public static float2 operator *(Rotation2D rotation, float2 vector)
         {
-            float cos = MathF.Cos(rotation.radians);
-            float sin = MathF.Sin(rotation.radians);
+            float radians = rotation;
+            float cos = MathF.Cos(radians);
+            float sin = MathF.Sin(radians);
             return new float2(cos * vector.x - sin * vector.y, sin * vector.x + cos * vector.y);
         }
     }

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace JalteRio.Utils
 {
-    /// <summary>A position and a rotation around z: the pose of a transform in 2D.</summary>
+    // The pose of a transform in 2D: a position and a rotation around z.
     [Serializable]
     public struct Transform2D
     {
@@ -14,16 +14,16 @@ namespace JalteRio.Utils
         public Transform2D(float2 position, float rotationRadians)
         {
             this.position = position;
-            rotation = new Rotation2D(rotationRadians);
+            rotation = new Rotation2D(math.degrees(rotationRadians));
         }
 
         public readonly float2 TransformPoint(float2 localPoint) => position + rotation * localPoint;
 
         public static implicit operator Transform2D(Transform transform) =>
-            new((Vector2)transform.position, transform.eulerAngles.z * Mathf.Deg2Rad);
+            new() { position = (Vector2)transform.position, rotation = new Rotation2D(transform.eulerAngles.z) };
 
         public static implicit operator Vector3(Transform2D pose) => new(pose.position.x, pose.position.y, 0f);
 
-        public static implicit operator Quaternion(Transform2D pose) => Quaternion.Euler(0f, 0f, pose.rotation.radians * Mathf.Rad2Deg);
+        public static implicit operator Quaternion(Transform2D pose) => Quaternion.Euler(0f, 0f, pose.rotation.degrees);
     }
 }
