@@ -53,7 +53,7 @@ namespace ChefKnight.Example
         {
             new HazardConfig
             {
-                spawnCount = new MinMaxInt(1, 1), initialSpawnDelay = new MinMax(1f, 1f), spawnInterval = new MinMax(10f, 12f),
+                spawnCount = new MinMaxInt { min = 1, max = 1 }, initialSpawnDelay = new MinMax(1f, 1f), spawnInterval = new MinMax(10f, 12f),
                 telegraphInterval = 0.6f, spawnMode = HazardConfig.SpawnMode.SpawnPoints, spawnAvoidanceRadius = 2f, enemyDamageOverride = -1f,
             },
         };
@@ -222,7 +222,7 @@ namespace ChefKnight.Example
         {
             var turret = Make.Object("Seed Turret", dungeon);
             turret.transform.localPosition = new Vector3(-15f, 0f);
-            var fire = turret.Add<FireProjectileHazard>(("_projectile", SeedPrefab()), ("_telegraph", Telegraph("Seed Marker")), ("_telegraphDuration", 0.3f), ("_velocity", 8f));
+            var fire = turret.Add<FireProjectileHazard>(("_projectile", SeedPrefab()), ("_telegraphDuration", 0.3f), ("_velocity", 8f));
             var plate = Make.Object("Pressure Plate", turret.transform);
             plate.transform.localPosition = new Vector3(4f, 0f);
             plate.Add<BoxCollider2D>().isTrigger = true;

@@ -11,7 +11,6 @@ namespace JalteRio.ChefKnight.Environment {
         [SerializeField] private Hazard _projectile = default;
         [SerializeField] private bool _isSecondaryHazard = false;
         [SerializeField] private bool _fireOnEnable = false;
-        [SerializeField] private VFX _telegraph = default;
         [SerializeField, Min(0f)] private float _telegraphDuration = 0.5f;
 
         private void OnEnable() {
@@ -44,10 +43,13 @@ namespace JalteRio.ChefKnight.Environment {
             }
         }
 
-        // Shows the marker where the projectile will emerge; false when cancelled before the telegraph ends.
+        // Shows the biome's hazard telegraph where the projectile will emerge; false when cancelled before the telegraph ends.
         private async UniTask<bool> SpawnMarkerTelegraph(CancellationToken cancellationToken) {
-            if (_telegraph) {
-                VFXPool.Instance[_telegraph].Get(transform.position);
+            VFX telegraph = _isSecondaryHazard
+                ? ((HazardSpawnerHybrid)HazardSpawner.Instance).SecondaryTelegraph
+                : HazardSpawner.Instance.Telegraph;
+            if (telegraph) {
+                VFXPool.Instance[telegraph].Get(transform.position);
             }
 
             return !await UniTask.WaitForSeconds(_telegraphDuration, cancellationToken: cancellationToken).SuppressCancellationThrow();
