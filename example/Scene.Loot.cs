@@ -119,7 +119,7 @@ namespace ChefKnight.Example
         }
 
         public static DropProfile Profile(Resource resource, int min, int max, float chance = 1f) =>
-            new() { resource = resource, amount = new MinMaxInt(min, max), spawnChance = chance };
+            new() { resource = resource, amount = new MinMaxInt { min = min, max = max }, spawnChance = chance };
 
         static T Child<T>(GameObject parent, string name, params Type[] components) where T : Component
         {

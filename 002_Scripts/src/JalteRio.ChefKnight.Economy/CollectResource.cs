@@ -8,8 +8,6 @@ namespace JalteRio.ChefKnight.Economy
         // During a round the resource also counts towards the round's haul; otherwise it goes straight to the player's bank.
         public static void Collect(Vector3 position, Resource resource, ulong amount)
         {
-            if (!resource || amount == 0) return;
-
             var runManager = MMSingleton<RunManager>.TryGetInstance();
             if (runManager && runManager.RoundInProgress)
                 runManager.AddResource(resource, amount);

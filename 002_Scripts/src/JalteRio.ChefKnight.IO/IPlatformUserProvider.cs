@@ -10,7 +10,5 @@ namespace JalteRio.ChefKnight.IO
 		bool RequiresSignIn { get; }
 		PlatformUserInfo CurrentUser { get; }
 		UniTask<PlatformUserInfo> SignInAsync(InputDevice device, CancellationToken cancellationToken = default);
-		UniTask SignOutAsync(CancellationToken cancellationToken = default);
-		UniTask ShowAccountPickerAsync(CancellationToken cancellationToken = default);
 	}
 }

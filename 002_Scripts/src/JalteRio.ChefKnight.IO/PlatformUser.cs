@@ -58,8 +58,6 @@ namespace JalteRio.ChefKnight.IO
 			public bool RequiresSignIn => false;
 			public PlatformUserInfo CurrentUser => default;
 			public UniTask<PlatformUserInfo> SignInAsync(InputDevice device, CancellationToken cancellationToken = default) => UniTask.FromResult(CurrentUser);
-			public UniTask SignOutAsync(CancellationToken cancellationToken = default) => UniTask.CompletedTask;
-			public UniTask ShowAccountPickerAsync(CancellationToken cancellationToken = default) => UniTask.CompletedTask;
 		}
 	}
 }

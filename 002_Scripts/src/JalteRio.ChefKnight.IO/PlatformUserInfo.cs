@@ -5,13 +5,12 @@ namespace JalteRio.ChefKnight.IO
 	{
 		public readonly string profileId;
 		public readonly string displayName;
-		public readonly string localeCode;
 
+		// The account's locale is not used: the game keeps its own language setting.
 		public PlatformUserInfo(string profileId, string displayName, string localeCode)
 		{
 			this.profileId = profileId;
 			this.displayName = displayName;
-			this.localeCode = localeCode;
 		}
 
 		public bool IsValid => !string.IsNullOrEmpty(profileId);

@@ -5,17 +5,11 @@ namespace JalteRio.ChefKnight
 {
     public static class DirectionHelper
     {
-        // Normalised direction from origin toward the mouse cursor's world point; zero without a camera or mouse.
+        // Normalised direction from origin toward the mouse cursor's world point.
         public static Vector2 GetMouseDirection(Vector3 origin)
         {
             Camera camera = Camera.main;
-            Mouse mouse = Mouse.current;
-            if (!camera || mouse == null)
-            {
-                return Vector2.zero;
-            }
-
-            Vector2 screen = mouse.position.ReadValue();
+            Vector2 screen = Mouse.current.position.ReadValue();
             Vector3 world = camera.ScreenToWorldPoint(new Vector3(screen.x, screen.y, Mathf.Abs(camera.transform.position.z)));
             return ((Vector2)world - (Vector2)origin).normalized;
         }

@@ -2,12 +2,12 @@ using UnityEngine.Events;
 
 namespace JalteRio.ChefKnight
 {
-	public interface IKillable
-	{
-		// Raised by every killable on death; fields, not events, so implementers can invoke it.
-		static UnityAction<IKillable> OnDeathStatic;
+    public interface IKillable
+    {
+        // Raised by every killable on death; fields, not events, so implementers can invoke it.
+        static UnityAction<IKillable> OnDeathStatic;
 
-		event UnityAction AboutToDie;
-		event UnityAction<IKillable> OnDeath;
-	}
+        event UnityAction AboutToDie;
+        event UnityAction<IKillable> OnDeath;
+    }
 }

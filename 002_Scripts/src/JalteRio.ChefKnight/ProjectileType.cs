@@ -1,10 +1,10 @@
 namespace JalteRio.ChefKnight
 {
-	public enum ProjectileType
-	{
-		ThrowingKnife,
-		QuarterSpatula,
-		RollingPin,
-		Hammer
-	}
+    public enum ProjectileType
+    {
+        ThrowingKnife,
+        QuarterSpatula,
+        RollingPin,
+        Hammer
+    }
 }

@@ -2,7 +2,7 @@ using System;
 
 namespace JalteRio.Utils.Collections
 {
-    /// <summary>A growable list kept as a struct (an array and a count), whose items are reached by reference.</summary>
+    // A growable list kept as a struct, whose items are reached by reference.
     public struct InlineList<T>
     {
         private T[] _items;
@@ -16,15 +16,7 @@ namespace JalteRio.Utils.Collections
 
         public readonly int Count => _count;
 
-        public readonly ref T this[int index]
-        {
-            get
-            {
-                if ((uint)index >= (uint)_count)
-                    throw new ArgumentOutOfRangeException(nameof(index));
-                return ref _items[index];
-            }
-        }
+        public readonly ref T this[int index] => ref _items[index];
 
         public void Add(T item)
         {

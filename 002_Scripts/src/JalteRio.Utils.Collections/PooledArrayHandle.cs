@@ -3,7 +3,7 @@ using System.Buffers;
 
 namespace JalteRio.Utils.Collections
 {
-    /// <summary>An array rented from the shared array pool, at least the asked length long; Dispose hands it back.</summary>
+    // An array from the shared array pool, at least the asked length long; Dispose hands it back.
     public struct PooledArrayHandle<T> : IDisposable
     {
         private T[] _array;

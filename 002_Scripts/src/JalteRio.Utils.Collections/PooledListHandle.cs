@@ -4,14 +4,14 @@ using UnityEngine.Pool;
 
 namespace JalteRio.Utils.Collections
 {
-    /// <summary>A list rented from the shared list pool; Dispose hands it back. The default handle holds no list.</summary>
+    // A list from the shared list pool; Dispose hands it back.
     public struct PooledListHandle<T> : IDisposable
     {
         private List<T> _list;
 
         public static PooledListHandle<T> Rent() => new() { _list = ListPool<T>.Get() };
 
-        public readonly int Count => _list?.Count ?? 0;
+        public readonly int Count => _list.Count;
 
         public readonly T this[int index] => _list[index];
 

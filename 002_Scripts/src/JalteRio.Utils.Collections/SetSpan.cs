@@ -3,10 +3,8 @@ using System.Collections.Generic;
 
 namespace JalteRio.Utils.Collections
 {
-    /// <summary>
-    /// A set whose items sit packed in one array, readable as a span. Removing moves the last item into the freed slot,
-    /// so indices stay aligned with lists that remove the same way (RemoveAtSwapBack).
-    /// </summary>
+    // A set packed in one array, readable as a span. Removing moves the last item into the freed slot,
+    // so indices stay aligned with lists that remove the same way (RemoveAtSwapBack).
     public sealed class SetSpan<T>
     {
         private readonly Dictionary<T, int> _indices;

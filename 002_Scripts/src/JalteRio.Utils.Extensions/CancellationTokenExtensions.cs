@@ -5,7 +5,7 @@ namespace JalteRio.Utils.Extensions
 {
     public static class CancellationTokenExtensions
     {
-        /// <summary>Cancels the source unless it is null, already cancelled or disposed; true when this call cancelled it.</summary>
+        // True when this call cancelled the source; a null, cancelled or disposed source is left as it is.
         public static bool TryCancel(this CancellationTokenSource source)
         {
             if (source == null)
@@ -25,8 +25,8 @@ namespace JalteRio.Utils.Extensions
             }
         }
 
-        /// <summary>Cancels source when cancellationToken is cancelled, without capturing a closure or the execution context.</summary>
+        // Cancels source when cancellationToken is cancelled, without capturing a closure.
         public static CancellationTokenRegistration LinkCancelNoAlloc(this CancellationToken cancellationToken, CancellationTokenSource source) =>
-            cancellationToken.UnsafeRegister(static state => ((CancellationTokenSource)state).TryCancel(), source);
+            cancellationToken.Register(static state => ((CancellationTokenSource)state).TryCancel(), source);
     }
 }

@@ -10,14 +10,11 @@ namespace JalteRio.Utils.Extensions
     {
         public static bool NullOrEmpty<T>(this IReadOnlyCollection<T> collection) => collection == null || collection.Count == 0;
 
-        /// <summary>The list's items in place, valid until the list grows.</summary>
-        public static Span<T> AsSpan<T>(this List<T> list) => CollectionsMarshal.AsSpan(list);
+        // The list's items in place, valid until the list grows.
+        public static Span<T> AsSpan<T>(this List<T> list) => new(Unsafe.As<ListLayout<T>>(list).items, 0, list.Count);
 
-        /// <summary>The list's items in place, valid until the list grows.</summary>
-        public static ReadOnlyMemory<T> AsMemory<T>(this List<T> list) =>
-            list == null ? default : new ReadOnlyMemory<T>(ListItems<T>.Get(list), 0, list.Count);
+        public static ReadOnlyMemory<T> AsMemory<T>(this List<T> list) => new(Unsafe.As<ListLayout<T>>(list).items, 0, list.Count);
 
-        /// <summary>A span over length values starting at value, without copying them.</summary>
         public static Span<T> AsSpan<T>(ref this T value, int length = 1) where T : struct => MemoryMarshal.CreateSpan(ref value, length);
 
         public static void ForEach<TSource, TState>(this TSource[] source, TState state, Action<TState, TSource> action)
@@ -29,19 +26,19 @@ namespace JalteRio.Utils.Extensions
         public static void SetActive(this GameObject[] gameObjects, bool active)
         {
             foreach (GameObject gameObject in gameObjects)
-                if (gameObject) gameObject.SetActive(active);
+                gameObject.SetActive(active);
         }
 
         public static void SetEnabled(this Behaviour[] behaviours, bool enabled)
         {
             foreach (Behaviour behaviour in behaviours)
-                if (behaviour) behaviour.enabled = enabled;
+                behaviour.enabled = enabled;
         }
 
-        private static class ListItems<T>
+        // Laid out as List<T> begins: its item array comes first.
+        private class ListLayout<T>
         {
-            [UnsafeAccessor(UnsafeAccessorKind.Field, Name = "_items")]
-            public static extern ref T[] Get(List<T> list);
+            public T[] items;
         }
     }
 }

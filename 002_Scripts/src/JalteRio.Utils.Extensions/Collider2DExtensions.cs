@@ -5,7 +5,7 @@ namespace JalteRio.Utils.Extensions
 {
     public static class Collider2DExtensions
     {
-        /// <summary>The colliders overlapping this one, in a pooled list to dispose after use.</summary>
+        // The colliders overlapping this one, in a pooled list to dispose after use.
         public static PooledListHandle<Collider2D> Overlap(this Collider2D collider, ContactFilter2D contactFilter)
         {
             var results = PooledListHandle<Collider2D>.Rent();

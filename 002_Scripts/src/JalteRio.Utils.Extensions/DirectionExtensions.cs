@@ -2,10 +2,9 @@ using UnityEngine;
 
 namespace JalteRio.Utils.Extensions
 {
-    /// <summary>Angles in the plane, counter-clockwise from +x, and their unit directions.</summary>
+    // Angles in the plane, counter-clockwise from +x, and their unit directions.
     public static class DirectionExtensions
     {
-        /// <summary>The angle of the direction in degrees, in (-180, 180].</summary>
         public static float DegFromDirection(this Vector2 direction) => Mathf.Atan2(direction.y, direction.x) * Mathf.Rad2Deg;
 
         public static Vector2 DirectionFromDeg(this float degrees) => DirectionFromRad(degrees * Mathf.Deg2Rad);

@@ -5,13 +5,12 @@ using UnityEngine;
 
 namespace JalteRio.Utils.Extensions
 {
-    /// <summary>Motions and bindings that LitMotion does not ship.</summary>
     public static class LitMotionExtensions
     {
         public static MotionBuilder<MinMax, NoOptions, MinMaxMotionAdapter> Create(MinMax from, MinMax to, float duration) =>
             LMotion.Create<MinMax, NoOptions, MinMaxMotionAdapter>(from, to, duration);
 
-        /// <summary>Like LitMotion's Bind with a state, for a struct state (LitMotion takes only classes).</summary>
+        // LitMotion's Bind with a state takes only classes.
         public static MotionHandle Bind<TState>(this MotionBuilder<float, NoOptions, FloatMotionAdapter> builder, TState state, Action<float, TState> action)
             where TState : struct =>
             builder.Bind(value => action(value, state));
@@ -24,14 +23,12 @@ namespace JalteRio.Utils.Extensions
                 target.color = color;
             });
 
-        /// <summary>Scales the transform uniformly on all three axes.</summary>
         public static MotionHandle BindToLocalScale(this MotionBuilder<float, NoOptions, FloatMotionAdapter> builder, Transform transform) =>
             builder.Bind(transform, static (scale, target) => target.localScale = new Vector3(scale, scale, scale));
 
         public static MotionHandle BindToMaterialVector(this MotionBuilder<Vector2, NoOptions, Vector2MotionAdapter> builder, Material material, string name) =>
             builder.Bind(material, (vector, target) => target.SetVector(name, vector));
 
-        /// <summary>Shows sprites[frame] on the renderer, looping over the sprites as the frame counts up.</summary>
         public static MotionHandle BindFlipbook(this MotionBuilder<int, IntegerOptions, IntMotionAdapter> builder, SpriteRenderer renderer, Sprite[] sprites) =>
             builder.Bind(renderer, (frame, target) => target.sprite = sprites[(frame % sprites.Length + sprites.Length) % sprites.Length]);
     }

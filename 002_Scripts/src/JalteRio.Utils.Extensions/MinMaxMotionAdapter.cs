@@ -2,7 +2,6 @@ using LitMotion;
 
 namespace JalteRio.Utils.Extensions
 {
-    /// <summary>Lets LitMotion animate a MinMax, both bounds at once.</summary>
     public struct MinMaxMotionAdapter : IMotionAdapter<MinMax, NoOptions>
     {
         public MinMax Evaluate(ref MinMax startValue, ref MinMax endValue, ref NoOptions options, in MotionEvaluationContext context)

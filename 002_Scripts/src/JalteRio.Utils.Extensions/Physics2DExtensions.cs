@@ -5,7 +5,7 @@ namespace JalteRio.Utils.Extensions
 {
     public static class Physics2DExtensions
     {
-        /// <summary>The colliders overlapping the circle, in a pooled list to dispose after use.</summary>
+        // The colliders overlapping the circle, in a pooled list to dispose after use.
         public static PooledListHandle<Collider2D> OverlapCircle(Vector2 point, float radius, ContactFilter2D contactFilter)
         {
             var results = PooledListHandle<Collider2D>.Rent();

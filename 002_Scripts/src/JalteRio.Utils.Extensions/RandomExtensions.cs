@@ -5,17 +5,14 @@ namespace JalteRio.Utils.Extensions
 {
     public static class RandomExtensions
     {
-        /// <summary>True with the given probability (0 never, 1 always).</summary>
         public static bool TryRoll(this float chance) => Random.value < chance;
 
         public static T GetRandom<T>(this T[] array) => array[Random.Range(0, array.Length)];
 
         public static T GetRandom<T>(this NativeList<T> list) where T : unmanaged => list[Random.Range(0, list.Length)];
 
-        /// <summary>The value with a random sign.</summary>
         public static float GetRandomPolarity(this float value) => Random.value < 0.5f ? -value : value;
 
-        /// <summary>A unit vector at a random angle in [0, maxRadians).</summary>
         public static Vector2 GetRandomDirection2DRad(float maxRadians)
         {
             float angle = Random.Range(0f, maxRadians);

@@ -6,10 +6,7 @@ namespace JalteRio.Utils.Extensions
 {
     public static class ResolutionExtensions
     {
-        /// <summary>
-        /// The resolutions to offer in the mode: in exclusive fullscreen those at the refresh rate,
-        /// otherwise each size once (the refresh rate is the display's).
-        /// </summary>
+        // In exclusive fullscreen the resolutions at the refresh rate, otherwise each size once (the refresh rate is the display's).
         public static IEnumerable<Resolution> GetResolutions(this FullScreenMode mode, RefreshRate refreshRate)
         {
             Resolution[] resolutions = Screen.resolutions;
@@ -18,11 +15,11 @@ namespace JalteRio.Utils.Extensions
                 : resolutions.GroupBy(resolution => (resolution.width, resolution.height)).Select(sizes => sizes.Last());
         }
 
-        /// <summary>"1920 x 1080 @ 60Hz", with the refresh rate rounded to whole hertz.</summary>
+        // "1920 x 1080 @ 60Hz"
         public static string ToStringRounded(this Resolution resolution) =>
             $"{resolution.width} x {resolution.height} @ {RoundedHz(resolution)}Hz";
 
-        /// <summary>The index of the screen's current size in the list, else the largest listed; null for an empty list.</summary>
+        // The screen's current size, else the largest listed; null for an empty list.
         public static int? FindResolutionIndexOrDefault(this List<Resolution> resolutions)
         {
             if (resolutions.Count == 0)

@@ -4,16 +4,15 @@ namespace JalteRio.Utils.Extensions
 {
     public static class TransformExtensions
     {
-        /// <summary>The vector from this transform to the point, not normalized (its length is the distance).</summary>
+        // Not normalized: its length is the distance.
         public static Vector2 Direction(this Transform from, Vector3 to) => (Vector2)(to - from.position);
 
         public static Vector2 Direction(this Transform from, Transform to) => from.Direction(to.position);
 
-        /// <summary>Turns the transform around z so that its right (+x) axis points at the target.</summary>
         public static void LookAt2D(this Transform transform, Transform target) =>
             transform.rotation = Quaternion.Euler(0f, 0f, transform.Direction(target).DegFromDirection());
 
-        /// <summary>Places the transform halfway between the points, its x axis along them and its x scale their distance.</summary>
+        // Halfway between the points, the x axis along them and the x scale their distance.
         public static void StretchBetween(this Transform transform, Vector2 from, Vector2 to)
         {
             Vector2 delta = to - from;

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace JalteRio.Utils.IO
 {
-	/// <summary>A ScriptableObject that keeps one data object and persists it as a JSON file under Application.persistentDataPath.</summary>
+	// Keeps one data object and persists it as a JSON file under Application.persistentDataPath.
 	public abstract class DataPersistenceHandler<T> : ScriptableObject where T : new()
 	{
 		[SerializeField] protected string _fileName = typeof(T).Name + ".json";

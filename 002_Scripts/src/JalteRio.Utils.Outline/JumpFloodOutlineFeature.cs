@@ -2,7 +2,7 @@ using UnityEngine.Rendering.Universal;
 
 namespace JalteRio.Utils.Outline
 {
-    /// <summary>URP renderer feature that draws the outlines of the enabled JumpFloodOutlineTargets; its pass is the renderer's work, switched by SetActive.</summary>
+    // URP renderer feature that draws the outlines of the enabled JumpFloodOutlineTargets; its pass is the renderer's work.
     public class JumpFloodOutlineFeature : ScriptableRendererFeature
     {
     }

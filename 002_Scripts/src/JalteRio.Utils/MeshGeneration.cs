@@ -5,10 +5,7 @@ namespace JalteRio.Utils
 {
     public static class MeshGeneration
     {
-        /// <summary>
-        /// Fills quad with the 4 corners of a line from p1 to p2, halfThickness to each side:
-        /// p1 right, p1 left, p2 right, p2 left, so triangles (0, 1, 3) and (0, 3, 2) cover it.
-        /// </summary>
+        // The corners of the line are p1 right, p1 left, p2 right, p2 left, so triangles (0, 1, 3) and (0, 3, 2) cover it.
         public static void CreateLineQuad(float halfThickness, float2 p1, float2 p2, Span<float2> quad)
         {
             float2 direction = p2 - p1;

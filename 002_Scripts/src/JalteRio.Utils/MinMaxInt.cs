@@ -8,13 +8,7 @@ namespace JalteRio.Utils
         public int min;
         public int max;
 
-        public MinMaxInt(int min, int max)
-        {
-            this.min = min;
-            this.max = max;
-        }
-
-        /// <summary>A value between min and max, both included.</summary>
+        // Both bounds included.
         public readonly int Random() => UnityEngine.Random.Range(min, max + 1);
 
         // A range is greater than a value when it can roll above it, and less when it can roll below it.

@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
+using JalteRio.Utils.Extensions;
 using UnityEngine;
 
 namespace JalteRio.Utils
 {
-    /// <summary>A list of views spawned from one prefab under a container, one view for each item of data.</summary>
+    // Views spawned from one prefab under a container, one view for each item of data.
     [Serializable]
     public class ViewAbleCollection<TView, TContainer, TData>
         where TView : Component, IViewAble<TData>
@@ -15,11 +15,11 @@ namespace JalteRio.Utils
         [SerializeField] private TContainer _container;
         [SerializeField] private List<TView> _views = new();
 
-        public ReadOnlySpan<TView> AsSpan() => CollectionsMarshal.AsSpan(_views);
+        public ReadOnlySpan<TView> AsSpan() => _views.AsSpan();
 
         public List<TView>.Enumerator GetEnumerator() => _views.GetEnumerator();
 
-        /// <summary>The view at index, spawning (inactive) views up to it when there are not enough.</summary>
+        // Spawns inactive views up to index when there are not enough.
         public TView GetViewAble(int index)
         {
             while (_views.Count <= index)
@@ -32,7 +32,7 @@ namespace JalteRio.Utils
             return _views[index];
         }
 
-        /// <summary>Shows each item on its own active view, disables the views left over and returns the ones in use.</summary>
+        // Returns the views in use; the ones left over are disabled.
         public ReadOnlySpan<TView> SetViews(IEnumerable<TData> data)
         {
             int count = 0;
@@ -44,7 +44,7 @@ namespace JalteRio.Utils
             }
 
             for (int i = count; i < _views.Count; i++)
-                if (_views[i]) _views[i].gameObject.SetActive(false);
+                _views[i].gameObject.SetActive(false);
 
             return AsSpan()[..count];
         }
@@ -52,7 +52,7 @@ namespace JalteRio.Utils
         public void DisableAll()
         {
             foreach (TView view in _views)
-                if (view) view.gameObject.SetActive(false);
+                view.gameObject.SetActive(false);
         }
     }
 }
