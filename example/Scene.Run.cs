@@ -51,11 +51,13 @@ namespace ChefKnight.Example
             }).ToArray();
             Host.SetField(biomeSelection, "_biomeSelectionToggles", toggles);
 
-            // The pause menu: always there, its panel opened and closed by the pause input.
+            // The pause menu: always there, its panel opened and closed by the pause input. The component is saved unticked:
+            // Unity still sends it Awake (the pause input joined), but not OnEnable, which would turn the player's actions off.
             var pause = Make.UI("Pause Menu", Canvas.transform);
             var panel = Make.UI("Pause Panel", pause.transform, active: false);
             var endLevel = Make.Button("End Level", panel.transform, null);
             var pauseMenu = pause.Add<PauseMenu>(("_pauseMenu", panel), ("_endLevelButton", endLevel), ("_outlineFeature", ScriptableObject.CreateInstance<JumpFloodOutlineFeature>()));
+            pauseMenu.enabled = false;
             endLevel.onClick.AddListener(pauseMenu.EndLevelButtonCallback);
             Make.Button("Resume", panel.transform, pauseMenu.BackButtonCallback);
         }

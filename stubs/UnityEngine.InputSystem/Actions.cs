@@ -148,7 +148,8 @@ namespace UnityEngine.InputSystem
             if (control != null && magnitude > 0f) activeControl = control;
             if (type == InputActionType.PassThrough)
             {
-                if (changed) { activeControl = control; Fire(InputActionPhase.Performed, ref performed); }
+                // Back at zero, the control reported is the one just let go.
+                if (changed) { activeControl ??= control; Fire(InputActionPhase.Performed, ref performed); }
                 return;
             }
             bool actuated = type == InputActionType.Button ? pressed : magnitude > 0f;

@@ -6,6 +6,7 @@ using JalteRio.ChefKnight.IO;
 using JalteRio.ChefKnight.Progression;
 using TMPro;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 
 namespace ChefKnight.Tests
@@ -24,7 +25,7 @@ namespace ChefKnight.Tests
         }
 
         [Fact]
-        public void BuyingASkillAtTheUpgradeTableSpendsItsCostRaisesItsLevelAndTheStat()
+        public void AtTheUpgradeTableAGamepadZoomsTheTreeAndBuyingASkillSpendsItsCostRaisesItsLevelAndTheStat()
         {
             KitchenWithGold(15);
             int damage = Stats.weapon.baseDamage;
@@ -39,6 +40,19 @@ namespace ChefKnight.Tests
             var tooltip = Object.FindAnyObjectByType<TooltipView>().GetComponentsInChildren<TMP_Text>(true);
             Assert.Equal("10", tooltip.First(t => t.name == "Cost").text);
             Assert.Equal($"{damage} -> {damage + 1}", tooltip.First(t => t.name == "Stat Comparison").text);
+
+            // The gamepad's right stick zooms the tree while it is held, and no further once let go.
+            var tree = GameScene.SkillTreeView.transform;
+            var stick = InputSystem.AddDevice<Gamepad>().rightStick;
+            float before = tree.localScale.x;
+            stick.SetValue(Vector2.up);
+            Host.RunSeconds(0.5f);
+            stick.SetValue(Vector2.zero);
+            Host.RunFrames(2);
+            float zoom = tree.localScale.x;
+            Assert.True(zoom > before);
+            Host.RunSeconds(0.5f);
+            Assert.Equal(zoom, tree.localScale.x);
 
             Program.Click("Sharp Knives");
             Assert.Equal(5UL, Gold);

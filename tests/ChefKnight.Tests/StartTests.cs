@@ -76,6 +76,11 @@ namespace ChefKnight.Tests
             Assert.True(GameScene.Kitchen.activeInHierarchy);
             Assert.False(RunManager.Instance.RoundInProgress);
             Assert.Equal(1, Save.data.amountOfAttempts);
+            // With no run since Continue, the keyboard walks the chef into a station's reach and uses it (then closes it again).
+            Assert.True(Play.WalkToStation(GameScene.RecipeBookStation));
+            Play.Interact();
+            Assert.True(RecipeSelector.Instance.IsOpen);
+            Play.Interact();
 
             Program.Click("Main Menu Button");
             Assert.True(Host.RunUntil(() => Scene == 0 && Shown("New Game"), 600));

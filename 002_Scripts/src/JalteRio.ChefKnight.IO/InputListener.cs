@@ -26,6 +26,8 @@ namespace JalteRio.ChefKnight.IO
 		public InputAction Submit { get; private set; }
 		public InputAction Cancel { get; private set; }
 		public InputAction Pause { get; private set; }
+		public InputAction Navigate { get; private set; }
+		public InputAction Scroll { get; private set; }
 
 		private InputActionMap _ui;
 
@@ -49,12 +51,7 @@ namespace JalteRio.ChefKnight.IO
 		private void CreateActions()
 		{
 			Player = new InputActionMap("Player");
-			var move = Player.AddAction("Move");
-			move.AddCompositeBinding("2DVector").With("Up", "<Keyboard>/w").With("Down", "<Keyboard>/s").With("Left", "<Keyboard>/a").With("Right", "<Keyboard>/d");
-			move.AddCompositeBinding("2DVector").With("Up", "<Keyboard>/upArrow").With("Down", "<Keyboard>/downArrow").With("Left", "<Keyboard>/leftArrow").With("Right", "<Keyboard>/rightArrow");
-			move.AddBinding("<Gamepad>/leftStick");
-			move.AddBinding("<Gamepad>/dpad");
-			Listen(move, c => MoveRequested?.Invoke(c.ReadValue<Vector2>()), c => MoveRequested?.Invoke(Vector2.zero));
+			Listen(Directions(Player, "Move", InputActionType.Value), c => MoveRequested?.Invoke(c.ReadValue<Vector2>()), c => MoveRequested?.Invoke(Vector2.zero));
 			// Pointer and stick stay apart: the pointer's screen position would always outweigh the stick.
 			Listen(Player.AddAction("AimPointer", binding: "<Mouse>/position"), c => AimScreen?.Invoke(c.ReadValue<Vector2>()));
 			Listen(Player.AddAction("AimStick", binding: "<Gamepad>/rightStick"), c => AimScreen?.Invoke(c.ReadValue<Vector2>()));
@@ -69,6 +66,19 @@ namespace JalteRio.ChefKnight.IO
 			// Escape stays with Pause alone, so that one press does not both go back and toggle the pause menu.
 			Listen(Cancel = Button(_ui, "Cancel", "<Keyboard>/backspace", "<Gamepad>/buttonEast"), null);
 			Listen(Pause = Button(_ui, "Pause", "<Keyboard>/escape", "<Gamepad>/start"), null);
+			// As Unity's UI actions, these pass every change through, the return to zero included; the right stick scrolls (zooms) the UI.
+			Listen(Navigate = Directions(_ui, "Navigate", InputActionType.PassThrough), null);
+			Listen(Scroll = _ui.AddAction("Scroll", InputActionType.PassThrough, "<Gamepad>/rightStick"), null);
+		}
+
+		private static InputAction Directions(InputActionMap map, string name, InputActionType type)
+		{
+			var action = map.AddAction(name, type);
+			action.AddCompositeBinding("2DVector").With("Up", "<Keyboard>/w").With("Down", "<Keyboard>/s").With("Left", "<Keyboard>/a").With("Right", "<Keyboard>/d");
+			action.AddCompositeBinding("2DVector").With("Up", "<Keyboard>/upArrow").With("Down", "<Keyboard>/downArrow").With("Left", "<Keyboard>/leftArrow").With("Right", "<Keyboard>/rightArrow");
+			action.AddBinding("<Gamepad>/leftStick");
+			action.AddBinding("<Gamepad>/dpad");
+			return action;
 		}
 
 		private static InputAction Button(InputActionMap map, string name, params string[] bindings)

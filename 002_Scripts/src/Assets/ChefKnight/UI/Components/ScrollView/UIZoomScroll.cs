@@ -21,6 +21,13 @@ namespace JalteRio.ChefKnight.UI
         
         public RectTransform Content => _scrollRect.content;
 
+        private void Awake() => InputListener.Instance.Scroll.performed += OnScrollPerformed;
+
+        private void OnDestroy()
+        {
+            if (InputListener.HasInstance) InputListener.Instance.Scroll.performed -= OnScrollPerformed;
+        }
+
         private void Update()
         {
             if (Mathf.Approximately(_controllerScroll, 0f)) {

@@ -25,9 +25,17 @@ namespace JalteRio.ChefKnight.UI.SkillTree
         private const int NavigationFrameGrace = 1;
         private int _lastNavigationFrame = -1;
 
-        private void OnEnable() => DisplayTooltipOnHover.OnSkillSelected += OnSkillSelected;
+        private void OnEnable()
+        {
+            DisplayTooltipOnHover.OnSkillSelected += OnSkillSelected;
+            InputListener.Instance.Navigate.performed += OnNavigatePerformed;
+        }
 
-        private void OnDisable() => DisplayTooltipOnHover.OnSkillSelected -= OnSkillSelected;
+        private void OnDisable()
+        {
+            DisplayTooltipOnHover.OnSkillSelected -= OnSkillSelected;
+            if (InputListener.HasInstance) InputListener.Instance.Navigate.performed -= OnNavigatePerformed;
+        }
 
         private void OnSkillSelected(RectTransform skillTransform)
         {
