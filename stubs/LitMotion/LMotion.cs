@@ -7,10 +7,7 @@ namespace LitMotion
 {
     public enum Ease
     {
-        Linear, InSine, OutSine, InOutSine, InQuad, OutQuad, InOutQuad, InCubic, OutCubic, InOutCubic,
-        InQuart, OutQuart, InOutQuart, InQuint, OutQuint, InOutQuint, InExpo, OutExpo, InOutExpo,
-        InCirc, OutCirc, InOutCirc, InElastic, OutElastic, InOutElastic, InBack, OutBack, InOutBack,
-        InBounce, OutBounce, InOutBounce
+        Linear, InSine, OutSine, InOutSine, InQuad, OutQuad, InOutQuad, OutCubic, OutQuart, OutExpo, InBack, OutBack
     }
 
     public enum LoopType { Restart, Yoyo }
@@ -106,7 +103,7 @@ namespace LitMotion
     // The standard easing curves (Robert Penner's equations), t in [0, 1].
     internal static class EaseUtility
     {
-        const float C1 = 1.70158f, C2 = C1 * 1.525f, C3 = C1 + 1f, C4 = 2f * MathF.PI / 3f, C5 = 2f * MathF.PI / 4.5f;
+        const float C1 = 1.70158f, C3 = C1 + 1f;
 
         internal static float Evaluate(float t, Ease ease) => ease switch
         {
@@ -116,44 +113,12 @@ namespace LitMotion
             Ease.InQuad => t * t,
             Ease.OutQuad => 1f - (1f - t) * (1f - t),
             Ease.InOutQuad => t < 0.5f ? 2f * t * t : 1f - MathF.Pow(-2f * t + 2f, 2f) / 2f,
-            Ease.InCubic => t * t * t,
             Ease.OutCubic => 1f - MathF.Pow(1f - t, 3f),
-            Ease.InOutCubic => t < 0.5f ? 4f * t * t * t : 1f - MathF.Pow(-2f * t + 2f, 3f) / 2f,
-            Ease.InQuart => t * t * t * t,
             Ease.OutQuart => 1f - MathF.Pow(1f - t, 4f),
-            Ease.InOutQuart => t < 0.5f ? 8f * t * t * t * t : 1f - MathF.Pow(-2f * t + 2f, 4f) / 2f,
-            Ease.InQuint => t * t * t * t * t,
-            Ease.OutQuint => 1f - MathF.Pow(1f - t, 5f),
-            Ease.InOutQuint => t < 0.5f ? 16f * t * t * t * t * t : 1f - MathF.Pow(-2f * t + 2f, 5f) / 2f,
-            Ease.InExpo => t == 0f ? 0f : MathF.Pow(2f, 10f * t - 10f),
             Ease.OutExpo => t == 1f ? 1f : 1f - MathF.Pow(2f, -10f * t),
-            Ease.InOutExpo => t == 0f ? 0f : t == 1f ? 1f : t < 0.5f ? MathF.Pow(2f, 20f * t - 10f) / 2f : (2f - MathF.Pow(2f, -20f * t + 10f)) / 2f,
-            Ease.InCirc => 1f - MathF.Sqrt(1f - t * t),
-            Ease.OutCirc => MathF.Sqrt(1f - (t - 1f) * (t - 1f)),
-            Ease.InOutCirc => t < 0.5f ? (1f - MathF.Sqrt(1f - 4f * t * t)) / 2f : (MathF.Sqrt(1f - MathF.Pow(-2f * t + 2f, 2f)) + 1f) / 2f,
-            Ease.InElastic => t == 0f ? 0f : t == 1f ? 1f : -MathF.Pow(2f, 10f * t - 10f) * MathF.Sin((t * 10f - 10.75f) * C4),
-            Ease.OutElastic => t == 0f ? 0f : t == 1f ? 1f : MathF.Pow(2f, -10f * t) * MathF.Sin((t * 10f - 0.75f) * C4) + 1f,
-            Ease.InOutElastic => t == 0f ? 0f : t == 1f ? 1f : t < 0.5f
-                ? -(MathF.Pow(2f, 20f * t - 10f) * MathF.Sin((20f * t - 11.125f) * C5)) / 2f
-                : MathF.Pow(2f, -20f * t + 10f) * MathF.Sin((20f * t - 11.125f) * C5) / 2f + 1f,
             Ease.InBack => C3 * t * t * t - C1 * t * t,
             Ease.OutBack => 1f + C3 * MathF.Pow(t - 1f, 3f) + C1 * MathF.Pow(t - 1f, 2f),
-            Ease.InOutBack => t < 0.5f
-                ? MathF.Pow(2f * t, 2f) * ((C2 + 1f) * 2f * t - C2) / 2f
-                : (MathF.Pow(2f * t - 2f, 2f) * ((C2 + 1f) * (t * 2f - 2f) + C2) + 2f) / 2f,
-            Ease.InBounce => 1f - OutBounce(1f - t),
-            Ease.OutBounce => OutBounce(t),
-            Ease.InOutBounce => t < 0.5f ? (1f - OutBounce(1f - 2f * t)) / 2f : (1f + OutBounce(2f * t - 1f)) / 2f,
             _ => t,
         };
-
-        static float OutBounce(float t)
-        {
-            const float n1 = 7.5625f, d1 = 2.75f;
-            if (t < 1f / d1) return n1 * t * t;
-            if (t < 2f / d1) return n1 * (t -= 1.5f / d1) * t + 0.75f;
-            if (t < 2.5f / d1) return n1 * (t -= 2.25f / d1) * t + 0.9375f;
-            return n1 * (t -= 2.625f / d1) * t + 0.984375f;
-        }
     }
 }

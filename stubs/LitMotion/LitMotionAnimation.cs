@@ -1,12 +1,10 @@
-// Stand-in for LitMotion.Animation's LitMotionAnimation component: its animation data is authored in the editor, so Restart only marks it playing.
+// Stand-in for LitMotion.Animation's LitMotionAnimation component: its animation data is authored in the editor, so Restart plays nothing.
 using UnityEngine;
 
 namespace LitMotion.Animation
 {
     public class LitMotionAnimation : MonoBehaviour
     {
-        public bool IsPlaying { get; private set; }
-
-        public void Restart() => IsPlaying = true;
+        public void Restart() { }
     }
 }

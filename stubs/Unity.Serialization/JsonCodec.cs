@@ -1,7 +1,6 @@
 // Stand-in for the Unity.Serialization JSON visitors (Unity.Serialization package): the default writing and reading of a value.
 // Like Unity, a type is written as its public fields and its [SerializeField] fields ([NonSerialized] skipped); arrays and List<T>
-// as JSON arrays; Dictionary<string,V> as an object and other dictionaries and KeyValuePairs as {"Key","Value"} entries;
-// enums as numbers; engine objects as null; a value whose type differs from the declared one carries "$type".
+// as JSON arrays; KeyValuePairs as {"Key","Value"} entries (written only: adapters read them); engine objects as null.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,7 +13,6 @@ namespace Unity.Serialization.Json
 {
     internal static class JsonCodec
     {
-        private const string TypeKey = "$type";
         private static readonly Dictionary<Type, FieldInfo[]> s_Fields = new();
         private static readonly Dictionary<Type, (IJsonAdapter, AdapterCall)> s_Adapters = new();
         private static int s_AdapterCount;
@@ -54,12 +52,6 @@ namespace Unity.Serialization.Json
 
         private static bool IsGeneric(Type type, Type definition) => type.IsGenericType && type.GetGenericTypeDefinition() == definition;
 
-        private static Type DictionaryOf(Type type)
-        {
-            for (var t = type; t != null; t = t.BaseType) if (IsGeneric(t, typeof(Dictionary<,>))) return t;
-            return null;
-        }
-
         private static FieldInfo[] SerializedFields(Type type)
         {
             lock (s_Fields)
@@ -83,17 +75,11 @@ namespace Unity.Serialization.Json
             var type = value?.GetType() ?? declared;
             if (TryGetAdapter(type, out var adapter, out var call)) { call.Write(adapter, writer, value); return; }
             if (value == null || IsEngineObject(type)) { json.WriteNullValue(); return; }
-            if (type.IsEnum) value = Convert.ChangeType(value, Enum.GetUnderlyingType(type));
             switch (value)
             {
                 case string s: json.WriteStringValue(s); return;
                 case bool b: json.WriteBooleanValue(b); return;
-                case char c: json.WriteStringValue(c.ToString()); return;
-                case float f when !float.IsFinite(f): json.WriteStringValue(f.ToString(CultureInfo.InvariantCulture)); return;
-                case double d when !double.IsFinite(d): json.WriteStringValue(d.ToString(CultureInfo.InvariantCulture)); return;
                 case float f: json.WriteNumberValue(f); return;
-                case double d: json.WriteNumberValue(d); return;
-                case decimal m: json.WriteNumberValue(m); return;
                 case ulong u: json.WriteNumberValue(u); return;
                 case sbyte or byte or short or ushort or int or uint or long: json.WriteNumberValue(Convert.ToInt64(value)); return;
             }
@@ -108,24 +94,6 @@ namespace Unity.Serialization.Json
                 json.WriteEndObject();
                 return;
             }
-            if (DictionaryOf(type) is { } dictionaryType)
-            {
-                var args = dictionaryType.GetGenericArguments();
-                bool named = args[0] == typeof(string);
-                if (named) json.WriteStartObject(); else json.WriteStartArray();
-                foreach (DictionaryEntry entry in (IDictionary)value)
-                {
-                    if (named) { json.WritePropertyName((string)entry.Key); Write(writer, args[1], entry.Value); continue; }
-                    json.WriteStartObject();
-                    json.WritePropertyName("Key");
-                    Write(writer, args[0], entry.Key);
-                    json.WritePropertyName("Value");
-                    Write(writer, args[1], entry.Value);
-                    json.WriteEndObject();
-                }
-                if (named) json.WriteEndObject(); else json.WriteEndArray();
-                return;
-            }
             if (type.IsArray || IsGeneric(type, typeof(List<>)))
             {
                 var element = type.IsArray ? type.GetElementType() : type.GetGenericArguments()[0];
@@ -135,7 +103,6 @@ namespace Unity.Serialization.Json
                 return;
             }
             json.WriteStartObject();
-            if (type != declared && !declared.IsValueType) json.WriteString(TypeKey, $"{type.FullName}, {type.Assembly.GetName().Name}");
             foreach (var field in SerializedFields(type))
             {
                 json.WritePropertyName(field.Name);
@@ -151,31 +118,7 @@ namespace Unity.Serialization.Json
                 return type.IsValueType ? Activator.CreateInstance(type) : null;
             if (type == typeof(string)) return element.ValueKind == JsonValueKind.String ? element.GetString() : element.GetRawText();
             if (type == typeof(bool)) return element.ValueKind == JsonValueKind.String ? bool.Parse(element.GetString()) : element.GetBoolean();
-            if (type.IsEnum || type.IsPrimitive || type == typeof(decimal))
-            {
-                var text = new SerializedValueView(element).Text;
-                if (type.IsEnum)
-                    return element.ValueKind == JsonValueKind.String && !char.IsDigit(text[0]) && text[0] != '-'
-                        ? Enum.Parse(type, text)
-                        : Enum.ToObject(type, Convert.ChangeType(text, Enum.GetUnderlyingType(type), CultureInfo.InvariantCulture));
-                return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
-            }
-            if (IsGeneric(type, typeof(KeyValuePair<,>)))
-            {
-                var args = type.GetGenericArguments();
-                return Activator.CreateInstance(type, Read(element.GetProperty("Key"), args[0]), Read(element.GetProperty("Value"), args[1]));
-            }
-            if (DictionaryOf(type) is { } dictionaryType)
-            {
-                var args = dictionaryType.GetGenericArguments();
-                var dictionary = (IDictionary)Activator.CreateInstance(type);
-                if (element.ValueKind == JsonValueKind.Object)
-                    foreach (var member in element.EnumerateObject()) dictionary[member.Name] = Read(member.Value, args[1]);
-                else
-                    foreach (var entry in element.EnumerateArray())
-                        dictionary[Read(entry.GetProperty("Key"), args[0])] = Read(entry.GetProperty("Value"), args[1]);
-                return dictionary;
-            }
+            if (type.IsPrimitive) return Convert.ChangeType(new SerializedValueView(element).Text, type, CultureInfo.InvariantCulture);
             if (type.IsArray)
             {
                 var items = new List<object>();
@@ -191,8 +134,6 @@ namespace Unity.Serialization.Json
                 return list;
             }
             if (element.ValueKind != JsonValueKind.Object) throw new JsonException($"Expected a JSON object for {type}, got {element.ValueKind}.");
-            if (element.TryGetProperty(TypeKey, out var typeName) && Type.GetType(typeName.GetString()) is { } actual && type.IsAssignableFrom(actual))
-                type = actual;
             object result = type.IsValueType ? Activator.CreateInstance(type)
                 : type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes) != null
                     ? Activator.CreateInstance(type, true) : RuntimeHelpers.GetUninitializedObject(type);

@@ -34,20 +34,13 @@ namespace UnityEngine.AddressableAssets
     public class AssetReference
     {
         [SerializeField] string m_AssetGUID;
-        [NonSerialized] Object m_Asset;
 
         public AssetReference() { }
         public AssetReference(string guid) => m_AssetGUID = guid;
 
         public object RuntimeKey => m_AssetGUID;
-        public Object Asset => m_Asset;
 
-        internal AsyncOperationHandle<T> LoadAsset<T>() where T : Object
-        {
-            var handle = Addressables.Load<T>(RuntimeKey);
-            m_Asset = handle.Result;
-            return handle;
-        }
+        internal AsyncOperationHandle<T> LoadAsset<T>() where T : Object => Addressables.Load<T>(RuntimeKey);
 
         public AsyncOperationHandle<GameObject> InstantiateAsync(Transform parent = null, bool instantiateInWorldSpace = false)
         {
@@ -58,7 +51,7 @@ namespace UnityEngine.AddressableAssets
             return new AsyncOperationHandle<GameObject>(instance);
         }
 
-        public void ReleaseAsset() => m_Asset = null;
+        public void ReleaseAsset() { }
     }
 
     [Serializable]

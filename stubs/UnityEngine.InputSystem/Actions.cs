@@ -1,11 +1,10 @@
-// Stand-in for the Input System's actions (Unity Input System package): InputAction with its bindings (a control path, or a 2DVector/Dpad or 1DAxis composite), started/performed/canceled with CallbackContext, InputActionMap, InputActionAsset and the setup calls that build them. The input update re-evaluates enabled actions from the device state.
+// Stand-in for the Input System's actions (Unity Input System package): InputAction with its bindings (a control path, or a 2DVector/Dpad or 1DAxis composite), performed/canceled with CallbackContext, InputActionMap, InputActionAsset and the setup calls that build them. The input update re-evaluates enabled actions from the device state.
 using System;
 using System.Collections.Generic;
 
 namespace UnityEngine.InputSystem
 {
     public enum InputActionType { Value, Button, PassThrough }
-    public enum InputActionPhase { Disabled, Waiting, Started, Performed, Canceled }
 
     public sealed class InputAction
     {
@@ -19,8 +18,7 @@ namespace UnityEngine.InputSystem
         internal readonly List<Binding> m_Bindings = new();
         static readonly List<InputControl> s_Scratch = new();
         object m_Value;
-        bool m_Actuated, m_Pressed;
-        int m_PressFrame = -1, m_ReleaseFrame = -1, m_PerformedFrame = -1;
+        bool m_Actuated;
 
         public InputAction(string name = null, InputActionType type = InputActionType.Value, string binding = null)
         {
@@ -32,41 +30,31 @@ namespace UnityEngine.InputSystem
         public string name { get; }
         public InputActionType type { get; }
         public bool enabled => InputSystem.s_EnabledActions.Contains(this);
-        public InputActionPhase phase { get; private set; }
         public InputControl activeControl { get; private set; }
-        public bool triggered => m_PerformedFrame == Time.frameCount;
 
-        public event Action<CallbackContext> started, performed, canceled;
+        public event Action<CallbackContext> performed, canceled;
 
         public void Enable()
         {
             if (enabled) return;
             InputSystem.s_EnabledActions.Add(this);
             InputSystem.Hook();
-            phase = InputActionPhase.Waiting;
             m_Value = null;
-            m_Actuated = m_Pressed = false;
+            m_Actuated = false;
             // Value actions report controls that are already actuated; buttons wait for the next press.
             if (type == InputActionType.Value) return;
             Read(out m_Value, out float magnitude, out _);
-            m_Pressed = magnitude >= PressPoint;
-            m_Actuated = type == InputActionType.Button && m_Pressed;
+            m_Actuated = type == InputActionType.Button && magnitude >= PressPoint;
         }
 
         public void Disable()
         {
             if (!InputSystem.s_EnabledActions.Remove(this)) return;
-            if (m_Actuated) Fire(InputActionPhase.Canceled, ref canceled);
-            m_Actuated = m_Pressed = false;
+            if (m_Actuated) Fire(ref canceled);
+            m_Actuated = false;
             m_Value = null;
             activeControl = null;
-            phase = InputActionPhase.Disabled;
         }
-
-        public TValue ReadValue<TValue>() where TValue : struct => enabled ? Convert<TValue>(m_Value) : default;
-        public bool IsPressed() => enabled && m_Pressed;
-        public bool WasPressedThisFrame() => m_PressFrame == Time.frameCount;
-        public bool WasReleasedThisFrame() => m_ReleaseFrame == Time.frameCount;
 
         internal static TValue Convert<TValue>(object value) where TValue : struct
         {
@@ -138,42 +126,33 @@ namespace UnityEngine.InputSystem
         internal void Evaluate()
         {
             Read(out var value, out float magnitude, out var control);
-            int frame = Time.frameCount;
-            bool pressed = magnitude >= PressPoint;
-            if (pressed && !m_Pressed) m_PressFrame = frame;
-            else if (!pressed && m_Pressed) m_ReleaseFrame = frame;
-            m_Pressed = pressed;
             bool changed = !Equals(value, m_Value);
             m_Value = value;
             if (control != null && magnitude > 0f) activeControl = control;
             if (type == InputActionType.PassThrough)
             {
-                if (changed) { activeControl = control; Fire(InputActionPhase.Performed, ref performed); }
+                if (changed) { activeControl = control; Fire(ref performed); }
                 return;
             }
-            bool actuated = type == InputActionType.Button ? pressed : magnitude > 0f;
+            bool actuated = type == InputActionType.Button ? magnitude >= PressPoint : magnitude > 0f;
             if (actuated && !m_Actuated)
             {
                 m_Actuated = true;
-                Fire(InputActionPhase.Started, ref started);
-                Fire(InputActionPhase.Performed, ref performed);
+                Fire(ref performed);
             }
-            else if (actuated && changed && type == InputActionType.Value) Fire(InputActionPhase.Performed, ref performed);
+            else if (actuated && changed && type == InputActionType.Value) Fire(ref performed);
             else if (!actuated && m_Actuated)
             {
                 m_Actuated = false;
-                Fire(InputActionPhase.Canceled, ref canceled);
-                phase = InputActionPhase.Waiting;
+                Fire(ref canceled);
                 activeControl = null;
             }
         }
 
-        void Fire(InputActionPhase newPhase, ref Action<CallbackContext> handlers)
+        void Fire(ref Action<CallbackContext> handlers)
         {
-            phase = newPhase;
-            if (newPhase == InputActionPhase.Performed) m_PerformedFrame = Time.frameCount;
             if (handlers == null) return;
-            var context = new CallbackContext(this, newPhase, activeControl, m_Value);
+            var context = new CallbackContext(activeControl, m_Value);
             foreach (Action<CallbackContext> handler in handlers.GetInvocationList())
             {
                 try { handler(context); }
@@ -187,17 +166,12 @@ namespace UnityEngine.InputSystem
         {
             readonly object m_Value;
 
-            internal CallbackContext(InputAction action, InputActionPhase phase, InputControl control, object value)
+            internal CallbackContext(InputControl control, object value)
             {
-                this.action = action; this.phase = phase; this.control = control; m_Value = value;
+                this.control = control; m_Value = value;
             }
 
-            public InputAction action { get; }
-            public InputActionPhase phase { get; }
             public InputControl control { get; }
-            public bool started => phase == InputActionPhase.Started;
-            public bool performed => phase == InputActionPhase.Performed;
-            public bool canceled => phase == InputActionPhase.Canceled;
             public TValue ReadValue<TValue>() where TValue : struct => Convert<TValue>(m_Value);
         }
     }
@@ -244,7 +218,6 @@ namespace UnityEngine.InputSystem
         }
 
         public void Enable() { foreach (var m in m_Maps) m.Enable(); }
-        public void Disable() { foreach (var m in m_Maps) m.Disable(); }
     }
 
     public static class InputActionSetupExtensions

@@ -81,17 +81,13 @@ namespace UnityEngine.InputSystem
             dpad = Add<Vector2Control>("dpad");
             buttonSouth = Add<ButtonControl>("buttonSouth");
             buttonEast = Add<ButtonControl>("buttonEast");
-            buttonWest = Add<ButtonControl>("buttonWest");
-            buttonNorth = Add<ButtonControl>("buttonNorth");
             leftShoulder = Add<ButtonControl>("leftShoulder");
             rightShoulder = Add<ButtonControl>("rightShoulder");
             leftTrigger = Add<ButtonControl>("leftTrigger");
             rightTrigger = Add<ButtonControl>("rightTrigger");
             startButton = Add<ButtonControl>("start");
-            selectButton = Add<ButtonControl>("select");
         }
 
-        public static Gamepad current => InputSystem.Current<Gamepad>();
         public static ReadOnlyArray<Gamepad> all => new(InputSystem.All<Gamepad>());
 
         public Vector2Control leftStick { get; }
@@ -99,13 +95,10 @@ namespace UnityEngine.InputSystem
         public Vector2Control dpad { get; }
         public ButtonControl buttonSouth { get; }
         public ButtonControl buttonEast { get; }
-        public ButtonControl buttonWest { get; }
-        public ButtonControl buttonNorth { get; }
         public ButtonControl leftShoulder { get; }
         public ButtonControl rightShoulder { get; }
         public ButtonControl leftTrigger { get; }
         public ButtonControl rightTrigger { get; }
         public ButtonControl startButton { get; }
-        public ButtonControl selectButton { get; }
     }
 }

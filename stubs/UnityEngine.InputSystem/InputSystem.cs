@@ -8,7 +8,7 @@ using EarlyUpdate = UnityEngine.PlayerLoop.EarlyUpdate;
 
 namespace UnityEngine.InputSystem
 {
-    public enum InputDeviceChange { Added, Removed, Disconnected, Reconnected, Enabled, Disabled }
+    public enum InputDeviceChange { Added, Removed, Disconnected, Disabled }
 
     public static class InputSystem
     {

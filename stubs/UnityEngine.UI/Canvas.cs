@@ -1,7 +1,7 @@
-// Stand-in for UnityEngine.Canvas, RenderMode and CanvasRenderer (Unity engine UI module): render settings kept as set, the root canvas lookup, ForceUpdateCanvases rebuilding dirty graphics.
+// Stand-in for UnityEngine.Canvas, RenderMode and CanvasRenderer (Unity engine UI module): render settings kept as set, the root canvas lookup, an alpha that draws nothing, ForceUpdateCanvases rebuilding dirty graphics.
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+    public enum RenderMode { ScreenSpaceOverlay = 0 }
 
     public sealed class Canvas : Behaviour
     {
@@ -24,7 +24,6 @@ namespace UnityEngine
 
     public sealed class CanvasRenderer : Component
     {
-        float m_Alpha = 1f;
-        public void SetAlpha(float alpha) => m_Alpha = alpha;
+        public void SetAlpha(float alpha) { }
     }
 }

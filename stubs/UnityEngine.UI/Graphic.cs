@@ -14,20 +14,18 @@ namespace UnityEngine.UI
     public class VertexHelper
     {
         readonly List<UIVertex> m_Vertices = new();
-        readonly List<int> m_Indices = new();
 
         public VertexHelper() { }
         public VertexHelper(Mesh m) { }
 
         public int currentVertCount => m_Vertices.Count;
-        public void Clear() { m_Vertices.Clear(); m_Indices.Clear(); }
+        public void Clear() => m_Vertices.Clear();
         public void AddVert(UIVertex v) => m_Vertices.Add(v);
-        public void AddTriangle(int idx0, int idx1, int idx2) { m_Indices.Add(idx0); m_Indices.Add(idx1); m_Indices.Add(idx2); }
+        public void AddTriangle(int idx0, int idx1, int idx2) { }
     }
 
     public interface IMeshModifier
     {
-        void ModifyMesh(Mesh mesh);
         void ModifyMesh(VertexHelper verts);
     }
 

@@ -1,13 +1,10 @@
-// Stand-in for MoreMountains.Feedbacks MMCameraShaker (Feel): keeps the last shake request; the camera is not moved.
+// Stand-in for MoreMountains.Feedbacks MMCameraShaker (Feel): the base of the game's camera shaker; a shake request moves nothing.
 using UnityEngine;
 
 namespace MoreMountains.Feedbacks
 {
     public class MMCameraShaker : MonoBehaviour
     {
-        public (float duration, float amplitude, float frequency, float amplitudeX, float amplitudeY, float amplitudeZ, bool useUnscaledTime)? LastShake { get; private set; }
-
-        public virtual void ShakeCamera(float duration, float amplitude, float frequency, float amplitudeX, float amplitudeY, float amplitudeZ, bool useUnscaledTime)
-            => LastShake = (duration, amplitude, frequency, amplitudeX, amplitudeY, amplitudeZ, useUnscaledTime);
+        public virtual void ShakeCamera(float duration, float amplitude, float frequency, float amplitudeX, float amplitudeY, float amplitudeZ, bool useUnscaledTime) { }
     }
 }

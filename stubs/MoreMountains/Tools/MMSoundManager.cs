@@ -14,8 +14,7 @@ namespace MoreMountains.Tools
         // Host-side read: the latest sound of each of the manager's audio sources (a source is reused once it stops playing).
         public IReadOnlyList<MMSoundManagerSound> Sounds => _sounds;
 
-        internal void PlaySound(AudioClip clip, MMSoundManagerTracks track, Vector3 location, bool loop, float volume, int id,
-            bool persistent, AudioSource recycleAudioSource, AudioMixerGroup audioGroup, float pitch, int priority)
+        internal void PlaySound(AudioClip clip, Vector3 location, bool loop, float volume, AudioSource recycleAudioSource, AudioMixerGroup audioGroup, float pitch, int priority)
         {
             if (!clip) return;
             int index = _sounds.FindIndex(s => recycleAudioSource ? s.Source == recycleAudioSource : s.Source && !s.Source.isPlaying);
@@ -35,17 +34,14 @@ namespace MoreMountains.Tools
             source.priority = priority;
             source.outputAudioMixerGroup = audioGroup;
             source.Play();
-            var sound = new MMSoundManagerSound { ID = id, Track = track, Source = source, Persistent = persistent };
+            var sound = new MMSoundManagerSound { Source = source };
             if (index >= 0) _sounds[index] = sound; else _sounds.Add(sound);
         }
     }
 
     public struct MMSoundManagerSound
     {
-        public int ID;
-        public MMSoundManager.MMSoundManagerTracks Track;
         public AudioSource Source;
-        public bool Persistent;
     }
 
     public struct MMSoundManagerPlayOptions
@@ -68,21 +64,20 @@ namespace MoreMountains.Tools
             bool autoUnSoloOnEnd = false, bool bypassEffects = false, bool bypassListenerEffects = false, bool bypassReverbZones = false,
             int priority = 128, float reverbZoneMix = 1f, float dopplerLevel = 1f, int spread = 0, AudioRolloffMode rolloffMode = AudioRolloffMode.Logarithmic,
             float minDistance = 1f, float maxDistance = 500f, Transform attachToTransform = null)
-            => Play(audioClip, track, location, loop, volume, ID, persistent, recycleAudioSource, audioGroup, pitch, priority);
+            => Play(audioClip, location, loop, volume, recycleAudioSource, audioGroup, pitch, priority);
 
         public static void Trigger(AudioClip audioClip, MMSoundManager.MMSoundManagerTracks track, Vector3 position, bool loop, float volume,
             MMSoundManagerPlayOptions? mmSoundManagerPlayOptions, MMTweenType mmTweenType, bool bypassEffects, float reverbZoneMix,
             AudioSource audioSource, AudioMixerGroup audioGroup, float pitch)
-            => Play(audioClip, track, position, loop, volume, 0, false, audioSource, audioGroup, pitch, 128);
+            => Play(audioClip, position, loop, volume, audioSource, audioGroup, pitch, 128);
 
         public static void Trigger(AudioClip audioClip, MMSoundManagerPlayOptions options)
-            => Play(audioClip, options.MmSoundManagerTrack, Vector3.zero, false, options.Volume, 0, false, null, options.AudioGroup, options.Pitch, 128);
+            => Play(audioClip, Vector3.zero, false, options.Volume, null, options.AudioGroup, options.Pitch, 128);
 
-        static void Play(AudioClip clip, MMSoundManager.MMSoundManagerTracks track, Vector3 location, bool loop, float volume, int id,
-            bool persistent, AudioSource recycleAudioSource, AudioMixerGroup audioGroup, float pitch, int priority)
+        static void Play(AudioClip clip, Vector3 location, bool loop, float volume, AudioSource recycleAudioSource, AudioMixerGroup audioGroup, float pitch, int priority)
         {
             if (MMSoundManager.HasInstance && MMSoundManager.Current.isActiveAndEnabled)
-                MMSoundManager.Current.PlaySound(clip, track, location, loop, volume, id, persistent, recycleAudioSource, audioGroup, pitch, priority);
+                MMSoundManager.Current.PlaySound(clip, location, loop, volume, recycleAudioSource, audioGroup, pitch, priority);
         }
     }
 }

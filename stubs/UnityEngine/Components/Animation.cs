@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Animator, Animation and ParticleSystem (Unity animation and effects): they keep the values set and play nothing; an Animation plays for its length, a ParticleSystem is playing and alive for its duration and lifetime and sends OnParticleSystemStopped when it ends.
+// Stand-in for UnityEngine.Animator, Animation and ParticleSystem (Unity animation and effects): they draw nothing; an Animator takes its parameters and states, an Animation plays for its length, a ParticleSystem keeps its module values, is playing and alive for its duration and lifetime and sends OnParticleSystemStopped when it ends.
 using System.Collections.Generic;
 using UnityEngine.LowLevel;
 using LowLevelLoop = UnityEngine.LowLevel.PlayerLoop;
@@ -7,10 +7,6 @@ namespace UnityEngine
 {
     public sealed class Animator : Behaviour
     {
-        readonly Dictionary<int, object> m_Parameters = new();
-        int m_State;
-        float m_StateTime;
-
         public bool keepAnimatorStateOnDisable { get; set; }
 
         public static int StringToHash(string name)
@@ -23,27 +19,15 @@ namespace UnityEngine
             }
         }
 
-        public void SetTrigger(int id) => m_Parameters[id] = true;
-        public void SetTrigger(string name) => SetTrigger(StringToHash(name));
-        public void SetBool(int id, bool value) => m_Parameters[id] = value;
-        public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
-        public void SetFloat(int id, float value) => m_Parameters[id] = value;
-
-        public void Play(int stateNameHash, int layer, float normalizedTime)
-        {
-            m_State = stateNameHash;
-            m_StateTime = normalizedTime;
-        }
-
-        // Evaluating the pose draws nothing here.
+        // Parameters and states drive no pose here.
+        public void SetTrigger(int id) { }
+        public void SetTrigger(string name) { }
+        public void SetBool(int id, bool value) { }
+        public void SetBool(string name, bool value) { }
+        public void SetFloat(int id, float value) { }
+        public void Play(int stateNameHash, int layer, float normalizedTime) { }
         public void Update(float deltaTime) { }
-
-        public void Rebind()
-        {
-            m_Parameters.Clear();
-            m_State = 0;
-            m_StateTime = 0f;
-        }
+        public void Rebind() { }
     }
 
     public sealed class Animation : Behaviour

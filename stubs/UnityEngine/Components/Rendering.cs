@@ -1,9 +1,9 @@
-// Stand-in for UnityEngine.Renderer, SpriteRenderer, TrailRenderer, Material, Shader, Sprite, Texture, Texture2D, Mesh, Camera and Gizmos (Unity rendering): they keep the values set and draw nothing; Camera maps screen points to the world as an orthographic camera.
+// Stand-in for UnityEngine.Renderer, SpriteRenderer, TrailRenderer, Material, Shader, Sprite, Texture, Texture2D, Mesh, Camera and Gizmos (Unity rendering): they keep the values set (a material's keywords aside) and draw nothing; Camera maps screen points to the world as an orthographic camera.
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum SpriteDrawMode { Simple, Sliced, Tiled }
+    public enum SpriteDrawMode { Simple }
     public enum SpriteMaskInteraction { None, VisibleInsideMask }
 
     public class Renderer : Component
@@ -86,7 +86,6 @@ namespace UnityEngine
     {
         Dictionary<int, float> m_Floats = new();
         Dictionary<int, Vector4> m_Vectors = new();
-        HashSet<string> m_Keywords = new();
         internal Renderer m_Owner;
 
         public Shader shader { get; set; }
@@ -99,18 +98,16 @@ namespace UnityEngine
             shader = mat.shader;
             m_Floats = new Dictionary<int, float>(mat.m_Floats);
             m_Vectors = new Dictionary<int, Vector4>(mat.m_Vectors);
-            m_Keywords = new HashSet<string>(mat.m_Keywords);
         }
 
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => m_Floats[nameID] = value;
         public float GetFloat(int nameID) => m_Floats.TryGetValue(nameID, out float v) ? v : 0f;
         public void SetVector(string name, Vector4 value) => m_Vectors[Shader.PropertyToID(name)] = value;
-        public void SetVector(int nameID, Vector4 value) => m_Vectors[nameID] = value;
         public void SetColor(int nameID, Color value) => m_Vectors[nameID] = new Vector4(value.r, value.g, value.b, value.a);
         public Vector4 GetVector(int nameID) => m_Vectors.TryGetValue(nameID, out var v) ? v : default;
-        public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
+        public void EnableKeyword(string keyword) { }
+        public void DisableKeyword(string keyword) { }
     }
 
     public sealed class Sprite : Object

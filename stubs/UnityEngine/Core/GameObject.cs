@@ -15,7 +15,6 @@ namespace UnityEngine
         internal bool m_IsAsset;
         internal Scene m_Scene;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Array.Empty<Type>()) { }
         public GameObject(string name, params Type[] components)
         {
@@ -37,7 +36,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool CompareTag(string tag) => this.tag == tag;
-        public Scene scene => m_Transform.root.gameObject.m_Scene;
 
         public void SetActive(bool value)
         {

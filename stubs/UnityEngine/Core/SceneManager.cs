@@ -17,16 +17,14 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
     public struct Scene : IEquatable<Scene>
     {
         internal int m_Handle;
         internal Scene(int handle) => m_Handle = handle;
-        public int handle => m_Handle;
         public int buildIndex => SceneManager.s_Info.TryGetValue(m_Handle, out var i) ? i.index : -1;
         public string name => SceneManager.s_Info.TryGetValue(m_Handle, out var i) ? i.name : null;
-        public bool IsValid() => m_Handle != 0;
         public GameObject[] GetRootGameObjects()
         {
             var h = m_Handle;
@@ -35,8 +33,6 @@ namespace UnityEngine.SceneManagement
         public bool Equals(Scene other) => m_Handle == other.m_Handle;
         public override bool Equals(object obj) => obj is Scene s && Equals(s);
         public override int GetHashCode() => m_Handle;
-        public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
-        public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;
     }
 
     public static class SceneManager

@@ -1,6 +1,5 @@
-// Stand-in for UnityEngine.JsonUtility (Unity engine): Unity's field rules (public or [SerializeField], not [NonSerialized]) over System.Text.Json.
+// Stand-in for UnityEngine.JsonUtility (Unity engine): Unity's field rules (public or [SerializeField], not [NonSerialized]) over System.Text.Json, for the settings' kinds of field: numbers, bools, strings, enums and nested serializable types (no arrays or lists).
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
@@ -8,7 +7,6 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
-using UnityEngine.Serialization;
 
 namespace UnityEngine
 {
@@ -49,14 +47,11 @@ namespace UnityEngine
             }
         }
 
-        static bool IsList(Type t) => t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>);
-
         static bool IsSerializable(Type t)
         {
             if (t.IsPrimitive) return t != typeof(IntPtr) && t != typeof(UIntPtr);
             if (t == typeof(string) || t.IsEnum) return true;
-            if (t.IsArray) return t.GetArrayRank() == 1 && !t.GetElementType().IsArray && !IsList(t.GetElementType()) && IsSerializable(t.GetElementType());
-            if (IsList(t)) return IsSerializable(t.GetGenericArguments()[0]) && !t.GetGenericArguments()[0].IsArray;
+            if (t.IsArray) return false;
             if (t.Assembly == typeof(object).Assembly || t.IsAbstract || t.IsInterface || typeof(Delegate).IsAssignableFrom(t)) return false;
             for (var b = t; b != null; b = b.BaseType) if (b.FullName == "UnityEngine.Object") return false;
             return t.IsDefined(typeof(SerializableAttribute), false);
@@ -82,16 +77,7 @@ namespace UnityEngine
             if (t == typeof(string)) w.WriteStringValue((string)v ?? "");
             else if (t == typeof(bool)) w.WriteBooleanValue((bool)v);
             else if (t == typeof(float)) w.WriteNumberValue((float)v);
-            else if (t == typeof(double)) w.WriteNumberValue((double)v);
-            else if (t == typeof(ulong)) w.WriteNumberValue((ulong)v);
             else if (t.IsEnum || t.IsPrimitive) w.WriteNumberValue(Convert.ToInt64(v));
-            else if (t.IsArray || IsList(t))
-            {
-                var et = t.IsArray ? t.GetElementType() : t.GetGenericArguments()[0];
-                w.WriteStartArray();
-                if (v != null) foreach (var e in (IEnumerable)v) WriteValue(w, e, et);
-                w.WriteEndArray();
-            }
             else WriteObject(w, v ?? Create(t));
         }
 
@@ -99,13 +85,7 @@ namespace UnityEngine
         {
             foreach (var f in Fields(target.GetType()))
             {
-                if (!json.TryGetProperty(f.Name, out var e))
-                {
-                    bool found = false;
-                    foreach (var old in f.GetCustomAttributes<FormerlySerializedAsAttribute>())
-                        if (json.TryGetProperty(old.oldName, out e)) { found = true; break; }
-                    if (!found) continue;
-                }
+                if (!json.TryGetProperty(f.Name, out var e)) continue;
                 f.SetValue(target, ReadValue(e, f.FieldType, f.GetValue(target)));
             }
         }
@@ -117,22 +97,10 @@ namespace UnityEngine
                 case JsonValueKind.String when t == typeof(string): return e.GetString();
                 case JsonValueKind.True or JsonValueKind.False when t == typeof(bool): return e.GetBoolean();
                 case JsonValueKind.Number when t == typeof(float): return e.GetSingle();
-                case JsonValueKind.Number when t == typeof(double): return e.GetDouble();
-                case JsonValueKind.Number when t == typeof(ulong): return e.GetUInt64();
                 case JsonValueKind.Number when t.IsEnum: return Enum.ToObject(t, e.GetInt64());
                 case JsonValueKind.Number when t.IsPrimitive && t != typeof(bool):
                     return Convert.ChangeType(e.TryGetInt64(out long l) ? l : (long)e.GetDouble(), t);
-                case JsonValueKind.Array when t.IsArray || IsList(t):
-                {
-                    var et = t.IsArray ? t.GetElementType() : t.GetGenericArguments()[0];
-                    var items = new List<object>();
-                    foreach (var item in e.EnumerateArray()) items.Add(ReadValue(item, et, null));
-                    IList result = t.IsArray ? Array.CreateInstance(et, items.Count) : (IList)Activator.CreateInstance(t);
-                    for (int i = 0; i < items.Count; i++)
-                        if (t.IsArray) result[i] = items[i]; else result.Add(items[i]);
-                    return result;
-                }
-                case JsonValueKind.Object when !t.IsPrimitive && t != typeof(string) && !t.IsEnum && !t.IsArray && !IsList(t):
+                case JsonValueKind.Object when !t.IsPrimitive && t != typeof(string) && !t.IsEnum:
                 {
                     object obj = existing ?? Create(t);
                     ReadInto(e, obj);
