@@ -86,11 +86,12 @@ namespace ChefKnight.Example
             go.Add<BindBool>(("_toggle", go.Add<Toggle>()), ("_setting", setting));
         }
 
-        // The startup locale selectors of the project's localization settings: the settings file's locale first.
+        // The project's localization settings: the startup locale selectors (the settings file's locale first) and the formatter extensions.
         public static void Localization()
         {
             LocalizationSettings.AddLocale("fr", "Français");
             LocalizationSettings.StartupLocaleSelectors.Add(new LocaleSelector().Set("_settings", Content.Settings));
+            LocalizationSettings.AddFormatter(new PercentageFormatter());
         }
     }
 

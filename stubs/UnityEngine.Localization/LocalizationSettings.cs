@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Localization.Settings (Unity Localization package): LocalizationSettings with the available and selected locales, the startup locale selectors and an initialization that is already complete; the string tables and formatters are filled by the host (AddLocale, AddString, AddFormatter).
+// Stand-in for UnityEngine.Localization.Settings (Unity Localization package): LocalizationSettings with the available and selected locales, the startup locale selectors and an initialization that is already complete; the locales, string tables and formatters are filled by the host (LocalizationSettings.AddLocale, AddString, AddFormatter).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -18,7 +18,6 @@ namespace UnityEngine.Localization.Settings
     {
         List<Locale> Locales { get; }
         Locale GetLocale(LocaleIdentifier id);
-        void AddLocale(Locale locale);
     }
 
     [Serializable]

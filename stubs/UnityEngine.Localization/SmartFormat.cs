@@ -1,4 +1,4 @@
-// Stand-in for the Localization package's SmartFormat parts (Unity Localization package): FormatterBase and IFormattingInfo for formatter extensions, the persistent variables (IVariable, Variable<T>, StringVariable), and a plain formatter for {index[:format]} and {variableName[:format]} placeholders.
+// Stand-in for the Localization package's SmartFormat parts (Unity Localization package): FormatterBase and IFormattingInfo for formatter extensions, the persistent variables (IVariable, Variable<T>, StringVariable), and a plain formatter for {index[:format]} and {variableName[:format]} placeholders, where a format that is a registered formatter's name ({value:percent}) hands the value to that formatter.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -89,16 +89,11 @@ namespace UnityEngine.Localization.SmartFormat
 
         static string Apply(object value, string options, List<FormatterBase> formatters, CultureInfo culture)
         {
-            if (options.Length > 0)
+            foreach (var formatter in formatters)
             {
-                int end = options.IndexOfAny(new[] { '(', ':' });
-                string formatterName = end < 0 ? options : options.Substring(0, end);
-                foreach (var formatter in formatters)
-                {
-                    if (Array.IndexOf(formatter.DefaultNames, formatterName) < 0) continue;
-                    var info = new FormattingInfo { CurrentValue = value };
-                    if (formatter.TryEvaluateFormat(info)) return info.Output.ToString();
-                }
+                if (Array.IndexOf(formatter.DefaultNames, options) < 0) continue;
+                var info = new FormattingInfo { CurrentValue = value };
+                if (formatter.TryEvaluateFormat(info)) return info.Output.ToString();
             }
             if (value is IFormattable formattable) return formattable.ToString(options.Length > 0 ? options : null, culture);
             return value?.ToString() ?? "";
