@@ -2,6 +2,7 @@ using System;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.Localization;
+using UnityEngine.Localization.Components;
 using UnityEngine.UI;
 using TMPro;
 
@@ -50,6 +51,15 @@ namespace ChefKnight.Example
         }
 
         public static TextMeshProUGUI Text(string name, Transform parent) => UI(name, parent).AddComponent<TextMeshProUGUI>();
+
+        // A localized text: the string event writes each new text into the label, as the scene wires it.
+        public static LocalizeStringEvent Label(string name, Transform parent)
+        {
+            var text = Text(name, parent);
+            var localized = text.gameObject.Add<LocalizeStringEvent>();
+            localized.OnUpdateString.AddListener(value => text.text = value);
+            return localized;
+        }
 
         public static LocalizedString String(string key) => new("UI", key);
 

@@ -3,6 +3,7 @@ using System.IO;
 using JalteRio.ChefKnight;
 using JalteRio.ChefKnight.IO;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace ChefKnight.Example
@@ -54,10 +55,16 @@ namespace ChefKnight.Example
             Host.Boot(typeof(GameManager).Assembly);
         }
 
-        public static void Click(string button)
+        public static void Click(string name) => Click(GameObject.Find(name).GetComponent<Selectable>());
+
+        // A pointer click, as the UI input module sends it: the press selects what it hits, the click presses a button or flips a toggle.
+        public static void Click(Selectable target)
         {
-            Report.Line($"click '{button}'");
-            GameObject.Find(button).GetComponent<Button>().onClick.Invoke();
+            Report.Line($"click '{target.name}'");
+            if (!target.isActiveAndEnabled || !target.IsInteractable()) return;
+            if (EventSystem.current) EventSystem.current.SetSelectedGameObject(target.gameObject, new PointerEventData(EventSystem.current));
+            if (target is Button button) button.onClick.Invoke();
+            else if (target is Toggle toggle) toggle.isOn = !toggle.isOn;
         }
 
         public static void NewGameToFirstRun()

@@ -1,12 +1,16 @@
 using System;
+using System.Linq;
 using JalteRio.ChefKnight;
+using JalteRio.ChefKnight.Economy;
+using JalteRio.ChefKnight.IO;
+using JalteRio.ChefKnight.Progression;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
 namespace ChefKnight.Example
 {
-    // Prints one line for each thing the game does, with the game time it happened at.
-    public static partial class Report
+    // Prints what the game does, with the game time it happened at: the events that mark a run, and a short summary of each part played.
+    public static class Report
     {
         public static Action<string> Write = Console.WriteLine;
 
@@ -18,19 +22,22 @@ namespace ChefKnight.Example
         {
             if (s_Hooked) return;
             s_Hooked = true;
-            SceneManager.sceneLoaded += (scene, _) => Line($"scene {scene.buildIndex} '{scene.name}' loaded");
-            RunManager.OnRunStarted += () => Line($"run started in biome {RunManager.Instance.SelectedBiomeIndexAtRunStart}, {RunManager.Instance.remainingTime:0}s of hunger");
-            RunManager.OnLevelStarted += () => Line($"room {RunManager.Instance.CurrentLevelIndex + 1} of {RunManager.LevelsInCurrentBiome} started, {RunManager.Instance.killScoreRequirementAfterPlayerBonus} kills to open the door");
-            RunManager.OnKillScoreUpdated += score => Line($"kill score {score}");
-            RunManager.OnDoorOpened += () => Line("exit door opened");
-            RunManager.OnPlayerEnteredDoor += () => Line("player entered the door");
+            SceneManager.sceneLoaded += (scene, _) =>
+            {
+                Line($"scene {scene.buildIndex} '{scene.name}' loaded");
+                if (scene.buildIndex == 1) Line($"from the save: wallet {Play.Describe(PlayerInventory.Instance)}; skills {Play.SkillLevels()}; {Play.StatsLine()}; task {Play.TaskLine()}");
+            };
+            RunManager.OnRunStarted += () => Line($"run started in biome {RunManager.Instance.SelectedBiomeIndexAtRunStart + 1}, {RunManager.Instance.remainingTime:0}s of hunger");
+            RunManager.OnLevelStarted += () => Line($"room {RunManager.Instance.CurrentLevelIndex + 1} of {RunManager.LevelsInCurrentBiome} started, {RunManager.Instance.killScoreRequirementAfterPlayerBonus} kills to open the door; decoration: {string.Join(", ", UnityEngine.Object.FindAnyObjectByType<RoomDecorationVariation>().transform.Cast<Transform>().Where(t => t.gameObject.activeSelf).Select(t => t.name))}");
+            RunManager.OnDoorOpened += () => Line($"kill score {RunManager.Instance.currentKillScore}/{RunManager.Instance.killScoreRequirementAfterPlayerBonus}: exit door opened");
+            RunManager.DuringLevelTransition += () => Line($"room change: the dungeon moves the player to {Play.At(PlayerManager.Instance.transform.position)}");
+            RunManager.BossAboutToDie += () => Line($"the boss falls: its explosion clears the room, {EnemyManager.Instance.ActiveEnemies.ToArray().Count(e => e.CurrentHP <= 0f && e.Data != RunManager.Instance.CurrentRunBiome.endBoss)} enemies caught");
+            RunManager.BossDeath += () => Line("the boss died: the room's ingredients are collected");
             RunManager.OnRunEnded += () => Line("run ended");
-            GameManager.OnGameplayScreenClosed += () => Line("back in the kitchen");
-            PlayerHealthManager.OnDamageTaken += () => Line("player took damage");
+            GameManager.OnGameplayScreenClosed += () => Line($"back in the kitchen, wallet {Play.Describe(PlayerInventory.Instance)}");
+            PlayerHealthManager.OnDamageTaken += () => Line($"the player is hurt: {PlayerManager.Instance.PlayerHealthManager.CurrentHealth} hearts left, invincible for {PlayerStatsManager.Instance.Stats.player.iFramesDuration}s");
             PlayerHealthManager.OnPlayerDeath += () => Line("player died");
-            Extend();
+            PurchaseSkill.OnSkillPurchased += e => Line($"skill bought: {e.skill.Value.name.GetLocalizedString()} level {e.oldLevel} -> {e.newLevel} for {e.spentAmount} {e.spentResource.name}");
         }
-
-        static partial void Extend();
     }
 }

@@ -99,12 +99,9 @@ namespace ChefKnight.Example
             var sfx = Mixer.FindMatchingGroups("SFX")[0];
             Knife.gameObject.Add<ProjectileAudio>(("_projectile", Knife), ("_launchAudio", Make.Clip("Knife Throw", 0.2f)), ("_hitAudio", Make.Clip("Knife Hit", 0.2f)),
                 ("_hitTerrainAudio", Make.Clip("Knife Thud", 0.2f)), ("_audioGroupLaunch", sfx), ("_audioGroupHit", sfx), ("_audioGroupHitTerrain", sfx));
-            foreach (var (key, english, french) in new[] { ("Controller Disconnected", "Controller disconnected", "Manette déconnectée"),
-                ("Controller Disconnected Body", "Reconnect a controller to keep playing.", "Reconnectez une manette pour continuer."), ("Ok", "OK", "OK") })
-            {
-                LocalizationSettings.AddString("Generic", key, "en", english);
-                LocalizationSettings.AddString("Generic", key, "fr", french);
-            }
+            Strings("Controller Disconnected", "Controller disconnected", "Manette déconnectée", "Generic");
+            Strings("Controller Disconnected Body", "Reconnect a controller to keep playing.", "Reconnectez une manette pour continuer.", "Generic");
+            Strings("Ok", "OK", "OK", "Generic");
         }
     }
 
@@ -136,16 +133,6 @@ namespace ChefKnight.Example
 
         static string Cues(List<string> heard) => heard.Count == 0 ? "none" : string.Join(", ", heard.Select(h => h.Split(" (")[0]).GroupBy(n => n).Select(g => $"{g.Key} x{g.Count()}"));
 
-        static bool Shown(string name) => GameScene.Canvas.GetComponentsInChildren<Transform>(true).First(t => t.name == name).gameObject.activeSelf;
-
-        static void PressButton(UnityEngine.InputSystem.Controls.ButtonControl button)
-        {
-            button.SetValue(1f);
-            Host.RunFrames(2);
-            button.SetValue(0f);
-            Host.RunFrames(2);
-        }
-
         public static void Audio()
         {
             // The music: the kitchen theme plays in the kitchen; the level select's start crossfades to the biome's battle music.
@@ -173,10 +160,11 @@ namespace ChefKnight.Example
 
             // The platform: a desktop needs no sign-in; the bar shows what the platform allows.
             Report.Line($"platform {PlatformCapabilities.Current}: sign-in required {PlatformUser.RequiresSignIn}, signed in {PlatformUser.IsSignedIn}, profile '{PlatformUser.ProfileId}', save {SaveDataHandler.Instance.FullPath}");
-            Report.Line($"platform bar: {string.Join(", ", new[] { "FPS Counter", "Version", "Account Name", "Quit To Desktop", "Switch Account" }.Select(n => $"{n} {(Shown(n) ? "shown" : "hidden")}"))}; version '{UiText("Version")}', '{UiText("FPS Counter").Replace("\n", " ")}'");
+            Report.Line($"platform bar: {string.Join(", ", new[] { "FPS Counter", "Version", "Account Name", "Quit To Desktop", "Switch Account" }.Select(n => $"{n} {(UI(n).activeSelf ? "shown" : "hidden")}"))}; version '{Text("Version")}', '{Text("FPS Counter").Replace("\n", " ")}'");
 
             // The input prompt follows the control scheme; losing the gamepad in use brings up the system prompt until one is back.
-            var icon = GameScene.Canvas.transform.Find("Interact Prompt").GetComponent<Image>();
+            WalkToStation(GameScene.LevelSelectStation);
+            var icon = UI("Interact Prompt").GetComponent<Image>();
             Report.Line($"control scheme {InputListener.Instance.CurrentControlScheme}, interact icon '{icon.sprite.name}'");
             var gamepad = InputSystem.AddDevice<Gamepad>("Xbox Controller");
             gamepad.leftStick.SetValue(new Vector2(0.5f, 0f));
@@ -185,30 +173,28 @@ namespace ChefKnight.Example
             Host.RunFrames(3);
             Report.Line($"gamepad stick moved: control scheme {InputListener.Instance.CurrentControlScheme}, interact icon '{icon.sprite.name}'");
             InputSystem.RemoveDevice(gamepad);
-            Report.Line($"gamepad unplugged: system prompt open {SystemPrompt.IsOpen} '{PromptText("Prompt Title")}' / '{PromptText("Prompt Body")}' [{PromptText("Prompt Confirm Label")}], time scale {Time.timeScale}, sound {string.Join(", ", Listen(2))}");
+            Report.Line($"gamepad unplugged: system prompt open {SystemPrompt.IsOpen} '{Text("Prompt Title")}' / '{Text("Prompt Body")}' [{Text("Prompt Confirm Label")}], time scale {Time.timeScale}, sound {string.Join(", ", Listen(2))}");
             Keyboard.current.SetKey(Key.Enter, true);
             heard = Listen(2);
             Keyboard.current.SetKey(Key.Enter, false);
             Report.Line($"confirmed with no gamepad: system prompt open {SystemPrompt.IsOpen}, sounds {string.Join(", ", heard.Concat(Listen(2)))}");
             gamepad = InputSystem.AddDevice<Gamepad>("Xbox Controller");
-            PressButton(gamepad.buttonSouth);
+            Press(gamepad.buttonSouth);
             Report.Line($"gamepad plugged back in and confirmed: system prompt open {SystemPrompt.IsOpen}, time scale {Time.timeScale}");
 
-            // With the gamepad the level select opens on its start button; the shoulders switch the biome tab; the back button closes it.
+            // At the level select's station the gamepad's interact opens it on its start button; the shoulders switch the biome tab; the back button closes it.
             var biomes = GameManager.Instance.BiomeSelection;
-            KitchenUIManager.Instance.ToggleLevelSelectPanel();
+            Press(gamepad.buttonSouth);
             Host.RunFrames(3);
-            Report.Line($"level select open {KitchenUIManager.Instance.IsLevelSelectPanelActive}: selected '{UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject?.name}', biome {biomes.SelectedBiome + 1}");
-            PressButton(gamepad.rightShoulder);
+            Report.Line($"gamepad interact at the level select: open {KitchenUIManager.Instance.IsLevelSelectPanelActive}, selected '{UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject?.name}', biome {biomes.SelectedBiome + 1}");
+            Press(gamepad.rightShoulder);
             Report.Line($"right shoulder: biome {biomes.SelectedBiome + 1}");
-            PressButton(gamepad.leftShoulder);
+            Press(gamepad.leftShoulder);
             Report.Line($"left shoulder: biome {biomes.SelectedBiome + 1}");
-            PressButton(gamepad.buttonEast);
+            Press(gamepad.buttonEast);
             Report.Line($"back button: level select open {KitchenUIManager.Instance.IsLevelSelectPanelActive}");
-            PressButton(Keyboard.current[Key.Backspace]);
+            Press(Key.Backspace);
             Report.Line($"keyboard used: control scheme {InputListener.Instance.CurrentControlScheme}, interact icon '{icon.sprite.name}'; kitchen open {GameScene.Kitchen.activeInHierarchy}");
         }
-
-        static string PromptText(string name) => Object.FindObjectsByType<TMP_Text>(FindObjectsInactive.Include, FindObjectsSortMode.None).First(t => t.name == name).text;
     }
 }

@@ -22,9 +22,6 @@ namespace ChefKnight.Example
     {
         static void BuildEnemies(GameObject systems)
         {
-            systems.Add<ColliderDamageableLookup>();
-            systems.Add<VFXPool>();
-            systems.Add<EnemyReport>();
             var enemies = Make.Object("Enemies");
             enemies.Add<EnemyManager>(("<SpawnArea>k__BackingField", Content.SpawnArea(enemies, new RectangleSpawnArea.Rectangle { widthInternal = 10f, heightInternal = 4.5f, widthExternal = 15f, heightExternal = 6.5f })));
             Make.UI("Enemy Health Bars", Canvas.transform).Add<EnemyHealthBarPool>(("_healthBarPrefab", Content.HealthBar));
@@ -273,167 +270,76 @@ namespace ChefKnight.Example
         }
     }
 
-    // Prints what the enemies and hazards do as the frames run: spawns in waves, hits dealt by enemies and hazards, pressure plates firing.
-    public sealed class EnemyReport : MonoBehaviour
-    {
-        readonly HashSet<Object> _seen = new();
-        readonly HashSet<BasicEnemy> _alive = new();
-        readonly List<string> _spawned = new();
-        readonly Dictionary<(Object, object), float> _lastHit = new();
-
-        void Awake()
-        {
-            IKillable.OnDeathStatic += Died;
-            RunManager.BossAboutToDie += BossAboutToDie;
-            RunManager.BossDeath += BossDied;
-            RunManager.OnLevelStarted += Decoration;
-        }
-
-        void OnDestroy()
-        {
-            IKillable.OnDeathStatic -= Died;
-            RunManager.BossAboutToDie -= BossAboutToDie;
-            RunManager.BossDeath -= BossDied;
-            RunManager.OnLevelStarted -= Decoration;
-        }
-
-        static void Decoration() => Report.Line($"room decoration: {string.Join(", ", FindAnyObjectByType<RoomDecorationVariation>().transform.Cast<Transform>().Where(t => t.gameObject.activeSelf).Select(t => t.name))}");
-
-        static void Died(IKillable killable) => Report.Line($"{Play.Name(killable)} died at {Play.At(((Component)killable).transform)}");
-
-        // The boss's explosion has just struck: the enemies alive last frame that it left without health.
-        void BossAboutToDie() => Report.Line($"the boss is about to die: its explosion clears the room, {_alive.Count(e => e && e.Data != Content.Boss && e.CurrentHP <= 0f)} enemies caught");
-
-        static void BossDied() => Report.Line("the boss died");
-
-        void LateUpdate()
-        {
-            if (!EnemyManager.Instance) return;
-            _spawned.Clear();
-            foreach (var enemy in Play.Alive())
-            {
-                if (_alive.Add(enemy)) _spawned.Add($"{Play.Name(enemy)} {Play.At(enemy.transform)}{(enemy.Data == Content.Boss ? $" with {enemy.MaxHealth:0} hp" : "")}");
-                if (!_seen.Add(enemy)) continue;
-                enemy.GetComponent<DealDamageOnTrigger>().DamageDealt += target => Hit(enemy, "bumped into", target);
-            }
-            _alive.RemoveWhere(e => !e || !e.IsActive);
-            if (_spawned.Count > 0) Report.Line($"{_spawned.Count} enem{(_spawned.Count == 1 ? "y" : "ies")} spawned: {string.Join(", ", _spawned)}; {_alive.Count} alive");
-
-            if (!HazardSpawner.Instance) return;
-            foreach (var hazard in HazardSpawner.Instance.GetComponentsInChildren<Hazard>())
-            {
-                if (!_seen.Add(hazard)) continue;
-                Report.Line($"{Play.Name(hazard)} appeared at {Play.At(hazard.transform)}");
-                foreach (var damage in hazard.GetComponentsInChildren<DealDamageOnTrigger>(true))
-                    damage.DamageDealt += target => Hit(hazard, "hit", target);
-            }
-            foreach (var plate in FindObjectsByType<PressurePlate>(FindObjectsInactive.Include, FindObjectsSortMode.None))
-                if (_seen.Add(plate)) plate.ProjectileFired += () => Report.Line("the pressure plate fires a seed from the turret");
-            var flag = GameObject.Find("Victory Flag");
-            if (flag && flag.GetComponent<ScalePulse>().enabled && _seen.Add(flag)) Report.Line("the victory flag rises and pulses");
-        }
-
-        // A hit, once a second for the same pair (damage-on-stay hits every physics step).
-        void Hit(Component source, string verb, IDamageable target)
-        {
-            if (_lastHit.TryGetValue((source, target), out float last) && Time.time - last < 1f) return;
-            _lastHit[(source, target)] = Time.time;
-            Report.Line($"{Play.Name(source)} {verb} {Play.Name(target)}");
-        }
-    }
-
     // The example's scripted play of this part, printed as it happens.
     public static partial class Play
     {
-        public static IEnumerable<BasicEnemy> Alive() => EnemyManager.Instance ? EnemyManager.Instance.ActiveEnemies.ToArray() : new BasicEnemy[0];
-        public static string Name(object o) => o switch
-        {
-            BasicEnemy enemy when enemy.Data => enemy.Data.name,
-            PlayerManager => "the player",
-            Component component => component.name.Replace("(Clone)", ""),
-            _ => o?.ToString(),
-        };
-        public static string At(Transform t) => $"({t.position.x:0.0}, {t.position.y:0.0})";
-
         public static void Enemies()
         {
             var run = RunManager.Instance;
             if (!run.RoundInProgress) { Report.Line("enemies: the run is over already"); return; }
-            Report.Line($"room {run.CurrentLevelIndex + 1}: {Alive().Count()} enemies alive, spawned in waves inside the border {Content.Room.min}-{Content.Room.max}");
+            Report.Line($"room {run.CurrentLevelIndex + 1}: {Foes().Length} enemies alive, spawned in waves inside the border {Content.Room.min}-{Content.Room.max}");
+
+            // The hazards of the spawner's pool (goo streams, snatcher plants, seeds) watched each frame of this part: which come out, and what they hurt.
+            var hazards = new HashSet<Hazard>();
+            var hits = new HashSet<string>();
+            var seen = new HashSet<string>();
+            bool Watch()
+            {
+                foreach (var hazard in HazardSpawner.Instance.GetComponentsInChildren<Hazard>(true))
+                {
+                    if (hazard.gameObject.activeInHierarchy) seen.Add(Name(hazard));
+                    if (hazards.Add(hazard))
+                        foreach (var damage in hazard.GetComponentsInChildren<DealDamageOnTrigger>(true))
+                            damage.DamageDealt += target => hits.Add($"{Name(hazard)} hit {Name(target)}");
+                }
+                return false;
+            }
+            Watch();
 
             // An enemy accelerates to its speed along its way; the border keeps it in and turns it back at the walls.
-            var enemy = Alive().FirstOrDefault(e => e.CurrentHP > 0f);
+            var enemy = Foes().FirstOrDefault();
             if (enemy)
             {
                 var movement = enemy.GetComponent<EnemyMovement>();
                 Vector2 from = enemy.transform.position;
-                Host.RunSeconds(1f);
+                Host.RunUntil(Watch, 60);
                 Vector2 to = enemy.transform.position;
                 Report.Line($"{Name(enemy)} moves {(to - from).magnitude:0.0} in 1s along ({movement.CurrentMoveDirection.x:0.00}, {movement.CurrentMoveDirection.y:0.00}), speed {enemy.Rigidbody.linearVelocity.magnitude:0.0} of its {enemy.Data.MovementData.baseSpeed:0.0}, inside the border: {Content.Room.Contains(to)}");
             }
 
             // The chef walks onto the pressure plate in front of the seed turret, off it and on again during its cooldown, and once more after it.
             // The turret shoots toward the cursor: it points at an enemy off the plate's line, or up.
+            var player = PlayerManager.Instance.transform;
             var plate = Object.FindAnyObjectByType<PressurePlate>(FindObjectsInactive.Include);
-            Vector2 turret = plate.transform.parent.position;
-            var mark = Alive().Select(e => (Vector2)e.transform.position).Where(p => Vector2.Dot((p - turret).normalized, Vector2.right) < 0.85f).DefaultIfEmpty(turret + new Vector2(0f, 6f)).First();
-            PointCursorAt(mark);
-            Report.Line($"the cursor points the turret at {mark}");
+            Vector2 turret = plate.transform.parent.position, onPlate = plate.transform.position, offPlate = onPlate + new Vector2(2f, 0f);
+            var mark = Foes().Select(e => (Vector2)e.transform.position).Where(p => Vector2.Dot((p - turret).normalized, Vector2.right) < 0.85f).DefaultIfEmpty(turret + new Vector2(0f, 6f)).First();
+            AimAt(mark);
+            Report.Line($"the cursor points the turret at {At(mark)}");
             int fired = 0;
             plate.ProjectileFired += Fired;
-            Walk(plate.transform.position + new Vector3(2f, 0f));
-            Walk(plate.transform.position);
-            Host.RunSeconds(0.5f);
-            Walk(plate.transform.position + new Vector3(2f, 0f));
-            Walk(plate.transform.position);
+            void WalkOnto(Vector2 spot) => Walk(player, () => spot, 0.2f, () => Watch() || Vector2.Distance(player.position, spot) <= 0.2f);
+            void OffAndOn() { WalkOnto(offPlate); WalkOnto(onPlate); }
+            OffAndOn();
+            Host.RunUntil(Watch, 30);
+            OffAndOn();
             Report.Line($"on and off the plate within its cooldown: {fired} seed(s) fired, plate armed: {plate.enabled}");
-            Host.RunUntil(() => plate.enabled, 60 * 5);
-            Walk(plate.transform.position + new Vector3(2f, 0f));
-            Walk(plate.transform.position);
-            Host.RunSeconds(0.5f);
+            Host.RunUntil(() => Watch() || plate.enabled, 60 * 5);
+            OffAndOn();
+            Host.RunUntil(Watch, 30);
             Report.Line($"after the cooldown: {fired} seed(s) fired");
             plate.ProjectileFired -= Fired;
 
-            // The fight goes on: the weapons strike, hazards erupt; an enemy the weapons miss is struck through IDamageable.
+            // The fight goes on until one more enemy falls to the weapons, or to the hazards.
             int deaths = 0;
             IKillable.OnDeathStatic += Count;
-            Host.RunSeconds(4f);
-            var target = Alive().FirstOrDefault(e => e.CurrentHP > 0f && e.Data != Content.Boss);
-            if (deaths == 0 && target)
-            {
-                Report.Line($"hitting {Name(target)} for {target.CurrentHP:0} through IDamageable");
-                ((IDamageable)target).TakeDamage(target.CurrentHP, null);
-                Host.RunSeconds(1f);
-            }
+            Fight(() => Watch() || deaths > 0 || !run.RoundInProgress, 20f);
             IKillable.OnDeathStatic -= Count;
-            var enemies = Alive().ToArray();
-            Report.Line($"after the fight: {deaths} died, {enemies.Length} alive, all inside the border: {enemies.All(e => Content.Room.Contains(e.transform.position))}; run in progress: {run.RoundInProgress}");
+            var enemies = Foes();
+            Report.Line($"after the fight: {deaths} died, {enemies.Length} alive, all inside the border: {enemies.All(e => Content.Room.Contains(e.transform.position))}");
+            Report.Line($"hazards out meanwhile: {string.Join(", ", seen)}; {(hits.Count > 0 ? string.Join(", ", hits) : "no hazard hit anything")}");
 
             void Count(IKillable killable) { if (killable is BasicEnemy) deaths++; }
             void Fired() => fired++;
-        }
-
-        // Moves the mouse to the screen point where the main camera shows the world point.
-        static void PointCursorAt(Vector2 world)
-        {
-            var camera = Camera.main;
-            float h = camera.orthographicSize, w = h * Screen.width / Screen.height;
-            var d = world - (Vector2)camera.transform.position;
-            Mouse.current.position.SetValue(new Vector2((d.x / w + 1f) * 0.5f * Screen.width, (d.y / h + 1f) * 0.5f * Screen.height));
-        }
-
-        // Holds the arrow keys toward a point until the player stands on it.
-        static void Walk(Vector2 to)
-        {
-            var player = PlayerManager.Instance.transform;
-            (Key key, bool on)[] Keys(Vector2 d) => new[] { (Key.D, d.x > 0.2f), (Key.A, d.x < -0.2f), (Key.W, d.y > 0.2f), (Key.S, d.y < -0.2f) };
-            Host.RunUntil(() =>
-            {
-                var keys = Keys(to - (Vector2)player.position);
-                foreach (var (key, on) in keys) Keyboard.current.SetKey(key, on);
-                return keys.All(k => !k.on) || !RunManager.Instance.RoundInProgress;
-            }, 60 * 10);
-            foreach (var (key, _) in Keys(Vector2.zero)) Keyboard.current.SetKey(key, false);
         }
     }
 }

@@ -26,7 +26,7 @@ namespace ChefKnight.Example
         public static Seasoner Seasoner { get; private set; }
         public static DishSeller Shop { get; private set; }
         public static RecipeSelectionButton[] RecipeButtons { get; private set; }
-        public static InteractionModule RecipeBookStation, PotStation, PotCounter, SeasonerStation, SeasonerCounter, ShopStation;
+        public static InteractionModule LevelSelectStation, RecipeBookStation, PotStation, PotCounter, SeasonerStation, SeasonerCounter, ShopStation;
 
         static void BuildKitchen(GameObject systems)
         {
@@ -37,6 +37,9 @@ namespace ChefKnight.Example
             KitchenUI = systems.Add<KitchenUIManager>(("_levelSelectionPanel", levelSelect));
 
             var kitchen = Kitchen.transform;
+            // The level select by the kitchen's door: interacting opens it (its biome buttons and start button are BuildRun's and BuildAudio's).
+            Station("Level Select", kitchen, -8.5f, 0.2f, out LevelSelectStation);
+            LevelSelectStation.OnInteractStarted.AddListener(KitchenUI.ToggleLevelSelectPanel);
             Chef = BuildChef(kitchen);
             systems.GetComponent<GameManager>().Set("<PlayerKitchenController>k__BackingField", Chef);
             Make.Object("Dishes Pool", kitchen).Add<ItemsVisualsPool>(("_dishPrefab", Content.DishVisual));
@@ -83,7 +86,6 @@ namespace ChefKnight.Example
                 ("_assistantAnimator", goblin.Add<Animator>()), ("_assistantReactiveAudio", chatter),
                 ("_foodParentTransform", Make.Object("Goblin Food", goblin.transform).transform), ("_audioClip", Make.Clip("Goblin Throw")));
 
-            Play.HookKitchen();
         }
 
         // The chef: walks by the player's input, carries dishes on a stack above its head.
@@ -156,9 +158,7 @@ namespace ChefKnight.Example
             var tabs = Make.UI("Tabs", canvas.transform);
             var tab = Make.UI("Meadow Tab", tabs.transform).Add<RecipeCategoryToggle>(("_disabledObject", Make.UI("Tab Disabled", tabs.transform)));
             ingredients = IngredientsViewer("Recipe Ingredients", canvas.transform);
-            var name = Make.Text("Recipe Name", canvas.transform);
-            var nameEvent = name.gameObject.Add<LocalizeStringEvent>();
-            nameEvent.OnUpdateString.AddListener(text => name.text = text);
+            var nameEvent = Make.Label("Recipe Name", canvas.transform);
             return station.Add<RecipeSelector>(("_recipeBookCanvas", canvas), ("_toggleGroup", tabs.Add<ToggleGroup>()), ("_categoryTabs", new[] { tab }),
                 ("_ingredientsView", ingredients), ("_interactionModule", station.GetComponent<InteractionModule>()),
                 ("_exclamationMark", Make.Text("New Recipe Mark", ui)), ("_recipeBookBounds", (RectTransform)canvas.transform),
@@ -251,7 +251,7 @@ namespace ChefKnight.Example
             DishVisual = dish.Add<Item>(("_renderer", dish.GetComponent<SpriteRenderer>()), ("_specialVfx", Make.Object("Seasoned Sparkles", dish.transform).Add<ParticleSystem>()));
 
             var slot = Make.Prefab("Ingredient Slot", typeof(RectTransform));
-            IngredientSlot = slot.Add<CookerInventorySlotViewer>(("_count", Part<TextMeshProUGUI>(slot, "Count")), ("_icon", Part<Image>(slot, "Icon")),
+            IngredientSlot = slot.Add<CookerInventorySlotViewer>(("_count", Child<TextMeshProUGUI>(slot, "Count", typeof(RectTransform))), ("_icon", Child<Image>(slot, "Icon", typeof(RectTransform))),
                 ("_goodColor", new Color(0f, 1f, 0f, 1f)), ("_badColor", Color.red));
 
             FlyingItem = Host.CreateAsset<ItemFlyingAnimation>("Flying Dish", a => a.Set("_animation", new ItemFlyingAnimation.AnimationParameters
@@ -263,7 +263,7 @@ namespace ChefKnight.Example
             var number = Make.Prefab("Sale Number", typeof(RectTransform), typeof(TextMeshProUGUI));
             var numberAnimation = Host.CreateAsset<FloatingNumberAnimationConfig>("Sale Number Animation", a => a.Set("_animation",
                 new FloatingNumberAnimationConfig.Animation { movement = new MinMax2(new Vector2(0f, 1f), new Vector2(0f, 1.5f)), maximumScale = 1.2f, duration = 0.8f }));
-            SaleNumber = number.Add<ResourceNumber>(("_text", number.GetComponent<TextMeshProUGUI>()), ("_image", Part<Image>(number, "Coin")), ("_config", numberAnimation));
+            SaleNumber = number.Add<ResourceNumber>(("_text", number.GetComponent<TextMeshProUGUI>()), ("_image", Child<Image>(number, "Coin", typeof(RectTransform))), ("_config", numberAnimation));
 
             Customers = new[] { "Knight", "Farmer", "Witch" }.Select(name =>
             {
@@ -274,138 +274,86 @@ namespace ChefKnight.Example
 
         static Recipe Recipe(string key, string english, string french, int level, ulong value, params (Resource ingredient, ulong amount)[] ingredients)
         {
-            LocalizationSettings.AddString("UI", "Recipe." + key, "en", english);
-            LocalizationSettings.AddString("UI", "Recipe." + key, "fr", french);
+            Strings("Recipe." + key, english, french);
             return Define<Recipe>(key, r => r.Set("<RecipeName>k__BackingField", Make.String("Recipe." + key)).Set("<Spice>k__BackingField", Pepper)
                 .Set("_ingredients", ingredients.Select(i => new StackedObject<Resource>(i.ingredient, i.amount)).ToArray())
                 .Set("<RecipeLevel>k__BackingField", level).Set("<Value>k__BackingField", value).Set("_biome", BiomeId.Meadow)
                 .Set("<CookingTime>k__BackingField", 2f).Set("<SeasoningTime>k__BackingField", 1.5f).Set("<SellingTime>k__BackingField", 1f));
-        }
-
-        static T Part<T>(GameObject prefab, string name) where T : Component
-        {
-            var part = Make.Prefab(name, typeof(RectTransform));
-            part.transform.SetParent(prefab.transform, false);
-            return part.AddComponent<T>();
         }
     }
 
     // The example's scripted play of this part, printed as it happens.
     public static partial class Play
     {
-        static bool s_KitchenHooked;
-
-        // Prints what the kitchen's stations do: the events of this scene's stations, and the shop's sales.
-        public static void HookKitchen()
-        {
-            var pot = GameScene.Pot;
-            pot.RecipeChanged += r => Report.Line($"pot recipe: {Name(r)} ({string.Join(" + ", r.Select(i => $"{i.stacks} {i.obj.name}"))})");
-            pot.IngredientAdded += r => Report.Line($"{r.name} landed in the pot: {Describe(pot.Input)}");
-            pot.StartedCooking += () => Report.Line($"cooking {Name(pot.CurrentRecipe)}...");
-            pot.DishCooked += () => Report.Line($"{Name(pot.CurrentRecipe)} cooked");
-            pot.GetComponent<StirringManager>().OnSideSwitched += () => Report.Line("the ladle stirs to the other side");
-            GameScene.Chef.OnFoodAddedToInventory += () => Report.Line($"chef carries: {string.Join(", ", GameScene.Chef.CarriedInventory.Select(Name))}");
-            if (s_KitchenHooked) return;
-            s_KitchenHooked = true;
-            DishSeller.FoodSoldStatic += () => Report.Line($"dish sold; wallet: {Describe(PlayerInventory.Instance)}");
-        }
-
         static string Name(Recipe recipe) => recipe ? recipe.RecipeName.GetLocalizedString() : "nothing";
         static string Name(ItemUnion item) => item.IsDish ? $"{Name(item.dish.recipe)}{(item.dish.tier > 0 ? $" (seasoned, tier {item.dish.tier})" : "")} worth {item.dish.SellingValue()} gold" : item.ToString();
-
-        // Walks the chef (by the keyboard, left and right) into the station's reach.
-        public static bool WalkToStation(InteractionModule station, int maxFrames = 600)
-        {
-            var keyboard = Keyboard.current;
-            bool arrived = Host.RunUntil(() =>
-            {
-                float dx = station.transform.position.x - GameScene.Chef.transform.position.x;
-                keyboard.SetKey(Key.D, dx > 0.1f);
-                keyboard.SetKey(Key.A, dx < -0.1f);
-                return station.IsPaired && Mathf.Abs(dx) < 0.3f;
-            }, maxFrames);
-            keyboard.SetKey(Key.D, false);
-            keyboard.SetKey(Key.A, false);
-            Host.RunFrames(10);
-            return arrived;
-        }
-
-        // The interact key held for a while, then let go.
-        public static void Interact(float seconds = 0.1f)
-        {
-            Keyboard.current.SetKey(Key.E, true);
-            Host.RunSeconds(seconds);
-            Keyboard.current.SetKey(Key.E, false);
-            Host.RunFrames(2);
-        }
 
         public static void Kitchen()
         {
             static ulong Count(Resource resource) => PlayerInventory.Instance[resource];
-            var recipe = Content.TomatoSoup;
-            Report.Line($"kitchen: wallet {Describe(PlayerInventory.Instance)}");
-            foreach (var (resource, needed) in recipe.Select(i => (i.obj, i.stacks)).Append((recipe.Spice, 1UL)))
-                if (Count(resource) < needed)
-                {
-                    Report.Line($"the run brought {Count(resource)} {resource.name}, the recipe needs {needed}: topping up the wallet through PlayerInventory.TryAddAndReveal");
-                    PlayerInventory.TryAddAndReveal(resource, needed - Count(resource));
-                }
+            var pot = GameScene.Pot;
 
-            // The recipe book: the locked recipe cannot be chosen; the unlocked one can.
+            // The recipe book: a click on each recipe, the last one stays the pot's; the interact key closes the book.
             WalkToStation(GameScene.RecipeBookStation);
             Interact();
-            var selector = RecipeSelector.Instance;
-            Report.Line($"recipe book open: {selector.IsOpen}");
+            Report.Line($"recipe book open: {RecipeSelector.Instance.IsOpen}; {string.Join(", ", GameScene.RecipeButtons.Select(b => $"{Name(b.Recipe)} {(b.Button.interactable ? "unlocked" : "locked")}"))}");
             foreach (var button in GameScene.RecipeButtons.OrderByDescending(b => b.Recipe.RecipeLevel))
             {
-                button.Button.onClick.Invoke();
+                Program.Click(button.Button);
                 Host.RunFrames(5);
-                Report.Line($"clicked {Name(button.Recipe)} ({(button.Button.interactable ? "unlocked" : "locked")}): the pot's recipe is {Name(GameScene.Pot.CurrentRecipe)}");
+                Report.Line($"the pot's recipe is {Name(pot.CurrentRecipe)}");
             }
             Interact();
             Host.RunFrames(5);
-            Report.Line($"recipe book open: {selector.IsOpen}");
+            var recipe = pot.CurrentRecipe;
+            Report.Line($"recipe book open: {RecipeSelector.Instance.IsOpen}; the pot's recipe is {Name(recipe)} ({string.Join(" + ", recipe.Select(i => $"{i.stacks} {i.obj.name}"))})");
 
-            // The pot: the chef throws the ingredients in while holding the interact key, and stirs.
+            // The pot: the chef throws the ingredients in while holding the interact key, and stirs with the mouse buttons in turn.
+            var stock = recipe.Select(i => (ingredient: i.obj, count: Count(i.obj))).ToArray();
+            int stirs = 0, cooked = 0;
+            void Stirred() => stirs++;
+            void Cooked() => cooked++;
+            var stirring = pot.GetComponent<StirringManager>();
+            stirring.OnSideSwitched += Stirred;
+            pot.DishCooked += Cooked;
             WalkToStation(GameScene.PotStation);
             Interact(1f);
             Host.RunSeconds(0.5f);
             for (int i = 0; i < 4; i++)
             {
-                var button = i % 2 == 0 ? Mouse.current.rightButton : Mouse.current.leftButton;
-                button.SetValue(1f);
-                Host.RunFrames(1);
-                button.SetValue(0f);
+                Press(i % 2 == 0 ? Mouse.current.rightButton : Mouse.current.leftButton);
                 Host.RunSeconds(0.3f);
             }
-            Report.Line($"stirred; wallet {Describe(PlayerInventory.Instance)}");
-            Host.RunUntil(() => GameScene.Pot.Output.Count > 0, 60 * 10);
+            Host.RunUntil(() => pot.Output.Count > 0, 60 * 10);
+            stirring.OnSideSwitched -= Stirred;
+            pot.DishCooked -= Cooked;
+            Report.Line($"thrown into the pot: {string.Join(", ", stock.Select(s => $"{s.count - Count(s.ingredient)} {s.ingredient.name}"))}; 4 stirs, the ladle switched sides {stirs} times; {cooked} {Name(recipe)} cooked");
 
             // The counter: the chef takes the dish onto its stack.
             WalkToStation(GameScene.PotCounter);
             Interact();
             Host.RunUntil(() => GameScene.Chef.HasLandedFood, 60 * 2);
+            Report.Line($"the chef takes from the counter: {string.Join(", ", GameScene.Chef.CarriedInventory.Select(Name))}");
 
-            // The seasoner: a dish and a pepper give a seasoned dish, put on the seasoner's counter.
+            // The seasoner: a dish and a spice give a seasoned dish, put on the seasoner's counter.
+            ulong spice = Count(recipe.Spice);
             WalkToStation(GameScene.SeasonerStation);
             Interact();
-            Report.Line($"seasoning; pepper left {Count(recipe.Spice)}");
             Host.RunUntil(() => GameScene.Seasoner.Output.Count > 0, 60 * 10);
             WalkToStation(GameScene.SeasonerCounter);
             Interact();
             Host.RunUntil(() => GameScene.Chef.HasLandedFood, 60 * 2);
+            Report.Line($"seasoned with {spice - Count(recipe.Spice)} {recipe.Spice.name}: the chef carries {string.Join(", ", GameScene.Chef.CarriedInventory.Select(Name))}");
 
             // The shop: the dish goes on the counter, the first customer buys it.
             ulong goldBefore = Count(Content.Gold);
             WalkToStation(GameScene.ShopStation);
             Interact();
-            Report.Line($"dish on the shop counter, {UnityEngine.Object.FindObjectsByType<Customer>(FindObjectsSortMode.None).Length} customer(s) queueing");
+            Report.Line($"dish on the shop counter, {Object.FindObjectsByType<Customer>(FindObjectsSortMode.None).Length} customer(s) queueing");
             Host.RunUntil(() => Count(Content.Gold) > goldBefore, 60 * 10);
-            var number = UnityEngine.Object.FindObjectsByType<ResourceNumber>(FindObjectsSortMode.None).Select(n => n.GetComponent<TextMeshProUGUI>().text).FirstOrDefault();
-            var buyer = UnityEngine.Object.FindObjectsByType<Customer>(FindObjectsSortMode.None).FirstOrDefault(c => c.GetComponentInChildren<Item>());
-            Report.Line($"sale number '{number}' over the shop; {(buyer ? buyer.name : "no customer")} walks off with the dish");
-            Host.RunSeconds(1f);
-            Report.Line($"sold for {Count(Content.Gold) - goldBefore} gold; wallet {Describe(PlayerInventory.Instance)}; kitchen open: {GameScene.Kitchen.activeInHierarchy}");
+            var number = Object.FindObjectsByType<ResourceNumber>(FindObjectsSortMode.None).Select(n => n.GetComponent<TextMeshProUGUI>().text).FirstOrDefault();
+            var buyer = Object.FindObjectsByType<Customer>(FindObjectsSortMode.None).FirstOrDefault(c => c.GetComponentInChildren<Item>());
+            Report.Line($"sold for {Count(Content.Gold) - goldBefore} gold: sale number '{number}' over the shop, {(buyer ? Name(buyer) : "no customer")} walks off with the dish; wallet {Describe(PlayerInventory.Instance)}");
         }
     }
 }

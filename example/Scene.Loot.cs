@@ -27,7 +27,6 @@ namespace ChefKnight.Example
         {
             var pickups = Make.Object("Pickups");
             pickups.Add<PickupsManager>(("_resourceDropPrefab", Content.ResourceDrop), ("_pickupSound", pickups.Add<MMF_Player>()));
-            if (!Object.FindFirstObjectByType<VFXPool>()) Make.Object("VFX Pool").Add<VFXPool>();
 
             // The run's HUD and death-screen banks, and the kitchen's view of the wallet.
             foreach (var bank in Object.FindObjectsByType<ResourceBankViewer>(FindObjectsInactive.Include, FindObjectsSortMode.None))
@@ -36,7 +35,6 @@ namespace ChefKnight.Example
             KitchenWallet.Add<ViewPlayerInventory>(("_viewer", Slots(KitchenWallet.Add<ResourceBankViewer>())));
             var golden = Make.Text("Golden Counter", Canvas.transform);
             golden.gameObject.Add<GoldenCounter>(("counterText", golden));
-            Play.HookLoot();
         }
 
         static ResourceBankViewer Slots(ResourceBankViewer bank)
@@ -185,35 +183,11 @@ namespace ChefKnight.Example
     // The example's scripted play of this part, printed as it happens.
     public static partial class Play
     {
-        static bool s_LootHooked;
-
-        public static void HookLoot()
-        {
-            if (s_LootHooked) return;
-            s_LootHooked = true;
-            PlayerPickupManager.OnPickUpStatic += p => { if (p is ResourceDrop d) Report.Line($"picked up {d.Amount} {d.Resource.name}: it reached the pot"); };
-            RunManager.OnGainResource += round => Report.Line($"round resources: {Describe(round)}");
-            ResourceBag.OnBagPickUpStatic += () => Report.Line("spice bag picked up");
-            IKillable.OnDeathStatic += k => { if (k is DamageableMono chest && chest.GetComponent<DropLootKillable>()) Report.Line($"gem chest broken at {Pos(chest.transform)}"); };
-            RunManager.OnLevelStarted += () =>
-            {
-                var scroll = Object.FindFirstObjectByType<RecipeScrollPickup>();
-                if (scroll) Report.Line($"a recipe scroll lies at {Pos(scroll.transform)}");
-            };
-            GameManager.OnGameplayScreenClosed += () => Report.Line($"wallet in the kitchen: {Describe(PlayerInventory.Instance)}");
-            UnityEngine.SceneManagement.SceneManager.sceneLoaded += (scene, _) =>
-            {
-                if (scene.buildIndex == 1) Report.Line($"wallet from the save: {Describe(PlayerInventory.Instance)}");
-            };
-        }
-
         public static string Describe(in Inventory<ItemUnion> inventory)
         {
             var items = inventory.Where(s => s.stacks > 0 && s.obj).Select(s => $"{s.stacks} {(s.obj.IsResource ? s.obj.resource.name : s.obj.ToString())}").ToArray();
             return items.Length == 0 ? "empty" : string.Join(", ", items);
         }
-
-        static string Pos(Transform t) => $"({t.position.x:0.0}, {t.position.y:0.0})";
 
         // What a bank view shows: the icon and count of each of its active slots.
         public static string Shows(ResourceBankViewer bank)
@@ -226,30 +200,15 @@ namespace ChefKnight.Example
         static ResourceDrop[] DropsOnTheFloor() => PickupsManager.Instance.Values.OfType<ResourceDrop>()
             .Where(d => d && d.IsActive && !d.Grabbed && d.transform.position.y < 3.5f).ToArray();
 
-        // Walks the player (by the keyboard) until it is within reach of the target.
-        static bool WalkNear(Func<Vector2> target, float reach, int maxFrames)
-        {
-            var keyboard = Keyboard.current;
-            bool arrived = Host.RunUntil(() =>
-            {
-                var delta = target() - (Vector2)PlayerManager.Instance.transform.position;
-                keyboard.SetKey(Key.D, delta.x > 0.2f); keyboard.SetKey(Key.A, delta.x < -0.2f);
-                keyboard.SetKey(Key.W, delta.y > 0.2f); keyboard.SetKey(Key.S, delta.y < -0.2f);
-                return delta.magnitude <= reach;
-            }, maxFrames);
-            foreach (var key in new[] { Key.W, Key.A, Key.S, Key.D }) keyboard.SetKey(key, false);
-            return arrived;
-        }
-
         // Walks to the nearest drops until they are in the pickup range, and lets them fly to the pot.
         static void CollectDrops(int count)
         {
+            var player = PlayerManager.Instance.transform;
             for (int i = 0; i < count; i++)
             {
-                var player = (Vector2)PlayerManager.Instance.transform.position;
-                var drop = DropsOnTheFloor().OrderBy(d => ((Vector2)d.transform.position - player).sqrMagnitude).FirstOrDefault();
+                var drop = DropsOnTheFloor().OrderBy(d => (d.transform.position - player.position).sqrMagnitude).FirstOrDefault();
                 if (!drop) break;
-                WalkNear(() => drop.transform.position, 1f, 120);
+                Walk(player, () => drop.transform.position, 1f, seconds: 2f);
             }
             Host.RunSeconds(1f);
         }
@@ -257,45 +216,44 @@ namespace ChefKnight.Example
         public static void Loot()
         {
             var run = RunManager.Instance;
-            Report.Line($"wallet: {Describe(PlayerInventory.Instance)}; this round: {Describe(run.ResourcesCollectedInRound)}");
-            Report.Line($"enemies drop {string.Join(" and ", Content.Slime.Drops.ToArray().Select(d => $"{d.amount.min}-{d.amount.max} {d.resource.name} ({d.spawnChance:P0})"))}");
+            var player = PlayerManager.Instance.transform;
+            int pickups = 0;
+            void PickedUp(IPickupAble _) => pickups++;
+            PlayerPickupManager.OnPickUpStatic += PickedUp;
+            Report.Line($"enemies drop {string.Join(" and ", Content.Slime.Drops.ToArray().Select(d => $"{d.amount.min}-{d.amount.max} {d.resource.name} ({d.spawnChance:P0})"))}; this round so far: {Describe(run.ResourcesCollectedInRound)}");
 
             var bag = ResourceBagSpawner.Instance ? ResourceBagSpawner.Instance.Values.FirstOrDefault(b => b && b.IsActive) : null;
             if (bag)
             {
-                Report.Line($"spice bag at {Pos(bag.transform)}: walking onto it");
-                WalkNear(() => bag.transform.position, 0.3f, 300);
+                Report.Line($"spice bag at {At(bag.transform.position)}: walking onto it");
+                Walk(player, () => bag.transform.position, 0.3f, seconds: 5f);
                 Host.RunFrames(30);
                 CollectDrops(2);
             }
 
-            if (DropsOnTheFloor().Length == 0)
+            var enemy = DropsOnTheFloor().Length == 0 ? Nearest() : null;
+            if (enemy)
             {
-                var player = PlayerManager.Instance.transform;
-                var enemy = EnemyManager.Instance.ActiveEnemies.ToArray().Where(e => e.CurrentHP > 0f)
-                    .OrderBy(e => (e.transform.position - player.position).sqrMagnitude).FirstOrDefault();
-                if (enemy)
-                {
-                    Report.Line($"walking up to {enemy.Data.name} at {Pos(enemy.transform)}");
-                    WalkNear(() => enemy.transform.position, 2.5f, 120);
-                    Host.RunUntil(() => enemy.CurrentHP <= 0f, 90);
-                    Host.RunFrames(30);
-                }
+                Report.Line($"walking up to {Name(enemy)} at {At(enemy.transform.position)}");
+                Walk(player, () => Hunt(enemy), 2.5f, seconds: 2f);
+                Host.RunUntil(() => !Alive(enemy), 90);
+                Host.RunFrames(30);
             }
-            Report.Line($"on the floor: {string.Join(", ", DropsOnTheFloor().Select(d => $"{d.Amount} {d.Resource.name} {Pos(d.transform)}"))}");
+            var drops = DropsOnTheFloor();
+            Report.Line(drops.Length == 0 ? "nothing on the floor" : $"on the floor: {string.Join(", ", drops.Select(d => $"{d.Amount} {d.Resource.name} at {At(d.transform.position)}"))}");
             CollectDrops(3);
 
             var chest = Object.FindObjectsByType<DropLootKillable>(FindObjectsSortMode.InstanceID).Select(c => c.GetComponent<DamageableMono>()).FirstOrDefault(c => c.enabled);
             if (chest)
             {
-                Report.Line($"gem chest at {Pos(chest.transform)}: walking up to it");
-                WalkNear(() => chest.transform.position, 2f, 180);
+                Report.Line($"gem chest at {At(chest.transform.position)}: walking up to it");
+                Walk(player, () => chest.transform.position, 2f, seconds: 3f);
                 Host.RunUntil(() => !chest.enabled, 60);
                 Host.RunFrames(30);
                 CollectDrops(2);
             }
-            Report.Line($"wallet: {Describe(PlayerInventory.Instance)}; this round: {Describe(run.ResourcesCollectedInRound)}");
-            Report.Line($"HUD bank shows {Shows(GameObject.Find("HUD Bank").GetComponent<ResourceBankViewer>())}, bags counter {GameObject.Find("Golden Counter").GetComponent<TextMeshProUGUI>().text}; run in progress: {run.RoundInProgress}");
+            PlayerPickupManager.OnPickUpStatic -= PickedUp;
+            Report.Line($"{pickups} pickups flew to the pot; this round: {Describe(run.ResourcesCollectedInRound)}; HUD bank shows {Shows(UI("HUD Bank").GetComponent<ResourceBankViewer>())}, bags counter {Text("Golden Counter")}");
         }
     }
 }

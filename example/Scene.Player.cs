@@ -1,3 +1,4 @@
+using System.Linq;
 using JalteRio.ChefKnight;
 using JalteRio.ChefKnight.IO;
 using JalteRio.ChefKnight.IO.Binding;
@@ -22,7 +23,6 @@ namespace ChefKnight.Example
             camera.transform.position = new Vector3(0f, 0f, -10f);
             camera.Add<Camera>().orthographicSize = 9f;
 
-            PlayerReport.Hook();
             // The pools and the lookup the weapons hit through, and the damage numbers over what they hit.
             systems.Add<ColliderDamageableLookup>();
             systems.Add<ProjectileSpawner>();
@@ -204,175 +204,67 @@ namespace ChefKnight.Example
         // In room 1: walk by the keyboard, aim by the mouse, take a touch, let the knives fly, throw the rolling pin, spin the staff.
         public static void Player()
         {
-            var player = PlayerManager.Instance;
-            var health = player.PlayerHealthManager;
-            var aim = player.transform.Find("Aim");
-            Report.Line($"player at {PlayerAt(player.transform)}, {health.CurrentHealth} hearts, control scheme {InputListener.Instance.CurrentControlScheme}");
-
-            HoldKeys(0.6f, Key.D);
-            Report.Line($"held D for 0.6s: player at {PlayerAt(player.transform)}");
-            HoldKeys(0.6f, Key.W, Key.A);
-            Report.Line($"held W+A for 0.6s: player at {PlayerAt(player.transform)}, moving by {player.PlayerMovement.CurrentMode}");
-
-            AimAt(player.transform.position + new Vector3(-3f, 0f));
+            var player = PlayerManager.Instance.transform;
+            var aim = player.Find("Aim");
+            Report.Line($"player at {At(player.position)}, {PlayerManager.Instance.PlayerHealthManager.CurrentHealth} hearts, control scheme {InputListener.Instance.CurrentControlScheme}");
+            Press(Key.D, 0.6f);
+            Report.Line($"held D for 0.6s: player at {At(player.position)}");
+            Steer(new Vector2(-1f, 1f));
+            Host.RunSeconds(0.6f);
+            Steer(Vector2.zero);
+            Report.Line($"held W+A for 0.6s: player at {At(player.position)}, moving by {PlayerManager.Instance.PlayerMovement.CurrentMode}");
+            AimAt(player.position + new Vector3(-3f, 0f));
             Host.RunSeconds(0.5f);
             Report.Line($"cursor 3 left of the player: aim turned to {aim.eulerAngles.z:0} degrees");
 
-            // A touch: walk into an enemy with the aim turned away, then turn the cursor on it for the knife cone.
+            // A touch: walk into the nearest enemy with the cursor on the other side (so that the knives fly away from it); then the cursor turns on it and the player follows it.
+            var health = PlayerManager.Instance.PlayerHealthManager;
             int before = health.CurrentHealth;
-            var enemy = NearestEnemy(6f);
+            Host.RunUntil(() => Nearest(), 60 * 6);
+            var enemy = Nearest();
             if (enemy)
             {
-                Report.Line($"walking into {enemy.Data.name} {PlayerAt(enemy.transform)} with the aim turned away");
-                Host.RunUntil(() => { SweepInto(enemy); return health.CurrentHealth < before || !Alive(enemy); }, 60 * 6);
-                Steer(Vector2.zero);
-                Report.Line($"health {before} -> {health.CurrentHealth}, invincible {health.IsInvincible}");
-                Host.RunUntil(() => { AimAt(enemy.transform.position); return !health.IsInvincible; }, 60);
-                Report.Line($"invincibility over: health {health.CurrentHealth}");
-                Host.RunUntil(() => { AimAt(enemy.transform.position); return !Alive(enemy); }, 60 * 3);
-                Report.Line($"{enemy.Data.name} {(Alive(enemy) ? "still standing" : "down")}; knife damage so far {WeaponDamageTracker.Instance.CurrentRunBreakdown.throwingKnifeDamage:0}");
+                Report.Line($"walking into {Name(enemy)} at {At(enemy.transform.position)} with the aim turned away");
+                Walk(player, () => SweepInto(enemy), 0f, () => health.CurrentHealth < before || !Alive(enemy), 6f);
+                Walk(player, () => Hunt(enemy), 3f, () => !Alive(enemy), 4f);
+                Report.Line($"cursor on {Name(enemy)}: {(Alive(enemy) ? "still standing" : "down")}; knife damage so far {WeaponDamageTracker.Instance.CurrentRunBreakdown.throwingKnifeDamage:0}");
             }
 
-            // The rolling pin on the left button at the nearest enemy (from beyond the knives' reach), refused again until its cooldown is over.
+            // The rolling pin on the left button at the nearest enemy (from beyond the knives' reach), refused again during its cooldown.
             var pin = RollingPinThrower.Instance;
-            enemy = NearestEnemy(6f);
-            if (enemy) Host.RunUntil(() => { Approach(enemy, 6f); AimAt(enemy.transform.position); return Vector2.Distance(enemy.transform.position, player.transform.position) < 6.5f; }, 60 * 4);
-            Steer(Vector2.zero);
-            ClickButton(Mouse.current.leftButton);
-            Report.Line($"left click: rolling pin {(pin.IsOnCooldown ? "thrown" : "not thrown")}, cooldown {pin.CooldownPercent:P0}");
-            Fight(0.5f);
-            ClickButton(Mouse.current.leftButton);
-            Report.Line($"left click again: {(pin.CooldownPercent < 0.5f ? "refused during its cooldown" : "thrown")}, cooldown {pin.CooldownPercent:P0}");
-            Fight(1f);
+            int throws = 0;
+            pin.OnRollingPinFired += () => throws++;
+            enemy = Nearest();
+            if (enemy) Walk(player, () => Hunt(enemy), 6f, seconds: 4f);
+            Press(Mouse.current.leftButton);
+            Report.Line($"left click: {throws} rolling pin thrown, cooldown {pin.CooldownPercent:P0}");
+            Host.RunUntil(() => { Hunt(Nearest()); return false; }, 30);
+            Press(Mouse.current.leftButton);
+            Report.Line($"left click 0.5s later: {throws} rolling pin thrown in all, cooldown {pin.CooldownPercent:P0}");
+            Host.RunUntil(() => { Hunt(Nearest()); return false; }, 60);
 
             // The spinning staff on the right button: out for its duration, swept into the nearest enemy with the knives turned away.
             var staff = SpinningStaffCooldownManager.Instance;
-            enemy = NearestEnemy(6f);
-            if (enemy) Host.RunUntil(() => { Approach(enemy, 3f); AimAt(enemy.transform.position); return Vector2.Distance(enemy.transform.position, player.transform.position) < 3.5f || !Alive(enemy); }, 60 * 5);
-            Steer(Vector2.zero);
-            ClickButton(Mouse.current.rightButton);
+            enemy = Nearest();
+            if (enemy) Walk(player, () => Hunt(enemy), 3f, () => !Alive(enemy) || Vector2.Distance(enemy.transform.position, player.position) < 3.5f, 5f);
+            Press(Mouse.current.rightButton);
             bool drawn = Host.RunUntil(() => staff.IsStaffActive, 60);
             Report.Line($"right click: spinning staff {(drawn ? $"out for {staff.RemainingTime:0.0}s" : "not out")}");
-            Host.RunUntil(() =>
-            {
-                enemy = NearestEnemy(0f);
-                if (enemy) SweepInto(enemy);
-                else Steer(Vector2.zero);
-                return !staff.IsStaffActive;
-            }, 60 * 10);
+            Host.RunUntil(() => { var e = Nearest(); Steer(e ? SweepInto(e) - (Vector2)player.position : Vector2.zero); return !staff.IsStaffActive; }, 60 * 10);
             Steer(Vector2.zero);
-            Report.Line($"staff put away, ready again in {staff.Cooldown:0}s; staff damage {WeaponDamageTracker.Instance.CurrentRunBreakdown.quarterSpatulaDamage:0}");
-
             var damage = WeaponDamageTracker.Instance.CurrentRunBreakdown;
-            Report.Line($"damage dealt: knife {damage.throwingKnifeDamage:0}, rolling pin {damage.rollingPinDamage:0}, staff {damage.quarterSpatulaDamage:0}, hammer {damage.hammerDamage:0}, lightning {damage.lightningDamage:0}");
-            Report.Line($"player at {PlayerAt(player.transform)}, {health.CurrentHealth} hearts, run in progress {RunManager.Instance.RoundInProgress}");
-            int full = 0, hearts = 0;
-            foreach (var heart in GameObject.Find("Hearts").GetComponentsInChildren<Image>()) { hearts++; if (heart.sprite.name == "Heart Full") full++; }
-            static string Icon(string name) => $"{GameObject.Find(name).transform.Find("Fill").GetComponent<Image>().fillAmount:P0}";
-            Report.Line($"HUD: {full} of {hearts} hearts full; cooldown icons: rolling pin {Icon("Rolling Pin Icon")}, staff {Icon("Staff Icon")}");
+            Report.Line($"staff put away, ready again in {staff.Cooldown * (1f - staff.CooldownPercent):0.0}s; damage dealt: knife {damage.throwingKnifeDamage:0}, rolling pin {damage.rollingPinDamage:0}, staff {damage.quarterSpatulaDamage:0}, hammer {damage.hammerDamage:0}, lightning {damage.lightningDamage:0}");
+            var hearts = UI("Hearts").GetComponentsInChildren<Image>();
+            static string Icon(string name) => $"{UI(name).transform.Find("Fill").GetComponent<Image>().fillAmount:P0}";
+            Report.Line($"HUD: {hearts.Count(h => h.sprite.name == "Heart Full")} of {hearts.Length} hearts full; cooldown icons: rolling pin {Icon("Rolling Pin Icon")}, staff {Icon("Staff Icon")}");
         }
 
-        static bool Alive(BasicEnemy enemy) => enemy.isActiveAndEnabled && enemy.CurrentHP > 0f;
-
-        // Stands and fights: the cursor stays on the nearest enemy.
-        static void Fight(float seconds)
+        // The cursor on the other side of the player from the enemy, so that the knives fly away from it: where to walk to bump into it.
+        static Vector2 SweepInto(BasicEnemy enemy)
         {
-            Host.RunUntil(() => { var e = NearestEnemy(0f); if (e) AimAt(e.transform.position); return false; }, (int)(seconds * 60));
-        }
-
-        // Walks into the enemy with the cursor on the other side, so that the knives fly away from it.
-        static void SweepInto(BasicEnemy enemy)
-        {
-            var player = PlayerManager.Instance.transform.position;
-            Vector2 to = enemy.transform.position - player;
-            AimAt(player - (Vector3)to);
-            Steer(to);
-        }
-
-        static void Approach(BasicEnemy enemy, float distance)
-        {
-            Vector2 to = enemy.transform.position - PlayerManager.Instance.transform.position;
-            Steer(to.magnitude > distance ? to : Vector2.zero);
-        }
-
-        static BasicEnemy NearestEnemy(float seconds)
-        {
-            BasicEnemy nearest = null;
-            Host.RunUntil(() =>
-            {
-                float best = float.MaxValue;
-                foreach (var e in EnemyManager.Instance.ActiveEnemies.Span)
-                {
-                    float d = Vector2.Distance(e.transform.position, PlayerManager.Instance.transform.position);
-                    if (Alive(e) && d < best) (best, nearest) = (d, e);
-                }
-                return nearest;
-            }, (int)(seconds * 60));
-            return nearest;
-        }
-
-        static string PlayerAt(Transform t) => $"({t.position.x:0.0}, {t.position.y:0.0})";
-
-        static void HoldKeys(float seconds, params Key[] keys)
-        {
-            foreach (var key in keys) Keyboard.current.SetKey(key, true);
-            Host.RunSeconds(seconds);
-            foreach (var key in keys) Keyboard.current.SetKey(key, false);
-            Host.RunSeconds(0.2f);
-        }
-
-        // Holds the keys of the direction nearest to the way (none for zero).
-        static void Steer(Vector2 way)
-        {
-            var keyboard = Keyboard.current;
-            float slope = 0.4f * way.magnitude;
-            keyboard.SetKey(Key.D, way.x > slope);
-            keyboard.SetKey(Key.A, way.x < -slope);
-            keyboard.SetKey(Key.W, way.y > slope);
-            keyboard.SetKey(Key.S, way.y < -slope);
-        }
-
-        static void ClickButton(UnityEngine.InputSystem.Controls.ButtonControl button)
-        {
-            button.SetValue(1f);
-            Host.RunFrames(2);
-            button.SetValue(0f);
-            Host.RunFrames(2);
-        }
-
-        // Moves the mouse to the screen point where the main camera shows the world point.
-        static void AimAt(Vector3 world)
-        {
-            var camera = Camera.main;
-            float h = camera.orthographicSize, w = h * Screen.width / Screen.height;
-            var d = world - camera.transform.position;
-            Mouse.current.position.SetValue(new Vector2((d.x / w + 1f) * 0.5f * Screen.width, (d.y / h + 1f) * 0.5f * Screen.height));
-        }
-    }
-
-    // Prints what the weapons do, hooked once per player: each projectile's hits and kills.
-    public static class PlayerReport
-    {
-        static bool s_Hooked;
-        static readonly System.Collections.Generic.HashSet<Projectile> s_Projectiles = new();
-
-        public static void Hook()
-        {
-            if (s_Hooked) return;
-            s_Hooked = true;
-            RunManager.OnRunStarted += () =>
-            {
-                foreach (var spawner in PlayerManager.Instance.GetComponentsInChildren<SpawnProjectileOnFire>(true))
-                    spawner.onProjectileFired += OnFired;
-            };
-            PlayerHealthManager.OnDamageTaken += () => Report.Line($"hearts left: {PlayerManager.Instance.PlayerHealthManager.CurrentHealth}, invincible for {PlayerStatsManager.Instance.Stats.player.iFramesDuration}s");
-        }
-
-        static void OnFired(Projectile projectile)
-        {
-            if (!s_Projectiles.Add(projectile)) return;
-            string weapon = projectile.ProjectileType switch { ProjectileType.ThrowingKnife => "knife", ProjectileType.RollingPin => "rolling pin", _ => "hammer" };
-            projectile.OnProjectileHit += target => Report.Line($"{weapon} hit {(target is BasicEnemy e ? e.Data.name : ((Component)target).name)}: {target.CurrentHP:0}/{target.MaxHealth:0} hp left");
+            Vector2 player = PlayerManager.Instance.transform.position;
+            AimAt(2f * player - (Vector2)enemy.transform.position);
+            return enemy.transform.position;
         }
     }
 }

@@ -74,11 +74,8 @@ namespace ChefKnight.Example
         // The dungeon's exit door: a trigger the player walks into once the room's kill score is reached.
         static void RunContent(GameObject dungeon)
         {
-            foreach (var (key, english, french) in new[] { ("Biome.Caves", "Caves", "Grottes"), ("Biome.Meadow", "Meadow", "Prairie") })
-            {
-                LocalizationSettings.AddString("UI", key, "en", english);
-                LocalizationSettings.AddString("UI", key, "fr", french);
-            }
+            Strings("Biome.Caves", "Caves", "Grottes");
+            Strings("Biome.Meadow", "Meadow", "Prairie");
             var door = Make.Prefab("Exit Door", typeof(SpriteRenderer), typeof(BoxCollider2D), typeof(MMF_Player));
             door.transform.SetParent(dungeon.transform, false);
             door.transform.position = new Vector3(0f, 6f, 0f);
@@ -106,35 +103,21 @@ namespace ChefKnight.Example
     // The example's scripted play of this part, printed as it happens.
     public static partial class Play
     {
-        static bool s_RunHooked;
-
-        static void HookRun()
-        {
-            if (s_RunHooked) return;
-            s_RunHooked = true;
-            RunManager.DuringLevelTransition += () => Report.Line($"room change: the dungeon moves the player to {PlayerManager.Instance.transform.position}");
-            RunManager.BossAboutToDie += () => Report.Line("boss defeated");
-            RunManager.BossDeath += () => Report.Line("boss death: the room's ingredients are collected");
-        }
-
         public static void Run()
         {
-            HookRun();
             var run = RunManager.Instance;
             if (run.RoundInProgress) Room1ToBoss(run);
             else Report.Line("the first run is already over");
-            Report.Line($"run over: boss killed {run.wasFinalBossKilled}, hunger left {run.remainingTime:0.0}s, HUD kill-score bar shown: {Canvas("Level Progression Bar").activeSelf}");
-            Host.RunUntil(() => Canvas("Death Screen").activeSelf, 60 * 10);
-            var stats = run.RoundStatistics;
-            var damage = stats.weaponDamageBreakdown;
-            Report.Line($"death screen: {stats.enemiesKilled} enemies killed in {stats.timeElapsed:0.0}s; collected {Items(stats.resourcesCollected)}; the screen's bank shows {Canvas("Death Screen Bank").GetComponentsInChildren<InventorySlotViewer>().Length} slot(s)");
-            Report.Line($"death screen: damage by weapon: knife {damage.throwingKnifeDamage:0}, rolling pin {damage.rollingPinDamage:0}, staff {damage.quarterSpatulaDamage:0}, hammer {damage.hammerDamage:0}, lightning {damage.lightningDamage:0}");
-            Report.Line($"'New Biome Unlocked' shown: {Canvas("New Biome Unlocked").activeSelf}; biomes unlocked up to {SaveDataHandler.Instance.data.biomesCompleted}; biome buttons interactable: {string.Join(", ", Object.FindObjectsByType<BiomeSelectionToggle>(FindObjectsInactive.Include, FindObjectsSortMode.None).OrderBy(t => t.BiomeIndex).Select(t => t._toggle.interactable))}; selected biome {GameManager.Instance.BiomeSelection.SelectedBiome}");
-
-            Program.Click("Back To Kitchen");
-            Host.RunUntil(() => GameScene.Kitchen.activeInHierarchy && !PlayerManager.HasInstance, 60 * 10);
-            Host.RunSeconds(1f);
-            Report.Line($"kitchen open: {GameScene.Kitchen.activeInHierarchy}, player gone: {!PlayerManager.HasInstance}, run HUD shown: {Canvas("Run HUD").activeSelf}, save: {SaveDataHandler.Instance.data.amountOfAttempts} attempt(s), biomes unlocked up to {SaveDataHandler.Instance.data.biomesCompleted}");
+            Report.Line($"run over: boss killed {run.wasFinalBossKilled}, hunger left {run.remainingTime:0.0}s, HUD kill-score bar shown: {UI("Level Progression Bar").activeSelf}");
+            EndRunBackToKitchen(() =>
+            {
+                var stats = run.RoundStatistics;
+                var damage = stats.weaponDamageBreakdown;
+                Report.Line($"death screen: {stats.enemiesKilled} enemies killed in {stats.timeElapsed:0.0}s; collected {Describe(stats.resourcesCollected)}; the screen's bank shows {UI("Death Screen Bank").GetComponentsInChildren<InventorySlotViewer>().Length} slot(s)");
+                Report.Line($"death screen: damage by weapon: knife {damage.throwingKnifeDamage:0}, rolling pin {damage.rollingPinDamage:0}, staff {damage.quarterSpatulaDamage:0}, hammer {damage.hammerDamage:0}, lightning {damage.lightningDamage:0}");
+                Report.Line($"'New Biome Unlocked' shown: {UI("New Biome Unlocked").activeSelf}; biomes completed: {SaveDataHandler.Instance.data.biomesCompleted}; biome buttons interactable: {string.Join(", ", Object.FindObjectsByType<BiomeSelectionToggle>(FindObjectsInactive.Include, FindObjectsSortMode.None).OrderBy(t => t.BiomeIndex).Select(t => t._toggle.interactable))}; selected biome {GameManager.Instance.BiomeSelection.SelectedBiome + 1}");
+            });
+            Report.Line($"kitchen open: {GameScene.Kitchen.activeInHierarchy}, player gone: {!PlayerManager.HasInstance}, run HUD shown: {UI("Run HUD").activeSelf}, save: {SaveDataHandler.Instance.data.amountOfAttempts} attempt(s)");
         }
 
         // The first run from where the other parts left it: pause and resume, kill score, door, next room, boss.
@@ -146,80 +129,59 @@ namespace ChefKnight.Example
             Press(Key.Escape);
             float clock = RunTime.Time, hunger = run.remainingTime;
             Host.RunSeconds(1f);
-            Report.Line($"pause menu open: {PauseMenu.Instance.IsOpen}, time scale {Time.timeScale}; in 1s the run clock advanced {RunTime.Time - clock:0.00}s, hunger {hunger - run.remainingTime:0.00}s");
+            Report.Line($"Escape: pause menu open {PauseMenu.Instance.IsOpen}, time scale {Time.timeScale}; in 1s the run clock advanced {RunTime.Time - clock:0.00}s, hunger {hunger - run.remainingTime:0.00}s");
             Press(Key.Escape);
             clock = RunTime.Time;
             Host.RunSeconds(1f);
-            Report.Line($"pause menu open: {PauseMenu.Instance.IsOpen}, time scale {Time.timeScale}; in 1s the run clock advanced {RunTime.Time - clock:0.00}s");
+            Report.Line($"Escape again: pause menu open {PauseMenu.Instance.IsOpen}, time scale {Time.timeScale}; in 1s the run clock advanced {RunTime.Time - clock:0.00}s");
 
             // The player fights until the room's kill score opens the door, then walks into it.
             Fight(() => !run.RoundInProgress || DoorTrigger().enabled);
             if (!run.RoundInProgress) return;
-            Report.Line($"door trigger enabled: {DoorTrigger().enabled}; walking to the door at {Place(DoorTrigger().transform)}");
+            Report.Line($"walking to the door at {At(DoorTrigger().transform.position)}");
             WalkTo(DoorTrigger().transform.position, () => run.IsTransitioningRoom || !run.RoundInProgress);
             Host.RunUntil(() => !run.IsTransitioningRoom, 60 * 5);
             if (!run.RoundInProgress) return;
-            Report.Line($"room {run.CurrentLevelIndex + 1}: player at {Place(PlayerManager.Instance.transform)}, kill score {run.currentKillScore}/{run.killScoreRequirementAfterPlayerBonus}, HUD floor '{Text("Floor Text")}', room icon '{Canvas("Room Icon").GetComponent<Image>().sprite.name}', door shown: {Door().GetComponent<SpriteRenderer>().enabled}");
+            var scroll = Object.FindFirstObjectByType<RecipeScrollPickup>();
+            Report.Line($"room {run.CurrentLevelIndex + 1}: player at {At(PlayerManager.Instance.transform.position)}, kill score {run.currentKillScore}/{run.killScoreRequirementAfterPlayerBonus}, HUD floor '{Text("Floor Text")}', room icon '{UI("Room Icon").GetComponent<Image>().sprite.name}', door shown: {Door().GetComponent<SpriteRenderer>().enabled}{(scroll ? $", a recipe scroll at {At(scroll.transform.position)}" : "")}");
 
             // On the last room the kill score brings the boss out at the door; its death ends the run.
             Fight(() => !run.RoundInProgress || Foes().Any(e => e.Data == run.CurrentRunBiome.endBoss));
             var boss = Foes().FirstOrDefault(e => e.Data == run.CurrentRunBiome.endBoss);
-            if (boss) Report.Line($"boss {boss.Data.name} out at {Place(boss.transform)} with {boss.CurrentHP:0} hp; kill score {run.currentKillScore}/{run.killScoreRequirementAfterPlayerBonus}");
+            if (boss) Report.Line($"boss {boss.Data.name} out at {At(boss.transform.position)} with {boss.CurrentHP:0} hp; kill score {run.currentKillScore}/{run.killScoreRequirementAfterPlayerBonus}");
             Fight(() => !run.RoundInProgress);
         }
-
-        public static void Press(Key key)
-        {
-            Report.Line($"press {key}");
-            Keyboard.current.SetKey(key, true);
-            Host.RunFrames(1);
-            Keyboard.current.SetKey(key, false);
-            Host.RunFrames(1);
-        }
-
-        static BasicEnemy[] Foes() => EnemyManager.Instance.ActiveEnemies.ToArray();
-
-        static string Place(Transform t) => $"({t.position.x:0.0}, {t.position.y:0.0})";
-
-        static string Items(Inventory<ItemUnion> items) => string.Join(", ", items.Where(s => s.stacks > 0).Select(s => $"{s.stacks} {(s.obj.IsResource ? s.obj.resource.name : s.obj.ToString())}"));
 
         static GameObject Door() => Object.FindAnyObjectByType<ExitDoorManager>().gameObject;
 
         static Collider2D DoorTrigger() => Door().GetComponent<Collider2D>();
 
-        // Holds the arrow keys toward a point, or toward what it follows, until done.
-        public static void WalkTo(Vector2 target, System.Func<bool> done) => Walk(() => (target, 0.2f), done);
-
-        static void Walk(System.Func<(Vector2 point, float near)> toward, System.Func<bool> done)
+        // The kitchen's level select: the chef walks to its station and interacts; the meadow's toggle, then the start button begins a run there.
+        public static void StartRunFromLevelSelect(System.Action halfASecondLater = null)
         {
-            var keys = new[] { Key.UpArrow, Key.DownArrow, Key.LeftArrow, Key.RightArrow };
-            Host.RunUntil(() =>
-            {
-                var (point, near) = toward();
-                Vector2 way = point - (Vector2)PlayerManager.Instance.transform.position;
-                bool go = way.magnitude > near;
-                bool[] held = { go && way.y > 0.2f, go && way.y < -0.2f, go && way.x < -0.2f, go && way.x > 0.2f };
-                for (int i = 0; i < keys.Length; i++) Keyboard.current.SetKey(keys[i], held[i]);
-                return done();
-            }, 60 * 60);
-            foreach (var key in keys) Keyboard.current.SetKey(key, false);
+            WalkToStation(GameScene.LevelSelectStation);
+            Interact();
+            Program.Click("Biome 1");
+            Program.Click("Start Run");
+            Host.RunSeconds(0.5f);
+            halfASecondLater?.Invoke();
+            Host.RunUntil(() => RunManager.Instance.RoundInProgress, 60 * 10);
         }
 
-        // The player hunts: aims at the boss, or else at the nearest enemy, and walks up to it; the knife cone throws where the aim points.
-        static void Fight(System.Func<bool> done) => Walk(() =>
+        // The pause menu's End Level ends the run; the death screen leads back to the kitchen.
+        public static void EndRunBackToKitchen(System.Action onDeathScreen = null)
         {
-            Vector2 player = PlayerManager.Instance.transform.position;
-            var prey = Foes().Where(e => e.CurrentHP > 0f).OrderBy(e => e.Data != RunManager.Instance.CurrentRunBiome.endBoss)
-                .ThenBy(e => ((Vector2)e.transform.position - player).sqrMagnitude).FirstOrDefault();
-            if (!prey) return (player, 1f);
-            var camera = Camera.main;
-            Vector2 view = new(camera.orthographicSize * Screen.width / Screen.height, camera.orthographicSize), on = prey.transform.position - camera.transform.position;
-            Mouse.current.position.SetValue(new Vector2((on.x / view.x + 1f) * 0.5f * Screen.width, (on.y / view.y + 1f) * 0.5f * Screen.height));
-            return (prey.transform.position, 4f);
-        }, done);
-
-        static GameObject Canvas(string name) => GameScene.Canvas.GetComponentsInChildren<Transform>(true).First(t => t.name == name).gameObject;
-
-        static string Text(string name) => Canvas(name).GetComponent<TMP_Text>().text;
+            if (RunManager.Instance.RoundInProgress)
+            {
+                Press(Key.Escape);
+                Program.Click("End Level");
+            }
+            Host.RunUntil(() => UI("Death Screen").activeSelf, 60 * 10);
+            Host.RunSeconds(2f);
+            onDeathScreen?.Invoke();
+            Program.Click("Back To Kitchen");
+            Host.RunUntil(() => GameScene.Kitchen.activeInHierarchy && !PlayerManager.HasInstance, 60 * 10);
+            Host.RunSeconds(1f);
+        }
     }
 }

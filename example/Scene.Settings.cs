@@ -101,17 +101,15 @@ namespace ChefKnight.Example
         {
             Program.Click("Open Settings");
             Host.RunFrames(2);
-            Find<Slider>("Master Volume").value = 0.25f;
-            Find<Toggle>("Damage Numbers").isOn = false;
-            Find<Toggle>("VSync").isOn = true;
-            Find<TMP_Dropdown>("Language").value = 1;
+            UI("Master Volume").GetComponent<Slider>().value = 0.25f;
+            UI("Damage Numbers").GetComponent<Toggle>().isOn = false;
+            UI("VSync").GetComponent<Toggle>().isOn = true;
+            UI("Language").GetComponent<TMP_Dropdown>().value = 1;
             Host.RunFrames(2);
             Content.Mixer.GetFloat("MasterVolume", out float masterDb);
             Report.Line($"settings: master volume {SettingsData.Instance[SettingFloat.MasterVolume]:0.00} ({masterDb:0.0} dB), damage numbers {SettingsData.Instance[SettingBool.DamageNumbers]}, VSync {QualitySettings.vSyncCount}, frame rate {Application.targetFrameRate}, language {LocalizationSettings.SelectedLocale.LocaleName}");
             Program.Click("Close Settings");
             Report.Line($"settings saved to {Content.Settings.FullPath}");
         }
-
-        static T Find<T>(string name) where T : Component => GameObject.Find(name).GetComponent<T>();
     }
 }

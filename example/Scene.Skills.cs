@@ -70,21 +70,18 @@ namespace ChefKnight.Example
             var tooltipRoot = Make.UI("Tooltip", Canvas.transform);
             var tooltip = Make.UI("Tooltip View", tooltipRoot.transform, active: false);
             var layout = Make.UI("Layout", tooltip.transform);
-            var description = Make.Text("Description", layout.transform);
             var costIconParent = Make.UI("Cost Icon", layout.transform);
             var tooltipView = tooltip.Add<TooltipView>(
                 ("_maxLevel", Make.String("Skill.MaxLevel")),
                 ("titleText", Make.Text("Title", layout.transform)),
-                ("description", description.gameObject.AddComponent<LocalizeStringEvent>()),
+                ("description", Make.Label("Description", layout.transform)),
                 ("statValueComparison", Make.Text("Stat Comparison", layout.transform)),
                 ("cost", Make.Text("Cost", layout.transform)),
                 ("costIconParent", costIconParent),
                 ("costIcon", costIconParent.AddComponent<Image>()),
                 ("layoutGroupTransform", layout.transform),
                 ("mmfOnPurchase", tooltip.AddComponent<MMF_Player>()));
-            description.GetComponent<LocalizeStringEvent>().OnUpdateString.AddListener(text => description.text = text);
             tooltipRoot.Add<TooltipController>(("_toolip", tooltipView));
-            Play.HookSkills();
         }
 
         // A node's button in the scene: a click buys its next level; hovering or selecting it shows the tooltip.
@@ -124,10 +121,11 @@ namespace ChefKnight.Example
             Tree<Skill>.Add(tree[0], Skill(("Hearty Stew", "Ragoût copieux"), ("+{value} heart", "+{value} cœur"), "player.health", 1, new Vector2(150, 0), 25));
         }
 
-        static void Strings(string key, string en, string fr)
+        // A string of a table, in both locales.
+        static void Strings(string key, string en, string fr, string table = "UI")
         {
-            LocalizationSettings.AddString("UI", key, "en", en);
-            LocalizationSettings.AddString("UI", key, "fr", fr);
+            LocalizationSettings.AddString(table, key, "en", en);
+            LocalizationSettings.AddString(table, key, "fr", fr);
         }
 
         // A node: its name and description, the stat it changes by how much a level, where it sits and its gold cost per level.
@@ -185,11 +183,8 @@ namespace ChefKnight.Example
             stats.resourceBags.damageBoostPerBag = 1;
             BaseStats.Set("_stats", stats);
 
-            // The player's run-time stat reactions ride on the player: timed adrenaline, stat-triggered rewards, golden slime boosts.
-            var player = Player.gameObject;
-            Player.Set("<AdrenalineBoostManager>k__BackingField", player.Add<AdrenalineBoostManager>())
-                .Set("<GameplayStatEventManager>k__BackingField", player.Add<GameplayStatEventManager>());
-            player.Add<GoldenSlimeBoostsManager>(("damageBoostIcon", Make.Sprite("Damage Boost")), ("ingredientDropBoostIcon", Make.Sprite("Drop Boost")));
+            // The golden slime boosts ride on the player (beside its adrenaline and stat-triggered rewards).
+            Player.gameObject.Add<GoldenSlimeBoostsManager>(("damageBoostIcon", Make.Sprite("Damage Boost")), ("ingredientDropBoostIcon", Make.Sprite("Drop Boost")));
 
             // A gem chest broken in a run grants its run buff (and adrenaline), as the chest stats say.
             GemChest.Add<RunBuffSourceOnDeath>(("_killable", GemChest.GetComponent<DamageableMono>()));
@@ -199,28 +194,15 @@ namespace ChefKnight.Example
     // The example's scripted play of this part, printed as it happens.
     public static partial class Play
     {
-        static bool s_SkillsHooked;
+        static byte[] Levels => SaveDataHandler.Instance.data.skillLevels;
 
-        // Prints purchases, run buffs and adrenaline as they happen, in every run from the first.
-        public static void HookSkills()
+        public static string SkillLevels()
         {
-            if (s_SkillsHooked) return;
-            s_SkillsHooked = true;
-            PurchaseSkill.OnSkillPurchased += e => Report.Line($"skill bought: {SkillName(e.skill)} level {e.oldLevel} -> {e.newLevel} for {e.spentAmount} {e.spentResource.name}");
-            RunBuffManager.OnBuffGranted += e => Report.Line($"run buff granted: {e.definition.name} {e.definition.FormatAmount(e.grantedAmount)}; {StatsLine()}");
-            RunBuffManager.OnBuffsCleared += () => Report.Line("run buffs cleared");
-            AdrenalineBoostManager.OnStateChanged += e => Report.Line(e.IsActive ? $"adrenaline on for {e.RemainingTime:0.0}s" : "adrenaline over");
-            UnityEngine.SceneManagement.SceneManager.sceneLoaded += (scene, _) =>
-            {
-                if (scene.buildIndex != 1) return;
-                var bought = Content.SkillTree.Where(n => SaveDataHandler.Instance.data.skillLevels[n] > 0).Select(n => $"{n.Value.icon.name} level {SaveDataHandler.Instance.data.skillLevels[n]}").ToArray();
-                Report.Line($"skills from the save: {(bought.Length == 0 ? "none" : string.Join(", ", bought))}; {StatsLine()}");
-            };
+            var bought = Content.SkillTree.Where(n => Levels[n] > 0).Select(n => $"{n.Value.icon.name} level {Levels[n]}").ToArray();
+            return bought.Length == 0 ? "none" : string.Join(", ", bought);
         }
 
-        static string SkillName(Tree<Skill>.NodeHandle skill) => skill.Value.name.GetLocalizedString();
-
-        static string StatsLine()
+        public static string StatsLine()
         {
             var stats = PlayerStatsManager.Instance.Stats;
             string knife = RunManager.Instance.RoundInProgress ? $", knife damage {stats.weapon.GetEffectiveDamage(ProjectileType.ThrowingKnife)}" : "";
@@ -242,7 +224,6 @@ namespace ChefKnight.Example
         public static void Skills()
         {
             static ulong Gold() => PlayerInventory.Instance[Content.Gold];
-            Report.Line($"skills: wallet {Describe(PlayerInventory.Instance)}; {StatsLine()}");
 
             // The upgrade table opens the skill tree; the first node is selected and its tooltip shows.
             WalkToStation(GameScene.UpgradeTable);
@@ -255,21 +236,23 @@ namespace ChefKnight.Example
             zoom.OnScroll(new PointerEventData(EventSystem.current) { scrollDelta = new Vector2(0f, 2f) });
             Report.Line($"mouse wheel on the tree: zoom {zoom.Content.localScale.x:0.00}");
 
-            var skill = Content.SkillTree[0].Value;
-            if (Gold() < skill.costPerLevel[0].stacks)
-            {
-                Report.Line($"the wallet holds {Gold()} gold, the skill costs {skill.costPerLevel[0].stacks}: topping up the wallet through PlayerInventory.TryAddAndReveal");
-                PlayerInventory.TryAddAndReveal(Content.Gold, skill.costPerLevel[0].stacks - Gold());
-            }
+            // A click buys the node's next level with the gold the sale earned; clicking on buys more until the wallet or the levels run out.
             Program.Click("Sharp Knives");
             Host.RunSeconds(0.5f);
-            Report.Line($"wallet {Gold()} gold; saved levels [{string.Join(", ", SaveDataHandler.Instance.data.skillLevels)}]; skills bought {GameManager.Instance.GameplayStatistics.TotalSkillsBought}; {StatsLine()}");
+            Report.Line($"wallet {Gold()} gold; saved levels [{string.Join(", ", Levels)}]; skills bought {GameManager.Instance.GameplayStatistics.TotalSkillsBought}; {StatsLine()}");
             Report.Line($"tree: {TreeLine()}; knife rack shows sharpened knives: {GameScene.KnifeRack.activeSelf}");
             Report.Line(TooltipLine());
-            ulong before = Gold();
-            Program.Click("Sharp Knives");
-            Host.RunFrames(2);
-            Report.Line($"second level refused with {before} gold: wallet {Gold()} gold, level {SaveDataHandler.Instance.data.skillLevels[0]}");
+            var costs = Content.SkillTree[0].Value.costPerLevel;
+            while (true)
+            {
+                int level = Levels[0];
+                ulong gold = Gold();
+                Program.Click("Sharp Knives");
+                Host.RunFrames(2);
+                if (Levels[0] > level) continue;
+                Report.Line($"refused: {(level >= costs.Length ? $"level {level} is the last" : $"level {level + 1} costs {costs[level].stacks} gold, the wallet holds {gold}")}; level {Levels[0]}");
+                break;
+            }
 
             // The interact key closes the upgrade screen.
             Interact();
@@ -282,16 +265,15 @@ namespace ChefKnight.Example
             var chest = Object.FindObjectsByType<RunBuffSourceOnDeath>(FindObjectsSortMode.InstanceID).Select(c => c.GetComponent<DamageableMono>()).FirstOrDefault(c => c.enabled);
             if (chest)
             {
-                Report.Line($"gem chest at {(Vector2)chest.transform.position}, {chest.CurrentHP:0} hp");
+                Report.Line($"gem chest at {At(chest.transform.position)}, {chest.CurrentHP:0} hp");
                 WalkTo(chest.transform.position, () => { AimAt(chest.transform.position); return !chest.enabled; });
                 Host.RunFrames(10);
             }
-            Report.Line($"HUD buffs: {HudBuffs()}; buff popups showing: {string.Join(", ", Object.FindObjectsByType<BuffNumber>(FindObjectsSortMode.InstanceID).Select(n => n.GetComponent<TMP_Text>().text))}; adrenaline active {PlayerManager.Instance.AdrenalineBoostManager.IsActive}");
+            Report.Line($"HUD buffs: {HudBuffs()}; buff popups showing: {string.Join(", ", Object.FindObjectsByType<BuffNumber>(FindObjectsSortMode.InstanceID).Select(n => n.GetComponent<TMP_Text>().text))}; adrenaline active {PlayerManager.Instance.AdrenalineBoostManager.IsActive}; {StatsLine()}");
             Host.RunSeconds(3.5f);
 
             // The pause menu's End Level ends the run: the buffs are gone from the stats and the HUD; the death screen leads back to the kitchen.
             EndRunBackToKitchen(() => Report.Line($"run over; HUD buffs: {HudBuffs()}; {StatsLine()}"));
-            Report.Line($"kitchen open: {GameScene.Kitchen.activeInHierarchy}; {StatsLine()}");
         }
 
         static string HudBuffs()

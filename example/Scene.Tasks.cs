@@ -26,7 +26,7 @@ namespace ChefKnight.Example
             // The task widget of the HUD: objective, progress, icon, bar and reward; it hides itself while there is no task.
             var hud = Make.UI("Task HUD", canvas);
             var hudView = hud.Add<TaskHUDView>(
-                ("_descriptionText", LocalizedLabel("Task Objective", hud.transform)), ("_progressText", Make.Text("Task Progress", hud.transform)),
+                ("_descriptionText", Make.Label("Task Objective", hud.transform)), ("_progressText", Make.Text("Task Progress", hud.transform)),
                 ("_icon", Make.UI("Task Icon", hud.transform).Add<Image>()), ("_defaultIcon", Make.Sprite("Task")),
                 ("_slider", Make.UI("Task Bar", hud.transform).Add<Slider>()), ("_rewardIcon", Make.UI("Task Reward Icon", hud.transform)),
                 ("_rewardText", Make.UI("Task Reward Text", hud.transform)), ("_appearFeedback", Feedback("Task HUD Appear")));
@@ -42,15 +42,15 @@ namespace ChefKnight.Example
             var ok = Make.Button("Task Popup OK", root.transform, null);
             var popupView = popup.Add<PopupView>(
                 ("_root", root), ("_taskParent", taskParent), ("_objectiveIcon", Make.UI("Objective Icon", taskParent.transform).Add<Image>()),
-                ("_titleText", LocalizedLabel("Popup Title", taskParent.transform)), ("_objectiveText", LocalizedLabel("Popup Objective", taskParent.transform)),
+                ("_titleText", Make.Label("Popup Title", taskParent.transform)), ("_objectiveText", Make.Label("Popup Objective", taskParent.transform)),
                 ("_newTaskParent", Make.UI("Popup New Task", taskParent.transform)), ("_newTaskCurrencyRewardParent", Make.UI("New Task Reward", taskParent.transform)),
                 ("_newTaskString", Make.String("Task.New")), ("_acceptString", Make.String("Task.Accept")),
                 ("_taskCompleteCurrencyRewardParent", Make.UI("Task Complete Reward", taskParent.transform)),
                 ("_taskCompleteString", Make.String("Task.Complete")), ("_okText", Make.String("Task.Ok")),
                 ("_recipeUnlockedParent", recipeParent), ("_recipeIconParent", Make.UI("Popup Recipe Icon", recipeParent.transform).transform),
                 ("_recipeTextParent", Make.UI("Popup Recipe Text", recipeParent.transform).transform),
-                ("_recipeIcon", recipeIcon), ("_recipeName", LocalizedLabel("Popup Recipe Name", recipeParent.transform)),
-                ("_okButton", ok), ("_okButtonText", LocalizedLabel("Task Popup OK Label", ok.transform)),
+                ("_recipeIcon", recipeIcon), ("_recipeName", Make.Label("Popup Recipe Name", recipeParent.transform)),
+                ("_okButton", ok), ("_okButtonText", Make.Label("Task Popup OK Label", ok.transform)),
                 ("_mmfOnAppear", Feedback("Popup Appear")), ("_mmfOnDisappear", Feedback("Popup Disappear")),
                 ("_mmfOnNewRecipe", newRecipe), ("_mmfOnTaskCompleteJingle", Feedback("Task Complete Jingle")),
                 ("_mmfOnNewTaskJingle", Feedback("New Task Jingle")));
@@ -71,16 +71,6 @@ namespace ChefKnight.Example
 
             // "New recipe!" over the player when a recipe scroll or chest unlocks one.
             Make.Object("Recipe Unlock Texts", systems.transform).Add<RecipeUnlockTextSpawner>(("_prefab", Content.RecipeUnlockText));
-            Play.HookTasks();
-        }
-
-        // A localized text: the string event writes each new text into its label, as the scene wires it.
-        static LocalizeStringEvent LocalizedLabel(string name, Transform parent)
-        {
-            var text = Make.Text(name, parent);
-            var localized = text.gameObject.Add<LocalizeStringEvent>();
-            localized.OnUpdateString.AddListener(value => text.text = value);
-            return localized;
         }
     }
 
@@ -102,10 +92,7 @@ namespace ChefKnight.Example
                 ("UI", "Task.Complete", "Task complete", "Tâche accomplie"), ("UI", "Task.Ok", "Claim", "Réclamer"),
                 ("UI", "Tutorial.Tasks", "Finish tasks to earn gems", "Accomplissez des tâches pour gagner des gemmes"),
             })
-            {
-                LocalizationSettings.AddString(table, key, "en", english);
-                LocalizationSettings.AddString(table, key, "fr", french);
-            }
+                Strings(key, english, french, table);
 
             KillTask = Define<TaskDefinition>("Task.KillEnemies", t => t.Set("_stat", StatKind.TotalEnemiesKilled).Set("_target", 3UL));
             GatherTask = Define<TaskDefinition>("Task.GainResources", t => t.Set("_stat", StatKind.TotalResourcesGathered).Set("_target", 10UL));
@@ -126,66 +113,19 @@ namespace ChefKnight.Example
     // The example's scripted play of this part, printed as it happens.
     public static partial class Play
     {
-        static bool s_TasksHooked;
-
         static TaskManager TaskManager => TaskFlowController.Instance.TaskManager;
-        static string UiText(string name) => GameScene.Canvas.GetComponentsInChildren<TMP_Text>(true).First(t => t.name == name).text;
-        static string Popup() => $"'{UiText("Popup Title")}': '{UiText("Popup Objective")}' [{UiText("Task Popup OK Label")}]";
-        static string TaskHud() => GameScene.Canvas.transform.Find("Task HUD").gameObject.activeSelf ? $"'{UiText("Task Objective")}' {UiText("Task Progress")}" : "hidden";
+        static string Popup() => $"'{Text("Popup Title")}': '{Text("Popup Objective")}' [{Text("Task Popup OK Label")}]";
+        static string TaskHud() => UI("Task HUD").activeSelf ? $"'{Text("Task Objective")}' {Text("Task Progress")}" : "hidden";
         static ulong Gems() => JalteRio.ChefKnight.Economy.PlayerInventory.Instance[Content.Gem];
 
-        // Prints the task the save brings back, and (after the task flow's own refresh) the task widget each time the active task's statistic changes.
-        public static void HookTasks()
-        {
-            if (s_TasksHooked) return;
-            s_TasksHooked = true;
-            UnityEngine.SceneManagement.SceneManager.sceneLoaded += (scene, _) =>
-            {
-                if (scene.buildIndex != 1) return;
-                Report.Line($"task from the save: {(TaskManager.ActiveTask ? $"{SaveDataHandler.Instance.data.currentTaskIndex + 1} of {Content.Tasks.Count}" : "none")}, HUD {TaskHud()}; tutorials seen: [{string.Join(", ", SaveDataHandler.Instance.data.seenTutorials)}]");
-                SaveDataHandler.Instance.data.gameplayStatistics.StatChanged += key =>
-                {
-                    if (TaskManager.ActiveTask && TaskManager.ActiveTask.task.BuildKey().Equals(key)) Report.Line($"task progress {TaskManager.GetProgress()}/{TaskManager.ActiveTask.GetTarget()}, HUD {TaskHud()}");
-                };
-            };
-        }
-
-        // The kitchen's level select: the meadow's toggle, then the start button begins a run there.
-        public static void StartRunFromLevelSelect(System.Action halfASecondLater = null)
-        {
-            KitchenUIManager.Instance.ToggleLevelSelectPanel();
-            GameObject.Find("Biome 1").GetComponent<Toggle>().isOn = true;
-            Program.Click("Start Run");
-            Host.RunSeconds(0.5f);
-            halfASecondLater?.Invoke();
-            Host.RunUntil(() => RunManager.Instance.RoundInProgress, 60 * 10);
-        }
-
-        // The pause menu's End Level ends the run; the death screen leads back to the kitchen.
-        public static void EndRunBackToKitchen(System.Action onDeathScreen = null)
-        {
-            if (RunManager.Instance.RoundInProgress)
-            {
-                Keyboard.current.SetKey(Key.Escape, true);
-                Host.RunFrames(1);
-                Keyboard.current.SetKey(Key.Escape, false);
-                Host.RunFrames(1);
-                Program.Click("End Level");
-            }
-            Host.RunUntil(() => GameScene.Canvas.transform.Find("Death Screen").gameObject.activeSelf, 60 * 10);
-            Host.RunSeconds(2f);
-            onDeathScreen?.Invoke();
-            Program.Click("Back To Kitchen");
-            Host.RunUntil(() => GameScene.Kitchen.activeInHierarchy && !PlayerManager.HasInstance, 60 * 10);
-            Host.RunSeconds(1f);
-        }
+        public static string TaskLine() => $"{(TaskManager.ActiveTask ? $"{SaveDataHandler.Instance.data.currentTaskIndex + 1} of {Content.Tasks.Count}" : "none")}, HUD {TaskHud()}; tutorials seen: [{string.Join(", ", SaveDataHandler.Instance.data.seenTutorials)}]";
 
         public static void Tasks()
         {
-            var popup = GameScene.Canvas.transform.Find("Task Popup/Task Popup Panel").gameObject;
+            var popup = UI("Task Popup Panel");
             for (int i = 0; i < 3 && !TaskManager.ActiveTask; i++)
             {
-                Report.Line($"{SaveDataHandler.Instance.data.amountOfAttempts} attempt(s) so far: no task yet; a run from the level select");
+                Report.Line($"{SaveDataHandler.Instance.data.amountOfAttempts} attempt(s) so far: no task yet");
                 StartRunFromLevelSelect();
                 EndRunBackToKitchen();
             }
@@ -199,21 +139,18 @@ namespace ChefKnight.Example
             Host.RunUntil(() => PopupManager.Instance.Active, 60);
             var tutorial = PopupManager.Instance.Active;
             Report.Line($"tutorial window: '{tutorial.View.Description.GetLocalizedString()}'");
-            Keyboard.current.SetKey(Key.Escape, true);
-            Host.RunFrames(1);
-            Keyboard.current.SetKey(Key.Escape, false);
+            Press(Key.Escape);
             Host.RunSeconds(1f);
-            Report.Line($"tutorial closed: window gone {!tutorial}, saved as seen: {SaveDataHandler.Instance.data.GetSeenTutorial(Content.TasksTutorial)}");
+            Report.Line($"Escape: tutorial window gone {!tutorial}, saved as seen: {SaveDataHandler.Instance.data.GetSeenTutorial(Content.TasksTutorial)}");
 
-            // A run: the kills count toward the task; the death screen shows the round's progress.
+            // A run: the kills of the knives the player stands and throws count toward the task; the death screen shows the round's progress.
             bool Complete() => TaskManager.ActiveTask.IsComplete(SaveDataHandler.Instance.data.gameplayStatistics);
             for (int i = 0; i < 3 && !Complete(); i++)
             {
-                Report.Line("a run from the level select");
                 StartRunFromLevelSelect();
                 Host.RunUntil(() => Complete() || !RunManager.Instance.RoundInProgress, 60 * 60);
-                if (Complete()) Report.Line($"task complete during the run: popup open {popup.activeInHierarchy} (it waits for the kitchen)");
-                EndRunBackToKitchen(() => Report.Line($"death screen task line: '{UiText("Death Screen Task Text")}'"));
+                if (Complete()) Report.Line($"task complete during the run: HUD {TaskHud()}, popup open {popup.activeInHierarchy} (it waits for the kitchen)");
+                EndRunBackToKitchen(() => Report.Line($"death screen task line: '{Text("Death Screen Task Text")}'"));
             }
 
             // Back in the kitchen the completed task is claimed: one gem, and the next task.

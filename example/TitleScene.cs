@@ -35,7 +35,7 @@ namespace ChefKnight.Example
             canvas.Add<TitleScreenGate>(("_titleScreen", mainMenu), ("_gateVisuals", gate), ("_confirmSound", Content.ConfirmSound));
 
             var textBox = Make.UI("Text Box", canvas.transform).Add<TextBox>();
-            textBox.Set("_title", Label("Text Box Title", textBox.transform)).Set("_body", Label("Text Box Body", textBox.transform));
+            textBox.Set("_title", Make.Label("Text Box Title", textBox.transform)).Set("_body", Make.Label("Text Box Body", textBox.transform));
             textBox.Set("_confirm", Make.Button("Confirm", textBox.transform, textBox.InvokeConfirm));
 
             var menu = mainMenu.Add<MainMenuButtons>(
@@ -59,8 +59,8 @@ namespace ChefKnight.Example
             // The system prompt, a root object of the title scene that stays for the whole game.
             var prompt = Make.UI("System Prompt");
             prompt.Add<SystemPrompt>(
-                ("_titleLocalized", Label("Prompt Title", prompt.transform)), ("_titleText", prompt.transform.Find("Prompt Title").GetComponent<TMP_Text>()),
-                ("_bodyLocalized", Label("Prompt Body", prompt.transform)), ("_bodyText", prompt.transform.Find("Prompt Body").GetComponent<TMP_Text>()),
+                ("_titleLocalized", Make.Label("Prompt Title", prompt.transform)), ("_titleText", prompt.transform.Find("Prompt Title").GetComponent<TMP_Text>()),
+                ("_bodyLocalized", Make.Label("Prompt Body", prompt.transform)), ("_bodyText", prompt.transform.Find("Prompt Body").GetComponent<TMP_Text>()),
                 ("_primaryView", Option("Prompt Confirm", prompt.transform)), ("_secondaryView", Option("Prompt Back", prompt.transform)),
                 ("_openSound", Content.PromptOpenSound), ("_confirmSound", Content.ConfirmSound));
         }
@@ -74,19 +74,10 @@ namespace ChefKnight.Example
             unlock.gameObject.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(unlock.OnUnlockEverythingButtonPressed);
         }
 
-        // A localized text: the string event writes each new text into the label, as the scene wires it.
-        static LocalizeStringEvent Label(string name, Transform parent)
-        {
-            var text = Make.Text(name, parent);
-            var localized = text.gameObject.Add<LocalizeStringEvent>();
-            localized.OnUpdateString.AddListener(value => text.text = value);
-            return localized;
-        }
-
         static PromptOptionView Option(string name, Transform parent)
         {
             var root = Make.UI(name, parent);
-            return new PromptOptionView().Set("_root", root).Set("_labelLocalized", Label(name + " Label", root.transform))
+            return new PromptOptionView().Set("_root", root).Set("_labelLocalized", Make.Label(name + " Label", root.transform))
                 .Set("_labelText", root.GetComponentInChildren<TMP_Text>());
         }
 

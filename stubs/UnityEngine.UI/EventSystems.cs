@@ -47,13 +47,13 @@ namespace UnityEngine.EventSystems
         protected override void OnEnable() => s_Systems.Add(this);
         protected override void OnDisable() => s_Systems.Remove(this);
 
-        public void SetSelectedGameObject(GameObject selected)
+        public void SetSelectedGameObject(GameObject selected, BaseEventData pointer = null)
         {
             if (m_Selecting || selected == m_Selected) return;
             m_Selecting = true;
             try
             {
-                var data = new BaseEventData(this);
+                var data = pointer ?? new BaseEventData(this);
                 foreach (var h in Handlers<IDeselectHandler>(m_Selected)) h.OnDeselect(data);
                 m_Selected = selected;
                 foreach (var h in Handlers<ISelectHandler>(m_Selected)) h.OnSelect(data);
