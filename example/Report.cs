@@ -31,8 +31,11 @@ namespace ChefKnight.Example
             RunManager.OnLevelStarted += () => Line($"room {RunManager.Instance.CurrentLevelIndex + 1} of {RunManager.LevelsInCurrentBiome} started, {RunManager.Instance.killScoreRequirementAfterPlayerBonus} kills to open the door; decoration: {string.Join(", ", UnityEngine.Object.FindAnyObjectByType<RoomDecorationVariation>().transform.Cast<Transform>().Where(t => t.gameObject.activeSelf).Select(t => t.name))}");
             RunManager.OnDoorOpened += () => Line($"kill score {RunManager.Instance.currentKillScore}/{RunManager.Instance.killScoreRequirementAfterPlayerBonus}: exit door opened");
             RunManager.DuringLevelTransition += () => Line($"room change: the dungeon moves the player to {Play.At(PlayerManager.Instance.transform.position)}");
-            RunManager.BossAboutToDie += () => Line($"the boss falls: its explosion clears the room, {EnemyManager.Instance.ActiveEnemies.ToArray().Count(e => e.CurrentHP <= 0f && e.Data != RunManager.Instance.CurrentRunBiome.endBoss)} enemies caught");
-            RunManager.BossDeath += () => Line("the boss died: the room's ingredients are collected");
+            // The boss's explosion on its death clears the room: the enemies that die with it.
+            int caught = -1;
+            RunManager.BossAboutToDie += () => caught = 0;
+            IKillable.OnDeathStatic += killable => { if (caught >= 0 && killable is BasicEnemy enemy && enemy.Data != RunManager.Instance.CurrentRunBiome.endBoss) caught++; };
+            RunManager.BossDeath += () => { Line($"the boss died, {caught} other enemies with it in its explosion; the room's ingredients are collected"); caught = -1; };
             RunManager.OnRunEnded += () => Line("run ended");
             GameManager.OnGameplayScreenClosed += () => Line($"back in the kitchen, wallet {Play.Describe(PlayerInventory.Instance)}");
             PlayerHealthManager.OnDamageTaken += () => Line($"the player is hurt: {PlayerManager.Instance.PlayerHealthManager.CurrentHealth} hearts left, invincible for {PlayerStatsManager.Instance.Stats.player.iFramesDuration}s");

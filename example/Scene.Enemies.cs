@@ -329,10 +329,10 @@ namespace ChefKnight.Example
             Report.Line($"after the cooldown: {fired} seed(s) fired");
             plate.ProjectileFired -= Fired;
 
-            // The fight goes on until one more enemy falls to the weapons, or to the hazards.
+            // The fight goes on while there are enemies, until one more falls to the weapons (or to the hazards).
             int deaths = 0;
             IKillable.OnDeathStatic += Count;
-            Fight(() => Watch() || deaths > 0 || !run.RoundInProgress, 20f);
+            Fight(() => Watch() || deaths > 0 || Foes().Length == 0 || !run.RoundInProgress, 20f);
             IKillable.OnDeathStatic -= Count;
             var enemies = Foes();
             Report.Line($"after the fight: {deaths} died, {enemies.Length} alive, all inside the border: {enemies.All(e => Content.Room.Contains(e.transform.position))}");

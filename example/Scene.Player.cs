@@ -212,6 +212,7 @@ namespace ChefKnight.Example
             Steer(new Vector2(-1f, 1f));
             Host.RunSeconds(0.6f);
             Steer(Vector2.zero);
+            Host.RunSeconds(0.3f);
             Report.Line($"held W+A for 0.6s: player at {At(player.position)}, moving by {PlayerManager.Instance.PlayerMovement.CurrentMode}");
             AimAt(player.position + new Vector3(-3f, 0f));
             Host.RunSeconds(0.5f);
@@ -252,12 +253,13 @@ namespace ChefKnight.Example
             Report.Line($"right click: spinning staff {(drawn ? $"out for {staff.RemainingTime:0.0}s" : "not out")}");
             Host.RunUntil(() => { var e = Nearest(); Steer(e ? SweepInto(e) - (Vector2)player.position : Vector2.zero); return !staff.IsStaffActive; }, 60 * 10);
             Steer(Vector2.zero);
-            var damage = WeaponDamageTracker.Instance.CurrentRunBreakdown;
-            Report.Line($"staff put away, ready again in {staff.Cooldown * (1f - staff.CooldownPercent):0.0}s; damage dealt: knife {damage.throwingKnifeDamage:0}, rolling pin {damage.rollingPinDamage:0}, staff {damage.quarterSpatulaDamage:0}, hammer {damage.hammerDamage:0}, lightning {damage.lightningDamage:0}");
+            Report.Line($"staff put away, ready again in {staff.Cooldown * (1f - staff.CooldownPercent):0.0}s; damage dealt: {Damage(WeaponDamageTracker.Instance.CurrentRunBreakdown)}");
             var hearts = UI("Hearts").GetComponentsInChildren<Image>();
             static string Icon(string name) => $"{UI(name).transform.Find("Fill").GetComponent<Image>().fillAmount:P0}";
             Report.Line($"HUD: {hearts.Count(h => h.sprite.name == "Heart Full")} of {hearts.Length} hearts full; cooldown icons: rolling pin {Icon("Rolling Pin Icon")}, staff {Icon("Staff Icon")}");
         }
+
+        public static string Damage(WeaponDamageBreakdown damage) => $"knife {damage.throwingKnifeDamage:0}, rolling pin {damage.rollingPinDamage:0}, staff {damage.quarterSpatulaDamage:0}, hammer {damage.hammerDamage:0}, lightning {damage.lightningDamage:0}";
 
         // The cursor on the other side of the player from the enemy, so that the knives fly away from it: where to walk to bump into it.
         static Vector2 SweepInto(BasicEnemy enemy)

@@ -1,6 +1,7 @@
 using System.Linq;
 using JalteRio.ChefKnight;
 using JalteRio.ChefKnight.Economy;
+using JalteRio.ChefKnight.Environment;
 using JalteRio.ChefKnight.IO;
 using JalteRio.ChefKnight.UI;
 using JalteRio.Utils.Outline;
@@ -108,13 +109,12 @@ namespace ChefKnight.Example
             var run = RunManager.Instance;
             if (run.RoundInProgress) Room1ToBoss(run);
             else Report.Line("the first run is already over");
-            Report.Line($"run over: boss killed {run.wasFinalBossKilled}, hunger left {run.remainingTime:0.0}s, HUD kill-score bar shown: {UI("Level Progression Bar").activeSelf}");
+            Report.Line($"run over: boss killed {run.wasFinalBossKilled}, hunger left {run.remainingTime:0.0}s, HUD kill-score bar shown: {UI("Level Progression Bar").activeSelf}, victory flag pulsing: {UI("Victory Flag").GetComponent<ScalePulse>().enabled}");
             EndRunBackToKitchen(() =>
             {
                 var stats = run.RoundStatistics;
-                var damage = stats.weaponDamageBreakdown;
                 Report.Line($"death screen: {stats.enemiesKilled} enemies killed in {stats.timeElapsed:0.0}s; collected {Describe(stats.resourcesCollected)}; the screen's bank shows {UI("Death Screen Bank").GetComponentsInChildren<InventorySlotViewer>().Length} slot(s)");
-                Report.Line($"death screen: damage by weapon: knife {damage.throwingKnifeDamage:0}, rolling pin {damage.rollingPinDamage:0}, staff {damage.quarterSpatulaDamage:0}, hammer {damage.hammerDamage:0}, lightning {damage.lightningDamage:0}");
+                Report.Line($"death screen: damage by weapon: {Damage(stats.weaponDamageBreakdown)}");
                 Report.Line($"'New Biome Unlocked' shown: {UI("New Biome Unlocked").activeSelf}; biomes completed: {SaveDataHandler.Instance.data.biomesCompleted}; biome buttons interactable: {string.Join(", ", Object.FindObjectsByType<BiomeSelectionToggle>(FindObjectsInactive.Include, FindObjectsSortMode.None).OrderBy(t => t.BiomeIndex).Select(t => t._toggle.interactable))}; selected biome {GameManager.Instance.BiomeSelection.SelectedBiome + 1}");
             });
             Report.Line($"kitchen open: {GameScene.Kitchen.activeInHierarchy}, player gone: {!PlayerManager.HasInstance}, run HUD shown: {UI("Run HUD").activeSelf}, save: {SaveDataHandler.Instance.data.amountOfAttempts} attempt(s)");
@@ -161,6 +161,7 @@ namespace ChefKnight.Example
         {
             WalkToStation(GameScene.LevelSelectStation);
             Interact();
+            Report.Line($"interact at the level select station: level select open {KitchenUIManager.Instance.IsLevelSelectPanelActive}");
             Program.Click("Biome 1");
             Program.Click("Start Run");
             Host.RunSeconds(0.5f);
