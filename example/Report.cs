@@ -35,7 +35,7 @@ namespace ChefKnight.Example
             int caught = -1;
             RunManager.BossAboutToDie += () => caught = 0;
             IKillable.OnDeathStatic += killable => { if (caught >= 0 && killable is BasicEnemy enemy && enemy.Data != RunManager.Instance.CurrentRunBiome.endBoss) caught++; };
-            RunManager.BossDeath += () => { Line($"the boss died, {caught} other enemies with it in its explosion; the room's ingredients are collected"); caught = -1; };
+            RunManager.BossDeath += () => { Line($"the boss died, its explosion took {caught} more enemy(s) with it; the room's ingredients are collected"); caught = -1; };
             RunManager.OnRunEnded += () => Line("run ended");
             GameManager.OnGameplayScreenClosed += () => Line($"back in the kitchen, wallet {Play.Describe(PlayerInventory.Instance)}");
             PlayerHealthManager.OnDamageTaken += () => Line($"the player is hurt: {PlayerManager.Instance.PlayerHealthManager.CurrentHealth} hearts left, invincible for {PlayerStatsManager.Instance.Stats.player.iFramesDuration}s");

@@ -111,7 +111,7 @@ namespace ChefKnight.Example
         static readonly Dictionary<AudioSource, (AudioClip clip, float time)> s_Heard = new();
 
         // The music sources and their volumes, e.g. "Kitchen Theme 1.00, Meadow Battle 0.00".
-        static string Music() => string.Join(", ", GameObject.Find("Background Music").GetComponentsInChildren<AudioSource>()
+        static string Music() => string.Join(", ", UI("Background Music").GetComponentsInChildren<AudioSource>()
             .Select(s => $"{(s.clip ? s.clip.name : "none")} {s.volume:0.00}{(s.isPlaying ? "" : " (stopped)")}"));
 
         // Runs frames and lists the sounds the sound manager started meanwhile (clip, volume, pitch).

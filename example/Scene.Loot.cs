@@ -220,7 +220,7 @@ namespace ChefKnight.Example
             int pickups = 0;
             void PickedUp(IPickupAble _) => pickups++;
             PlayerPickupManager.OnPickUpStatic += PickedUp;
-            Report.Line($"enemies drop {string.Join(" and ", Content.Slime.Drops.ToArray().Select(d => $"{d.amount.min}-{d.amount.max} {d.resource.name} ({d.spawnChance:P0})"))}; this round so far: {Describe(run.ResourcesCollectedInRound)}");
+            Report.Line($"this round so far: {Describe(run.ResourcesCollectedInRound)}");
 
             var bag = ResourceBagSpawner.Instance ? ResourceBagSpawner.Instance.Values.FirstOrDefault(b => b && b.IsActive) : null;
             if (bag)

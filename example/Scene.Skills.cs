@@ -213,13 +213,8 @@ namespace ChefKnight.Example
         static string TreeLine() => string.Join(", ", GameScene.SkillTreeView.SkillViews.ToArray().Select(v =>
             $"{v.name} {(!v.gameObject.activeSelf ? "hidden" : !v.IsBuyable ? "locked" : v.IsFullyBought ? "maxed" : v.View.GetLevel() > 0 ? $"bought (level {v.View.GetLevel()})" : "available")}"));
 
-        static string TooltipLine()
-        {
-            var tooltip = Object.FindAnyObjectByType<TooltipView>();
-            if (!tooltip) return "tooltip hidden";
-            string Text(string name) => tooltip.GetComponentsInChildren<TMP_Text>(true).First(t => t.name == name).text;
-            return $"tooltip '{Text("Title")}': {Text("Description")}; stat {Text("Stat Comparison")}; cost {Text("Cost")}";
-        }
+        static string TooltipLine() => !UI("Tooltip View").activeInHierarchy ? "tooltip hidden"
+            : $"tooltip '{Text("Title")}': {Text("Description")}; stat {Text("Stat Comparison")}; cost {Text("Cost")}";
 
         public static void Skills()
         {
