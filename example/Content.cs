@@ -93,7 +93,7 @@ namespace ChefKnight.Example
                 name = Make.String("Biome.Meadow"),
                 endBoss = Boss,
                 endBossHealth = 40f,
-            }.Set("_levelConfigs", new[] { level, level });
+            }.Set("_levelConfigs", new[] { level with { killScoreRequirement = 6 }, level });
         }
 
         static void Strings()
@@ -103,7 +103,6 @@ namespace ChefKnight.Example
             {
                 ("StartGame.Title", "Start a new game?"), ("StartGame.Body", "Your saved progress will be lost."),
                 ("DeleteSave.Title", "Delete save?"), ("DeleteSave.Body", "All progress will be lost."),
-                ("Biome.Meadow", "Meadow"),
             })
                 LocalizationSettings.AddString("UI", key, "en", text);
         }

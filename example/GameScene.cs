@@ -21,8 +21,6 @@ namespace ChefKnight.Example
             Content.Load();
             var systems = Make.Object("Systems");
             systems.Add<EventSystem>();
-            Make.Object("Sound Manager").Add<MMSoundManager>();
-            Make.Object("Input").Add<InputListener>();
             systems.Add<RunTimeMono>();
             systems.Add<PlayerStatsManager>(("_save", Content.Save), ("_skillTree", Content.SkillTree), ("_baseStats", Content.BaseStats));
 

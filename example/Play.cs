@@ -71,8 +71,11 @@ namespace ChefKnight.Example
         {
             if (!enemy) return PlayerManager.Instance.transform.position;
             AimAt(enemy.transform.position);
-            return enemy.transform.position;
+            return ShortOfTheDoor(enemy.transform.position);
         }
+
+        // A point of the room as far as the player may walk without meeting the exit door at the top wall (which ends the room).
+        static Vector2 ShortOfTheDoor(Vector2 point) => new(point.x, Mathf.Min(point.y, 4f));
 
         // The enemies alive, and the nearest of them to the player.
         static bool Alive(BasicEnemy enemy) => enemy.isActiveAndEnabled && enemy.CurrentHP > 0f;

@@ -82,12 +82,11 @@ namespace ChefKnight.Example
             Click("Continue");
             Report.Line($"save loaded: {SaveDataHandler.Instance.data.amountOfAttempts} attempt(s), {SaveDataHandler.Instance.data.totalPlayTime:0}s played");
             Host.RunUntil(() => GameScene.Kitchen && GameScene.Kitchen.activeInHierarchy, 60 * 30);
-            Report.Line($"kitchen open: {GameScene.Kitchen && GameScene.Kitchen.activeInHierarchy}, attempts so far {SaveDataHandler.Instance.data.amountOfAttempts}");
 
             // The chef walks (D held) to the upgrade table and opens the skill tree; a gamepad's right stick zooms it; the interact key closes it.
             bool arrived = Play.WalkToStation(GameScene.UpgradeTable);
             Play.Interact();
-            Report.Line($"chef at the upgrade table: {arrived} (x {GameScene.Chef.transform.position.x:0.0}); skill tree open: {GameScene.UpgradeScreen.activeSelf}");
+            Report.Line($"kitchen open: {GameScene.Kitchen.activeInHierarchy}; chef at the upgrade table: {arrived} (x {GameScene.Chef.transform.position.x:0.0}); skill tree open: {GameScene.UpgradeScreen.activeSelf}");
             var stick = InputSystem.AddDevice<Gamepad>().rightStick;
             stick.SetValue(Vector2.up);
             Host.RunSeconds(0.5f);

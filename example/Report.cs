@@ -30,7 +30,6 @@ namespace ChefKnight.Example
             RunManager.OnRunStarted += () => Line($"run started in biome {RunManager.Instance.SelectedBiomeIndexAtRunStart + 1}, {RunManager.Instance.remainingTime:0}s of hunger");
             RunManager.OnLevelStarted += () => Line($"room {RunManager.Instance.CurrentLevelIndex + 1} of {RunManager.LevelsInCurrentBiome} started, {RunManager.Instance.killScoreRequirementAfterPlayerBonus} kills to open the door; decoration: {string.Join(", ", UnityEngine.Object.FindAnyObjectByType<RoomDecorationVariation>().transform.Cast<Transform>().Where(t => t.gameObject.activeSelf).Select(t => t.name))}");
             RunManager.OnDoorOpened += () => Line($"kill score {RunManager.Instance.currentKillScore}/{RunManager.Instance.killScoreRequirementAfterPlayerBonus}: exit door opened");
-            RunManager.DuringLevelTransition += () => Line($"room change: the dungeon moves the player to {Play.At(PlayerManager.Instance.transform.position)}");
             // The boss's explosion on its death clears the room: the enemies that die with it.
             int caught = -1;
             RunManager.BossAboutToDie += () => caught = 0;

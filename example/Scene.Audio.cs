@@ -148,16 +148,6 @@ namespace ChefKnight.Example
             Host.RunSeconds(1f);
             Report.Line($"back in the kitchen: {Music()}");
 
-            // Throwing the ingredients into the pot, one after another: each throw's sound rises in pitch.
-            if (WalkToStation(GameScene.PotStation))
-            {
-                Keyboard.current.SetKey(Key.E, true);
-                heard = Listen(60).Where(h => h.StartsWith(nameof(RisingInteractionSoundManager.SoundType.PlayerInteraction))).ToList();
-                Keyboard.current.SetKey(Key.E, false);
-                Host.RunFrames(2);
-                Report.Line($"throws into the pot: {(heard.Count == 0 ? "none (nothing to throw)" : string.Join(", ", heard))}");
-            }
-
             // The platform: a desktop needs no sign-in; the bar shows what the platform allows.
             Report.Line($"platform {PlatformCapabilities.Current}: sign-in required {PlatformUser.RequiresSignIn}, signed in {PlatformUser.IsSignedIn}, profile '{PlatformUser.ProfileId}', save {SaveDataHandler.Instance.FullPath}");
             Report.Line($"platform bar: {string.Join(", ", new[] { "FPS Counter", "Version", "Account Name", "Quit To Desktop", "Switch Account" }.Select(n => $"{n} {(UI(n).activeSelf ? "shown" : "hidden")}"))}; version '{Text("Version")}', '{Text("FPS Counter").Replace("\n", " ")}'");

@@ -277,6 +277,7 @@ namespace ChefKnight.Example
         {
             var run = RunManager.Instance;
             if (!run.RoundInProgress) { Report.Line("enemies: the run is over already"); return; }
+            Host.RunUntil(() => Foes().Length > 0, 60 * 6);
             Report.Line($"room {run.CurrentLevelIndex + 1}: {Foes().Length} enemies alive, spawned in waves inside the border {Content.Room.min}-{Content.Room.max}");
 
             // The hazards of the spawner's pool (goo streams, snatcher plants, seeds) watched each frame of this part: which come out, and what they hurt.
@@ -296,7 +297,7 @@ namespace ChefKnight.Example
             }
             Watch();
 
-            // An enemy accelerates to its speed along its way; the border keeps it in and turns it back at the walls.
+            // An enemy walks its way at its speed (slowed and pushed back when hit); the border keeps it in and turns it back at the walls.
             var enemy = Foes().FirstOrDefault();
             if (enemy)
             {
@@ -304,7 +305,7 @@ namespace ChefKnight.Example
                 Vector2 from = enemy.transform.position;
                 Host.RunUntil(Watch, 60);
                 Vector2 to = enemy.transform.position;
-                Report.Line($"{Name(enemy)} moves {(to - from).magnitude:0.0} in 1s along ({movement.CurrentMoveDirection.x:0.00}, {movement.CurrentMoveDirection.y:0.00}), speed {enemy.Rigidbody.linearVelocity.magnitude:0.0} of its {enemy.Data.MovementData.baseSpeed:0.0}, inside the border: {Content.Room.Contains(to)}");
+                Report.Line($"{Name(enemy)} moves {(to - from).magnitude:0.0} in 1s (its speed is {enemy.Data.MovementData.baseSpeed:0.0}), now along ({movement.CurrentMoveDirection.x:0.00}, {movement.CurrentMoveDirection.y:0.00}), inside the border: {Content.Room.Contains(to)}");
             }
 
             // The chef walks onto the pressure plate in front of the seed turret, off it and on again during its cooldown, and once more after it.
@@ -314,15 +315,14 @@ namespace ChefKnight.Example
             Vector2 turret = plate.transform.parent.position, onPlate = plate.transform.position, offPlate = onPlate + new Vector2(2f, 0f);
             var mark = Foes().Select(e => (Vector2)e.transform.position).Where(p => Vector2.Dot((p - turret).normalized, Vector2.right) < 0.85f).DefaultIfEmpty(turret + new Vector2(0f, 6f)).First();
             AimAt(mark);
-            Report.Line($"the cursor points the turret at {At(mark)}");
             int fired = 0;
             plate.ProjectileFired += Fired;
             void WalkOnto(Vector2 spot) => Walk(player, () => spot, 0.2f, () => Watch() || Vector2.Distance(player.position, spot) <= 0.2f);
             void OffAndOn() { WalkOnto(offPlate); WalkOnto(onPlate); }
-            OffAndOn();
+            WalkOnto(onPlate);
             Host.RunUntil(Watch, 30);
             OffAndOn();
-            Report.Line($"on and off the plate within its cooldown: {fired} seed(s) fired, plate armed: {plate.enabled}");
+            Report.Line($"onto the plate, off and on again within its cooldown: {fired} seed(s) fired, plate armed: {plate.enabled}");
             Host.RunUntil(() => Watch() || plate.enabled, 60 * 5);
             OffAndOn();
             Host.RunUntil(Watch, 30);

@@ -293,6 +293,14 @@ namespace ChefKnight.Example
             static ulong Count(Resource resource) => PlayerInventory.Instance[resource];
             var pot = GameScene.Pot;
 
+            // A recipe unlocked in the run is shown by the popup, which closes itself.
+            var popup = UI("Task Popup Panel");
+            if (Host.RunUntil(() => popup.activeInHierarchy, 60))
+            {
+                Report.Line($"the popup shows the new recipe '{Text("Popup Recipe Name")}'");
+                Host.RunUntil(() => !popup.activeInHierarchy, 60 * 5);
+            }
+
             // The recipe book: a click on each recipe, the last one stays the pot's; the interact key closes the book.
             WalkToStation(GameScene.RecipeBookStation);
             Interact();
@@ -308,7 +316,7 @@ namespace ChefKnight.Example
             var recipe = pot.CurrentRecipe;
             Report.Line($"recipe book open: {RecipeSelector.Instance.IsOpen}; the pot's recipe is {Name(recipe)} ({string.Join(" + ", recipe.Select(i => $"{i.stacks} {i.obj.name}"))})");
 
-            // The pot: the chef throws the ingredients in while holding the interact key, and stirs with the mouse buttons in turn.
+            // The pot: the chef throws the ingredients in while holding the interact key (each throw's sound higher), and stirs with the mouse buttons in turn.
             var stock = recipe.Select(i => (ingredient: i.obj, count: Count(i.obj))).ToArray();
             int stirs = 0, cooked = 0;
             void Stirred() => stirs++;
@@ -317,7 +325,9 @@ namespace ChefKnight.Example
             stirring.OnSideSwitched += Stirred;
             pot.DishCooked += Cooked;
             WalkToStation(GameScene.PotStation);
-            Interact(1f);
+            Keyboard.current.SetKey(Key.E, true);
+            var throws = Listen(60).Where(h => h.StartsWith(nameof(RisingInteractionSoundManager.SoundType.PlayerInteraction))).ToArray();
+            Keyboard.current.SetKey(Key.E, false);
             Host.RunSeconds(0.5f);
             for (int i = 0; i < 4; i++)
             {
@@ -327,7 +337,7 @@ namespace ChefKnight.Example
             Host.RunUntil(() => pot.Output.Count > 0, 60 * 10);
             stirring.OnSideSwitched -= Stirred;
             pot.DishCooked -= Cooked;
-            Report.Line($"thrown into the pot: {string.Join(", ", stock.Select(s => $"{s.count - Count(s.ingredient)} {s.ingredient.name}"))}; 4 stirs, the ladle switched sides {stirs} times; {cooked} {Name(recipe)} cooked");
+            Report.Line($"thrown into the pot: {string.Join(", ", stock.Select(s => $"{s.count - Count(s.ingredient)} {s.ingredient.name}"))}, {throws.Length} throw sounds from {throws.FirstOrDefault()} to {throws.LastOrDefault()}; 4 stirs, the ladle switched sides {stirs} times; {cooked} {Name(recipe)} cooked");
 
             // The counter: the chef takes the dish onto its stack.
             WalkToStation(GameScene.PotCounter);

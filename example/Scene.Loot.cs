@@ -208,7 +208,7 @@ namespace ChefKnight.Example
             {
                 var drop = DropsOnTheFloor().OrderBy(d => (d.transform.position - player.position).sqrMagnitude).FirstOrDefault();
                 if (!drop) break;
-                Walk(player, () => drop.transform.position, 1f, seconds: 2f);
+                Walk(player, () => drop.transform.position, 1f, () => !drop.IsActive || drop.Grabbed || Vector2.Distance(drop.transform.position, player.position) <= 1f, 2f);
             }
             Host.RunSeconds(1f);
         }
@@ -220,7 +220,6 @@ namespace ChefKnight.Example
             int pickups = 0;
             void PickedUp(IPickupAble _) => pickups++;
             PlayerPickupManager.OnPickUpStatic += PickedUp;
-            Report.Line($"this round so far: {Describe(run.ResourcesCollectedInRound)}");
 
             var bag = ResourceBagSpawner.Instance ? ResourceBagSpawner.Instance.Values.FirstOrDefault(b => b && b.IsActive) : null;
             if (bag)
@@ -240,7 +239,7 @@ namespace ChefKnight.Example
                 Host.RunFrames(30);
             }
             var drops = DropsOnTheFloor();
-            Report.Line(drops.Length == 0 ? "nothing on the floor" : $"on the floor: {string.Join(", ", drops.Select(d => $"{d.Amount} {d.Resource.name} at {At(d.transform.position)}"))}");
+            Report.Line(drops.Length == 0 ? "nothing on the floor" : $"on the floor: {drops.Length} drop(s) of {string.Join(", ", drops.GroupBy(d => d.Resource.name).Select(g => $"{g.Sum(d => (long)d.Amount)} {g.Key}"))}");
             CollectDrops(3);
 
             var chest = Object.FindObjectsByType<DropLootKillable>(FindObjectsSortMode.InstanceID).Select(c => c.GetComponent<DamageableMono>()).FirstOrDefault(c => c.enabled);

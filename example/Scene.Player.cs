@@ -206,14 +206,13 @@ namespace ChefKnight.Example
         {
             var player = PlayerManager.Instance.transform;
             var aim = player.Find("Aim");
-            Report.Line($"player at {At(player.position)}, {PlayerManager.Instance.PlayerHealthManager.CurrentHealth} hearts, control scheme {InputListener.Instance.CurrentControlScheme}");
             Press(Key.D, 0.6f);
-            Report.Line($"held D for 0.6s: player at {At(player.position)}");
+            string afterD = At(player.position);
             Steer(new Vector2(-1f, 1f));
             Host.RunSeconds(0.6f);
             Steer(Vector2.zero);
             Host.RunSeconds(0.3f);
-            Report.Line($"held W+A for 0.6s: player at {At(player.position)}, moving by {PlayerManager.Instance.PlayerMovement.CurrentMode}");
+            Report.Line($"held D, then W+A, 0.6s each: player at {afterD}, then {At(player.position)}, moving by {PlayerManager.Instance.PlayerMovement.CurrentMode}");
             AimAt(player.position + new Vector3(-3f, 0f));
             Host.RunSeconds(0.5f);
             Report.Line($"cursor 3 left of the player: aim turned to {aim.eulerAngles.z:0} degrees");
@@ -238,10 +237,9 @@ namespace ChefKnight.Example
             enemy = Nearest();
             if (enemy) Walk(player, () => Hunt(enemy), 6f, seconds: 4f);
             Press(Mouse.current.leftButton);
-            Report.Line($"left click: {throws} rolling pin thrown, cooldown {pin.CooldownPercent:P0}");
             Host.RunUntil(() => { Hunt(Nearest()); return false; }, 30);
             Press(Mouse.current.leftButton);
-            Report.Line($"left click 0.5s later: {throws} rolling pin thrown in all, cooldown {pin.CooldownPercent:P0}");
+            Report.Line($"left click, and again 0.5s later: {throws} rolling pin(s) thrown, cooldown {pin.CooldownPercent:P0}");
             Host.RunUntil(() => { Hunt(Nearest()); return false; }, 60);
 
             // The spinning staff on the right button: out for its duration, swept into the nearest enemy with the knives turned away.
@@ -266,7 +264,7 @@ namespace ChefKnight.Example
         {
             Vector2 player = PlayerManager.Instance.transform.position;
             AimAt(2f * player - (Vector2)enemy.transform.position);
-            return enemy.transform.position;
+            return ShortOfTheDoor(enemy.transform.position);
         }
     }
 }

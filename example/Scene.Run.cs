@@ -147,6 +147,14 @@ namespace ChefKnight.Example
             var scroll = Object.FindFirstObjectByType<RecipeScrollPickup>();
             Report.Line($"room {run.CurrentLevelIndex + 1}: player at {At(PlayerManager.Instance.transform.position)}, kill score {run.currentKillScore}/{run.killScoreRequirementAfterPlayerBonus}, HUD floor '{Text("Floor Text")}', room icon '{UI("Room Icon").GetComponent<Image>().sprite.name}', door shown: {Door().GetComponent<SpriteRenderer>().enabled}{(scroll ? $", a recipe scroll at {At(scroll.transform.position)}" : "")}");
 
+            // The player walks onto the recipe scroll: the next recipe is unlocked for the kitchen.
+            if (scroll)
+            {
+                WalkTo(ShortOfTheDoor(scroll.transform.position), () => !scroll || !run.RoundInProgress);
+                var text = Object.FindAnyObjectByType<RecipeUnlockFloatingText>();
+                if (!scroll) Report.Line($"recipe scroll picked up: '{(text ? text.GetComponent<TMP_Text>().text : "")}' over the player, {Name(KitchenManager.Instance.Recipes[SaveDataHandler.Instance.data.latestUnlockedRecipeIndex])} unlocked");
+            }
+
             // On the last room the kill score brings the boss out at the door; its death ends the run.
             Fight(() => !run.RoundInProgress || Foes().Any(e => e.Data == run.CurrentRunBiome.endBoss));
             var boss = Foes().FirstOrDefault(e => e.Data == run.CurrentRunBiome.endBoss);

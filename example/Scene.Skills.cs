@@ -47,9 +47,7 @@ namespace ChefKnight.Example
             var scrollRect = scroll.Add<ScrollRect>(("m_Content", content.transform), ("m_Viewport", viewport.transform));
             scroll.Add<UIZoomScroll>(("_scrollRect", scrollRect));
             scroll.Add<ScrollRectControllerInput>(("_scrollRect", scrollRect));
-            var views = new ViewAbleCollection<SkillView, RectTransform, SkillViewData>()
-                .Set("_prefab", Content.SkillViewPrefab).Set("_container", (RectTransform)content.transform)
-                .Set("_views", Content.SkillTree.Select(node => SkillView(node.Value, content.transform)).ToList());
+            var views = new ViewAbleCollection<SkillView, RectTransform, SkillViewData>().Set("_views", Content.SkillTree.Select(node => SkillView(node.Value, content.transform)).ToList());
             var arrowViews = new ViewAbleCollection<ParentArrow, RectTransform, ParentArrowViewData>()
                 .Set("_prefab", Content.ArrowPrefab).Set("_container", (RectTransform)arrows.transform);
             SkillTreeView = content.Add<SkillTreeView>(("_skillTree", Content.SkillTree), ("_skillViews", views), ("_arrowViews", arrowViews), ("_scrollRect", scrollRect));
@@ -108,7 +106,6 @@ namespace ChefKnight.Example
         public static RunBuffDefinition DamageBuff { get; private set; }
         public static RunBuffHudEntryView RunBuffEntry { get; private set; }
         public static BuffNumber BuffNumber { get; private set; }
-        public static SkillView SkillViewPrefab { get; private set; }
         public static ParentArrow ArrowPrefab { get; private set; }
 
         // The authored tree: knives that hit harder (two levels), and behind them faster knives and a heartier chef; in both locales.
@@ -174,8 +171,6 @@ namespace ChefKnight.Example
                 new FloatingNumberAnimationConfig.Animation { movement = new MinMax2(new Vector2(0, 1), new Vector2(0, 1.5f)), maximumScale = 1.2f, duration = 0.8f }));
             BuffNumber = number.Add<BuffNumber>(("_text", number.GetComponent<TextMeshProUGUI>()), ("_config", animation), ("_image", Make.UI("Icon", number.transform).AddComponent<Image>()));
 
-            var skillView = Make.Prefab("Skill View", typeof(RectTransform), typeof(Button), typeof(Image));
-            SkillViewPrefab = skillView.Add<SkillView>(("_icon", Make.UI("Icon", skillView.transform).AddComponent<Image>()), ("_iconBackground", skillView.GetComponent<Image>()));
             ArrowPrefab = Make.Prefab("Parent Arrow", typeof(RectTransform)).Add<ParentArrow>();
 
             // Each golden slime bag picked up in a run adds to the damage boost for the rest of the run.
@@ -213,9 +208,6 @@ namespace ChefKnight.Example
         static string TreeLine() => string.Join(", ", GameScene.SkillTreeView.SkillViews.ToArray().Select(v =>
             $"{v.name} {(!v.gameObject.activeSelf ? "hidden" : !v.IsBuyable ? "locked" : v.IsFullyBought ? "maxed" : v.View.GetLevel() > 0 ? $"bought (level {v.View.GetLevel()})" : "available")}"));
 
-        static string TooltipLine() => !UI("Tooltip View").activeInHierarchy ? "tooltip hidden"
-            : $"tooltip '{Text("Title")}': {Text("Description")}; stat {Text("Stat Comparison")}; cost {Text("Cost")}";
-
         public static void Skills()
         {
             static ulong Gold() => PlayerInventory.Instance[Content.Gold];
@@ -226,7 +218,7 @@ namespace ChefKnight.Example
             Host.RunSeconds(0.5f);
             Report.Line($"upgrade screen open: {GameScene.UpgradeScreen.activeSelf}; tree: {TreeLine()}; knife rack shows sharpened knives: {GameScene.KnifeRack.activeSelf}");
             Report.Line($"arrows drawn: {string.Join(", ", GameScene.SkillTreeView.ArrowViews.ToArray().Where(a => a.isActiveAndEnabled).Select(a => $"{a.View.parent.name} -> {a.View.child.name} ({a.points.Length} points)"))}");
-            Report.Line(TooltipLine());
+            Report.Line($"tooltip{(UI("Tooltip View").activeInHierarchy ? "" : " (hidden)")} '{Text("Title")}': {Text("Description")}; stat {Text("Stat Comparison")}; cost {Text("Cost")}");
             var zoom = GameScene.UpgradeScreen.GetComponentInChildren<UIZoomScroll>();
             zoom.OnScroll(new PointerEventData(EventSystem.current) { scrollDelta = new Vector2(0f, 2f) });
             Report.Line($"mouse wheel on the tree: zoom {zoom.Content.localScale.x:0.00}");
@@ -234,9 +226,8 @@ namespace ChefKnight.Example
             // A click buys the node's next level with the gold the sale earned; clicking on buys more until the wallet or the levels run out.
             Program.Click("Sharp Knives");
             Host.RunSeconds(0.5f);
-            Report.Line($"wallet {Gold()} gold; saved levels [{string.Join(", ", Levels)}]; skills bought {GameManager.Instance.GameplayStatistics.TotalSkillsBought}; {StatsLine()}");
+            Report.Line($"saved levels [{string.Join(", ", Levels)}]; skills bought {GameManager.Instance.GameplayStatistics.TotalSkillsBought}; {StatsLine()}");
             Report.Line($"tree: {TreeLine()}; knife rack shows sharpened knives: {GameScene.KnifeRack.activeSelf}");
-            Report.Line(TooltipLine());
             var costs = Content.SkillTree[0].Value.costPerLevel;
             while (true)
             {

@@ -122,13 +122,8 @@ namespace ChefKnight.Example
 
         public static void Tasks()
         {
+            // The first task comes after the second attempt.
             var popup = UI("Task Popup Panel");
-            for (int i = 0; i < 3 && !TaskManager.ActiveTask; i++)
-            {
-                Report.Line($"{SaveDataHandler.Instance.data.amountOfAttempts} attempt(s) so far: no task yet");
-                StartRunFromLevelSelect();
-                EndRunBackToKitchen();
-            }
             Host.RunUntil(() => popup.activeInHierarchy, 60 * 2);
             Report.Line($"after attempt {SaveDataHandler.Instance.data.amountOfAttempts} the popup shows {Popup()}; task HUD {TaskHud()}");
             Program.Click("Task Popup OK");
@@ -145,13 +140,10 @@ namespace ChefKnight.Example
 
             // A run: the kills of the knives the player stands and throws count toward the task; the death screen shows the round's progress.
             bool Complete() => TaskManager.ActiveTask.IsComplete(SaveDataHandler.Instance.data.gameplayStatistics);
-            for (int i = 0; i < 3 && !Complete(); i++)
-            {
-                StartRunFromLevelSelect();
-                Host.RunUntil(() => Complete() || !RunManager.Instance.RoundInProgress, 60 * 60);
-                if (Complete()) Report.Line($"task complete during the run: HUD {TaskHud()}, popup open {popup.activeInHierarchy} (it waits for the kitchen)");
-                EndRunBackToKitchen(() => Report.Line($"death screen task line: '{Text("Death Screen Task Text")}'"));
-            }
+            StartRunFromLevelSelect();
+            Host.RunUntil(() => Complete() || !RunManager.Instance.RoundInProgress, 60 * 60);
+            if (Complete()) Report.Line($"task complete during the run: HUD {TaskHud()}, popup open {popup.activeInHierarchy} (it waits for the kitchen)");
+            EndRunBackToKitchen(() => Report.Line($"death screen task line: '{Text("Death Screen Task Text")}'"));
 
             // Back in the kitchen the completed task is claimed: one gem, and the next task.
             ulong gems = Gems();
