@@ -144,7 +144,7 @@ namespace ChefKnight.Example
             float listening = Time.time;
             var heard = Listen(60 * 40, enough: 8);
             Report.Line($"sound cues of {Time.time - listening:0}s of the run: {Cues(heard)}");
-            EndRunBackToKitchen(() => Report.Line($"death screen: {Music()}"));
+            EndRunBackToKitchen();
             Host.RunSeconds(1f);
             Report.Line($"back in the kitchen: {Music()}");
 
@@ -184,7 +184,7 @@ namespace ChefKnight.Example
             Press(gamepad.buttonEast);
             Report.Line($"back button: level select open {KitchenUIManager.Instance.IsLevelSelectPanelActive}");
             Press(Key.Backspace);
-            Report.Line($"keyboard used: control scheme {InputListener.Instance.CurrentControlScheme}, interact icon '{icon.sprite.name}'; kitchen open {GameScene.Kitchen.activeInHierarchy}");
+            Report.Line($"keyboard used: control scheme {InputListener.Instance.CurrentControlScheme}, interact icon '{icon.sprite.name}'");
         }
     }
 }

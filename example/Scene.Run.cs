@@ -119,7 +119,6 @@ namespace ChefKnight.Example
                 Report.Line($"death screen: damage by weapon: {Damage(stats.weaponDamageBreakdown)}");
                 Report.Line($"'New Biome Unlocked' shown: {UI("New Biome Unlocked").activeSelf}; biomes completed: {SaveDataHandler.Instance.data.biomesCompleted}; biome buttons interactable: {string.Join(", ", Object.FindObjectsByType<BiomeSelectionToggle>(FindObjectsInactive.Include, FindObjectsSortMode.None).OrderBy(t => t.BiomeIndex).Select(t => t._toggle.interactable))}; selected biome {GameManager.Instance.BiomeSelection.SelectedBiome + 1}");
             });
-            Report.Line($"kitchen open: {GameScene.Kitchen.activeInHierarchy}, player gone: {!PlayerManager.HasInstance}, run HUD shown: {UI("Run HUD").activeSelf}, save: {SaveDataHandler.Instance.data.amountOfAttempts} attempt(s)");
         }
 
         // The first run from where the other parts left it: pause and resume, kill score, door, next room, boss.
@@ -145,7 +144,7 @@ namespace ChefKnight.Example
             Host.RunUntil(() => !run.IsTransitioningRoom, 60 * 5);
             if (!run.RoundInProgress) return;
             var scroll = Object.FindFirstObjectByType<RecipeScrollPickup>();
-            Report.Line($"room {run.CurrentLevelIndex + 1}: player at {At(PlayerManager.Instance.transform.position)}, kill score {run.currentKillScore}/{run.killScoreRequirementAfterPlayerBonus}, HUD floor '{Text("Floor Text")}', room icon '{UI("Room Icon").GetComponent<Image>().sprite.name}', door shown: {Door().GetComponent<SpriteRenderer>().enabled}{(scroll ? $", a recipe scroll at {At(scroll.transform.position)}" : "")}");
+            Report.Line($"room {run.CurrentLevelIndex + 1}: player at {At(PlayerManager.Instance.transform.position)}, HUD floor '{Text("Floor Text")}', room icon '{UI("Room Icon").GetComponent<Image>().sprite.name}', door shown: {Door().GetComponent<SpriteRenderer>().enabled}{(scroll ? $", a recipe scroll at {At(scroll.transform.position)}" : "")}");
 
             // The player walks onto the recipe scroll: the next recipe is unlocked for the kitchen.
             if (scroll)

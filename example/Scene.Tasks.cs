@@ -153,7 +153,7 @@ namespace ChefKnight.Example
             Report.Line($"reward claimed: wallet {Gems()} gem(s); the popup shows {Popup()}");
             Program.Click("Task Popup OK");
             Host.RunFrames(5);
-            Report.Line($"task {SaveDataHandler.Instance.data.currentTaskIndex + 1} of {Content.Tasks.Count}: HUD {TaskHud()}; kitchen open {GameScene.Kitchen.activeInHierarchy}");
+            Report.Line($"task {SaveDataHandler.Instance.data.currentTaskIndex + 1} of {Content.Tasks.Count}: HUD {TaskHud()}");
         }
     }
 }
