@@ -42,8 +42,8 @@ namespace ChefKnight.Example
                 ("_deathScreen", deathScreen),
                 ("_dungeon", Dungeon),
                 ("_globalLight", Make.Object("Global Light", systems.transform).Add<Light2D>()),
-                ("_deathScreenResourceBank", Make.UI("Death Screen Bank", deathScreen.transform).Add<ResourceBankViewer>()),
-                ("_hudResourceBank", Make.UI("HUD Bank", Canvas.transform).Add<ResourceBankViewer>()));
+                ("_deathScreenResourceBank", Bank("Death Screen Bank", deathScreen.transform)),
+                ("_hudResourceBank", Bank("HUD Bank", Canvas.transform)));
             systems.Add<StartGame>(("_kitchen", Kitchen));
             TitleScene.BuildGameMenu(Canvas.transform);
             SettingsScene.BuildAppliers(systems.transform);

@@ -28,20 +28,20 @@ namespace ChefKnight.Example
             var pickups = Make.Object("Pickups");
             pickups.Add<PickupsManager>(("_resourceDropPrefab", Content.ResourceDrop), ("_pickupSound", pickups.Add<MMF_Player>()));
 
-            // The run's HUD and death-screen banks, and the kitchen's view of the wallet.
-            foreach (var bank in Object.FindObjectsByType<ResourceBankViewer>(FindObjectsInactive.Include, FindObjectsSortMode.None))
-                if (bank.name is "HUD Bank" or "Death Screen Bank") Slots(bank);
-            KitchenWallet = Make.UI("Kitchen Wallet", Kitchen.transform);
-            KitchenWallet.Add<ViewPlayerInventory>(("_viewer", Slots(KitchenWallet.Add<ResourceBankViewer>())));
+            // The kitchen's view of the wallet (the run's HUD and death-screen banks are the run manager's).
+            var wallet = Bank("Kitchen Wallet", Kitchen.transform);
+            KitchenWallet = wallet.gameObject;
+            KitchenWallet.Add<ViewPlayerInventory>(("_viewer", wallet));
             var golden = Make.Text("Golden Counter", Canvas.transform);
             golden.gameObject.Add<GoldenCounter>(("counterText", golden));
         }
 
-        static ResourceBankViewer Slots(ResourceBankViewer bank)
+        // A bank view: a slot for each resource held.
+        static ResourceBankViewer Bank(string name, Transform parent)
         {
-            var slots = new ViewAbleCollection<InventorySlotViewer, LayoutGroup, InventorySlotHandle>();
-            Host.SetField(slots, "_prefab", Content.InventorySlot);
-            Host.SetField(slots, "_container", bank.gameObject.Add<HorizontalLayoutGroup>());
+            var bank = Make.UI(name, parent).Add<ResourceBankViewer>();
+            var slots = new ViewAbleCollection<InventorySlotViewer, LayoutGroup, InventorySlotHandle>()
+                .Set("_prefab", Content.InventorySlot).Set("_container", bank.gameObject.Add<HorizontalLayoutGroup>());
             return bank.Set("_resourceViews", slots);
         }
     }
@@ -87,14 +87,13 @@ namespace ChefKnight.Example
             Biomes.Set("_biomeConfigs", Biomes.Select(b => { b.spiceDrop ??= Pepper; return b; }).ToArray());
 
             // Enemies drop ingredients; the boss gives the round its biome's token (the first of its drops).
-            foreach (var enemy in Object.FindObjectsByType<EnemyData>(FindObjectsSortMode.InstanceID))
+            foreach (var enemy in new[] { Slime, Rat })
             {
-                if (enemy.Drops.IsEmpty) enemy.Set("_drops", enemy == Boss ? new[] { Profile(Crown, 1, 1) } : new[] { Profile(Tomato, 1, 2), Profile(Cheese, 1, 1, 0.5f) });
-                var prefab = enemy.EnemyPrefab;
-                if (!prefab || prefab.GetComponent<DropLootEnemy>() || prefab.GetComponent<DropLootBoss>()) continue;
-                if (enemy == Boss) prefab.gameObject.Add<DropLootBoss>(("_enemy", prefab), ("_animation", DropLaunch));
-                else prefab.gameObject.Add<DropLootEnemy>(("_enemy", prefab), ("_animation", DropLaunch));
+                enemy.Set("_drops", new[] { Profile(Tomato, 1, 2), Profile(Cheese, 1, 1, 0.5f) });
+                enemy.EnemyPrefab.gameObject.Add<DropLootEnemy>(("_enemy", enemy.EnemyPrefab), ("_animation", DropLaunch));
             }
+            Boss.Set("_drops", new[] { Profile(Crown, 1, 1) });
+            Boss.EnemyPrefab.gameObject.Add<DropLootBoss>(("_enemy", Boss.EnemyPrefab), ("_animation", DropLaunch));
 
             var drop = Make.Prefab("Resource Drop", typeof(SpriteRenderer), typeof(CircleCollider2D), typeof(TrailRenderer));
             drop.layer = PickupLayer;
