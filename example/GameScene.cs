@@ -2,7 +2,6 @@ using JalteRio.ChefKnight;
 using JalteRio.ChefKnight.IO;
 using JalteRio.ChefKnight.UI;
 using MoreMountains.Feedbacks;
-using MoreMountains.Tools;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Rendering.Universal;
