@@ -18,21 +18,21 @@ namespace ChefKnight.Tests
             World.StartFirstRun();
             var kitchen = Music("Kitchen Music 1");
             var combat = Music("Combat Music");
-            TaskTests.FinishRun();
+            Play.EndRunBackToKitchen();
             Host.RunSeconds(1.5f);
             Assert.Equal((1f, 0f), (kitchen.volume, combat.volume));
             Assert.True(kitchen.isPlaying && combat.isPlaying);
 
-            KitchenUIManager.Instance.ToggleLevelSelectPanel();
-            Program.Click("Start Run");
-            Host.RunSeconds(0.5f);
-            Assert.InRange(kitchen.volume, 0.5f, 0.9f);
-            Assert.InRange(combat.volume, 0.3f, 0.7f);
+            Play.StartRunFromLevelSelect(halfASecondLater: () =>
+            {
+                Assert.InRange(kitchen.volume, 0.5f, 0.9f);
+                Assert.InRange(combat.volume, 0.3f, 0.7f);
+            });
             Host.RunSeconds(1.5f);
             Assert.Equal((0f, 1f), (kitchen.volume, combat.volume));
             Assert.Equal("Meadow Battle", combat.clip.name);
 
-            TaskTests.FinishRun();
+            Play.EndRunBackToKitchen();
             Host.RunSeconds(1.5f);
             Assert.Equal((1f, 0f), (kitchen.volume, combat.volume));
         }

@@ -42,7 +42,7 @@ namespace ChefKnight.Tests
         {
             World.Boot();
             Program.Click("New Game");
-            Host.RunUntil(() => RunManager.HasInstance && RunManager.Instance.RoundInProgress, 1800);
+            Assert.True(Host.RunUntil(() => RunManager.HasInstance && RunManager.Instance.RoundInProgress, 1800));
             PlayerManager.Instance.MeleeConeWeapon.enabled = false;
             Host.RunFrames(2);
 
@@ -95,9 +95,11 @@ namespace ChefKnight.Tests
             var slime = Enemies.SpawnEnemy(new Vector2(10f, 2f), Content.Slime, 30f);
             Assert.Contains(slime, Alive);
 
+            // Once hit, a bar from the pool follows the enemy and shows its health.
             slime.TakeDamage(10f, null);
             var bar = EnemyHealthBarPool.Instance.GetComponentsInChildren<EnemyHealthBar>().First(b => ReferenceEquals(b.View, slime));
-            Assert.Same(slime, bar.View);
+            Host.RunFrames(1);
+            Assert.True(Vector2.Distance(bar.transform.position, slime.transform.position) < 1f);
             Assert.Equal(20f / 30f, bar.GetComponentInChildren<Slider>().value, 3);
 
             int deaths = 0;

@@ -45,7 +45,7 @@ namespace ChefKnight.Tests
         {
             World.Boot();
             Program.Click("New Game");
-            Host.RunUntil(() => RunManager.HasInstance && RunManager.Instance.RoundInProgress, 1800);
+            Assert.True(Host.RunUntil(() => RunManager.HasInstance && RunManager.Instance.RoundInProgress, 1800));
             var config = RunManager.Instance.CurrentLevelConfig.Hazards[0];
             Assert.InRange(Object.FindAnyObjectByType<RoomDecorationVariation>().transform.Cast<Transform>().Count(t => t.gameObject.activeSelf), 1, 2);
 

@@ -5,7 +5,6 @@ using JalteRio.ChefKnight.Economy;
 using JalteRio.ChefKnight.IO;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.Controls;
 using Xunit;
 
 namespace ChefKnight.Tests
@@ -13,34 +12,14 @@ namespace ChefKnight.Tests
     // J11, cooking: recipes, the pot, the stirring, the carried dishes, the goblin assistant and the panels' input lock.
     public class KitchenTests
     {
-        // The first run ended at once, and the death screen's way back to the kitchen.
-        internal static void OpenKitchen()
-        {
-            var run = World.StartFirstRun();
-            run.EndRunExternal();
-            Host.RunUntil(() => !run.RoundInProgress, 60 * 5);
-            Host.RunSeconds(1.5f);
-            run.ReturnToKitchen();
-            Host.RunUntil(() => GameScene.Kitchen.activeInHierarchy && !PlayerManager.HasInstance, 60 * 10);
-            Host.RunSeconds(1f);
-        }
-
         internal static ulong Wallet(Resource resource) => PlayerInventory.Instance[resource];
 
         internal static void Give(Resource resource, ulong amount) => PlayerInventory.TryAddAndReveal(resource, amount);
 
-        static void Stir(ButtonControl button)
-        {
-            button.SetValue(1f);
-            Host.RunFrames(1);
-            button.SetValue(0f);
-            Host.RunSeconds(0.3f);
-        }
-
         [Fact]
         public void TheRecipesIngredientsThrownInThePotCookIntoItsDishAfterTheCookingTime()
         {
-            OpenKitchen();
+            World.OpenKitchen();
             var pot = GameScene.Pot;
             int stirs = 0;
             float started = 0f, cooked = 0f;
@@ -56,10 +35,10 @@ namespace ChefKnight.Tests
             Assert.False(pot.IsCooking);
             Assert.Empty(pot.Output);
 
-            // Stirring takes the left and right inputs in turn only.
-            Stir(Mouse.current.rightButton);
-            Stir(Mouse.current.rightButton);
-            Stir(Mouse.current.leftButton);
+            // Stirring takes the left and right inputs in turn only (each held past the stir's cooldown).
+            Play.Press(Mouse.current.rightButton, 0.3f);
+            Play.Press(Mouse.current.rightButton, 0.3f);
+            Play.Press(Mouse.current.leftButton, 0.3f);
             Assert.Equal(2, stirs);
 
             // The pot takes the rest once the chef comes back with it.
@@ -85,7 +64,7 @@ namespace ChefKnight.Tests
         [Fact]
         public void ALockedRecipeCannotBeChosenUntilItIsUnlocked()
         {
-            OpenKitchen();
+            World.OpenKitchen();
             var book = RecipeSelector.Instance;
             var pie = GameScene.RecipeButtons.Single(b => b.Recipe == Content.CheesePie);
             Play.WalkToStation(GameScene.RecipeBookStation);
@@ -114,7 +93,7 @@ namespace ChefKnight.Tests
         [Fact]
         public void TheGoblinAssistantThrowsCookedDishesOnOnceUnlocked()
         {
-            OpenKitchen();
+            World.OpenKitchen();
             var stats = Content.BaseStats.Stats;
             stats.cooking.potAutomationUnlocked = 1;
             Content.BaseStats.Set("_stats", stats);
@@ -134,7 +113,7 @@ namespace ChefKnight.Tests
         [Fact]
         public void AnOpenKitchenPanelLocksTheInputUntilItCloses()
         {
-            OpenKitchen();
+            World.OpenKitchen();
             Give(Content.Tomato, 1);
             Play.WalkToStation(GameScene.PotStation);
             GameScene.KitchenUI.ToggleUpgradesPanel();

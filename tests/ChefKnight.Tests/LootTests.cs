@@ -5,6 +5,7 @@ using ChefKnight.Example;
 using JalteRio.ChefKnight;
 using JalteRio.ChefKnight.Economy;
 using JalteRio.ChefKnight.Progression;
+using JalteRio.ChefKnight.UI;
 using UnityEngine;
 using Xunit;
 
@@ -79,7 +80,7 @@ namespace ChefKnight.Tests
         }
 
         [Fact]
-        public void ASpiceBagTouchedDropsTheBiomesSpice()
+        public void ASpiceBagWalkedOntoDropsTheBiomesSpiceAndRaisesTheGoldenSlimeDamageBoost()
         {
             var run = World.StartFirstRun();
             Assert.Equal(Content.Pepper, run.SelectedBiomeAtRunStart.spiceDrop);
@@ -87,10 +88,11 @@ namespace ChefKnight.Tests
             var bag = ResourceBagSpawner.Instance.Values.First(b => b.IsActive);
             Vector2 at = bag.transform.position;
             ulong wallet = PlayerInventory.Instance[Content.Pepper];
-            PlayerManager.Instance.Rigidbody.position = at;
+            int boost = GoldenSlimeBoostsManager.Instance.damageBoost;
+            Assert.True(Play.Walk(PlayerManager.Instance.transform, () => at, 0.3f, () => !bag.IsActive, 5f));
             Host.RunSeconds(0.5f);
 
-            Assert.False(bag.IsActive);
+            Assert.Equal(boost + 1, GoldenSlimeBoostsManager.Instance.damageBoost);
             var pepper = Floor().Where(d => d.Resource == Content.Pepper && Vector2.Distance(d.transform.position, at) < 2.5f);
             Assert.InRange(Sum(pepper, Content.Pepper) + PlayerInventory.Instance[Content.Pepper] - wallet, 2UL, 3UL);
         }
@@ -105,6 +107,7 @@ namespace ChefKnight.Tests
             Host.RunFrames(5);
             Assert.False(scroll);
             Assert.Equal(1, data.latestUnlockedRecipeIndex);
+            Assert.Equal("New recipe!", RecipeUnlockTextSpawner.Instance.GetComponentInChildren<RecipeUnlockFloatingText>().GetComponent<TMPro.TMP_Text>().text);
 
             int last = data.latestUnlockedRecipeIndex = KitchenManager.Instance.Recipes.Length - 1;
             scroll = Object.Instantiate(Content.RecipeScroll, PlayerManager.Instance.transform.position, Quaternion.identity);

@@ -30,7 +30,7 @@ namespace ChefKnight.Tests
             Assert.InRange(player.transform.position.x - start.x, 3.5f, 5.5f);
             Assert.Equal(start.y, player.transform.position.y, 3);
 
-            WeaponTests.AimAt(player.transform.position + new Vector3(-3f, 0f));
+            Play.AimAt(player.transform.position + new Vector3(-3f, 0f));
             Host.RunSeconds(0.5f);
             Assert.Equal(180f, Aim.eulerAngles.z, 0);
         }
@@ -109,7 +109,7 @@ namespace ChefKnight.Tests
             var player = PlayerManager.Instance;
             SettingsData.Instance[SettingsData.SettingBool.MoveToCursor] = true;
             var target = (Vector2)player.transform.position + new Vector2(4f, 2f);
-            WeaponTests.AimAt(target);
+            Play.AimAt(target);
             Host.RunSeconds(2f);
             Assert.Equal(PlayerMovement.ControlMode.Mouse, player.PlayerMovement.CurrentMode);
             Assert.True(Vector2.Distance(target, player.transform.position) < 0.3f);

@@ -22,17 +22,13 @@ namespace ChefKnight.Tests
             return run;
         }
 
-        static BasicEnemy[] Enemies() => EnemyManager.Instance.ActiveEnemies.ToArray().Where(e => e.enabled && e.CurrentHP > 0f).ToArray();
-
-        static GameObject UI(string name) => GameScene.Canvas.GetComponentsInChildren<Transform>(true).First(t => t.name == name).gameObject;
-
         // Strikes the room's enemies down one by one, checking a rule after each kill, until done.
         static void KillUntil(Func<bool> done, Action afterEachKill = null)
         {
             while (!done())
             {
                 BasicEnemy enemy = null;
-                Assert.True(Host.RunUntil(() => done() || (enemy = Enemies().FirstOrDefault()) != null, 60 * 10));
+                Assert.True(Host.RunUntil(() => done() || (enemy = Play.Foes().FirstOrDefault()) != null, 60 * 10));
                 if (done()) return;
                 enemy.TakeDamage(enemy.CurrentHP, null);
                 Host.RunSeconds(0.4f);
@@ -46,7 +42,7 @@ namespace ChefKnight.Tests
             var run = StartRun();
             var door = UnityEngine.Object.FindAnyObjectByType<ExitDoorManager>();
             var trigger = door.GetComponent<Collider2D>();
-            Assert.Equal((0, 2, "1F"), (run.CurrentLevelIndex, RunManager.LevelsInCurrentBiome, UI("Floor Text").GetComponent<TMPro.TMP_Text>().text));
+            Assert.Equal((0, 2, "1F"), (run.CurrentLevelIndex, RunManager.LevelsInCurrentBiome, Play.Text("Floor Text")));
 
             // The door opens once the room's kill score reaches its requirement, not before.
             KillUntil(() => trigger.enabled, () => Assert.Equal(run.currentKillScore >= run.killScoreRequirementAfterPlayerBonus, trigger.enabled));
@@ -54,31 +50,30 @@ namespace ChefKnight.Tests
             Assert.True(Host.RunUntil(() => !run.IsTransitioningRoom, 60 * 5));
             Assert.Equal((1, 0u), (run.CurrentLevelIndex, run.currentKillScore));
             Assert.True(Vector2.Distance(new Vector2(0f, -6f), PlayerManager.Instance.transform.position) < 0.5f);
-            Assert.Equal("2F", UI("Floor Text").GetComponent<TMPro.TMP_Text>().text);
-            Assert.Equal("Boss Room Icon", UI("Room Icon").GetComponent<Image>().sprite.name);
+            Assert.Equal("2F", Play.Text("Floor Text"));
+            Assert.Equal("Boss Room Icon", Play.UI("Room Icon").GetComponent<Image>().sprite.name);
 
             // On the last room the kill score brings the boss out at the door instead of opening it.
             var biome = run.CurrentRunBiome;
-            KillUntil(() => Enemies().Any(e => e.Data == biome.endBoss), () => Assert.False(trigger.enabled));
-            var boss = Enemies().Single(e => e.Data == biome.endBoss);
+            KillUntil(() => Play.Foes().Any(e => e.Data == biome.endBoss), () => Assert.False(trigger.enabled));
+            var boss = Play.Foes().Single(e => e.Data == biome.endBoss);
             Assert.True(Vector2.Distance(door.transform.position, boss.transform.position) < 1f);
             Assert.Equal(biome.endBossHealth, boss.MaxHealth);
 
             // The boss's death ends the run after its room-clear sequence, shows the death screen and unlocks the next biome.
             boss.TakeDamage(boss.CurrentHP, null);
             Assert.True(run.wasFinalBossKilled);
-            Assert.True(Host.RunUntil(() => UI("Death Screen").activeSelf, 60 * 10));
+            Assert.True(Host.RunUntil(() => Play.UI("Death Screen").activeSelf, 60 * 10));
             Assert.False(run.RoundInProgress);
-            Assert.Equal(GameManager.Instance.GameplayStatistics.TotalEnemiesKilled, run.RoundStatistics.enemiesKilled);
-            Assert.True(UI("New Biome Unlocked").activeSelf);
+            Assert.True(Play.UI("New Biome Unlocked").activeSelf);
             Assert.Equal(1, SaveDataHandler.Instance.data.biomesCompleted);
             Assert.True(UnityEngine.Object.FindObjectsByType<BiomeSelectionToggle>(FindObjectsInactive.Include, FindObjectsSortMode.None).All(t => t._toggle.interactable));
             Assert.Equal(1, GameManager.Instance.BiomeSelection.SelectedBiome);
 
-            Program.Click("Back To Kitchen");
-            Assert.True(Host.RunUntil(() => GameScene.Kitchen.activeInHierarchy && !PlayerManager.HasInstance, 60 * 10));
-            Assert.False(UI("Death Screen").activeSelf);
-            Assert.False(UI("Run HUD").activeSelf);
+            Play.EndRunBackToKitchen();
+            Assert.True(GameScene.Kitchen.activeInHierarchy && !PlayerManager.HasInstance);
+            Assert.False(Play.UI("Death Screen").activeSelf);
+            Assert.False(Play.UI("Run HUD").activeSelf);
         }
 
         [Fact]
@@ -90,7 +85,7 @@ namespace ChefKnight.Tests
             float hunger = run.remainingTime, clock = RunTime.Time;
             Host.RunSeconds(2f);
             Assert.Equal(RunTime.Time - clock, hunger - run.remainingTime, 3);
-            Assert.Equal(run.remainingTime, UI("Run Timer").GetComponent<Slider>().value, 1);
+            Assert.Equal(run.remainingTime, Play.UI("Run Timer").GetComponent<Slider>().value, 1);
 
             run.AddResource(Content.Tomato, 2);
             WeaponDamageTracker.RegisterDamage(WeaponDamageSource.Hammer, 5f);
@@ -98,9 +93,9 @@ namespace ChefKnight.Tests
             run.remainingTime = 0.5f;
             Assert.True(Host.RunUntil(() => !run.RoundInProgress, 60));
             Assert.True(run.remainingTime < 0f);
-            Assert.False(UI("Level Progression Bar").activeSelf);
-            Assert.False(UI("Death Screen").activeSelf);
-            Assert.True(Host.RunUntil(() => UI("Death Screen").activeSelf, 70));
+            Assert.False(Play.UI("Level Progression Bar").activeSelf);
+            Assert.False(Play.UI("Death Screen").activeSelf);
+            Assert.True(Host.RunUntil(() => Play.UI("Death Screen").activeSelf, 70));
             var stats = run.RoundStatistics;
             Assert.Equal(RunTime.Time, stats.timeElapsed);
             Assert.Equal(GameManager.Instance.GameplayStatistics.TotalEnemiesKilled, stats.enemiesKilled);
@@ -109,7 +104,7 @@ namespace ChefKnight.Tests
             Assert.Equal(WeaponDamageTracker.Instance.LastCompletedRunBreakdown, stats.weaponDamageBreakdown);
             Assert.True(stats.weaponDamageBreakdown.hammerDamage >= 5f);
             Assert.False(run.wasFinalBossKilled);
-            Assert.False(UI("New Biome Unlocked").activeSelf);
+            Assert.False(Play.UI("New Biome Unlocked").activeSelf);
             Assert.Equal(0, SaveDataHandler.Instance.data.biomesCompleted);
         }
 
@@ -117,31 +112,30 @@ namespace ChefKnight.Tests
         public void UnlockedBiomesRunSwapsTheDungeonInTheDarkAndDrainsFaster()
         {
             var run = StartRun();
-            run.EndRunExternal();
-            Assert.True(Host.RunUntil(() => UI("Death Screen").activeSelf, 70));
-            Program.Click("Back To Kitchen");
-            Assert.True(Host.RunUntil(() => GameScene.Kitchen.activeInHierarchy, 60 * 5));
-            var caves = UI("Biome 2").GetComponent<Toggle>();
+            Play.EndRunBackToKitchen();
+            Assert.True(GameScene.Kitchen.activeInHierarchy);
+            var caves = Play.UI("Biome 2").GetComponent<Toggle>();
             Assert.False(caves.interactable);
             GameManager.Instance.UnlockNextBiome(0);
             Assert.True(caves.interactable);
-            caves.isOn = true;
 
-            GameManager.Instance.StartRound();
+            // The level select station: the caves chosen, the start button.
+            Play.WalkToStation(GameScene.LevelSelectStation);
+            Play.Interact();
+            Program.Click("Biome 2");
+            Program.Click("Start Run");
             Assert.True(Host.RunUntil(() => run.RoundInProgress, 60 * 5));
             PlayerManager.Instance.PlayerHealthManager.SetInvincible(float.PositiveInfinity);
             var light = UnityEngine.Object.FindAnyObjectByType<UnityEngine.Rendering.Universal.Light2D>(FindObjectsInactive.Include).gameObject;
-            Assert.Equal((1, false, "Caves"), (run.SelectedBiomeIndexAtRunStart, light.activeSelf, UI("Biome Name Text").GetComponent<TMPro.TMP_Text>().text));
+            Assert.Equal((1, false, "Caves"), (run.SelectedBiomeIndexAtRunStart, light.activeSelf, Play.Text("Biome Name Text")));
             Assert.Equal(1, GameScene.Dungeon.transform.childCount);
-            Assert.True(Host.RunUntil(() => Enemies().Length > 0, 60 * 2));
+            Assert.True(Host.RunUntil(() => Play.Foes().Length > 0, 60 * 2));
             float hunger = run.remainingTime, clock = RunTime.Time;
             Host.RunSeconds(1f);
             Assert.Equal(1.5f * (RunTime.Time - clock), hunger - run.remainingTime, 3);
 
-            run.EndRunExternal();
-            Assert.True(Host.RunUntil(() => UI("Death Screen").activeSelf, 70));
-            Program.Click("Back To Kitchen");
-            Assert.True(Host.RunUntil(() => GameScene.Kitchen.activeInHierarchy, 60 * 5));
+            Play.EndRunBackToKitchen();
+            Assert.True(GameScene.Kitchen.activeInHierarchy);
             Assert.True(light.activeSelf);
             Assert.False(GameScene.Dungeon.activeSelf);
         }
@@ -167,7 +161,7 @@ namespace ChefKnight.Tests
             Assert.False(PauseMenu.Instance.IsOpen);
             Assert.Equal(1f, Time.timeScale);
             Assert.False(run.RoundInProgress);
-            Assert.True(Host.RunUntil(() => UI("Death Screen").activeSelf, 70));
+            Assert.True(Host.RunUntil(() => Play.UI("Death Screen").activeSelf, 70));
         }
     }
 }

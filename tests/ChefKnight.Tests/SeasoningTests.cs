@@ -12,7 +12,7 @@ namespace ChefKnight.Tests
         [Fact]
         public void ASeasonedDishTakesASpiceAndIsWorthItsMultiplierMore()
         {
-            OpenKitchen();
+            World.OpenKitchen();
             var chef = GameScene.Chef;
             var soup = new Dish(Content.TomatoSoup);
             chef.CarryFood(soup, null);

@@ -1,4 +1,3 @@
-using System.Linq;
 using ChefKnight.Example;
 using JalteRio.ChefKnight;
 using JalteRio.ChefKnight.Economy;
@@ -15,7 +14,7 @@ namespace ChefKnight.Tests
         [Fact]
         public void ASoldDishCreditsItsSellingValueToTheWallet()
         {
-            OpenKitchen();
+            World.OpenKitchen();
             var chef = GameScene.Chef;
             var dish = new Dish(Content.TomatoSoup, 1);
             chef.CarryFood(dish, null);

@@ -20,7 +20,7 @@ namespace ChefKnight.Tests
         // The kitchen after the first run, with gold in the wallet.
         static void KitchenWithGold(ulong gold)
         {
-            KitchenTests.OpenKitchen();
+            World.OpenKitchen();
             KitchenTests.Give(Content.Gold, gold);
         }
 
@@ -62,12 +62,13 @@ namespace ChefKnight.Tests
             Assert.True(views[1].IsBuyable);
             Assert.True(GameScene.KnifeRack.activeSelf);
 
-            // The next run starts with the skill in the stats; the save keeps the level.
+            // The next run, from the level select station, starts with the skill in the stats; the save keeps the level.
             Play.Interact();
-            GameManager.Instance.StartRound();
-            Assert.True(Host.RunUntil(() => RunManager.Instance.RoundInProgress, 600));
+            Play.StartRunFromLevelSelect();
+            Assert.True(RunManager.Instance.RoundInProgress);
             Assert.Equal(damage + 1, Stats.weapon.baseDamage);
             Assert.Equal(1, SaveDataHandler.Instance.data.skillLevels[0]);
+
         }
 
         [Fact]

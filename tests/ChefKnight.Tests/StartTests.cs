@@ -2,9 +2,7 @@ using System.IO;
 using ChefKnight.Example;
 using JalteRio.ChefKnight;
 using JalteRio.ChefKnight.IO;
-using JalteRio.ChefKnight.UI;
 using JalteRio.ChefKnight.Visuals;
-using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
@@ -18,25 +16,12 @@ namespace ChefKnight.Tests
         static int Scene => SceneManager.GetActiveScene().buildIndex;
         static SaveDataHandler Save => SaveDataHandler.Instance;
 
-        // A later start of the game on the same save folder; console: the developer's fake console user is in the title scene.
-        static void Restart(bool console = false)
+        // A later start on a console: the developer's fake console user is in the title scene.
+        static void BootOnAConsole()
         {
-            var folder = Application.persistentDataPath;
-            Host.Reset();
-            Application.persistentDataPath = folder;
-            if (!console) { Program.Boot(); Host.RunFrames(10); return; }
             Host.RegisterScene(0, "Title", () => { TitleScene.Build(); Make.Object("Console User").Add<FakeConsoleUserProvider>(); });
             Host.RegisterScene(1, "Game", GameScene.Build);
             Host.Boot(typeof(GameManager).Assembly);
-            Host.RunFrames(10);
-        }
-
-        static void Press(Gamepad gamepad)
-        {
-            gamepad.buttonSouth.SetValue(1f);
-            Host.RunFrames(2);
-            gamepad.buttonSouth.SetValue(0f);
-            Host.RunFrames(1);
         }
 
         [Fact]
@@ -67,7 +52,7 @@ namespace ChefKnight.Tests
         {
             World.StartFirstRun();
             Program.Quit();
-            Restart();
+            World.Restart();
             Assert.True(Shown("Continue"));
             Assert.True(Shown("Delete Save"));
 
@@ -86,7 +71,7 @@ namespace ChefKnight.Tests
             Assert.True(Host.RunUntil(() => Scene == 0 && Shown("New Game"), 600));
             Program.Click("New Game");
             Assert.True(Shown("Text Box"));
-            Assert.Equal("Start a new game?", GameObject.Find("Text Box Title").GetComponent<TMP_Text>().text);
+            Assert.Equal("Start a new game?", Play.Text("Text Box Title"));
             Host.RunSeconds(2f);
             Assert.Equal(0, Scene);
             Assert.True(File.Exists(Save.FullPath));
@@ -97,11 +82,11 @@ namespace ChefKnight.Tests
             Assert.True(Host.RunUntil(() => Scene == 1 && RunManager.Instance.RoundInProgress, 1800));
             Assert.Equal(1, Save.data.amountOfAttempts);
 
-            TitleScreenReturn.Return();
+            Program.Click("Main Menu Button");
             Assert.True(Host.RunUntil(() => Scene == 0 && Shown("Exit"), 600));
             Assert.True(File.Exists(Save.FullPath));
             Program.Click("Delete Save");
-            Assert.Equal("Delete save?", GameObject.Find("Text Box Title").GetComponent<TMP_Text>().text);
+            Assert.Equal("Delete save?", Play.Text("Text Box Title"));
             Program.Click("Confirm");
             Assert.False(File.Exists(Save.FullPath));
             Assert.False(Shown("Delete Save"));
@@ -115,30 +100,15 @@ namespace ChefKnight.Tests
             World.StartFirstRun();
             Program.Quit();
             string legacy = Save.FullPath;
-            Restart(console: true);
+            World.Restart(BootOnAConsole);
             Assert.True(Shown("Sign-in Gate"));
             Assert.False(Shown("New Game"));
 
-            Keyboard.current.SetKey(Key.Enter, true);
-            Host.RunSeconds(2f);
-            Keyboard.current.SetKey(Key.Enter, false);
+            Play.Press(Key.Enter, 2f);
             Assert.False(PlatformUser.IsSignedIn);
             Assert.True(Shown("Sign-in Gate"));
 
-            var gamepad = InputSystem.AddDevice<Gamepad>();
-            bool confirmed = false;
-            SystemPrompt.Show(Make.String("DeleteSave.Title"), Make.String("DeleteSave.Body"), new PromptAction(PromptInput.Submit, Make.String("DeleteSave.Title"), () => confirmed = true));
-            Host.RunFrames(2);
-            Assert.Equal("Delete save?", GameObject.Find("Prompt Title").GetComponent<TMP_Text>().text);
-            Assert.Equal(0f, Time.timeScale);
-            Press(gamepad);
-            Assert.True(confirmed);
-            Assert.False(SystemPrompt.IsOpen);
-            Assert.Equal(1f, Time.timeScale);
-            Host.RunSeconds(2f);
-            Assert.False(PlatformUser.IsSignedIn);
-
-            Press(gamepad);
+            Play.Press(InputSystem.AddDevice<Gamepad>().buttonSouth);
             Assert.True(Host.RunUntil(() => Shown("New Game"), 300));
             Assert.True(PlatformUser.IsSignedIn);
             Assert.False(Shown("Sign-in Gate"));

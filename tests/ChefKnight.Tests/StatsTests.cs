@@ -69,18 +69,6 @@ namespace ChefKnight.Tests
         }
 
         [Fact]
-        public void AGoldenSlimeBagPickedUpRaisesTheDamageBoostForTheRun()
-        {
-            World.StartFirstRun();
-            Assert.True(Host.RunUntil(() => ResourceBagSpawner.Instance.ActiveCount > 0, 60 * 10));
-            var golden = GoldenSlimeBoostsManager.Instance;
-            int boost = golden.damageBoost;
-            PlayerManager.Instance.Rigidbody.position = ResourceBagSpawner.Instance.Values.First(b => b.IsActive).transform.position;
-            Host.RunSeconds(0.5f);
-            Assert.Equal(boost + 1, golden.damageBoost);
-        }
-
-        [Fact]
         public void TheAdrenalineBoostRaisesTheDamageAndEndsAfterItsDuration()
         {
             World.StartFirstRun();

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using ChefKnight.Example;
 using JalteRio.ChefKnight.Economy;
 using JalteRio.ChefKnight.UI;
-using UnityEngine;
 using Xunit;
 
 namespace ChefKnight.Tests
@@ -19,11 +18,7 @@ namespace ChefKnight.Tests
             string wallet = Play.Describe(PlayerInventory.Instance);
             Program.Quit();
 
-            string folder = Application.persistentDataPath;
-            World.Reset();
-            Application.persistentDataPath = folder;
-            Program.Boot();
-            Host.RunFrames(10);
+            World.Restart();
             Program.ContinueToKitchen();
 
             Assert.Equal(tomatoes + 3, PlayerInventory.Instance[Content.Tomato]);
@@ -35,9 +30,8 @@ namespace ChefKnight.Tests
         [Fact]
         public void SpendingIsRefusedWhenTheWalletCannotAffordItAndTakenWhenItCan()
         {
-            World.StartFirstRun();
-            var bank = GameObject.Find("HUD Bank").GetComponent<ResourceBankViewer>();
-            bank.View = new UnsafeResourceBankRef(ref PlayerInventory.Instance);
+            World.OpenKitchen();
+            var bank = GameScene.KitchenWallet.GetComponent<ResourceBankViewer>();
             var changes = new List<ulong>();
             PlayerInventory.Instance.InventoryChanged += (item, stacks) => { if (item == Content.Gold) changes.Add(stacks); };
             PlayerInventory.TryAddAndReveal(Content.Gold, 5);

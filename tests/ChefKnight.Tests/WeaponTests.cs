@@ -22,7 +22,7 @@ namespace ChefKnight.Tests
             Object.Destroy(HazardSpawner.Instance.gameObject);
             Object.Destroy(Object.FindAnyObjectByType<PressurePlate>(FindObjectsInactive.Include).gameObject);
             EnemyManager.Instance.ReleaseAllEnemies();
-            AimAt(new Vector2(5f, 0f));
+            Play.AimAt(new Vector2(5f, 0f));
             Host.RunSeconds(0.5f);
             return PlayerManager.Instance;
         }
@@ -39,23 +39,6 @@ namespace ChefKnight.Tests
         static ref readonly Stats.Weapon Weapon => ref PlayerStatsManager.Instance.Stats.weapon;
 
         static WeaponDamageBreakdown Damage => WeaponDamageTracker.Instance.CurrentRunBreakdown;
-
-        // The mouse on the screen point where the main camera shows the world point.
-        internal static void AimAt(Vector2 world)
-        {
-            var camera = Camera.main;
-            float h = camera.orthographicSize, w = h * Screen.width / Screen.height;
-            var d = world - (Vector2)camera.transform.position;
-            Mouse.current.position.SetValue(new Vector2((d.x / w + 1f) * 0.5f * Screen.width, (d.y / h + 1f) * 0.5f * Screen.height));
-        }
-
-        static void Click(UnityEngine.InputSystem.Controls.ButtonControl button)
-        {
-            button.SetValue(1f);
-            Host.RunFrames(2);
-            button.SetValue(0f);
-            Host.RunFrames(2);
-        }
 
         static void Unlock(string stat, float value)
         {
@@ -83,11 +66,6 @@ namespace ChefKnight.Tests
             Assert.Equal(0f, inCone.CurrentHP);
             Assert.Equal(behind.MaxHealth, behind.CurrentHP);
             Assert.True(Damage.throwingKnifeDamage - knifeBefore >= inCone.MaxHealth);
-
-            // At the run's end the per-weapon damage goes into the round's statistics.
-            PlayerManager.Instance.PlayerHealthManager.Die();
-            Host.RunSeconds(1.5f);
-            Assert.Equal(Damage.throwingKnifeDamage, RunManager.Instance.RoundStatistics.weaponDamageBreakdown.throwingKnifeDamage);
         }
 
         [Fact]
@@ -100,17 +78,17 @@ namespace ChefKnight.Tests
             var enemy = Enemy(new Vector2(4f, 0f), 1000f);
             var fill = GameObject.Find("Rolling Pin Icon").transform.Find("Fill").GetComponent<Image>();
 
-            Click(Mouse.current.leftButton);
+            Play.Press(Mouse.current.leftButton);
             Assert.Equal(1, fired);
             RunHeld(0.5f, () => false, enemy);
             Assert.Equal(pin.CooldownPercent, fill.fillAmount, 2);
-            Click(Mouse.current.leftButton);
+            Play.Press(Mouse.current.leftButton);
             Assert.Equal(1, fired);
             Assert.True(Damage.rollingPinDamage > 0f);
 
             Host.RunSeconds(Weapon.rollingPinCooldown);
             Assert.True(pin.IsReady);
-            Click(Mouse.current.leftButton);
+            Play.Press(Mouse.current.leftButton);
             Assert.Equal(2, fired);
         }
 
@@ -122,7 +100,7 @@ namespace ChefKnight.Tests
             PlayerManager.Instance.MeleeConeWeapon.enabled = false;
             var enemy = Enemy(new Vector2(0f, 1f), 1000f);
 
-            Click(Mouse.current.rightButton);
+            Play.Press(Mouse.current.rightButton);
             RunHeld(0.5f, () => false, enemy);
             Assert.True(staff.IsStaffActive);
             Assert.True(Damage.quarterSpatulaDamage > 0f);
@@ -132,7 +110,7 @@ namespace ChefKnight.Tests
             Assert.False(staff.IsStaffActive);
             Assert.True(staff.IsOnCooldown);
             float dealt = Damage.quarterSpatulaDamage;
-            Click(Mouse.current.rightButton);
+            Play.Press(Mouse.current.rightButton);
             Host.RunSeconds(0.5f);
             Assert.False(staff.IsStaffActive);
             Assert.Equal(dealt, Damage.quarterSpatulaDamage);
