@@ -62,6 +62,11 @@ namespace ChefKnight.Tests
             Assert.True(views[1].IsBuyable);
             Assert.True(GameScene.KnifeRack.activeSelf);
 
+            // The open tree keeps the chef still after the purchase (made with no player in the kitchen).
+            float x = GameScene.Chef.transform.position.x;
+            Play.Press(Key.A, 0.5f);
+            Assert.Equal(x, GameScene.Chef.transform.position.x);
+
             // The next run, from the level select station, starts with the skill in the stats; the save keeps the level.
             Play.Interact();
             Play.StartRunFromLevelSelect();
@@ -69,6 +74,12 @@ namespace ChefKnight.Tests
             Assert.Equal(damage + 1, Stats.weapon.baseDamage);
             Assert.Equal(1, SaveDataHandler.Instance.data.skillLevels[0]);
 
+            // In that run an enemy's touch takes the last heart: the player's own death turns its collider off.
+            var player = PlayerManager.Instance;
+            var enemy = EnemyManager.Instance.SpawnEnemy(player.transform.position, Content.Slime, 1000f);
+            Assert.True(Host.RunUntil(() => { enemy.transform.position = player.transform.position; return player.PlayerHealthManager.CurrentHealth == 0; }, 60 * 30));
+            Host.RunFrames(2);
+            Assert.False(player.Collider.enabled);
         }
 
         [Fact]

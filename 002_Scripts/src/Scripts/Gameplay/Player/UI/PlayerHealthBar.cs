@@ -57,7 +57,7 @@ namespace JalteRio.ChefKnight
 
         private void RefreshHearts()
         {
-            if (!PlayerManager.Instance || !PlayerManager.Instance.PlayerHealthManager)
+            if (!PlayerManager.HasInstance || !PlayerManager.Instance.PlayerHealthManager)
                 return;
 
             for (int i = 0; i < _hearts.Count; i++)
