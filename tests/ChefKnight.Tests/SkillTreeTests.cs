@@ -20,7 +20,7 @@ namespace ChefKnight.Tests
         // The kitchen after the first run, with gold in the wallet.
         static void KitchenWithGold(ulong gold)
         {
-            KitchenTests.OpenKitchen();
+            World.OpenKitchen();
             KitchenTests.Give(Content.Gold, gold);
         }
 
@@ -62,12 +62,24 @@ namespace ChefKnight.Tests
             Assert.True(views[1].IsBuyable);
             Assert.True(GameScene.KnifeRack.activeSelf);
 
-            // The next run starts with the skill in the stats; the save keeps the level.
+            // The open tree keeps the chef still after the purchase (made with no player in the kitchen).
+            float x = GameScene.Chef.transform.position.x;
+            Play.Press(Key.A, 0.5f);
+            Assert.Equal(x, GameScene.Chef.transform.position.x);
+
+            // The next run, from the level select station, starts with the skill in the stats; the save keeps the level.
             Play.Interact();
-            GameManager.Instance.StartRound();
-            Assert.True(Host.RunUntil(() => RunManager.Instance.RoundInProgress, 600));
+            Play.StartRunFromLevelSelect();
+            Assert.True(RunManager.Instance.RoundInProgress);
             Assert.Equal(damage + 1, Stats.weapon.baseDamage);
             Assert.Equal(1, SaveDataHandler.Instance.data.skillLevels[0]);
+
+            // In that run an enemy's touch takes the last heart: the player's own death turns its collider off.
+            var player = PlayerManager.Instance;
+            var enemy = EnemyManager.Instance.SpawnEnemy(player.transform.position, Content.Slime, 1000f);
+            Assert.True(Host.RunUntil(() => { enemy.transform.position = player.transform.position; return player.PlayerHealthManager.CurrentHealth == 0; }, 60 * 30));
+            Host.RunFrames(2);
+            Assert.False(player.Collider.enabled);
         }
 
         [Fact]
