@@ -6,6 +6,7 @@ using JalteRio.ChefKnight.Progression;
 using JalteRio.ChefKnight.UI;
 using JalteRio.ChefKnight.UI.SkillTree;
 using JalteRio.Utils;
+using LitMotion;
 using MoreMountains.Feedbacks;
 using TMPro;
 using UnityEngine;
@@ -51,7 +52,12 @@ namespace ChefKnight.Example
             var arrowViews = new ViewAbleCollection<ParentArrow, RectTransform, ParentArrowViewData>()
                 .Set("_prefab", Content.ArrowPrefab).Set("_container", (RectTransform)arrows.transform);
             SkillTreeView = content.Add<SkillTreeView>(("_skillTree", Content.SkillTree), ("_skillViews", views), ("_arrowViews", arrowViews), ("_scrollRect", scrollRect));
-            content.Add<SkillTreeAnimations>(("_skillTree", SkillTreeView), ("_parent", content.transform));
+            // A purchase pops the tree and the bought node from a little larger back to their size; a node that appears grows from nothing after its arrow fills.
+            var pop = new SerializableMotionSettings<Vector2, NoOptions> { StartValue = new Vector2(1.1f, 1.1f), EndValue = Vector2.one, Duration = 0.2f };
+            var appear = new SerializableMotionSettings<Vector2, NoOptions> { StartValue = Vector2.zero, EndValue = Vector2.one, Duration = 0.25f };
+            var fill = new SerializableMotionSettings<float, NoOptions> { StartValue = 0f, EndValue = 1f, Duration = 0.3f };
+            content.Add<SkillTreeAnimations>(("_skillTree", SkillTreeView), ("_parent", content.transform), ("_parentMotion", pop), ("_skillPurchaseMotion", pop),
+                ("_childrenAppearMotion", appear), ("_arrowAppearAnimation", fill), ("_lockedChildArrowRevealAnimation", fill));
             KitchenUI.Set("_upgradeScreen", (RectTransform)UpgradeScreen.transform);
 
             // The upgrade table at the kitchen's end: interacting opens the upgrade screen; the interact key closes it.
@@ -227,7 +233,7 @@ namespace ChefKnight.Example
             Program.Click("Sharp Knives");
             Host.RunSeconds(0.5f);
             Report.Line($"saved levels [{string.Join(", ", Levels)}]; skills bought {GameManager.Instance.GameplayStatistics.TotalSkillsBought}; {StatsLine()}");
-            Report.Line($"tree: {TreeLine()}; knife rack shows sharpened knives: {GameScene.KnifeRack.activeSelf}");
+            Report.Line($"tree: {TreeLine()}; shown at scale {GameScene.SkillTreeView.transform.localScale.x:0.00}; knife rack shows sharpened knives: {GameScene.KnifeRack.activeSelf}");
             var costs = Content.SkillTree[0].Value.costPerLevel;
             while (true)
             {

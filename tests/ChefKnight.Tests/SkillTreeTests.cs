@@ -62,6 +62,13 @@ namespace ChefKnight.Tests
             Assert.True(views[1].IsBuyable);
             Assert.True(GameScene.KnifeRack.activeSelf);
 
+            // The purchase animations leave the tree, the bought node and the newly available nodes at their normal scale, the new arrows filled.
+            Host.RunSeconds(1f);
+            Assert.Equal(Vector3.one, tree.localScale);
+            Assert.All(views, v => Assert.Equal(Vector3.one, v.MotionTarget.localScale));
+            var arrow = GameScene.SkillTreeView.ArrowViews[1];
+            Assert.Equal((1f, 1f), (arrow.FillAmount, arrow.color.a));
+
             // The open tree keeps the chef still after the purchase (made with no player in the kitchen).
             float x = GameScene.Chef.transform.position.x;
             Play.Press(Key.A, 0.5f);
