@@ -39,7 +39,7 @@ namespace UnityEngine.SceneManagement
     {
         internal static readonly Dictionary<int, (string name, Action build)> s_Builders = new();
         internal static readonly Dictionary<int, (string name, int index)> s_Info = new() { [-1] = ("DontDestroyOnLoad", -1) };
-        internal static readonly List<(AsyncOperation op, int index, LoadSceneMode mode)> s_Pending = new();
+        internal static readonly List<(AsyncOperation op, int index)> s_Pending = new();
         internal static readonly Scene s_DontDestroyScene = new(-1);
         internal static Scene s_ActiveScene;
         static int s_NextHandle;
@@ -48,15 +48,13 @@ namespace UnityEngine.SceneManagement
 
         public static Scene GetActiveScene() => s_ActiveScene;
 
-        public static void LoadScene(int sceneBuildIndex) => LoadScene(sceneBuildIndex, LoadSceneMode.Single);
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => Load(sceneBuildIndex, mode);
+        public static void LoadScene(int sceneBuildIndex) => Load(sceneBuildIndex);
 
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => LoadSceneAsync(sceneBuildIndex, LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode)
+        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex)
         {
             if (!s_Builders.ContainsKey(sceneBuildIndex)) { Debug.LogError($"Scene with build index {sceneBuildIndex} couldn't be loaded"); return null; }
             var op = new AsyncOperation();
-            s_Pending.Add((op, sceneBuildIndex, mode));
+            s_Pending.Add((op, sceneBuildIndex));
             return op;
         }
 
@@ -67,20 +65,18 @@ namespace UnityEngine.SceneManagement
                 if (pending.op.progress < 0.9f) { pending.op.progress = 0.9f; continue; }
                 if (!pending.op.allowSceneActivation) continue;
                 s_Pending.Remove(pending);
-                Load(pending.index, pending.mode);
+                Load(pending.index);
                 pending.op.Complete();
             }
         }
 
-        static void Load(int index, LoadSceneMode mode)
+        // A scene loads alone: the objects of the scenes before it are destroyed, those kept by DontDestroyOnLoad stay.
+        static void Load(int index)
         {
             var (sceneName, build) = s_Builders[index];
-            if (mode == LoadSceneMode.Single)
-            {
-                foreach (var go in Engine.s_GameObjects.ToArray())
-                    if (go.m_Transform.m_Parent == null && !go.m_IsAsset && go.m_Scene.m_Handle != -1) Engine.DestroyNow(go);
-                foreach (var h in new List<int>(s_Info.Keys)) if (h != -1) s_Info.Remove(h);
-            }
+            foreach (var go in Engine.s_GameObjects.ToArray())
+                if (go.m_Transform.m_Parent == null && !go.m_IsAsset && go.m_Scene.m_Handle != -1) Engine.DestroyNow(go);
+            foreach (var h in new List<int>(s_Info.Keys)) if (h != -1) s_Info.Remove(h);
             var scene = new Scene(++s_NextHandle);
             s_Info[scene.m_Handle] = (sceneName, index);
             s_ActiveScene = scene;
@@ -90,7 +86,7 @@ namespace UnityEngine.SceneManagement
             var components = new List<Component>();
             foreach (var root in scene.GetRootGameObjects()) components.AddRange(root.GetComponentsInChildren<Component>(true));
             foreach (var c in Engine.ByExecutionOrder(components)) Engine.RefreshComponent(c);
-            sceneLoaded?.Invoke(scene, mode);
+            sceneLoaded?.Invoke(scene, LoadSceneMode.Single);
         }
 
         internal static void Reset()
