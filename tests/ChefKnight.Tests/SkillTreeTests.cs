@@ -62,7 +62,7 @@ namespace ChefKnight.Tests
             Assert.True(views[1].IsBuyable);
             Assert.True(GameScene.KnifeRack.activeSelf);
 
-            // The purchase animations leave the tree, the bought node and the newly available nodes at their normal scale, the new arrows filled.
+            // The purchase animations leave the tree, the bought node and the newly available nodes at their normal scale, and a new node's arrow filled.
             Host.RunSeconds(1f);
             Assert.Equal(Vector3.one, tree.localScale);
             Assert.All(views, v => Assert.Equal(Vector3.one, v.MotionTarget.localScale));
