@@ -30,7 +30,7 @@ namespace ChefKnight.Example
 
         public static T Add<T>(this GameObject go, params (string field, object value)[] fields) where T : Component
         {
-            var component = go.GetComponent<T>() ?? go.AddComponent<T>();
+            var component = go.TryGetComponent(out T found) ? found : go.AddComponent<T>();
             foreach (var (field, value) in fields) Host.SetField(component, field, value);
             return component;
         }
@@ -65,7 +65,7 @@ namespace ChefKnight.Example
 
         public static Sprite Sprite(string name)
         {
-            var sprite = UnityEngine.Sprite.Create(new Texture2D(), new Rect(0, 0, 16, 16), new Vector2(0.5f, 0.5f), 16f);
+            var sprite = UnityEngine.Sprite.Create(new Texture2D(16, 16), new Rect(0, 0, 16, 16), new Vector2(0.5f, 0.5f), 16f);
             sprite.name = name;
             return sprite;
         }

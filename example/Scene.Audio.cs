@@ -51,7 +51,7 @@ namespace ChefKnight.Example
             rising.Add<RisingInteractionSoundManager>(("SoundControllers", controllers));
 
             // The cursor, the FPS counter (debug tools only), the platform-gated entries and the input prompt of the HUD.
-            systems.Add<CursorIconSwitcher>(("defaultCursor", new Texture2D()), ("clickedCursor", new Texture2D()));
+            systems.Add<CursorIconSwitcher>(("defaultCursor", new Texture2D(32, 32)), ("clickedCursor", new Texture2D(32, 32)));
             systems.Add<PlatformUserProbe>();
             var bar = Make.UI("Platform Bar", Canvas.transform);
             var fps = Make.Text("FPS Counter", bar.transform);

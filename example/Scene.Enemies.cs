@@ -10,6 +10,7 @@ using JalteRio.Utils.Outline;
 using MoreMountains.Feedbacks;
 using TMPro;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.InputSystem;
 using UnityEngine.Localization.Settings;
 using UnityEngine.Rendering.Universal;
@@ -284,6 +285,7 @@ namespace ChefKnight.Example
             var hazards = new HashSet<Hazard>();
             var hits = new HashSet<string>();
             var seen = new HashSet<string>();
+            var handlers = new List<(DealDamageOnTrigger damage, UnityAction<IDamageable> handler)>();
             bool Watch()
             {
                 foreach (var hazard in HazardSpawner.Instance.GetComponentsInChildren<Hazard>(true))
@@ -291,7 +293,11 @@ namespace ChefKnight.Example
                     if (hazard.gameObject.activeInHierarchy) seen.Add(Name(hazard));
                     if (hazards.Add(hazard))
                         foreach (var damage in hazard.GetComponentsInChildren<DealDamageOnTrigger>(true))
-                            damage.DamageDealt += target => hits.Add($"{Name(hazard)} hit {Name(target)}");
+                        {
+                            UnityAction<IDamageable> handler = target => hits.Add($"{Name(hazard)} hit {Name(target)}");
+                            damage.DamageDealt += handler;
+                            handlers.Add((damage, handler));
+                        }
                 }
                 return false;
             }
@@ -337,6 +343,7 @@ namespace ChefKnight.Example
             var enemies = Foes();
             Report.Line($"after the fight: {deaths} died, {enemies.Length} alive, all inside the border: {enemies.All(e => Content.Room.Contains(e.transform.position))}");
             Report.Line($"hazards out meanwhile: {string.Join(", ", seen)}; {(hits.Count > 0 ? string.Join(", ", hits) : "no hazard hit anything")}");
+            foreach (var (damage, handler) in handlers) damage.DamageDealt -= handler;
 
             void Count(IKillable killable) { if (killable is BasicEnemy) deaths++; }
             void Fired() => fired++;

@@ -122,7 +122,7 @@ namespace ChefKnight.Example
         {
             var child = Make.Prefab(name, components);
             child.transform.SetParent(parent.transform, false);
-            return child.GetComponent<T>() ?? child.AddComponent<T>();
+            return child.TryGetComponent(out T component) ? component : child.AddComponent<T>();
         }
 
         // The player's pickup range: a scan of the pickup layer each physics step, the pan flip and its rising sound.

@@ -124,7 +124,10 @@ namespace UnityEngine
     }
 
     public class Texture : Object { }
-    public sealed class Texture2D : Texture { }
+    public sealed class Texture2D : Texture
+    {
+        public Texture2D(int width, int height) { }
+    }
     public sealed class Mesh : Object { }
 
     public sealed class Camera : Behaviour
