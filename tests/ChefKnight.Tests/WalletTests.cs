@@ -50,5 +50,16 @@ namespace ChefKnight.Tests
             Assert.DoesNotContain("Gold", Play.Shows(bank));
             Assert.False(PlayerInventory.Instance.TryTake(Content.Gold, 1, out _));
         }
+
+        [Fact]
+        public void AWalletViewGivenNoBankShowsNothing()
+        {
+            World.OpenKitchen();
+            var bank = GameScene.KitchenWallet.GetComponent<ResourceBankViewer>();
+            PlayerInventory.TryAddAndReveal(Content.Gold, 5);
+            Assert.Contains("5 Gold", Play.Shows(bank));
+            bank.View = default;
+            Assert.Equal("nothing", Play.Shows(bank));
+        }
     }
 }

@@ -51,7 +51,10 @@ namespace JalteRio.ChefKnight.UI
 
                 if (isActiveAndEnabled)
                 {
-                    _view.Bank.InventoryChanged += OnInventoryChanged;
+                    if (_view)
+                    {
+                        _view.Bank.InventoryChanged += OnInventoryChanged;
+                    }
                     Refresh();
                 }
             }
