@@ -1,6 +1,7 @@
 using System.IO;
 using ChefKnight.Example;
 using JalteRio.ChefKnight.IO;
+using JalteRio.ChefKnight.IO.Binding;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -45,6 +46,17 @@ namespace ChefKnight.Tests
             Program.Click("Open Settings");
             Assert.Equal(0.5f, Play.UI("Master Volume").GetComponent<Slider>().value);
             Assert.True(Play.UI("Damage Numbers").GetComponent<Toggle>().isOn);
+        }
+
+        [Fact]
+        public void AVolumeChangedWhileItsMixerBindingIsDisabledIsAppliedWhenItIsEnabledAgain()
+        {
+            World.Boot();
+            var bindings = Object.FindObjectsByType<BindSettingToMixerParameter>(FindObjectsSortMode.None);
+            foreach (var binding in bindings) binding.enabled = false;
+            SettingsData.Instance[SettingFloat.MasterVolume] = 0.25f;
+            foreach (var binding in bindings) binding.enabled = true;
+            Assert.Equal(20f * Mathf.Log10(0.0625f), MasterDecibels, 3);
         }
     }
 }

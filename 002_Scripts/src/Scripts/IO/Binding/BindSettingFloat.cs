@@ -12,6 +12,7 @@ namespace JalteRio.ChefKnight.IO.Binding
 		{
 			SettingsData.Instance.FloatValueChanged += OnValueChanged;
 			SettingsData.Instance.ValuesReset += Start;
+			Start();
 		}
 		protected void OnDisable()
 		{

@@ -12,6 +12,7 @@ namespace JalteRio.ChefKnight.IO.Binding
 		{
 			SettingsData.Instance.IntValueChanged += OnValueChanged;
 			SettingsData.Instance.ValuesReset += Start;
+			Start();
 		}
 		protected void OnDisable()
 		{
