@@ -16,7 +16,7 @@ namespace Unity.Serialization.Json
 
         public void WriteBeginObject() => Json.WriteStartObject();
         public void WriteEndObject() => Json.WriteEndObject();
-        public void WriteValueLiteral(string value) => WriteLiteral(value);
+        public void WriteValue(string value) => Json.WriteStringValue(value);
         public void WriteKeyValue(string key, int value) => Json.WriteNumber(key, value);
         public void WriteKeyValueLiteral(string key, string value)
         {
@@ -25,7 +25,7 @@ namespace Unity.Serialization.Json
         }
 
         // Unity's reader keeps an unquoted literal as raw text; System.Text.Json accepts only real JSON values unquoted,
-        // so text that is not one (such as a Hash128's hex digits) is written as a string, which reads back as the same text.
+        // so text that is not one is written as a string, which reads back as the same text.
         private void WriteLiteral(string value)
         {
             if (IsJsonValue(value)) Json.WriteRawValue(value);

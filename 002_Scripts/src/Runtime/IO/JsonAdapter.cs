@@ -23,7 +23,7 @@ namespace JalteRio.ChefKnight.IO
 
 		public void Serialize(in JsonSerializationContext<Hash128> context, Hash128 hash)
 		{
-			context.Writer.WriteValueLiteral(hash.ToString());
+			context.Writer.WriteValue(hash.ToString());
 		}
 
 		public Hash128 Deserialize(in JsonDeserializationContext<Hash128> context)
