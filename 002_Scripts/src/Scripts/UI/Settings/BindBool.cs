@@ -21,6 +21,10 @@ namespace JalteRio.ChefKnight.UI.Settings
 		{
 			_toggle.isOn = BoundValue;
 			_toggle.onValueChanged.AddListener(ValueChanged);
+			if (_disableWhenOff)
+			{
+				_disableWhenOff.SetActive(BoundValue);
+			}
 			SettingsData.Instance.BoolValueChanged += OnBoolChanged;
 			SettingsData.Instance.ValuesReset += OnValuesReset;
 		}

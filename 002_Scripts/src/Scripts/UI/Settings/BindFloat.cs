@@ -25,6 +25,10 @@ namespace JalteRio.ChefKnight.UI.Settings
 		{
 			_slider.value = BoundValue * divideBy;
 			_slider.onValueChanged.AddListener(ValueChanged);
+			if (_disableWhenOff)
+			{
+				_disableWhenOff.SetActive(BoundValue * divideBy > 0);
+			}
 			SettingsData.Instance.FloatValueChanged += OnFloatChanged;
 			SettingsData.Instance.ValuesReset += OnValuesReset;
 		}

@@ -21,6 +21,10 @@ namespace JalteRio.ChefKnight.UI.Settings
 		{
 			_slider.value = BoundValue;
 			_slider.onValueChanged.AddListener(ValueChanged);
+			if (_disableWhenOff)
+			{
+				_disableWhenOff.SetActive(BoundValue > 0);
+			}
 			SettingsData.Instance.IntValueChanged += OnIntChanged;
 			SettingsData.Instance.ValuesReset += OnValuesReset;
 		}

@@ -26,6 +26,10 @@ namespace JalteRio.ChefKnight.UI.Settings
 		{
 			_toggle.isOn = BoundValue > 0;
 			_toggle.onValueChanged.AddListener(ValueChanged);
+			if (_disableWhenOff)
+			{
+				_disableWhenOff.SetActive(BoundValue > 0);
+			}
 			SettingsData.Instance.IntValueChanged += OnIntChanged;
 			SettingsData.Instance.ValuesReset += OnValuesReset;
 		}
