@@ -6,6 +6,7 @@ using JalteRio.ChefKnight;
 using JalteRio.ChefKnight.Economy;
 using JalteRio.ChefKnight.Progression;
 using JalteRio.ChefKnight.UI;
+using JalteRio.ChefKnight.Visuals;
 using UnityEngine;
 using Xunit;
 
@@ -138,6 +139,19 @@ namespace ChefKnight.Tests
             Assert.Equal(2, fakes.Length);
             Assert.All(fakes, d => Assert.False(d.Collider.enabled));
             Assert.True(Host.RunUntil(() => fakes.All(d => !d.IsActive), 60)); // shown only: back to the pool once landed
+        }
+
+        // An arc with its default eases rises fast and slows into its top, then falls slowly at first and faster: at a quarter and at three quarters it is high.
+        [Fact]
+        public void AnArcWithItsDefaultEasesSlowsIntoItsTopAndSpeedsUpAfterIt()
+        {
+            World.Boot();
+            var thrown = new GameObject("Thrown").transform;
+            thrown.MoveArc(Vector2.zero, new Vector2(4f, 0f), 1f);
+            Host.RunSeconds(0.25f);
+            Assert.InRange(thrown.position.y, 1.2f, 1.8f);
+            Host.RunSeconds(0.5f);
+            Assert.InRange(thrown.position.y, 1.2f, 1.8f);
         }
     }
 }

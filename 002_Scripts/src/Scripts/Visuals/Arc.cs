@@ -9,12 +9,12 @@ namespace JalteRio.ChefKnight.Visuals
 {
     public static class Arc
     {
-        public static MotionHandle MoveArc(this Transform bindTo, Vector2 startPos, Vector2 endPos, float duration, float riseRelative = 0.5f, float riseHeight = 2.0f, Ease riseEaseY = Ease.InQuad, Ease fallEaseY = Ease.OutQuad, bool relative = false)
+        public static MotionHandle MoveArc(this Transform bindTo, Vector2 startPos, Vector2 endPos, float duration, float riseRelative = 0.5f, float riseHeight = 2.0f, Ease riseEaseY = Ease.OutQuad, Ease fallEaseY = Ease.InQuad, bool relative = false)
         {
             return LSequence.Create().InsertArc(0.0f, bindTo, startPos, endPos, duration, riseRelative, riseHeight, riseEaseY, fallEaseY, relative).Run();
         }
 
-        public static MotionSequenceBuilder InsertArc(this MotionSequenceBuilder sequence, float position, Transform bindTo, Vector2 startPos, Vector2 endPos, float duration, float riseRelative = 0.5f, float riseHeight = 2.0f, Ease riseEaseY = Ease.InQuad, Ease fallEaseY = Ease.OutQuad, bool relative = false)
+        public static MotionSequenceBuilder InsertArc(this MotionSequenceBuilder sequence, float position, Transform bindTo, Vector2 startPos, Vector2 endPos, float duration, float riseRelative = 0.5f, float riseHeight = 2.0f, Ease riseEaseY = Ease.OutQuad, Ease fallEaseY = Ease.InQuad, bool relative = false)
         {
             var riseDuration = duration * riseRelative;
             var fallDuration = duration * (1f - riseRelative);
