@@ -84,6 +84,21 @@ namespace ChefKnight.Tests
         }
 
         [Fact]
+        public void AGooStreamDisabledMidwayAndEnabledAgainRunsItsWholeStreamAnew()
+        {
+            FirstRunCleared();
+            var goo = AppearedWithin(12f, typeof(GooStreamBehaviour)).First(h => h.GetComponent<GooStreamBehaviour>());
+            Host.RunSeconds(1f);
+            goo.IsActive = false;
+            goo.IsActive = true;
+            // The first stream would have ended 1.3 s from here; the new one lasts its whole 2.3 s.
+            Host.RunSeconds(1.8f);
+            Assert.True(goo.IsActive);
+            Host.RunSeconds(1f);
+            Assert.False(goo.IsActive);
+        }
+
+        [Fact]
         public void APressurePlateFiresOnceThenOnlyAfterItsCooldown()
         {
             FirstRunCleared();

@@ -77,6 +77,7 @@ namespace JalteRio.ChefKnight.Environment {
         private Vector3 _closingCapBaseLocalScale;
         private Vector2 _colliderBaseOffset;
         private Vector2 _colliderBaseSize;
+        private CancellationTokenSource _behaviorCancellation;
 
         private void Awake() {
             if (_beam) {
@@ -105,9 +106,13 @@ namespace JalteRio.ChefKnight.Environment {
         }
 
 
-        private void OnEnable() => Behavior(MMSingleton<RunManager>.Instance.destroyCancellationToken).Forget();
+        private void OnEnable() {
+            _behaviorCancellation = CancellationTokenSource.CreateLinkedTokenSource(MMSingleton<RunManager>.Instance.destroyCancellationToken);
+            Behavior(_behaviorCancellation.Token).Forget();
+        }
 
         private void OnDisable() {
+            _behaviorCancellation.TryCancel();
             _widthScale = 1f;
             _sewerLight?.OnStreamFullyExitedOpening();
         }
