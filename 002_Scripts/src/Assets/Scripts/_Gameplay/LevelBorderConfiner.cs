@@ -48,6 +48,7 @@ namespace JalteRio.ChefKnight
 
         public void Add(Component target)
         {
+            _jobHandle.Complete();
             if (target && _toConfine.TryAdd(target, out _))
             {
                 _transforms.Add(target.transform);
@@ -57,6 +58,7 @@ namespace JalteRio.ChefKnight
 
         public void Remove(Component target)
         {
+            _jobHandle.Complete();
             if (_transforms.isCreated && _toConfine.Remove(target, out int index))
             {
                 _transforms.RemoveAtSwapBack(index);
