@@ -24,7 +24,7 @@ namespace JalteRio.ChefKnight
         public void SetSprite()
         {
             float zAngleRotation = _parentHazard.transform.localRotation.eulerAngles.z;
-            if (zAngleRotation == 270 || zAngleRotation == -90)
+            if (Mathf.Abs(Mathf.DeltaAngle(zAngleRotation, 270f)) < 1f)
             {
                 _spriteRenderer.sprite = _upperWallSprite;
                 _spriteRenderer.transform.localRotation = UnityEngine.Quaternion.Euler(0f, 0f, 90);
