@@ -17,7 +17,7 @@ namespace JalteRio.ChefKnight.Environment
 
         private void OnEnable()
         {
-            var dir = (Vector2)transform.right * _direction;
+            var dir = ((Vector2)transform.right * _direction).normalized;
 
             if (LevelBorder.Instance.IntersectRay(new Ray(transform.position, dir), out var distance))
             {

@@ -168,7 +168,7 @@ namespace JalteRio.ChefKnight
             public ValidSpawnPositionsCache(int count)
             {
                 positions = new(count, Allocator.Persistent);
-                lastUpdatedFrame = 0;
+                lastUpdatedFrame = -1;
             }
 
             public void Dispose() => positions.Dispose(); 

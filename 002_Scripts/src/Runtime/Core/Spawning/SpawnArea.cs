@@ -93,7 +93,7 @@ namespace JalteRio.ChefKnight
                 public bool MoveNext()
                 {
                     _currentAngle += _angleDelta;
-                    return _currentAngle < 2f * PI;
+                    return _currentAngle < 2f * PI - 0.5f * _angleDelta;
                 }
 
                 public void Reset()
@@ -131,7 +131,7 @@ namespace JalteRio.ChefKnight
             public ValidSpawnPositionsCache(int count)
             {
                 positions = new(count, Allocator.Persistent);
-                lastUpdatedFrame = 0;
+                lastUpdatedFrame = -1;
             }
 
             public void Dispose() => positions.Dispose(); 

@@ -43,6 +43,8 @@ namespace JalteRio.ChefKnight
 
         public void StartRound()
         {
+            _gameplayScreenClosedCancellationTokenSource.TryCancel();
+            _gameplayScreenClosedCancellationTokenSource?.Dispose();
             _gameplayScreenClosedCancellationTokenSource = new();
             RunManager.Instance.InitRound().Forget();
         }

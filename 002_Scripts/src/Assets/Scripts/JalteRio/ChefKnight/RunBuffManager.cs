@@ -133,7 +133,8 @@ namespace JalteRio.ChefKnight
             }
             else
             {
-                stats.ApplyRuntimeDelta(statType, Mathf.RoundToInt(amount));
+                var previousTotal = _buffIndices.TryGetValue(reward.definition, out var previousIndex) ? _activeBuffs[previousIndex].totalAmount : 0f;
+                stats.ApplyRuntimeDelta(statType, Mathf.RoundToInt(previousTotal + amount) - Mathf.RoundToInt(previousTotal));
             }
 
             if (_buffIndices.TryGetValue(reward.definition, out var index))

@@ -21,7 +21,11 @@ namespace JalteRio.ChefKnight
             RunManager.OnRunStarted -= Reset;
         }
 
-        private void Reset() => goldenSlimesCollected = 0;
+        private void Reset()
+        {
+            goldenSlimesCollected = 0;
+            counterText.text = goldenSlimesCollected.ToString();
+        }
 
         void UpdateCounter()
         {

@@ -45,7 +45,7 @@ namespace JalteRio.ChefKnight.Progression
 
             return amountToUse switch
             {
-                < 0f => $"-{formattedAmount}",
+                < 0f when formattedAmount.Trim('0', '.', ',').Length > 0 => $"-{formattedAmount}",
                 _ when !_alwaysShowSign => formattedAmount,
                 _ => $"+{formattedAmount}"
             };
