@@ -31,5 +31,22 @@ namespace ChefKnight.Tests
             Assert.True(Host.RunUntil(() => GameScene.Shop.foodQueue.Count == 0, 60 * 5));
             Assert.Equal(dish.SellingValue() + new Dish(Content.TomatoSoup).SellingValue(), Wallet(Content.Gold));
         }
+
+        // The seller destroyed, as on a scene change, with a dish still queued: its sale loop ends with it.
+        [Fact]
+        public void ADestroyedSellerSellsNoMore()
+        {
+            World.OpenKitchen();
+            GameScene.Chef.CarryFood(new Dish(Content.TomatoSoup), null);
+            GameScene.Chef.CarryFood(new Dish(Content.TomatoSoup), null);
+            Play.WalkToStation(GameScene.ShopStation);
+            Play.Interact(0.5f);
+            Assert.True(Host.RunUntil(() => Wallet(Content.Gold) > 0, 60 * 5));
+            ulong gold = Wallet(Content.Gold);
+
+            Object.Destroy(GameScene.Shop.gameObject);
+            Host.RunSeconds(3f);
+            Assert.Equal(gold, Wallet(Content.Gold));
+        }
     }
 }

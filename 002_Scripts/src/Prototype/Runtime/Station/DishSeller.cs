@@ -74,7 +74,7 @@ namespace JalteRio.ChefKnight.Economy
 
         private void Start()
         {
-            SellAll().Forget(); // NOTE: cheap (polling per-frame only if can't sell)
+            SellAll(destroyCancellationToken).Forget(); // NOTE: cheap (polling per-frame only if can't sell)
             UpdateInteractableState();
             UpdateInteractableCooldown();
         }
