@@ -106,6 +106,7 @@ namespace JalteRio.ChefKnight.Visuals
         private ParticleSystem[] _cachedSeasoningParticleSystems;
         private float[] _baseSeasoningParticleSimulationSpeeds;
         private CancellationTokenSource _particleStopCts;
+        private CancellationTokenSource _moveToSpotCts;
         private bool _isSeasoningActive;
         private bool _isHandleStopping;
 
@@ -179,7 +180,7 @@ namespace JalteRio.ChefKnight.Visuals
 
             if (_inputTower.Remove(0, out Item dishToSeason))
             {
-                MoveDishToSeasoningSpot(dishToSeason, dish.recipe.GetEffectiveSeasoningTime(), destroyCancellationToken).Forget();
+                MoveDishToSeasoningSpot(dishToSeason, dish.recipe.GetEffectiveSeasoningTime(), this.GetCancellationTokenSource(ref _moveToSpotCts)).Forget();
             }
             else
                 _seasoner.NotifySeasoningSpotReached();
@@ -288,6 +289,9 @@ namespace JalteRio.ChefKnight.Visuals
                 {
                     dish.Release();
                 }
+
+                // Put away on the way: the seasoning goes on without its visual, which OnEnable shows again.
+                _seasoner.NotifySeasoningSpotReached();
             }
         }
 
@@ -354,6 +358,7 @@ namespace JalteRio.ChefKnight.Visuals
 
         private void ReleaseCurrentDish()
         {
+            _moveToSpotCts?.Cancel();
             StopHandleRotation();
 
             if (_dishBeingSeasoned)
