@@ -290,7 +290,7 @@ namespace JalteRio.ChefKnight.Visuals
                     dish.Release();
                 }
 
-                // Put away on the way: the seasoning goes on without its visual, which OnEnable shows again.
+                // Put away on the way: the seasoning goes on without its visual, as for a dish already on the spot.
                 _seasoner.NotifySeasoningSpotReached();
             }
         }
