@@ -12,7 +12,7 @@ namespace JalteRio.ChefKnight.Economy
     public struct Inventory<TItem> : IEnumerable<StackedObject<TItem>>
     {
         [SerializeField, FormerlySerializedAs("items")]
-        private readonly List<StackedObject<TItem>> _items;
+        private List<StackedObject<TItem>> _items;
 
         public event UnityEngine.Events.UnityAction<TItem, ulong> InventoryChanged;
 
