@@ -214,8 +214,14 @@ namespace JalteRio.ChefKnight.Visuals
             view.position = _launchSpiceTo.position;
             startPosition = view.parent.InverseTransformPoint((Vector3)startPosition);
 
-            await animation.Animate(visuals, startPosition).ToUniTask(cancellationToken);
-            visuals.Release();
+            try
+            {
+                await animation.Animate(visuals, startPosition).ToUniTask(cancellationToken);
+            }
+            finally
+            {
+                visuals.Release();
+            }
         }
 
         private async UniTaskVoid AddDishAnimated(Item visuals, float totalSeasoningTime, Vector2 startPosition, Action onArrived, Action onCanceled, CancellationToken cancellationToken)

@@ -155,7 +155,7 @@ namespace JalteRio.ChefKnight.Economy
             lastCookingStartTime = Time.unscaledTime;
             _currentSeasoningDuration = Mathf.Max(dish.recipe.GetEffectiveSeasoningTime(), Mathf.Epsilon);
             RefreshDisplayBlocks(forceRebind: true);
-            await UniTask.WaitForSeconds(_currentSeasoningDuration, false, PlayerLoopTiming.Update, cancellationToken);
+            await UniTask.WaitForSeconds(_currentSeasoningDuration, true, PlayerLoopTiming.Update, cancellationToken);
             Input.Dequeue();
             SeasonDish(ref dish);
             QueueSeasonedDishOutput(dish);

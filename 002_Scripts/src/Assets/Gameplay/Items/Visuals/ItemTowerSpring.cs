@@ -24,6 +24,10 @@ namespace JalteRio.ChefKnight.Visuals
             {
                 UpdateSprings();
             }
+            else
+            {
+                _previousXPos = _tower.Parent.position.x;
+            }
         }
 
         private void UpdateSprings()
