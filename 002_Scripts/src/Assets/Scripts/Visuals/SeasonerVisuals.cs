@@ -106,6 +106,7 @@ namespace JalteRio.ChefKnight.Visuals
         private ParticleSystem[] _cachedSeasoningParticleSystems;
         private float[] _baseSeasoningParticleSimulationSpeeds;
         private CancellationTokenSource _particleStopCts;
+        private CancellationTokenSource _moveToSpotCts;
         private bool _isSeasoningActive;
         private bool _isHandleStopping;
 
@@ -179,7 +180,7 @@ namespace JalteRio.ChefKnight.Visuals
 
             if (_inputTower.Remove(0, out Item dishToSeason))
             {
-                MoveDishToSeasoningSpot(dishToSeason, dish.recipe.GetEffectiveSeasoningTime(), destroyCancellationToken).Forget();
+                MoveDishToSeasoningSpot(dishToSeason, dish.recipe.GetEffectiveSeasoningTime(), this.GetCancellationTokenSource(ref _moveToSpotCts)).Forget();
             }
             else
                 _seasoner.NotifySeasoningSpotReached();
@@ -213,8 +214,14 @@ namespace JalteRio.ChefKnight.Visuals
             view.position = _launchSpiceTo.position;
             startPosition = view.parent.InverseTransformPoint((Vector3)startPosition);
 
-            await animation.Animate(visuals, startPosition).ToUniTask(cancellationToken);
-            visuals.Release();
+            try
+            {
+                await animation.Animate(visuals, startPosition).ToUniTask(cancellationToken);
+            }
+            finally
+            {
+                visuals.Release();
+            }
         }
 
         private async UniTaskVoid AddDishAnimated(Item visuals, float totalSeasoningTime, Vector2 startPosition, Action onArrived, Action onCanceled, CancellationToken cancellationToken)
@@ -288,6 +295,9 @@ namespace JalteRio.ChefKnight.Visuals
                 {
                     dish.Release();
                 }
+
+                // Put away on the way: the seasoning goes on without its visual, as for a dish already on the spot.
+                _seasoner.NotifySeasoningSpotReached();
             }
         }
 
@@ -354,6 +364,7 @@ namespace JalteRio.ChefKnight.Visuals
 
         private void ReleaseCurrentDish()
         {
+            _moveToSpotCts?.Cancel();
             StopHandleRotation();
 
             if (_dishBeingSeasoned)
