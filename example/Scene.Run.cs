@@ -53,7 +53,7 @@ namespace ChefKnight.Example
             Host.SetField(biomeSelection, "_biomeSelectionToggles", toggles);
 
             // The pause menu: always there, its panel opened and closed by the pause input. The component is saved unticked:
-            // Unity still sends it Awake (the pause input joined), but not OnEnable, which would turn the player's actions off.
+            // Unity still sends it Awake (the pause input joined); opening the panel turns the player's actions off, closing it on again.
             var pause = Make.UI("Pause Menu", Canvas.transform);
             var panel = Make.UI("Pause Panel", pause.transform, active: false);
             var endLevel = Make.Button("End Level", panel.transform, null);

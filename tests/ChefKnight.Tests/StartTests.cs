@@ -1,7 +1,10 @@
 using System.IO;
+using System.Threading;
 using ChefKnight.Example;
+using Cysharp.Threading.Tasks;
 using JalteRio.ChefKnight;
 using JalteRio.ChefKnight.IO;
+using JalteRio.ChefKnight.UI;
 using JalteRio.ChefKnight.Visuals;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -120,6 +123,61 @@ namespace ChefKnight.Tests
             Assert.Contains("fake-console-user", Save.FullPath);
             Assert.True(File.Exists(Save.FullPath));
             Assert.False(File.Exists(legacy));
+        }
+
+        [Fact]
+        public void AConfirmThatOpensTheTextBoxAgainShowsItsFollowUp()
+        {
+            World.Boot();
+            var box = TextBox.Instance;
+            box.Show(Make.String("DeleteSave.Title"), Make.String("DeleteSave.Body"), () => box.Show(Make.String("StartGame.Title"), Make.String("StartGame.Body"), null));
+            Program.Click("Confirm");
+            Assert.True(Shown("Text Box"));
+            Assert.Equal("Start a new game?", Play.Text("Text Box Title"));
+        }
+
+        [Fact]
+        public void ACanceledTransitionGivesTheInputBackClearsTheScreenAndStillLoadsTheScene()
+        {
+            World.StartFirstRun();
+            Program.Quit();
+            World.Restart();
+            var transition = ScreenTransition.Instance;
+            var cancel = new CancellationTokenSource();
+            transition.ChangeActiveGameObjects(new GameObject[0], new GameObject[0], 1f, cancel.Token).Forget();
+            Host.RunSeconds(0.5f);
+            cancel.Cancel();
+            Host.RunFrames(2);
+            Assert.True(InputListener.Instance.enabled);
+            Assert.False(transition.FadeFeature.isActive);
+
+            // Continue's move to the game scene, canceled while fading in.
+            Assert.True(Save.TryLoad());
+            cancel = new CancellationTokenSource();
+            transition.MoveScene(1, 1f, cancel.Token).Forget();
+            Host.RunSeconds(0.5f);
+            cancel.Cancel();
+            Assert.True(Host.RunUntil(() => Scene == 1 && GameScene.Kitchen && GameScene.Kitchen.activeInHierarchy, 600));
+            Assert.True(InputListener.Instance.enabled);
+            Assert.False(transition.FadeFeature.isActive);
+        }
+
+        [Fact]
+        public void InTheKitchenThePauseMenuHoldsTheChefsInputUntilItCloses()
+        {
+            World.OpenKitchen();
+            int stirs = 0;
+            GameScene.Pot.GetComponent<StirringManager>().OnSideSwitched += () => stirs++;
+            Assert.True(Play.WalkToStation(GameScene.PotStation));
+            Play.Press(Key.Escape);
+            Assert.True(PauseMenu.Instance.IsOpen);
+            Play.Press(Mouse.current.rightButton, 0.3f);
+            Assert.Equal(0, stirs);
+
+            Play.Press(Key.Escape);
+            Assert.False(PauseMenu.Instance.IsOpen);
+            Play.Press(Mouse.current.rightButton, 0.3f);
+            Assert.Equal(1, stirs);
         }
     }
 }

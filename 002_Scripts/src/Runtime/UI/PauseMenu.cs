@@ -45,15 +45,17 @@ namespace JalteRio.ChefKnight.UI
             Instance = null;
             if (_input)
                 _input.Pause.performed -= OnPauseInput;
+            if (_input && _pauseMenu && _pauseMenu.activeSelf)
+                _input.Player.Enable();
         }
 
-        private void OnEnable()
+        private void OnOpen()
         {
             _input.Player.Disable();
             OnOpenMenu?.Invoke();
         }
 
-        private void OnDisable()
+        private void OnClose()
         {
             _input.Player.Enable();
             if (TooltipController.Instance) TooltipController.Instance.Hide();
@@ -90,6 +92,8 @@ namespace JalteRio.ChefKnight.UI
             _endLevelButton.gameObject.SetActive(MMSingleton<RunManager>.Instance.RoundInProgress);
             Time.timeScale = enable ? 0 : 1;
             _outlineFeature.SetActive(!enable);
+            if (enable) OnOpen();
+            else OnClose();
         }
 
         public bool TryClosingCurrentlyActivePanel()

@@ -51,10 +51,10 @@ namespace JalteRio.ChefKnight.UI
          */
         public void InvokeConfirm()
         {
-            _confirmCallback?.Invoke();
-
             transform.SetParent(_defaultParent);
             gameObject.SetActive(false);
+
+            _confirmCallback?.Invoke();
         }
     }
 }

@@ -42,9 +42,15 @@ namespace JalteRio.ChefKnight
             _sceneLoad.allowSceneActivation = false;
             SetInput(false);
             var whenSceneLoaded = _sceneLoad.WaitForProgress(SCENE_LOADED_PROGRESS, cancellationToken: cancellationToken);
-            await UniTask.WhenAll(whenSceneLoaded, Fade(0f, 1f, fadeDuration, cancellationToken));
-            SetInput(true);
-            _sceneLoad.allowSceneActivation = true;
+            try
+            {
+                await UniTask.WhenAll(whenSceneLoaded, Fade(0f, 1f, fadeDuration, cancellationToken));
+            }
+            finally
+            {
+                SetInput(true);
+                _sceneLoad.allowSceneActivation = true;
+            }
             await Fade(1f, 0f, fadeDuration, cancellationToken);
         }
 
@@ -52,18 +58,25 @@ namespace JalteRio.ChefKnight
             float fadeDuration = 1f, CancellationToken cancellationToken = default)
         {
             SetInput(false);
-            await Fade(0f, 1f, fadeDuration, cancellationToken);
-            toDeactivate.SetActive(false);
-            toActivate.SetActive(true);
-            SetInput(true);
+            try
+            {
+                await Fade(0f, 1f, fadeDuration, cancellationToken);
+                toDeactivate.SetActive(false);
+                toActivate.SetActive(true);
+            }
+            finally
+            {
+                SetInput(true);
+            }
             await Fade(1f, 0f, fadeDuration, cancellationToken);
         }
 
         public async UniTask Fade(float from, float to, float duration, CancellationToken cancellationToken = default)
         {
             _fadeScreenFeature.SetActive(true);
-            await Fade(from, to, duration).ToUniTask(cancellationToken);
-            _fadeScreenFeature.SetActive(!Mathf.Approximately(to, 0f));
+            bool canceled = await Fade(from, to, duration).ToUniTask(cancellationToken).SuppressCancellationThrow();
+            _fadeScreenFeature.SetActive(!canceled && !Mathf.Approximately(to, 0f));
+            if (canceled) throw new OperationCanceledException(cancellationToken);
         }
 
         public static void SetInput(bool enabled)
