@@ -1,5 +1,6 @@
 using System;
 using ChefKnight.Example;
+using Cysharp.Threading.Tasks;
 using JalteRio.ChefKnight;
 using JalteRio.ChefKnight.Economy;
 using JalteRio.ChefKnight.IO;
@@ -152,6 +153,49 @@ namespace ChefKnight.Tests
             Assert.Equal(Content.KillTask, (TaskDefinition)Tasks.ActiveTask);
             Assert.Equal("1/3", Play.Text("Task Progress"));
             Assert.False(PopupManager.Instance.Active);
+        }
+
+        [Fact]
+        public void CompletingThroughTheLastTaskLeavesNoTaskToShow()
+        {
+            World.StartFirstRun();
+            FinishRun();
+            FinishRun();
+            ClickOk();
+            Assert.True(Tasks.ActiveTask);
+            ulong gems = Gems;
+
+            Assert.True(TaskFlowController.Instance.CompleteTasksThroughIndex(Content.Tasks.Count - 1));
+            Assert.Equal(gems + 2, Gems);
+            Assert.Equal(2, SaveDataHandler.Instance.data.currentTaskIndex);
+            Assert.False(Tasks.ActiveTask);
+            Assert.False(Play.UI("Task HUD").activeSelf);
+        }
+
+        [Fact]
+        public void ATaskAlreadyPastItsTargetWhenTheRunStartsShowsTheTargetOnTheDeathScreen()
+        {
+            World.StartFirstRun();
+            FinishRun();
+            FinishRun();
+            // Four kills while the new task's popup is still open: the task is past its target before the next run.
+            for (int i = 0; i < 4; i++) GameManager.Instance.GameplayStatistics.RegisterEnemyKilled(Content.Slime);
+            ClickOk();
+            CloseTheTutorial();
+
+            FinishRun();
+            Assert.Equal("Defeat 3 enemies - (3/3)", Play.Text("Death Screen Task Text"));
+        }
+
+        [Fact]
+        public void TheRecipePopupRunsItsCallbackWhenItClosesItself()
+        {
+            World.OpenKitchen();
+            bool called = false;
+            UnityEngine.Object.FindAnyObjectByType<PopupView>().ShowRecipeUnlocked(Content.CheesePie, () => called = true).Forget();
+            Host.RunSeconds(2f);
+            Assert.False(Play.UI("Task Popup Panel").activeInHierarchy);
+            Assert.True(called);
         }
     }
 }

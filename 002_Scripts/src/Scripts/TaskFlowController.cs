@@ -289,6 +289,7 @@ namespace JalteRio.ChefKnight
             
             if (Save.currentTaskIndex >= _taskList.Count)
             {
+                _taskManager.SetNewTask(null);
                 _hudView.View = _taskManager;
                 _deathScreenTaskView.Bind(_taskManager);
                 return;

@@ -54,11 +54,11 @@ namespace JalteRio.ChefKnight
                 return;
             }
 
-            gameObject.SetActive(true);
             _objectiveDescription = ActiveTask.GetObjectiveText();
             _progressAtRoundStart = _manager.GetProgress();
             _taskTargetIcon.sprite = ActiveTask.GetIcon();
             _target = ActiveTask.GetTarget();
+            gameObject.SetActive(true);
         }
 
         private void OnEnable()
@@ -178,7 +178,7 @@ namespace JalteRio.ChefKnight
 
         private static ulong LerpLong(ulong from, ulong to, float t)
         {
-            return (ulong)Math.Round(from + ((double)(to - from) * t));
+            return (ulong)Math.Round(from + (((double)to - from) * t));
         }
     }
 }

@@ -221,7 +221,9 @@ namespace JalteRio.ChefKnight
 
             ResetAnimatedState();
             SetLocalizedText(_okButtonText, _okText);
+            var action = _onOk;
             CloseImmediately();
+            action?.Invoke();
         }
 
         public async UniTask Hide()
