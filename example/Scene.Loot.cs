@@ -152,7 +152,7 @@ namespace ChefKnight.Example
             var scroll = RecipeScroll = Make.Prefab("Recipe Scroll", typeof(CircleCollider2D));
             var scrollCollider = scroll.GetComponent<CircleCollider2D>();
             scrollCollider.isTrigger = true;
-            scroll.Add<RecipeScrollPickup>(("_collider", scrollCollider), ("_playerLayer", (LayerMask)(1 << Player.gameObject.layer)));
+            scroll.Add<RecipeUnlockFeedback>(("_collider", scrollCollider), ("_playerLayer", (LayerMask)(1 << Player.gameObject.layer)));
 
             var bag = Make.Prefab("Spice Bag", typeof(SpriteRenderer), typeof(CircleCollider2D), typeof(MMF_Player));
             bag.GetComponent<CircleCollider2D>().isTrigger = true;

@@ -143,7 +143,7 @@ namespace ChefKnight.Example
             WalkTo(DoorTrigger().transform.position, () => run.IsTransitioningRoom || !run.RoundInProgress);
             Host.RunUntil(() => !run.IsTransitioningRoom, 60 * 5);
             if (!run.RoundInProgress) return;
-            var scroll = Object.FindFirstObjectByType<RecipeScrollPickup>();
+            var scroll = Object.FindFirstObjectByType<RecipeUnlockFeedback>();
             Report.Line($"room {run.CurrentLevelIndex + 1}: player at {At(PlayerManager.Instance.transform.position)}, HUD floor '{Text("Floor Text")}', room icon '{UI("Room Icon").GetComponent<Image>().sprite.name}', door shown: {Door().GetComponent<SpriteRenderer>().enabled}{(scroll ? $", a recipe scroll at {At(scroll.transform.position)}" : "")}");
 
             // The player walks onto the recipe scroll: the next recipe is unlocked for the kitchen.

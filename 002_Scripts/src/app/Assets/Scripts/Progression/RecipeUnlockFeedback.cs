@@ -10,7 +10,7 @@ using UnityEngine;
 namespace JalteRio.ChefKnight
 {
     [RequireComponent(typeof(Collider2D))]
-    public sealed class RecipeScrollPickup : MonoBehaviour
+    public sealed class RecipeUnlockFeedback : MonoBehaviour
     {
         [SerializeField]
         private LayerMask _playerLayer;
