@@ -11,17 +11,19 @@ namespace UnityEngine.UI
         public static UIVertex simpleVert => new() { position = Vector3.zero, color = Color.white };
     }
 
-    public class VertexHelper
+    public class VertexHelper : System.IDisposable
     {
         readonly List<UIVertex> m_Vertices = new();
 
         public VertexHelper() { }
-        public VertexHelper(Mesh m) { }
+        public VertexHelper(Mesh m) => m_Vertices.AddRange(m.vertices);
 
         public int currentVertCount => m_Vertices.Count;
         public void Clear() => m_Vertices.Clear();
         public void AddVert(UIVertex v) => m_Vertices.Add(v);
         public void AddTriangle(int idx0, int idx1, int idx2) { }
+        public void FillMesh(Mesh mesh) => mesh.vertices = m_Vertices.ToArray();
+        public void Dispose() => m_Vertices.Clear();
     }
 
     public interface IMeshModifier

@@ -128,7 +128,11 @@ namespace UnityEngine
     {
         public Texture2D(int width, int height) { }
     }
-    public sealed class Mesh : Object { }
+    public sealed class Mesh : Object
+    {
+        // The vertices a VertexHelper filled in.
+        internal UI.UIVertex[] vertices = System.Array.Empty<UI.UIVertex>();
+    }
 
     public sealed class Camera : Behaviour
     {

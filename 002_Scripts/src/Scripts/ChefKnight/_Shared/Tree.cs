@@ -93,7 +93,7 @@ namespace JalteRio.ChefKnight
 
         bool IndexValid(int index) => (uint)index < (uint)Count;
         IEnumerator<NodeHandle> IEnumerable<NodeHandle>.GetEnumerator() => new Enumerator(this);
-        IEnumerator IEnumerable.GetEnumerator() => _nodes.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => new Enumerator(this);
 
         #endregion
 

@@ -120,7 +120,11 @@ namespace JalteRio.ChefKnight.UI
 
         public void ModifyMesh(Mesh mesh)
         {
-            ModifyMesh(new VertexHelper(mesh));
+            using (var vh = new VertexHelper(mesh))
+            {
+                ModifyMesh(vh);
+                vh.FillMesh(mesh);
+            }
         }
 
         public void SetFillColors(Color unfilledColor, Color filledColor, float fillAmount = 1f)
