@@ -53,7 +53,7 @@ namespace ChefKnight.Example
             Host.SetField(biomeSelection, "_biomeSelectionToggles", toggles);
 
             // The pause menu: always there, its panel opened and closed by the pause input. The component is saved unticked:
-            // Unity still sends it Awake (the pause input joined), but not OnEnable, which would turn the player's actions off.
+            // Unity still sends it Awake (the pause input joined); opening the panel turns the player's actions off, closing it on again.
             var pause = Make.UI("Pause Menu", Canvas.transform);
             var panel = Make.UI("Pause Panel", pause.transform, active: false);
             var endLevel = Make.Button("End Level", panel.transform, null);
@@ -143,7 +143,7 @@ namespace ChefKnight.Example
             WalkTo(DoorTrigger().transform.position, () => run.IsTransitioningRoom || !run.RoundInProgress);
             Host.RunUntil(() => !run.IsTransitioningRoom, 60 * 5);
             if (!run.RoundInProgress) return;
-            var scroll = Object.FindFirstObjectByType<RecipeScrollPickup>();
+            var scroll = Object.FindFirstObjectByType<RecipeUnlockFeedback>();
             Report.Line($"room {run.CurrentLevelIndex + 1}: player at {At(PlayerManager.Instance.transform.position)}, HUD floor '{Text("Floor Text")}', room icon '{UI("Room Icon").GetComponent<Image>().sprite.name}', door shown: {Door().GetComponent<SpriteRenderer>().enabled}{(scroll ? $", a recipe scroll at {At(scroll.transform.position)}" : "")}");
 
             // The player walks onto the recipe scroll: the next recipe is unlocked for the kitchen.
