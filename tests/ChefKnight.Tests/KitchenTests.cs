@@ -3,6 +3,8 @@ using ChefKnight.Example;
 using JalteRio.ChefKnight;
 using JalteRio.ChefKnight.Economy;
 using JalteRio.ChefKnight.IO;
+using JalteRio.ChefKnight.UI;
+using MoreMountains.Feedbacks;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -127,6 +129,53 @@ namespace ChefKnight.Tests
             Play.Interact(0.5f);
             Assert.Equal(0UL, Wallet(Content.Tomato));
             Assert.Equal(1UL, GameScene.Pot.Input[Content.Tomato]);
+        }
+        [Fact]
+        public void APotStandingAsideStillCatchesThePickups()
+        {
+            World.StartFirstRun();
+            var pot = PotPickupManager.Instance;
+            pot.transform.position = new Vector3(6f, 5f, 0f);
+            Assert.Equal(new Vector2(6.1f, 5f), pot.GetEndPosition(new Vector2(7f, -2f)));
+        }
+
+        [Fact]
+        public void AnIngredientSlotWithOnlyOneOfItsFeedbacksStillFollowsThePot()
+        {
+            World.OpenKitchen();
+            var blocks = Object.FindObjectsByType<CookerInventoryViewer>(FindObjectsSortMode.None).Single(v => v.name == "Cooking Blocks");
+            var slots = blocks.GetComponentsInChildren<CookerInventorySlotViewer>(true);
+            var tomato = slots.Single(v => v.DisplaysItem(Content.Tomato));
+            var cheese = slots.Single(v => v.DisplaysItem(Content.Cheese));
+            tomato.Set("_itemAddedFeedback", tomato.gameObject.AddComponent<MMF_Player>());
+            cheese.Set("_itemTakenFeedback", cheese.gameObject.AddComponent<MMF_Player>());
+            var landed = new System.Collections.Generic.List<Resource>();
+            GameScene.Pot.IngredientAdded += landed.Add;
+            Give(Content.Tomato, 2);
+            Give(Content.Cheese, 1);
+            Play.WalkToStation(GameScene.PotStation);
+            Play.Interact(0.5f);
+            Assert.True(Host.RunUntil(() => GameScene.Pot.Output.Count > 0, 60 * 5));
+            Assert.Contains(Content.Tomato, landed);
+            Assert.Equal("0/1", cheese.GetComponentInChildren<TMPro.TextMeshProUGUI>(true).text);
+        }
+
+        [Fact]
+        public void AStationPutAwayWhileItsInteractionIsHeldLeavesTheChefAtFullSpeed()
+        {
+            World.OpenKitchen();
+            Give(Content.Tomato, 2);
+            Play.WalkToStation(GameScene.PotStation);
+            var interact = Keyboard.current[Key.E];
+            interact.SetValue(1f);
+            Host.RunFrames(5);
+            GameScene.PotStation.gameObject.SetActive(false);
+            interact.SetValue(0f);
+            Host.RunFrames(2);
+            GameScene.PotStation.gameObject.SetActive(true);
+            float x = GameScene.Chef.transform.position.x;
+            Play.Press(Key.D, 0.5f);
+            Assert.InRange(GameScene.Chef.transform.position.x - x, 1f, 3f);
         }
     }
 }

@@ -101,6 +101,7 @@ namespace JalteRio.ChefKnight
 
         private void OnDestroy()
         {
+            if (_isInteracting) CurrentInteractions--;
             if (_inputListener)
             {
                 _inputListener.InteractStarted -= InteractionStarted;
@@ -219,7 +220,7 @@ namespace JalteRio.ChefKnight
 
         public void InteractCanceled()
         {
-            if (!gameObject.activeInHierarchy || !IsPaired || !_isInteracting) return;
+            if (!IsPaired || !_isInteracting) return;
 
             _isInteracting = false;
             CurrentInteractions--;

@@ -34,7 +34,7 @@ namespace JalteRio.ChefKnight
             Vector2 endPosition = transform.position;
             float xPos = pickupPosition.x - transform.position.x;
             xPos = JalteRio.Utils.Math.ClampedRemap(-_remapRange, _remapRange, -_potRange, _potRange, xPos);
-            endPosition.x = xPos;
+            endPosition.x += xPos;
             return endPosition;
         }
     }

@@ -297,7 +297,7 @@ namespace JalteRio.ChefKnight.UI
 
             if (isAdded)
             {
-                if (_itemAddedFeedback && !_itemTakenFeedback.IsPlaying)
+                if (_itemAddedFeedback && !(_itemTakenFeedback && _itemTakenFeedback.IsPlaying))
                 {
                     _itemAddedFeedback.StopFeedbacks();
                     _itemAddedFeedback.RestoreInitialValues();
@@ -306,7 +306,7 @@ namespace JalteRio.ChefKnight.UI
                 return;
             }
 
-            if (!_itemTakenFeedback || _itemAddedFeedback.IsPlaying)
+            if (!_itemTakenFeedback || _itemAddedFeedback && _itemAddedFeedback.IsPlaying)
                 return;
 
             _itemTakenFeedback.StopFeedbacks();
