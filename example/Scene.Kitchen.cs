@@ -84,7 +84,7 @@ namespace ChefKnight.Example
                 ("_workStartClips", new[] { Make.Clip("Goblin On It") }), ("_workFinishedClips", new[] { Make.Clip("Goblin Done") }), ("_throwAccentClips", new[] { Make.Clip("Goblin Hup") }));
             goblin.Add<CookerOutputAutomation>(("_cooker", Pot), ("_seasoner", Seasoner), ("_shop", Shop),
                 ("_assistantAnimator", goblin.Add<Animator>()), ("_assistantReactiveAudio", chatter),
-                ("_foodParentTransform", Make.Object("Goblin Food", goblin.transform).transform), ("_audioClip", Make.Clip("Goblin Throw")));
+                ("_foodParentTransform", Make.Object("Goblin Food", goblin.transform).transform), ("_playSoundOnThrow", true), ("_audioClip", Make.Clip("Goblin Throw")));
 
         }
 

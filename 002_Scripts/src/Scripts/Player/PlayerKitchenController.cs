@@ -82,7 +82,6 @@ namespace JalteRio.ChefKnight
             }
 
             TriggerFeedbacks();
-            MMSingleton<RisingInteractionSoundManager>.Instance.PlaySound(RisingInteractionSoundManager.SoundType.PlayerInteraction);
             UpdateAnimatorData();
         }
 

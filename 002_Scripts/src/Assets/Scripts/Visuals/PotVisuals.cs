@@ -240,7 +240,7 @@ namespace JalteRio.ChefKnight.Visuals
 
             await UniTask.WaitWhile(_cooker, static c => c.IsCooking, cancellationToken: cancellationToken);
 
-            await LMotion.Create(mat.GetFloat(BOIL_RATE), _water.boilRate.min, _durationUp)
+            await LMotion.Create(mat.GetFloat(BOIL_RATE), _water.boilRate.min, _durationDown)
                 .WithEase(_easeDown)
                 .BindToMaterialFloat(mat, BOIL_RATE)
                 .ToUniTask(cancellationToken);

@@ -310,7 +310,7 @@ namespace JalteRio.ChefKnight.Economy
             if (movedItem && !_hasThrownSinceAutomationStarted)
                 _assistantReactiveAudio?.NotifyWorkStarted();
 
-            if (Time.unscaledTime - _lastThrowTime < _throwSoundCooldown)
+            if (!_playSoundOnThrow || Time.unscaledTime - _lastThrowTime < _throwSoundCooldown)
                 return;
 
             _lastThrowTime = Time.unscaledTime;

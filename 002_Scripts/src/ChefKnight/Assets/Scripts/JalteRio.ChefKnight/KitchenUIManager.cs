@@ -84,7 +84,7 @@ namespace JalteRio.ChefKnight
 
         private void Update()
         {
-            if (Keyboard.current.eKey.wasPressedThisFrame)
+            if (Keyboard.current != null && Keyboard.current.eKey.wasPressedThisFrame)
             {
                 TryClosingUpgradePanel();
                 TryClosingLevelSelectPanel();

@@ -56,13 +56,12 @@ namespace JalteRio.ChefKnight
         void OnEnable()
         {
             RefreshVisuals();
+            _lastEnableTime = Time.time;
 
             var selector = RecipeSelector.TryGetInstance();
             if (selector != null && selector.ShouldAutoFocusCurrentRecipeOnOpen &&
                 recipe && _cooker.CurrentRecipe && recipe.RecipeLevel == _cooker.CurrentRecipe.RecipeLevel)
                 EventSystem.current.SetSelectedGameObject(button.gameObject);
-
-            _lastEnableTime = Time.time;
 
             if (_inputListener != null)
             {
