@@ -88,7 +88,6 @@ namespace JalteRio.ChefKnight.Economy
             _seasoner.RefreshSeasoningPreview();
             PlayerKitchenController.Instance.TriggerFeedbacks();
             PlayerKitchenController.Instance.UpdateAnimatorData();
-            RisingInteractionSoundManager.Instance.PlaySound(RisingInteractionSoundManager.SoundType.PlayerInteraction);
         }
 
         private void OnInteractionBlocked()
