@@ -88,6 +88,18 @@ namespace ChefKnight.Tests
             Assert.True(movement.CurrentMoveDirection.x > 0.99f);
         }
 
+        // Each physics step closes the share acceleration x step of the gap to its speed: a rat (8 / s) takes 16 % at its first step.
+        [Fact]
+        public void AnEnemyTakesUpItsSpeedByItsAccelerationEachPhysicsStep()
+        {
+            FirstRunUnarmed();
+            var rat = Enemies.SpawnEnemy(Player + new Vector2(0f, -4f), Content.Rat, 1000f);
+            Assert.True(Host.RunUntil(() => rat.Rigidbody.linearVelocity != Vector2.zero, 60));
+
+            var data = Content.Rat.MovementData;
+            Assert.Equal(data.acceleration * Time.fixedDeltaTime * data.baseSpeed, rat.Rigidbody.linearVelocity.magnitude, 2);
+        }
+
         [Fact]
         public void AKilledEnemyLeavesTheRegistryAndItsPoolHandsItOutAgainWithFreshHealth()
         {

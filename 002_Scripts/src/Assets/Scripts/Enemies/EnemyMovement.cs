@@ -46,7 +46,7 @@ namespace JalteRio.ChefKnight
 
             Vector2 targetVelocity =
                 data.baseSpeed * GetEffectiveSpeedMultiplier() * _moveDir;
-            rb.linearVelocity = Vector2.Lerp(targetVelocity, rb.linearVelocity, alpha);
+            rb.linearVelocity = Vector2.Lerp(rb.linearVelocity, targetVelocity, alpha);
         }
     }
 }
