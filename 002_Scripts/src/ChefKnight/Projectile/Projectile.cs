@@ -102,7 +102,7 @@ namespace JalteRio.ChefKnight
 
         public virtual void LaunchToPosition(Vector2 position)
         {
-            var relativePosition = transform.InverseTransformPoint(position);
+            var relativePosition = position - (Vector2)transform.position;
             LaunchInDirection(relativePosition);
         }
 
