@@ -92,6 +92,19 @@ namespace ChefKnight.Tests
             Assert.Equal(2, fired);
         }
 
+        // A cooldown icon that shows nothing while its weapon is locked (as in the kitchen, where there is no weapon) comes back with the weapon in the next run.
+        [Fact]
+        public void ACooldownIconHiddenWhileLockedShowsAgainInTheNextRun()
+        {
+            World.OpenKitchen();
+            var icon = System.Array.Find(Object.FindObjectsByType<WeaponCooldownIndicator>(FindObjectsInactive.Include, FindObjectsSortMode.None), i => i.name == "Rolling Pin Icon");
+            icon.Set("_displayLocked", false);
+            Play.StartRunFromLevelSelect();
+            Host.RunSeconds(1f);
+            Assert.True(RollingPinThrower.Instance.IsUnlocked);
+            Assert.True(icon.gameObject.activeInHierarchy);
+        }
+
         [Fact]
         public void SpinningStaffHurtsWhatItSweepsForItsDurationThenCoolsDown()
         {

@@ -114,6 +114,12 @@ namespace JalteRio.ChefKnight
 
         private void BindBar()
         {
+            // Hidden while locked: shown again once the weapon is unlocked, and OnEnable binds it.
+            if (!gameObject.activeSelf && IsWeaponUnlocked())
+            {
+                gameObject.SetActive(true);
+            }
+
             if (isBarBound || !isActiveAndEnabled)
             {
                 return;
