@@ -286,12 +286,12 @@ namespace JalteRio.ChefKnight
                 wallNormal = -Direction;
             }
 
-            wallNormal = GetImpactNormal(wallNormal, Direction);
-
             if (ShouldIgnoreLaunchWallHit(wallNormal))
             {
                 return;
             }
+
+            wallNormal = GetImpactNormal(wallNormal, Direction);
 
             if (!CanBounce)
             {
@@ -314,12 +314,12 @@ namespace JalteRio.ChefKnight
                 ? GetAccumulatedCollisionNormal(collision)
                 : -Direction;
 
-            wallNormal = GetImpactNormal(wallNormal, Direction);
-
             if (ShouldIgnoreLaunchWallHit(wallNormal))
             {
                 return;
             }
+
+            wallNormal = GetImpactNormal(wallNormal, Direction);
 
             if (Time.time < _lastBounceTime + _bounceCooldown)
             {
