@@ -68,6 +68,22 @@ namespace ChefKnight.Tests
             Assert.True(Damage.throwingKnifeDamage - knifeBefore >= inCone.MaxHealth);
         }
 
+        // An enemy with two colliders in the cone is one target: one knife for it at each attack.
+        [Fact]
+        public void AnEnemyWithTwoCollidersInTheConeTakesOneKnifeAnAttack()
+        {
+            var cone = QuietRoom().MeleeConeWeapon;
+            var enemy = Enemy(new Vector2(3f, 0f), 1000f);
+            ColliderDamageableLookup.Instance.TryRegisterCollider(enemy.gameObject.AddComponent<CircleCollider2D>(), enemy);
+            int attacks = 0, knives = 0;
+            cone.OnAttackStarted += () => attacks++;
+            cone.OnSingleThrow += () => knives++;
+
+            RunHeld(1.6f, () => false, enemy);
+            Assert.True(attacks > 0);
+            Assert.Equal(attacks, knives);
+        }
+
         [Fact]
         public void RollingPinRefusesToFireDuringItsCooldownAndItsIconFills()
         {

@@ -133,6 +133,7 @@ namespace JalteRio.ChefKnight
             InitializeContactFilter();
 
             _targeted.Clear();
+            _uniqueTargets.Clear();
             using PooledListHandle<Collider2D> hits = Physics2DExtensions.OverlapCircle((Vector2)muzzle.position, EffectiveRange, _contactFilter2D);
 
             if (hits.Count == 0) return;
@@ -141,7 +142,8 @@ namespace JalteRio.ChefKnight
             {
                 if (ColliderDamageableLookup.Instance.TryGetValue(hit, out var d)
                     && IsCircleIntersectingCone(hit, 1f)
-                    && d.enabled)
+                    && d.enabled
+                    && _uniqueTargets.Add(d))
                 {
                     _targeted.Add(d);
                     if (d is ILockOnAble lockRefresh) lockRefresh.RefreshLockOn();
