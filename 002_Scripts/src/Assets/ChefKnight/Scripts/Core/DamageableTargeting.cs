@@ -67,16 +67,16 @@ namespace JalteRio.ChefKnight {
 				Collider2D collider = pair.Key;
 				IDamageable candidate = pair.Value;
 
-				if (!ConsideredTargets.Add(candidate)) {
-					continue;
-				}
-
 				if (!IsValidTarget(candidate, collider, exclude, excludedTargets, layers)) {
 					continue;
 				}
 
 				float distanceSqr = (collider.ClosestPoint(origin) - origin).sqrMagnitude;
 				if (distanceSqr > maxDistanceSqr) {
+					continue;
+				}
+
+				if (!ConsideredTargets.Add(candidate)) {
 					continue;
 				}
 
