@@ -226,7 +226,7 @@ namespace JalteRio.ChefKnight
             
             if (_visualRoot)
             {
-                transform.Rotate(0f, 0f, -_effectiveSpinningSpeed * _xDirectionToEnemy * _xDirectionToEnemy * _arcSide / _distancePercentMultiplier * Time.fixedDeltaTime, Space.Self);
+                _visualRoot.Rotate(0f, 0f, -_effectiveSpinningSpeed * _xDirectionToEnemy * _xDirectionToEnemy * _arcSide / _distancePercentMultiplier * Time.fixedDeltaTime, Space.Self);
             }
             
             if (tt >= 1f && !_hit && _forceHitAtEnd)
