@@ -68,6 +68,22 @@ namespace ChefKnight.Tests
             Assert.True(Damage.throwingKnifeDamage - knifeBefore >= inCone.MaxHealth);
         }
 
+        // An enemy with two colliders in the cone is one target: one knife for it at each attack.
+        [Fact]
+        public void AnEnemyWithTwoCollidersInTheConeTakesOneKnifeAnAttack()
+        {
+            var cone = QuietRoom().MeleeConeWeapon;
+            var enemy = Enemy(new Vector2(3f, 0f), 1000f);
+            ColliderDamageableLookup.Instance.TryRegisterCollider(enemy.gameObject.AddComponent<CircleCollider2D>(), enemy);
+            int attacks = 0, knives = 0;
+            cone.OnAttackStarted += () => attacks++;
+            cone.OnSingleThrow += () => knives++;
+
+            RunHeld(1.6f, () => false, enemy);
+            Assert.True(attacks > 0);
+            Assert.Equal(attacks, knives);
+        }
+
         [Fact]
         public void RollingPinRefusesToFireDuringItsCooldownAndItsIconFills()
         {
@@ -90,6 +106,19 @@ namespace ChefKnight.Tests
             Assert.True(pin.IsReady);
             Play.Press(Mouse.current.leftButton);
             Assert.Equal(2, fired);
+        }
+
+        // A cooldown icon that shows nothing while its weapon is locked (as in the kitchen, where there is no weapon) comes back with the weapon in the next run.
+        [Fact]
+        public void ACooldownIconHiddenWhileLockedShowsAgainInTheNextRun()
+        {
+            World.OpenKitchen();
+            var icon = System.Array.Find(Object.FindObjectsByType<WeaponCooldownIndicator>(FindObjectsInactive.Include, FindObjectsSortMode.None), i => i.name == "Rolling Pin Icon");
+            icon.Set("_displayLocked", false);
+            Play.StartRunFromLevelSelect();
+            Host.RunSeconds(1f);
+            Assert.True(RollingPinThrower.Instance.IsUnlocked);
+            Assert.True(icon.gameObject.activeInHierarchy);
         }
 
         [Fact]
