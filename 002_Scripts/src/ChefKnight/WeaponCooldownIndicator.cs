@@ -355,6 +355,7 @@ namespace JalteRio.ChefKnight
             var burstPulse = EvaluatePulse(_readyBurstStartedAt, _readyBurstDuration);
             if (burstPulse > 0f)
             {
+                transform.localScale = _baseScale * (1f + burstPulse * _readyBurstScaleBonus);
                 ApplyReadyColors(burstPulse);
                 return;
             }
