@@ -311,7 +311,7 @@ namespace ChefKnight.Example
                 Vector2 from = enemy.transform.position;
                 Host.RunUntil(Watch, 60);
                 Vector2 to = enemy.transform.position;
-                Report.Line($"{Name(enemy)} moves {(to - from).magnitude:0.0} in 1s (its speed is {enemy.Data.MovementData.baseSpeed:0.0}), now along ({movement.CurrentMoveDirection.x:0.00}, {movement.CurrentMoveDirection.y:0.00}), inside the border: {Content.Room.Contains(to)}");
+                Report.Line($"{Name(enemy)} moves {(to - from).magnitude:0.0} in 1s (its speed is {enemy.Data.MovementData.baseSpeed:0.0}), now along ({movement.CurrentMoveDirection.x:0.00}, {movement.CurrentMoveDirection.y:0.00}), inside the border: {to == Vector2.Min(Vector2.Max(to, Content.Room.min), Content.Room.max)}");
             }
 
             // The chef walks onto the pressure plate in front of the seed turret, off it and on again during its cooldown, and once more after it.
