@@ -311,7 +311,7 @@ namespace ChefKnight.Example
                 Vector2 from = enemy.transform.position;
                 Host.RunUntil(Watch, 60);
                 Vector2 to = enemy.transform.position;
-                Report.Line($"{Name(enemy)} moves {(to - from).magnitude:0.0} in 1s (its speed is {enemy.Data.MovementData.baseSpeed:0.0}), now along ({movement.CurrentMoveDirection.x:0.00}, {movement.CurrentMoveDirection.y:0.00}), inside the border: {to == Vector2.Min(Vector2.Max(to, Content.Room.min), Content.Room.max)}");
+                Report.Line($"{Name(enemy)} moves {(to - from).magnitude:0.0} in 1s (its speed is {enemy.Data.MovementData.baseSpeed:0.0}), now along ({movement.CurrentMoveDirection.x:0.00}, {movement.CurrentMoveDirection.y:0.00}), inside the border: {InsideBorder(to)}");
             }
 
             // The chef walks onto the pressure plate in front of the seed turret, off it and on again during its cooldown, and once more after it.
@@ -341,10 +341,12 @@ namespace ChefKnight.Example
             Fight(() => Watch() || deaths > 0 || Foes().Length == 0 || !run.RoundInProgress, 20f);
             IKillable.OnDeathStatic -= Count;
             var enemies = Foes();
-            Report.Line($"after the fight: {deaths} died, {enemies.Length} alive, all inside the border: {enemies.All(e => Content.Room.Contains(e.transform.position))}");
+            Report.Line($"after the fight: {deaths} died, {enemies.Length} alive, all inside the border: {enemies.All(e => InsideBorder(e.transform.position))}");
             Report.Line($"hazards out meanwhile: {string.Join(", ", seen)}; {(hits.Count > 0 ? string.Join(", ", hits) : "no hazard hit anything")}");
             foreach (var (damage, handler) in handlers) damage.DamageDealt -= handler;
 
+            // On the border or within it, as the confiner holds them (Rect.Contains leaves out the far edges).
+            static bool InsideBorder(Vector2 p) => p == Vector2.Min(Vector2.Max(p, Content.Room.min), Content.Room.max);
             void Count(IKillable killable) { if (killable is BasicEnemy) deaths++; }
             void Fired() => fired++;
         }
