@@ -145,9 +145,9 @@ namespace JalteRio.ChefKnight.UI.SkillTree
             set
             {
                 _skillView = value;
-                var current = value.skillNode.Parent;
-                var parent = current.Parent;
-                var visible = Visible(parent, current);
+                var parent = value.skillNode.Parent;
+                var grandparent = parent.Parent;
+                var visible = Visible(grandparent, parent);
 
                 gameObject.SetActive(visible);
                 if (!visible)
