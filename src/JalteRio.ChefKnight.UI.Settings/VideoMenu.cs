@@ -41,9 +41,8 @@ namespace JalteRio.ChefKnight.UI.Settings
 		public void SetFullscreenMode(FullScreenMode mode)
 		{
 			if (mode == Screen.fullScreenMode) return;
-			var initialMode = mode;
-			Screen.fullScreenMode = initialMode;
-			RefreshResolutionsList(initialMode, Screen.currentResolution.refreshRateRatio);
+			Screen.fullScreenMode = mode;
+			RefreshResolutionsList(mode, Screen.currentResolution.refreshRateRatio);
 			Screen.fullScreenMode = mode;
 		}
 
