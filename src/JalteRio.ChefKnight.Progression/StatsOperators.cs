@@ -9,13 +9,11 @@ namespace JalteRio.ChefKnight.Progression
         {
             if (rhs.statType.IsFloat)
 			{
-				ref float rf = ref lhs.GetRef<float>(rhs);
-				rf += rhs.statFloat;
+				lhs.GetRef<float>(rhs) += rhs.statFloat;
 			}
 			else
 			{
-				ref int ri = ref lhs.GetRef<int>(rhs);
-				ri += rhs.statInt;
+				lhs.GetRef<int>(rhs) += rhs.statInt;
 			}
 		}
 
