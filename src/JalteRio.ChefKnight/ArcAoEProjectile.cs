@@ -196,7 +196,7 @@ namespace JalteRio.ChefKnight
             _impactedTargets.Clear();
             _targetsToHit.Clear();
 
-            float aoEr = WeaponStats.hammerAoESize * WeaponStats.hammerAoESize;
+            float aoESizeSqr = WeaponStats.hammerAoESize * WeaponStats.hammerAoESize;
             foreach (var kvp in lookup)
             {
                 var collider = kvp.Key;
@@ -206,7 +206,7 @@ namespace JalteRio.ChefKnight
                 if ((_layersToHit.value & (1 << collider.gameObject.layer)) == 0) continue;
 
                 Vector2 closestPoint = collider.ClosestPoint(impactPosition);
-                if ((closestPoint - impactPosition).sqrMagnitude > aoEr) continue;
+                if ((closestPoint - impactPosition).sqrMagnitude > aoESizeSqr) continue;
                 if (!_impactedTargets.Add(damageable)) continue;
 
                 _targetsToHit.Add(damageable);
