@@ -38,8 +38,8 @@ namespace JalteRio.ChefKnight
 
             if (_particleSystem)
             {
-                var sh = _particleSystem.main;
-                sh.startColor=_spritePairs[randIndex].particleColor1;
+                var main = _particleSystem.main;
+                main.startColor=_spritePairs[randIndex].particleColor1;
             }
         }
         
