@@ -148,7 +148,7 @@ namespace JalteRio.ChefKnight
         private static int GetIntroFloor(BiomeConfig biome, EnemyData enemy)
         {
             int floor = 0;
-            foreach (LevelConfig level in (System.Collections.Generic.IReadOnlyList<LevelConfig>)biome)
+            foreach (LevelConfig level in biome)
             {
                 floor++;
                 foreach (EnemySpawnEntry entry in level.Enemies)
