@@ -164,7 +164,7 @@ namespace JalteRio.ChefKnight
             Vector2 origin = transform.position;
             float radiusSquared = shockwaveRadius * shockwaveRadius;
 
-            foreach (KeyValuePair<Collider2D, IDamageable> pair in (IEnumerable<KeyValuePair<Collider2D, IDamageable>>)lookup)
+            foreach (KeyValuePair<Collider2D, IDamageable> pair in lookup)
             {
                 Collider2D collider = pair.Key;
                 if (collider == null || !collider.enabled)
