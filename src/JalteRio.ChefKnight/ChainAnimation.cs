@@ -56,11 +56,11 @@ namespace JalteRio.ChefKnight
 
         async UniTask ScrollOffset(Material mat, CancellationToken cancellationToken = default)
         {
-            var sineValue = _startOffset.Random();
+            var offset = _startOffset.Random();
             while (!cancellationToken.IsCancellationRequested)
             {
-                mat.SetFloat("_Offset", sineValue);
-                sineValue += Time.deltaTime * _offsetScrollSpeed;
+                mat.SetFloat("_Offset", offset);
+                offset += Time.deltaTime * _offsetScrollSpeed;
                 await UniTask.Yield(cancellationToken);
             }
         }
