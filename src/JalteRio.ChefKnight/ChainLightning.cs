@@ -117,13 +117,13 @@ namespace JalteRio.ChefKnight
         
         private static void ApplyDamage( IDamageable target, in ChainLightningHandle handle )
         {
-            float startPosition = target.CurrentHP;
+            float hpBefore = target.CurrentHP;
             
             target.TakeDamage( damage: Mathf.CeilToInt( handle.damage ), damageSource: handle.damageSource, false );
             
             WeaponDamageTracker.RegisterAppliedDamage(
                 WeaponDamageSource.Lightning,
-                startPosition,
+                hpBefore,
                 target);
             
             SpawnVFX( handle.vfxHit, target.transform );
