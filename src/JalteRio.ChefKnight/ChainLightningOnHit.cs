@@ -150,12 +150,12 @@ namespace JalteRio.ChefKnight
 
         private static int GetLightningChainCount( in Weapon weaponStats, ChainLightningTier critTier )
         {
-            int damage = (int)weaponStats.lightningChains;
+            int chainCount = (int)weaponStats.lightningChains;
             return critTier switch
                    {
-                       ChainLightningTier.Crit     => damage + (int)weaponStats.lightningCritBonusChains,
-                       ChainLightningTier.MegaCrit => damage + (int)weaponStats.lightningMegaCritBonusChains,
-                       _                           => damage
+                       ChainLightningTier.Crit     => chainCount + (int)weaponStats.lightningCritBonusChains,
+                       ChainLightningTier.MegaCrit => chainCount + (int)weaponStats.lightningMegaCritBonusChains,
+                       _                           => chainCount
                    };
         }
 
