@@ -22,9 +22,9 @@ namespace JalteRio.ChefKnight
 
         public IDamageable this[Collider2D key] => _colliderLookup[key];
 
-        public bool TryRegisterCollider(Collider2D collider, IDamageable obj)
+        public bool TryRegisterCollider(Collider2D collider, IDamageable damageable)
         {
-            return _colliderLookup.TryAdd(collider, obj);
+            return _colliderLookup.TryAdd(collider, damageable);
         }
 
         public void UnregisterCollider(Collider2D collider)
