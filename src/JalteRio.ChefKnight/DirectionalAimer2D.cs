@@ -44,8 +44,7 @@ namespace JalteRio.ChefKnight
                 !PlayerMovement.EnableAimTowardsMovementMode)
                 return;
             
-            var inputDir = _inputDir;
-            var movementDir = inputDir;
+            var movementDir = _inputDir;
             if (movementDir.sqrMagnitude < 0.001f)
                 return;
             
