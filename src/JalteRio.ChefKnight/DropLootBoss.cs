@@ -19,7 +19,7 @@ namespace JalteRio.ChefKnight {
 			_enemy.OnDeath -= DropLoot;
 		}
 
-		private void DropLoot(IKillable a) {
+		private void DropLoot(IKillable killable) {
 			var gameManager = MMSingleton<GameManager>.Instance;
 			int selectedBiome = gameManager.BiomeSelection.SelectedBiome;
 			bool isLastInBiome = selectedBiome >= gameManager.BiomesConfig.Count - 1;

@@ -17,7 +17,7 @@ namespace JalteRio.ChefKnight {
 			_enemy.OnDeath -= DropLoot;
 		}
 
-		private void DropLoot(IKillable a) {
+		private void DropLoot(IKillable killable) {
 			DropLootHelper.DropEnemyIngredientDrops(
 				_enemy.Data.Drops,
 				_animation,
