@@ -14,8 +14,8 @@ public class GooCounter : MonoBehaviour {
         RunManager.OnRunStarted += Reset;
     }
 
-    private void UpdateCounter(Inventory<ItemUnion> arg0) {
-        foreach (var so in arg0) {
+    private void UpdateCounter(Inventory<ItemUnion> inventory) {
+        foreach (var so in inventory) {
             if (so.obj.IsIngredient) {
                 counterText.text = so.stacks.ToString();
             }
