@@ -60,9 +60,9 @@ namespace JalteRio.ChefKnight.UI
             }
             _showing = false;
 
-            System.Action a = _onConfirmed;
+            System.Action callback = _onConfirmed;
             _onConfirmed = null;
-            a?.Invoke();
+            callback?.Invoke();
         }
 
         static void OnDeviceChange(InputDevice device, InputDeviceChange change)
