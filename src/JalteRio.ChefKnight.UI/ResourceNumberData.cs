@@ -9,12 +9,12 @@ namespace JalteRio.ChefKnight.UI
         public Sprite resourceIcon;
         public Color resourceColor;
 
-        public ResourceNumberData(Vector3 transformPosition, int newDamageBoost, Sprite damageBoostIcon, Color white)
+        public ResourceNumberData(Vector3 transformPosition, int amount, Sprite icon, Color color)
         {
             spawnPositionWorld = transformPosition;
-            resourceText = newDamageBoost >= 0 ? $"+{newDamageBoost}" : newDamageBoost.ToString();
-            resourceIcon = damageBoostIcon;
-            resourceColor = white;
+            resourceText = amount >= 0 ? $"+{amount}" : amount.ToString();
+            resourceIcon = icon;
+            resourceColor = color;
         }
     }
 }
