@@ -22,8 +22,7 @@ namespace JalteRio.ChefKnight.UI
 
         protected virtual void UpdateBar()
         {
-            float resourcePercentage = CurrentResourcePercentage;
-            UpdateSlider(resourcePercentage);
+            UpdateSlider(CurrentResourcePercentage);
         }
 
         protected void UpdateSlider(float resourcePercentage)
@@ -38,8 +37,7 @@ namespace JalteRio.ChefKnight.UI
 
         protected virtual void UpdateBarAnimated()
         {
-            float resourcePercentage = CurrentResourcePercentage;
-            UpdateSliderAnimated(resourcePercentage);
+            UpdateSliderAnimated(CurrentResourcePercentage);
         }
 
         protected virtual void UpdateSliderAnimated(float resourcePercentage)
