@@ -34,8 +34,7 @@ namespace JalteRio.ChefKnight.UI
                 return null;
             }
 
-            var instance = _active;
-            if (!instance)
+            if (!_active)
                 return SetPopupImmediate(content);
 
             _queue.Enqueue(content);
