@@ -328,10 +328,9 @@ namespace JalteRio.ChefKnight.UI
 
         async UniTaskVoid ClearTemporaryRequirementAfterDelay(int version, float duration)
         {
-            var destroyToken = destroyCancellationToken;
             bool cancelled = await UniTask.Delay(
                     TimeSpan.FromSeconds(duration),
-                    cancellationToken: destroyToken)
+                    cancellationToken: destroyCancellationToken)
                 .SuppressCancellationThrow();
             if (cancelled || version != _temporaryRequirementVersion)
             {
