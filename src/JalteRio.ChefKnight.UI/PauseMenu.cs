@@ -79,8 +79,8 @@ namespace JalteRio.ChefKnight.UI
         {
             if (!gameObject.activeSelf)
                 return;
-            var worldSpaceTasks = MMSingleton<TaskFlowController>.TryGetInstance();
-            if (worldSpaceTasks && worldSpaceTasks.IsTaskPanelOpen)
+            var taskFlow = MMSingleton<TaskFlowController>.TryGetInstance();
+            if (taskFlow && taskFlow.IsTaskPanelOpen)
                 return;
             if (SystemPrompt.IsOpen)
                 return;
