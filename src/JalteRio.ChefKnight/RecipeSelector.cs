@@ -228,7 +228,7 @@ namespace JalteRio.ChefKnight
             _interactionModule.InteractCanceled();
         }
 
-        void ForceClosePanel(InputAction.CallbackContext obj)
+        void ForceClosePanel(InputAction.CallbackContext context)
         {
             ForceClosePanel();
         }
