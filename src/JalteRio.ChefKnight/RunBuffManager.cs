@@ -217,9 +217,9 @@ namespace JalteRio.ChefKnight
 
         private static bool TryShowDamageBuffPopup(BuffGrantedEvent grantedEvent, string amountText)
         {
-            var damageTimerSlot = RunBuffHudView.Instance ? RunBuffHudView.Instance.DamageBuffSlotRectTransform : null;
+            var damageBuffSlot = RunBuffHudView.Instance ? RunBuffHudView.Instance.DamageBuffSlotRectTransform : null;
             return BuffNumbersSpawner.Instance.TryShowDamageBuffNumber(
-                damageTimerSlot,
+                damageBuffSlot,
                 amountText,
                 grantedEvent.definition.Icon,
                 grantedEvent.definition.Tint);
