@@ -15,7 +15,7 @@ using JalteRio.Utils.Extensions;
 using Cysharp.Threading.Tasks;
 using MoreMountains.Feedbacks;
 using MoreMountains.Tools;
-using Halton = JalteRio.Utils.Math;
+using Math = JalteRio.Utils.Math;
 
 namespace JalteRio.ChefKnight
 {
@@ -331,12 +331,12 @@ namespace JalteRio.ChefKnight
             for (int i = 0; i < spawnPoints.Length; i++)
             {
                 float2 halton01 = new(
-                    Halton.Halton(_haltonBases.x, i + haltonStart),
-                    Halton.Halton(_haltonBases.y, i + haltonStart)
+                    Math.Halton(_haltonBases.x, i + haltonStart),
+                    Math.Halton(_haltonBases.y, i + haltonStart)
                 );
 
                 // Direct array write (no copy)
-                spawnPoints[i] = Halton.ClampedRemap(0, 1, spawnRect.min, spawnRect.max, halton01);
+                spawnPoints[i] = Math.ClampedRemap(0, 1, spawnRect.min, spawnRect.max, halton01);
             }
         }
 
