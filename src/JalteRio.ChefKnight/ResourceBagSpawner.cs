@@ -79,8 +79,7 @@ namespace JalteRio.ChefKnight
                 return isFirst;
             }
 
-            bool isFirstInstance = TryRegisterSingleton();
-            if (!isFirstInstance) return;
+            if (!TryRegisterSingleton()) return;
 
             base.Awake();
             _colliderLookup = new Dictionary<Collider2D, ResourceBag>();
