@@ -16,14 +16,14 @@ namespace JalteRio.ChefKnight
 
 			bool TryRegisterSingleton()
 			{
-				bool react;
-				if (react = Instance == null)
+				bool registered;
+				if (registered = Instance == null)
 				{
 					Instance = this;
 				}
 				else Destroy(this);
 
-				return react;
+				return registered;
 			}
 		}
 
