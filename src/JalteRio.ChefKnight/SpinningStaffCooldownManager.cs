@@ -117,8 +117,7 @@ namespace JalteRio.ChefKnight
             if (!_wasOnCooldownLastFrame)
                 return;
 
-            var cooldownPercent = CooldownPercent;
-            OnCooldownPercentChanged?.Invoke(cooldownPercent);
+            OnCooldownPercentChanged?.Invoke(CooldownPercent);
             TryRaiseReadyEvent();
         }
 
