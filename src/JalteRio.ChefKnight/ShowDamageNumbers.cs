@@ -25,7 +25,7 @@ namespace JalteRio.ChefKnight
         private void OnDamageTaken(DamageTakenEvent damageTaken)
         {
             DamageNumberSpawner.Instance.ShowNumber((Vector2)_damageable.transform.position + 
-                (Vector2)damageNumberSpawnOffset.Random(),
+                damageNumberSpawnOffset.Random(),
                 (uint)damageTaken.amountDealt, 
                 damageTaken.isCritical);
         }
