@@ -35,7 +35,7 @@ namespace JalteRio.ChefKnight
         
         public TaskInstance SetNewTask(TaskDefinition task)
         {
-            SaveDataHandler.Instance.data.currentTaskBaseline = (ulong)(task ? Stats[task.BuildKey()] : 0);
+            SaveDataHandler.Instance.data.currentTaskBaseline = task ? Stats[task.BuildKey()] : 0;
             return RestoreTask(task);
         }
 
