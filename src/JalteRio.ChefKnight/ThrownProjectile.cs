@@ -221,8 +221,7 @@ namespace JalteRio.ChefKnight
             Vector2 control = (startPos + endPos) * 0.5f + perp * (_height * _arcSide);
 
             // Bezier position
-            Vector2 pos = Bezier2(startPos, control, endPos, tt);
-            transform.position = pos;
+            transform.position = Bezier2(startPos, control, endPos, tt);
             
             if (_visualRoot)
             {
