@@ -166,9 +166,9 @@ namespace JalteRio.ChefKnight
             {
                 if (_spriteRenderers[i])
                 {
-                    Color c = _originalColors[i];
-                    c.a = 1f;
-                    _spriteRenderers[i].color = c;
+                    Color color = _originalColors[i];
+                    color.a = 1f;
+                    _spriteRenderers[i].color = color;
                 }
             }
         }
@@ -300,15 +300,15 @@ namespace JalteRio.ChefKnight
                 {
                     elapsed += Time.deltaTime;
                     float t = Mathf.Clamp01(elapsed / _fadeDuration);
-                    float a = 1f - t;
+                    float alpha = 1f - t;
 
                     for (int i = 0; i < _spriteRenderers.Length; i++)
                     {
                         if (_spriteRenderers[i])
                         {
-                            Color c = _originalColors[i];
-                            c.a = a;
-                            _spriteRenderers[i].color = c;
+                            Color color = _originalColors[i];
+                            color.a = alpha;
+                            _spriteRenderers[i].color = color;
                         }
                     }
 
