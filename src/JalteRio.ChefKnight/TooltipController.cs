@@ -105,9 +105,9 @@ namespace JalteRio.ChefKnight
             {
                 await UniTask.Yield(PlayerLoopTiming.PostLateUpdate, cancellationToken);
 
-                Vector2 sp = RectTransformUtility.WorldToScreenPoint(cam, GetTopLeftWorldPosition(target)) + offset;
-                if (RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, sp, cam, out var lp))
-                    follower.anchoredPosition = lp;
+                Vector2 screenPoint = RectTransformUtility.WorldToScreenPoint(cam, GetTopLeftWorldPosition(target)) + offset;
+                if (RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, screenPoint, cam, out var localPoint))
+                    follower.anchoredPosition = localPoint;
             }
         }
 
