@@ -23,7 +23,7 @@ namespace JalteRio.ChefKnight
         async UniTaskVoid PauseTimerUntillFirstKill(CancellationToken cancellationToken)
         {
             MMSingleton<RunManager>.Instance.remainingTime = float.PositiveInfinity;
-            await UniTask.WaitWhile(MMSingleton<RunManager>.Instance, rm => rm.currentKillScore == (ulong)0, PlayerLoopTiming.Update, cancellationToken, false);
+            await UniTask.WaitWhile(MMSingleton<RunManager>.Instance, rm => rm.currentKillScore == 0, PlayerLoopTiming.Update, cancellationToken, false);
             MMSingleton<RunManager>.Instance.remainingTime = MMSingleton<RunManager>.Instance.baseTimerSeconds;
             Destroy(this);
         }
