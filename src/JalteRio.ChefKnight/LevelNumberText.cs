@@ -32,7 +32,7 @@ namespace JalteRio.ChefKnight
             LocalizationSettings.SelectedLocaleChanged -= UpdateText;
         }
 
-        private void UpdateText(Locale obj)
+        private void UpdateText(Locale locale)
         {
             UpdateText();
         }
