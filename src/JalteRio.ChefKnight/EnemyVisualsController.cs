@@ -53,9 +53,9 @@ namespace JalteRio.ChefKnight
                 .BindToPosition(_enemy.transform);
         }
 
-        protected override void OnDeath(IKillable a)
+        protected override void OnDeath(IKillable killable)
         {
-            base.OnDeath(a);
+            base.OnDeath(killable);
             ResetAnimator();
         }
 
