@@ -14,11 +14,11 @@ namespace JalteRio.ChefKnight
         [SerializeField] private Sprite damageBoostIcon;
         [SerializeField] private Sprite ingredientDropBoostIcon;
         private int resourceBagsCollected;
-        private PlayerStatsManager saveInstance;
+        private PlayerStatsManager statsManager;
 
         private void Awake()
         {
-            saveInstance = PlayerStatsManager.Instance;
+            statsManager = PlayerStatsManager.Instance;
 
             // Local function to register singleton
             bool TryRegisterSingleton()
@@ -49,11 +49,11 @@ namespace JalteRio.ChefKnight
         // Each bag grants its damage boost (plus an extra every 6 bags) and, every X bags, a bigger ingredient drop.
         private void GoldenSlimeSucked()
         {
-            if (!saveInstance)
+            if (!statsManager)
                 return;
 
             resourceBagsCollected++;
-            Progression.Stats.ResourceBags bagStats = saveInstance.Stats.resourceBags;
+            Progression.Stats.ResourceBags bagStats = statsManager.Stats.resourceBags;
             int newDamageBoost = bagStats.damageBoostPerBag + (resourceBagsCollected % 6 == 0 ? bagStats.damageBoostPer6Bags : 0);
             Vector3 position = PlayerManager.HasInstance ? PlayerManager.Current.transform.position : transform.position;
             var numbers = new List<ResourceNumberData>(2);
