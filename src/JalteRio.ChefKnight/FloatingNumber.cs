@@ -52,21 +52,21 @@ namespace JalteRio.ChefKnight
                 .BindToPositionXY(transform)
                 .ToUniTask(cancellationToken);
             // Scale Up
-            UniTask c = LitMotion.LMotion.Create(Vector2.one, new Vector2(scale, scale), halfDuration)
+            UniTask scaleUp = LitMotion.LMotion.Create(Vector2.one, new Vector2(scale, scale), halfDuration)
                 .WithEase(Animation.scaleUpEase)
                 .BindToLocalScaleXY(transform).ToUniTask(cancellationToken);
 
-            await c;
+            await scaleUp;
 
             // Fade Out
             UniTask fade = LitMotion.LMotion.Create(1f, 0f, halfDuration)
                 .WithEase(Animation.fadeEase)
                 .Bind(this, (value, state) => state.SetAlpha(value)).ToUniTask(cancellationToken);
             // Scale Down
-            UniTask d = LitMotion.LMotion.Create(new Vector2(scale, scale), Vector2.zero, halfDuration)
+            UniTask scaleDown = LitMotion.LMotion.Create(new Vector2(scale, scale), Vector2.zero, halfDuration)
                 .WithEase(Animation.scaleDownEase)
                 .BindToLocalScaleXY(transform).ToUniTask(cancellationToken);
-            await d;
+            await scaleDown;
 
             await move;
             await fade;
