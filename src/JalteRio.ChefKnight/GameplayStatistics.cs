@@ -77,7 +77,7 @@ namespace JalteRio.ChefKnight
             StatKind.ResourcesGatheredInBiome => GetResourceGathered(key.biome),
             _ => 0,
         };
-        public readonly ulong this[Hash128 key] => (_dict?.TryGetValue(key, out var currency) ?? false) ? currency : 0;
+        public readonly ulong this[Hash128 key] => (_dict?.TryGetValue(key, out var value) ?? false) ? value : 0;
 
         public void RegisterEnemyKilled(EnemyData enemy)
         {
@@ -184,9 +184,9 @@ namespace JalteRio.ChefKnight
             {
                 JsonSerialization.AddGlobalAdapter(new JsonAdapter());
             }
-            void IJsonAdapter<GameplayStatistics>.Serialize(in JsonSerializationContext<GameplayStatistics> context, GameplayStatistics task)
+            void IJsonAdapter<GameplayStatistics>.Serialize(in JsonSerializationContext<GameplayStatistics> context, GameplayStatistics statistics)
             {
-                context.SerializeValue(task._dict.ToArray());
+                context.SerializeValue(statistics._dict.ToArray());
             }
             GameplayStatistics IJsonAdapter<GameplayStatistics>.Deserialize(in JsonDeserializationContext<GameplayStatistics> context)
             {
