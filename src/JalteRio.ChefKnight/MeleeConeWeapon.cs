@@ -140,13 +140,13 @@ namespace JalteRio.ChefKnight
 
             foreach (var hit in hits)
             {
-                if (ColliderDamageableLookup.Instance.TryGetValue(hit, out var d)
+                if (ColliderDamageableLookup.Instance.TryGetValue(hit, out var damageable)
                     && IsCircleIntersectingCone(hit, 1f)
-                    && d.enabled
-                    && _uniqueTargets.Add(d))
+                    && damageable.enabled
+                    && _uniqueTargets.Add(damageable))
                 {
-                    _targeted.Add(d);
-                    if (d is ILockOnAble lockRefresh) lockRefresh.RefreshLockOn();
+                    _targeted.Add(damageable);
+                    if (damageable is ILockOnAble lockRefresh) lockRefresh.RefreshLockOn();
                 }
             }
         }
@@ -217,10 +217,10 @@ namespace JalteRio.ChefKnight
             }
 
             // Fallback: use collider AABB and convert to its circumscribed circle (less accurate, but safe)
-            var b = col.bounds; // world AABB
-            var center2 = (Vector2)b.center;
-            var radius2 = Mathf.Sqrt(b.extents.x * b.extents.x + b.extents.y * b.extents.y); // circumscribed circle of AABB
-            return CircleConeTest(center2, radius2, 1f);
+            var bounds = col.bounds; // world AABB
+            var boundsCenter = (Vector2)bounds.center;
+            var boundsRadius = Mathf.Sqrt(bounds.extents.x * bounds.extents.x + bounds.extents.y * bounds.extents.y); // circumscribed circle of AABB
+            return CircleConeTest(boundsCenter, boundsRadius, 1f);
         }
 
         bool CircleConeTest(Vector2 circleCenter, float radiusWorld, float rangeMultiplier=1f)
