@@ -363,6 +363,6 @@ namespace JalteRio.ChefKnight
         }
 
         void OnPauseMenuClosed() => UpdateCursorVisibility();
-        private void OnControlSchemeChanged(InputListener.ControlScheme obj) => UpdateCursorVisibility();
+        private void OnControlSchemeChanged(InputListener.ControlScheme controlScheme) => UpdateCursorVisibility();
     }
 }
