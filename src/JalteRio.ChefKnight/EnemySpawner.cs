@@ -93,7 +93,7 @@ namespace JalteRio.ChefKnight
             _warnedAboutMissingSpawnEntries = false;
         }
 
-        public void SpawnEnemySingleOnEnemyDeath(IKillable kill) =>
+        public void SpawnEnemySingleOnEnemyDeath(IKillable killable) =>
             SpawnEnemySingleOnEnemyDeathAsync(this.GetCancellationTokenOnDestroy()).Forget();
 
         private void StartLevel()
