@@ -5,7 +5,7 @@ namespace JalteRio.ChefKnight.IO.Binding
 	public abstract class BindSettingFloat : MonoBehaviour
 	{
 		[SerializeField] protected SettingsData.SettingFloat _setting;
-		protected abstract void Set(float active);
+		protected abstract void Set(float value);
 
 		protected void Start() => Set(SettingsData.Instance[_setting]);
 		protected void OnEnable()

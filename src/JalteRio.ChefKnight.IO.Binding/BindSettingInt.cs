@@ -5,7 +5,7 @@ namespace JalteRio.ChefKnight.IO.Binding
 	public abstract class BindSettingInt : MonoBehaviour
 	{
 		[SerializeField] protected SettingsData.SettingInt _setting;
-		protected abstract void Set(int active);
+		protected abstract void Set(int value);
 
 		protected void Start() => Set(SettingsData.Instance[_setting]);
 		protected void OnEnable()
