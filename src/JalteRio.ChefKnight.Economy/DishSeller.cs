@@ -279,7 +279,7 @@ namespace JalteRio.ChefKnight.Economy
     public struct ItemUnion : IEquatable<ItemUnion>
     {
         [FieldOffset(0)]
-        private readonly ContentDefinition _obj;
+        private readonly ContentDefinition _content;
 
         [FieldOffset(0)]
         public readonly Resource resource;
@@ -290,21 +290,21 @@ namespace JalteRio.ChefKnight.Economy
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public ItemUnion(ContentDefinition contentDefinition)
         {
-            _obj = contentDefinition;
+            _content = contentDefinition;
             Unsafe.SkipInit(out resource);
             Unsafe.SkipInit(out dish);
         }
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public ItemUnion(Resource resource)
         {
-            Unsafe.SkipInit(out _obj);
+            Unsafe.SkipInit(out _content);
             Unsafe.SkipInit(out dish);
             this.resource = resource;
         }
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public ItemUnion(Dish dish)
         {
-            Unsafe.SkipInit(out _obj);
+            Unsafe.SkipInit(out _content);
             Unsafe.SkipInit(out resource);
             this.dish = dish;
         }
@@ -317,12 +317,12 @@ namespace JalteRio.ChefKnight.Economy
         public readonly bool IsResource
         {
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
-            get => _obj is Resource;
+            get => _content is Resource;
         }
         public readonly bool IsDish
         {
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
-            get => _obj is Recipe;
+            get => _content is Recipe;
         }
         public readonly Sprite Icon
         {
@@ -338,7 +338,7 @@ namespace JalteRio.ChefKnight.Economy
                 return dish.Equals(other.dish);
             }
 
-            return _obj == other._obj;
+            return _content == other._content;
         }
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public override readonly bool Equals(object obj)
@@ -348,21 +348,21 @@ namespace JalteRio.ChefKnight.Economy
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public override readonly int GetHashCode()
         {
-            if (!_obj)
+            if (!_content)
             {
                 return 0;
             }
 
-            return IsDish ? dish.GetHashCode() : _obj.GetHashCode();
+            return IsDish ? dish.GetHashCode() : _content.GetHashCode();
         }
         public override readonly string ToString()
         {
-            if (!_obj)
+            if (!_content)
             {
                 return null;
             }
 
-            return IsDish ? dish.ToString() : _obj.ToString();
+            return IsDish ? dish.ToString() : _content.ToString();
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -379,7 +379,7 @@ namespace JalteRio.ChefKnight.Economy
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public static implicit operator Resource(in ItemUnion food) => food.resource;
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static implicit operator bool(in ItemUnion food) => food._obj;
+        public static implicit operator bool(in ItemUnion food) => food._content;
 
         #region Serialization
         
@@ -395,7 +395,7 @@ namespace JalteRio.ChefKnight.Economy
                 in Unity.Serialization.Json.JsonSerializationContext<ItemUnion> context, ItemUnion food)
             {
                 context.Writer.WriteBeginObject();
-                context.SerializeValue("Id", food._obj ? (UnityEngine.Hash128)food._obj.Id : new UnityEngine.Hash128());
+                context.SerializeValue("Id", food._content ? (UnityEngine.Hash128)food._content.Id : new UnityEngine.Hash128());
 
                 if (food.IsDish)
                 {
