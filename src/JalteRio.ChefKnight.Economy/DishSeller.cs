@@ -395,7 +395,7 @@ namespace JalteRio.ChefKnight.Economy
                 in Unity.Serialization.Json.JsonSerializationContext<ItemUnion> context, ItemUnion food)
             {
                 context.Writer.WriteBeginObject();
-                context.SerializeValue("Id", food._content ? (UnityEngine.Hash128)food._content.Id : new UnityEngine.Hash128());
+                context.SerializeValue("Id", food._content ? food._content.Id : new UnityEngine.Hash128());
 
                 if (food.IsDish)
                 {
@@ -418,8 +418,7 @@ namespace JalteRio.ChefKnight.Economy
 
                 if (context.SerializedValue.TryGetValue("tier", out valueView))
                 {
-                    var dish = new Dish(result as Recipe, (byte)valueView.AsInt32());
-                    return dish;
+                    return new Dish(result as Recipe, (byte)valueView.AsInt32());
                 }
 
                 return result;
