@@ -51,9 +51,9 @@ namespace JalteRio.ChefKnight.Economy
                 if (!IsFirstRequirement(recipe, i)) continue;
             
                 // Check if inventory has enough of this ingredient
-                var ingredientStacks = ingredient.obj;
-                var requiredStacks = GetRequiredStacks(recipe, ingredientStacks);
-                var currentStacks = inventory.Sum(ingredientStacks, (i, ingredient) => 
+                var ingredientResource = ingredient.obj;
+                var requiredStacks = GetRequiredStacks(recipe, ingredientResource);
+                var currentStacks = inventory.Sum(ingredientResource, (i, ingredient) => 
                     i.obj.Equals(ingredient) ? i.stacks : 0);
             
                 if (currentStacks < requiredStacks) return false;
