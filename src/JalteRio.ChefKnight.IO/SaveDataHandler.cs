@@ -69,16 +69,16 @@ namespace JalteRio.ChefKnight.IO
 			}
 			if (!UserReady()) return false;
 
-			bool save = this.ProperSaveExists();
-            if (!save) save = TryMoveFromDefaultBandAid();
+			bool saveFound = this.ProperSaveExists();
+            if (!saveFound) saveFound = TryMoveFromDefaultBandAid();
 
-			if (save)
+			if (saveFound)
             {
                 Load();
                 data.EnsureCollections();
 				data.EnsureGameplayStatisticsSkillsUnlockedCache();
             }
-            return save;
+            return saveFound;
         }
 		protected override void Load()
         {
