@@ -290,19 +290,19 @@ namespace JalteRio.ChefKnight.Economy
             var movedItem = false;
             if (_isPotAssistant)
             {
-                if (!_cooker.TryDequeue(out var item, out var tile))
+                if (!_cooker.TryDequeue(out var item, out var visuals))
                     return;
 
-                if (!_seasoner.TryAddDishToPot(item, transform.position, tile))
-                    _shop.DepositFood(item, tile);
+                if (!_seasoner.TryAddDishToPot(item, transform.position, visuals))
+                    _shop.DepositFood(item, visuals);
 
                 movedItem = true;
             }
             else
             {
-                if (_seasoner.TryDequeue(out var dish, out var tile))
+                if (_seasoner.TryDequeue(out var dish, out var visuals))
                 {
-                    _shop.DepositFood(dish, tile);
+                    _shop.DepositFood(dish, visuals);
                     movedItem = true;
                 }
             }
