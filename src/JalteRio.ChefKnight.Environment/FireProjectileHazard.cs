@@ -21,15 +21,14 @@ namespace JalteRio.ChefKnight.Environment {
 
         public async UniTask FireProjectile(CancellationToken cancellationToken = default) {
             if (_useTelegraph) {
-                var isValidEmitDirection = await SpawnMarkerTelegraph(cancellationToken);
-                if (!isValidEmitDirection) {
+                var telegraphFinished = await SpawnMarkerTelegraph(cancellationToken);
+                if (!telegraphFinished) {
                     return;
                 }
             }
 
             var targetDir = DirectionHelper.GetMouseDirection(transform.position);
-            var canFire = CanFire();
-            if (canFire) {
+            if (CanFire()) {
                 var spawnedProjectile = _isSecondaryHazard
                     ? HazardSpawner.Instance.SpawnSecondaryHazard(_projectile, transform, transform.position)
                     : HazardSpawner.Instance.SpawnHazard(_projectile, transform, transform.position);
