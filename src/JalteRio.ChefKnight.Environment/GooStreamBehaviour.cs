@@ -128,8 +128,7 @@ namespace JalteRio.ChefKnight.Environment {
             SetSize(new MinMax(0, 0));
             SetBeamScrollOffset(0f);
 
-            var scaleUpDuration = _scaleUpDuration;
-            var retractDuration = scaleUpDuration + _lingerDuration;
+            var retractDuration = _scaleUpDuration + _lingerDuration;
             var finalCollapseDuration = retractDuration + _scaleDownDuration;
             var scaleDownStartEvent = retractDuration;
             var scaleDownEndEvent = _lingerDuration + _scaleDownDuration;
@@ -316,8 +315,8 @@ namespace JalteRio.ChefKnight.Environment {
         }
 
         private static float GetDefaultStartScale(float2 direction) {
-            var roomCenterAxis = math.abs(math.dot(direction, new float2(0f, 1f))) < 0.5f;
-            return math.select(RoomHeight, RoomWidth, roomCenterAxis);
+            var isHorizontal = math.abs(math.dot(direction, new float2(0f, 1f))) < 0.5f;
+            return math.select(RoomHeight, RoomWidth, isHorizontal);
         }
 
         private bool TryGetWallDistance(float2 direction, out float distance) {
