@@ -675,9 +675,9 @@ namespace JalteRio.ChefKnight.Environment
             if (_stemVisual == null || _stemSpriteRenderer == null || _telegraphVisual == null)
                 return;
 
-            var localStart = transform.TransformPoint(_stemStartLocalOffset);
-            var localEnd = _telegraphVisual.TransformPoint(_stemEndLocalOffset);
-            var stemVector = localEnd - localStart;
+            var worldStart = transform.TransformPoint(_stemStartLocalOffset);
+            var worldEnd = _telegraphVisual.TransformPoint(_stemEndLocalOffset);
+            var stemVector = worldEnd - worldStart;
             var stemLength = stemVector.magnitude;
 
             if (stemLength <= Mathf.Epsilon)
@@ -686,7 +686,7 @@ namespace JalteRio.ChefKnight.Environment
                 return;
             }
 
-            _stemVisual.position = localStart + stemVector * 0.5f;
+            _stemVisual.position = worldStart + stemVector * 0.5f;
             _stemVisual.right = stemVector / stemLength;
 
             var stemScale = _stemBaseLocalScale;
