@@ -16,9 +16,9 @@ namespace JalteRio.ChefKnight.Visuals
             SpriteRenderer renderer = bindTo.Renderer;
 
             float duration = animation.duration.Random();
-            float rotDuration = animation.riseRelative.Random();
-            float riseStep = duration * rotDuration;
-            float fallStep = duration * (1 - rotDuration);
+            float riseRelative = animation.riseRelative.Random();
+            float riseStep = duration * riseRelative;
+            float fallStep = duration * (1 - riseRelative);
             int startLayer = animation.startLayer;
             int endLayer = animation.endLayer;
 
