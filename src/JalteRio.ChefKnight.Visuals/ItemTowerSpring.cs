@@ -37,13 +37,13 @@ namespace JalteRio.ChefKnight.Visuals
                 return;
             }
             
-            var previousPos = (Vector2)_tower.Parent.position;
+            var currentPos = (Vector2)_tower.Parent.position;
             float deltaTime = Time.deltaTime;
             float targetRotation = 0f;
 
             uint index = 0;
-            float deltaPos = previousPos.x - _previousXPos;
-            _previousXPos = previousPos.x;
+            float deltaPos = currentPos.x - _previousXPos;
+            _previousXPos = currentPos.x;
 
             foreach (ref ItemTower.Entry item in _tower)
             {
