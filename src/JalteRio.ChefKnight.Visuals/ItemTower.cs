@@ -158,9 +158,9 @@ namespace JalteRio.ChefKnight.Visuals
             public float spacing;
 
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
-            public static implicit operator Item(in Entry item)
+            public static implicit operator Item(in Entry entry)
             {
-                return item.item;
+                return entry.item;
             }
 
             [MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -25,19 +25,19 @@ namespace JalteRio.ChefKnight.Visuals
             float offsetAmount = _tower.Spacing;
             float currentOffset = 0f;
 
-            foreach (ref ItemTower.Entry item in _tower)
+            foreach (ref ItemTower.Entry entry in _tower)
             {
-                if (!item.item.enabled)
+                if (!entry.item.enabled)
                 {
                     continue;
                 }
 
-                item.spacing = Mathf.MoveTowards(item.spacing, currentOffset, deltaTime * _additionMoveSpeed);
+                entry.spacing = Mathf.MoveTowards(entry.spacing, currentOffset, deltaTime * _additionMoveSpeed);
 
-                Transform itemTransform = item.item.transform;
+                Transform itemTransform = entry.item.transform;
                 itemTransform.position =
                     lastActiveTransform.TransformPoint(
-                        new Vector2(0, item.spacing).Rotate2DDeg(itemTransform.localRotation.eulerAngles.z));
+                        new Vector2(0, entry.spacing).Rotate2DDeg(itemTransform.localRotation.eulerAngles.z));
 
                 currentOffset = offsetAmount;
                 lastActiveTransform = itemTransform;

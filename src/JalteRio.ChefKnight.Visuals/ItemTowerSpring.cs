@@ -45,15 +45,15 @@ namespace JalteRio.ChefKnight.Visuals
             float deltaPos = currentPos.x - _previousXPos;
             _previousXPos = currentPos.x;
 
-            foreach (ref ItemTower.Entry item in _tower)
+            foreach (ref ItemTower.Entry entry in _tower)
             {
-                if (!item.item.enabled)
+                if (!entry.item.enabled)
                 {
                     continue;
                 }
 
                 float rotDelta = _displacementByHeight.Evaluate(index) * deltaPos;
-                item.UpdateRotation(rotDelta, ref targetRotation, in _spring, deltaTime);
+                entry.UpdateRotation(rotDelta, ref targetRotation, in _spring, deltaTime);
                 index++;
             }
         }
@@ -62,19 +62,19 @@ namespace JalteRio.ChefKnight.Visuals
     public static class ItemTowerEntryExtensions
     {
         public static void UpdateRotation(
-            ref this ItemTower.Entry item,
+            ref this ItemTower.Entry entry,
             float rotDelta,
             ref float targetRotation,
             in Parameters parameters,
             float deltaTime
         )
         {
-            float rotation = item.item.transform.localRotation.eulerAngles.z;
+            float rotation = entry.item.transform.localRotation.eulerAngles.z;
             rotation += rotDelta;
 
-            SpringDeterministic.ApplyCircular(ref rotation, ref item.springVelocity, targetRotation, in parameters, deltaTime);
+            SpringDeterministic.ApplyCircular(ref rotation, ref entry.springVelocity, targetRotation, in parameters, deltaTime);
 
-            item.item.transform.localRotation = Quaternion.Euler(0f, 0f, rotation);
+            entry.item.transform.localRotation = Quaternion.Euler(0f, 0f, rotation);
             targetRotation = rotation;
         }
     }
