@@ -41,10 +41,10 @@ namespace JalteRio.ChefKnight.Visuals
             where TEnumerable : IEnumerable<ItemUnion>
         {
             var index = -1;
-            foreach (ItemUnion iun in inventory)
+            foreach (ItemUnion inventoryItem in inventory)
             {
                 index++;
-                tower.Set(iun, index);
+                tower.Set(inventoryItem, index);
             }
 
             for (int i = tower.Count - 1; i > index; i--)
